@@ -1,0 +1,295 @@
+namespace Galdezo.Agent.TaskHandlers
+{
+	using System;
+	using System.IO;
+	using System.Resources;
+	using Galdezo;
+	using Galdezo.API.Server.V2.Agent;
+	using Galdezo.API.Server.V2.Internal;
+	using Galdezo.API.Server.V2.Internal.Agent;
+	using Galdezo.API.Server.V2.Package;
+	using Galdezo.Cache;
+	using Galdezo.Common;
+	using Galdezo.Common.Conditions;
+	using Galdezo.Deploy;
+	using Galdezo.Json.Db;
+	using Galdezo.Logger;
+	using Galdezo.Rest;
+	using Galdezo.Common.Restorted;
+	using Galdezo.WebServer;
+
+    using Agent = Galdezo.Agent.BLL;
+
+	public class PackageRepair : TaskHandler
+	{
+		Agent.Package package;
+
+		internal Agent.Package Package
+		{
+			get
+			{
+				return this.package ?? (this.package = this.aig.ajk.ajg.Get(this.PackageId, this.Stage));
+			}
+		}
+
+		Guid packageId;
+
+		internal Guid PackageId
+		{
+			get
+			{
+				return this.packageId;
+			}
+
+			private set
+			{
+				this.packageId = value;
+			}
+		}
+
+		Agent.PackageStage stage;
+
+		internal Agent.PackageStage Stage
+		{
+			get
+			{
+				return this.stage;
+			}
+
+			private set
+			{
+				this.stage = value;
+			}
+		}
+
+		internal PackageRepair(ZoneContext zoneContext, Guid packageId, Agent.PackageStage stage, Progress progress = null)
+			: base(zoneContext,  progress)
+		{
+			this.PackageId = packageId;
+			this.Stage = stage;
+		}
+
+		string reason;
+
+		internal string Reason
+		{
+			get
+			{
+				return this.reason;
+			}
+
+			set
+			{
+				this.reason = value;
+			}
+		}
+
+		bool force;
+
+		internal bool Force
+		{
+			get
+			{
+				return this.force;
+			}
+
+			set
+			{
+				this.force = value;
+			}
+		}
+
+		VariableSet variables;
+
+		internal VariableSet Variables
+		{
+			get
+			{
+				return this.variables;
+			}
+
+			set
+			{
+				this.variables = value;
+			}
+		}
+
+		ExecuteContext executeContext;
+
+		internal ExecuteContext ExecuteContext
+		{
+			get
+			{
+				return this.executeContext;
+			}
+
+			set
+			{
+				this.executeContext = value;
+			}
+		}
+
+		bool throwOnContinue;
+
+		internal bool ThrowOnContinue
+		{
+			get
+			{
+				return this.throwOnContinue;
+			}
+
+			set
+			{
+				this.throwOnContinue = value;
+			}
+		}
+
+		override internal void __n50a0f223bb57b1cd177bbcc7()
+		{
+			LogManager.Write(
+				LogLevel.Debug,
+ResourceCode.Get("n1513")
+,
+				this.PackageId,
+				this.Stage
+			);
+
+			var pkg = this.Package;
+
+			if (pkg == null)
+			{
+				LogManager.Write(
+					LogLevel.Warn,
+ResourceCode.Get("n6402")
+,
+					this.PackageId
+				);
+
+				return;
+			}
+
+			LogManager.Write(
+				LogLevel.Debug,
+ResourceCode.Get("n7013")
+,
+				this.PackageId,
+				pkg.Stage
+			);
+
+			if (this.progress != null) this.progress.Name = "Repairing package: " + pkg.Name;
+
+			if (pkg.aco(this.aig, this.ExecuteContext))
+			{
+				LogManager.Write(
+					LogLevel.Debug,
+ResourceCode.Get("n1231")
+,
+					pkg.Name,
+					pkg.ID,
+					pkg.Version,
+					this.Reason
+				);
+
+				return;
+			}
+
+			var vs = new VariableSet(this.Variables);
+
+vs.Set(ResourceCode.Get("n3803"), pkg.ID.ToString());
+vs.Set(ResourceCode.Get("n355"), pkg.Version.ToString());
+vs.Set(ResourceCode.Get("n6803"), Path.Combine(
+				aig.aju.Get(ResourceCode.Get("n723d4")), Guid.NewGuid().ToString()));
+
+			LogManager.Write(
+				LogLevel.Debug,
+ResourceCode.Get("n7396")
+,
+				pkg.Name,
+				pkg.ID,
+				pkg.Version,
+				this.Reason
+			);
+
+			if (LogManager.HasLogLevel(LogLevel.Trace))
+				foreach (var pv in vs.List())
+				{
+					LogManager.Write(
+						LogLevel.Trace,
+ResourceCode.Get("n5513")
+,
+						pv.Key,
+						pv.Value
+					);
+				}
+
+			try
+			{
+				 pkg.adf(this.aig, new Progress(2L, this.progress), vs, this.Reason, this.ExecuteContext); 
+			}
+			catch (DeployException de)
+			{
+				if (de.ResumeAction == ResumeAction.Continue)
+				{
+					return;
+				}
+				else if (de.ResumeAction == ResumeAction.Continue_Exit)
+				{
+					LogManager.Write(
+						LogLevel.Debug,
+ResourceCode.Get("n1512")
+,
+					pkg.Name,
+					pkg.ID,
+					pkg.Version,
+					this.Reason	
+					);
+					if (!this.ThrowOnContinue)
+					{
+						return;
+					}
+				}
+				else if (de.ResumeAction == ResumeAction.Continue_Fail)
+				{
+					LogManager.Write(
+						LogLevel.Debug,
+ResourceCode.Get("n5333")
+,
+					pkg.Name,
+					pkg.ID,
+					pkg.Version,
+					this.Reason				
+					);
+
+					if (!this.ThrowOnContinue)
+					{
+						return;
+					}
+				}
+				else
+				{
+					LogManager.Write(
+						LogLevel.Debug,
+ResourceCode.Get("n5441")
+,
+					pkg.Name,
+					pkg.ID,
+					pkg.Version,
+					this.Reason				
+					);
+				}
+
+				throw;
+			}
+
+			LogManager.Write(
+				LogLevel.Debug,
+ResourceCode.Get("n5333")
+,
+					pkg.Name,
+					pkg.ID,
+					pkg.Version,
+					this.Reason
+					);
+		}
+	}
+}

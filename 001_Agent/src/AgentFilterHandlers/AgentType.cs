@@ -1,0 +1,31 @@
+using Galdezo.Deploy;
+
+namespace Galdezo.Agent.AgentFilters
+{
+    public class AgentType : FilterHandler<AgentType.Data>
+    {
+        public override FilterContext Context
+        {
+            get
+            {
+                return FilterContext.Agent;
+            }
+        }
+
+        public AgentType()
+        {
+        }
+
+        public override object Execute(DeployContext context, Filter filter, AgentType.Data data, VariableSet variables, ExecuteContext executeContext)
+        {
+            return StringTable.Get(62229);
+        }
+
+        public class Data
+        {
+            public Data()
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using Galdezo.API.Server.V2.Inventory;
+using Galdezo.Deploy;
+using System;
+using System.Collections.Generic;
+
+namespace Galdezo.Agent.AgentFilters
+{
+    public class Location : FilterHandler<Location.Data>
+    {
+        public override FilterContext Context
+        {
+            get
+            {
+                return FilterContext.Agent;
+            }
+        }
+
+        public Location()
+        {
+        }
+
+        public override object Execute(DeployContext context, Filter filter, Location.Data data, VariableSet variables, ExecuteContext executeContext)
+        {
+            bool primary = data.primary;
+            if (primary)
+            {
+                if ((context as ZoneContext).Lease.Subnet != null)
+                {
+                    Galdezo.Agent.BLL.Context context2 = (context as ZoneContext).Lease.Subnet;
+                    return (context2 != null) ? context2.ID.ToString() : null;
+                }
+                if ((context as ZoneContext).Agent.Network.Router.Subnet != null)
+                {
+                    Galdezo.Agent.BLL.Context context3 = (context as ZoneContext).Agent.Network.Router.Subnet;
+                    return (context3 != null) ? context3.ID.ToString() : null;
+                }
+                return string.Empty;
+            }
+            else
+            {
+                List<string> list = new List<string>(4);
+                using (List<Galdezo.Agent.BLL.Context>.Enumerator enumerator = (context as ZoneContext).Lease.List(context as ZoneContext).GetEnumerator())
+                {
+                    while (enumerator.MoveNext())
+                    {
+                        list.Add(enumerator.Current.ID.ToString());
+                    }
+                }
+                using (List<Galdezo.Agent.BLL.Context>.Enumerator enumerator = (context as ZoneContext).Agent.Network.Router.List(context as ZoneContext).GetEnumerator())
+                {
+                    while (enumerator.MoveNext())
+                    {
+                        Galdezo.Agent.BLL.Context current = enumerator.Current;
+                        if (!list.Contains(current.ID.ToString()))
+                        {
+                            list.Add(current.ID.ToString());
+                        }
+                    }
+                }
+                return list;
+            }
+        }
+
+        public class Data
+        {
+            public bool primary = true;
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using Galdezo.Agent.BLL;
+using Galdezo.Deploy;
+using System;
+
+namespace Galdezo.Agent.AgentFilters
+{
+    public class PackageDistributed : FilterHandler<PackageDistributed.Data>
+    {
+        public override FilterContext Context
+        {
+            get
+            {
+                return FilterContext.Agent;
+            }
+        }
+
+        public PackageDistributed()
+        {
+        }
+
+        public override object Execute(DeployContext context, Filter filter, PackageDistributed.Data data, VariableSet variables, ExecuteContext executeContext)
+        {
+            Package package = (context as ZoneContext).Agent.Package.Get(data.value, PackageStage.Production);
+            if (filter.value != null && filter.value.Equals(StringTable.Get(57819), StringComparison.OrdinalIgnoreCase))
+            {
+                return ((package != null) ? new bool?(package.Distributed(context as ZoneContext)) : null) == true
+                    ? filter.value
+                    : "";
+            }
+            return ((package != null) ? new bool?(package.Distributed(context as ZoneContext)) : null) == true
+                ? package.VersionIndex.ToString()
+                : "";
+        }
+
+        public class Data
+        {
+            public Guid value;
+        }
+    }
+}

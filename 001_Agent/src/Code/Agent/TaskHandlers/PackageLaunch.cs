@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Galdezo.Deploy;
+using Galdezo.Logger;
+
+namespace Galdezo.Agent.TaskHandlers
+{
+	public class PackageLaunch : TaskHandler
+	{
+		Galdezo.Agent.BLL.Package package;
+
+		internal Galdezo.Agent.BLL.Package Package
+		{
+			get
+			{
+				if (package == null)
+					package = ZoneContext.API3.PackageRetriever.Get(PackageID, PackageStage);
+				return package;
+			}
+		}
+
+		internal Guid PackageID
+		{
+			get;
+			private set;
+		}
+
+		internal Galdezo.Agent.BLL.PackageStage PackageStage
+		{
+			get;
+			private set;
+		}
+
+		internal string Command
+		{
+			get;
+			set;
+		}
+
+		internal bool File
+		{
+			get;
+			set;
+		}
+
+		internal Galdezo.Deploy.VariableSet Variables
+		{
+			get;
+			set;
+		}
+
+		internal Galdezo.Deploy.ExecuteContext Context
+		{
+			get;
+			set;
+		}
+
+		internal bool Recursive
+		{
+			get;
+			set;
+		}
+
+		internal PackageLaunch(ZoneContext ZoneContext, Guid PackageID, Galdezo.Agent.BLL.PackageStage State, Galdezo.Deploy.Progress ParentProgress = null) : base(ZoneContext, ParentProgress)
+		{
+			this.PackageID = PackageID;
+			this.PackageStage = State;
+		}
+
+		internal override void DoWork()
+		{
+			LogManager.Write(LogLevel.Info, "Starting PackageLaunch Task with arguments: Package={0}, State={1}", this.PackageID, this.PackageStage);
+
+			Galdezo.Agent.BLL.Package package = this.Package;
+			if (package == null)
+			{
+				LogManager.Write(LogLevel.Warning, "Requested package with id {0} not found", this.PackageID);
+				return;
+			}
+			LogManager.Write(LogLevel.Info, "Preparing launch of package {0} with current state {1}", this.PackageID, package.Stage);
+					
+			if (progress != null)
+				progress.Name = "Launch package " + package.Name;
+
+			if (package.IsInstalled(ZoneContext, Context))
+			{
+				LogManager.Write(LogLevel.Info, "Package {0} {1} {2} is already installed exec plan skipped", package.Name, package.ID, package.Version, this.Command);
+				return;
+			}
+			VariableSet variables = new VariableSet(this.Variables);
+			variables.Set("GALDEZO.PACKAGE.ID", package.ID.ToString());
+			variables.Set("GALDEZO.PACKAGE.VERSION", package.Version.ToString());
+			variables.Set("GALDEZO.PACKAGE.PATH", System.IO.Path.Combine(ZoneContext.Settings.Get("Paths:PackageCache"), Guid.NewGuid().ToString()));
+
+			LogManager.Write(LogLevel.Info, "Starting execution of package: {0} {1} {2} for command {3}", package.Name, package.ID, package.Version, this.Command);
+			if (LogManager.HasLogLevel(LogLevel.Verbose))
+			{
+				foreach (KeyValuePair<string, string> v in variables.List())
+					LogManager.Write(LogLevel.Verbose, "{0} = {1}", v.Key, v.Value);
+			}
+			try
+			{
+				package.Launch(ZoneContext, new Progress(3, progress), variables, File, Command, Context);
+				try
+				{
+					ZoneContext.API3.Log.PackageStatus(package.ID, package.Version, Command);
+				}
+				catch { }
+			}
+			catch (DeployException ex)
+			{
+				if (ex.ResumeAction == ResumeAction.Abort)
+					return;
+
+				if (ex.ResumeAction == ResumeAction.Done)
+				{
+					LogManager.Write(LogLevel.Info, "Forced to mark as done package execution {0} ({1} {2}) for command: {3}", package.Name, package.ID, package.Version, this.Command);
+					if (!Recursive) return;
+				}
+				else if (ex.ResumeAction == ResumeAction.Ignore)
+				{
+					LogManager.Write(LogLevel.Info, "Forced to ignore package execution failure {0} ({1} {2}) for command: {3}", package.Name, package.ID, package.Version, this.Command);
+					if (!Recursive) return;
+				}
+				else
+				{
+					LogManager.Write(LogLevel.Info, "Package execution failed {0} ({1} {2}) for command: {3}", package.Name, package.ID, package.Version, this.Command);
+				}
+				throw;
+			}
+			LogManager.Write(LogLevel.Info, "Done execution of package {0} ({1} {2}) for command: {3}", package.Name, package.ID, package.Version, this.Command);
+		}
+	}
+}

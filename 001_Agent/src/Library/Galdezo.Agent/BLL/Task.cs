@@ -1,0 +1,356 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Galdezo.API.Server.V2;
+using Galdezo.Json.Internal;
+using Galdezo.Rest;
+using Galdezo.Rest.Internal;
+using Galdezo.Rest.Annotations;
+using Galdezo.Agent.TaskHandlers;
+
+namespace Galdezo.Agent.BLL
+{
+	public class Task : Entity<Guid>
+	{
+		//this task object is just a wrapper around a TaskHandler.
+		readonly TaskHandler taskHandler;
+
+		[RestProperty]
+		public override Guid ID
+		{
+			get { return taskHandler.Id; }
+		}
+
+		[RestProperty]
+		public string Name
+		{
+			get { return taskHandler._Name; }
+		}
+
+		[RestProperty]
+		public bool Hidden
+		{
+			get { return taskHandler._Hidden; }
+		}
+
+		[RestProperty]
+		public string Title
+		{
+			get { return taskHandler._Title; }
+		}
+
+		[RestProperty]
+		public string Action
+		{
+			get { return taskHandler._Action; }
+		}
+
+		[RestProperty]
+		public string Type
+		{
+			get { return taskHandler._Type; }
+		}
+
+		//the task state is determinated by the task handler.
+		[RestProperty]
+		public TaskState State
+		{
+			get
+			{
+				if(taskHandler.HasCompleted)
+				{
+					if(taskHandler.Error != null)
+						return TaskState.Failed;
+					return TaskState.Success;
+				}
+				return TaskState.InProgress;
+			}
+		}
+
+		[RestProperty]
+		public IdentityRef CreatedBy
+		{
+			get
+			{
+				var identity = taskHandler.Context?.Session?.Identity;
+				if (identity == null)
+					return null;
+				return new IdentityRef(identity);
+			}
+		}
+
+		[RestProperty]
+		public DateTime CreatedAt
+		{
+			get { return taskHandler._StartedAt; }
+		}
+
+		[RestProperty]
+		public EntityRef StartedBy
+		{
+			get
+			{
+				var device = taskHandler.Context?.Device;
+				if (device == null)
+					return null;
+				return new EntityRef(device.Id, EntityType.Device, Agent.GetInstance(false).Name);
+			}
+		}
+
+		[RestProperty]
+		public EntityRef Source
+		{
+			get
+			{
+				var device = taskHandler.Context?.Device;
+				if (device == null)
+					return null;
+				return new EntityRef(device.Id, EntityType.Device, Agent.GetInstance(false).Name);
+			}
+		}
+
+		[RestProperty]
+		public EntityRef Target
+		{
+			get
+			{
+				var device = taskHandler.Context?.Device;
+				if (device == null)
+					return null;
+				return new EntityRef(device.Id, EntityType.Device, Agent.GetInstance(false).Name);
+			}
+		}
+
+		[RestProperty]
+		public DateTime StartedAt
+		{
+			get { return taskHandler._StartedAt; }
+		}
+
+		[RestProperty]
+		public DateTime? CompletedAt
+		{
+			get
+			{
+				if (taskHandler.HasCompleted == false)
+					return null;
+				return taskHandler._CompletedAt;
+			}
+		}
+
+		[RestProperty]
+		public byte Progress
+		{
+			get { return (byte)taskHandler._Progress.Percentage; }
+		}
+
+		[RestProperty]
+		public Dictionary<string, object> Settings
+		{
+			get
+			{
+				//each task has settings (parameters) that were passed in when the task was started.
+				if (taskHandler is PackageDistribute)
+				{
+					var tmp = (PackageDistribute)taskHandler;
+					return new Dictionary<string, object>
+					{
+						{"_parameter", new Dictionary<string, object>
+							{
+								{"packageName", tmp._packagePath},
+								{"_packageSignature", null},
+								{"_webActions", tmp._deploymentAction?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+							}
+						}
+					};
+				}
+				if (taskHandler is PackageInstall)
+				{
+					var tmp = (PackageInstall)taskHandler;
+					return new Dictionary<string, object>
+					{
+						{"_parameter", new Dictionary<string, object>
+							{
+								{"packageName", tmp._packageName},
+								{"_packageSignature", null },
+								{"_webActions", tmp._deploymentAction?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+							}
+						}
+					};
+				}
+				if (taskHandler is PackageLaunch)
+				{
+					var tmp = (PackageLaunch)taskHandler;
+					return new Dictionary<string, object>
+					{
+						{"_parameter", new Dictionary<string, object>
+							{
+								{"packageName", tmp._packageName},
+								{"_packageSignature", tmp._arguments},
+								{"_webActions", tmp._launchRequirement?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+							}
+						}
+					};
+				}
+				if (taskHandler is PackageUninstall)
+				{
+					var tmp = (PackageUninstall)taskHandler;
+					return new Dictionary<string, object>
+					{
+						{"_parameter", new Dictionary<string, object>
+							{
+								{"packageName", tmp._packageName },
+								{"_packageSignature", null},
+								{"_webActions", tmp._unInstallation?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+							}
+						}
+					};
+				}
+				if (taskHandler is PackageRepair)
+				{
+					var tmp = (PackageRepair)taskHandler;
+					return new Dictionary<string, object>
+					{
+						{"_parameter", new Dictionary<string, object>
+							{
+								{"packageName", tmp._packageName},
+								{"_packageSignature", tmp._roll_back },
+								{"_webActions", tmp._deploymentAction?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+							}
+						}
+					};
+				}
+				return null;
+			}
+		}
+
+		[RestProperty]
+		public Dictionary<string, object> Result
+		{
+			get
+			{
+				//state of the task. Some state has result and some may have no result.
+				var error = taskHandler.Error;
+				if (error != null && State == TaskState.Failed)
+				{
+					var fault = taskHandler.Error as FaultException;
+					if(fault != null)
+						return new Dictionary<string, object>{{"code", fault.Code}, {"message", fault.Message}};
+					var galdezoException = taskHandler.Error as RestException;
+					if (galdezoException != null)
+						return new Dictionary<string, object> { { "code", galdezoException.Code }, { "message", galdezoException.Message } };
+					return new Dictionary<string, object>{{"code", "Error"}, {"message", taskHandler.Error.Message}};
+				}
+				if (State == TaskState.Success)
+				{
+					if (taskHandler is UploadPath)
+					{
+						var tmp = (UploadPath)taskHandler;
+						return new Dictionary<string, object>
+						{
+							{"path", tmp._returnPath}
+						};
+					}
+					if (taskHandler is PackageDistribute)
+					{
+						var tmp = (PackageDistribute)taskHandler;
+						return new Dictionary<string, object>
+						{
+							{"installation", tmp._install.ToResult(taskHandler.Context)},
+							{"uninstallation", tmp._install.WriteUninstallation(taskHandler.Context) }
+						};
+					}
+					if (taskHandler is PackageInstall)
+					{
+						var tmp = (PackageInstall)taskHandler;
+						return new Dictionary<string, object>
+						{
+							{"installation", tmp._install.ToResult(taskHandler.Context)},
+							{"uninstallation", tmp._install.WriteUninstallation(taskHandler.Context) }
+						};
+					}
+					if (taskHandler is PackageLaunch)
+					{
+						var tmp = (PackageLaunch)taskHandler;
+						return new Dictionary<string, object>
+						{
+							{"installation", tmp._launch.ToResult(taskHandler.Context)},
+							{"uninstallation", tmp._launch.WriteUninstallation(taskHandler.Context) }
+						};
+					}
+					if (taskHandler is PackageUninstall)
+					{
+						var tmp = (PackageUninstall)taskHandler;
+						return new Dictionary<string, object>
+						{
+							{"installation", tmp._uninstall.ToResult(taskHandler.Context)},
+							{"uninstallation", tmp._uninstall.WriteUninstallation(taskHandler.Context) }
+						};
+					}
+					if (taskHandler is PackageRepair)
+					{
+						var tmp = (PackageRepair)taskHandler;
+						return new Dictionary<string, object>
+						{
+							{"installation", tmp._install.ToResult(taskHandler.Context)},
+							{"uninstallation", tmp._install.WriteUninstallation(taskHandler.Context) }
+						};
+					}
+				}
+				return null;
+			}
+		}
+
+		internal Task(TaskHandler taskHandler)
+		{
+			this.taskHandler = taskHandler;
+		}
+
+		//annotations (visit attributes)
+		protected override IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
+		{
+			if (request.Metadata == ODataMetadataLevel.Full)
+			{
+				return new IRestAnnotation[] {
+					new RestBooleanAnnotation("Org.OData.Core.V1.Computed", false),
+					new RestBooleanAnnotation("Org.OData.Core.V1.Immutable", false)
+				};
+			}
+			return new IRestAnnotation[0];
+		}
+	}
+
+	public class Tasks : EntityCollection<Guid, Task>
+	{
+		internal Tasks()
+		{ }
+
+		public override Task Get(ZoneContext context, Guid id)
+		{
+			var taskHandler = TaskManager.GetByID(id);
+			if (taskHandler == null)
+				return null;
+			return new Task(taskHandler);
+		}
+
+		public override IEnumerable<Task> List(ZoneContext context)
+		{
+			foreach (var task in TaskManager.GetAll())
+			{
+				yield return new Task(task);
+			}
+		}
+
+		[RestOperation(Type = RestOperationKind.Function)]
+		public IEnumerable<Task> GetByIds(params Guid[]ids)
+		{
+			foreach (var task in TaskManager.GetAll())
+			{
+				if (Array.IndexOf(ids, task.Id) == -1)
+					continue;
+				yield return new Task(task);
+			}
+		}
+	}
+}

@@ -1,0 +1,50 @@
+using Galdezo.Agent.Config;
+using System;
+using System.IO;
+
+namespace Galdezo.Agent.TaskHandlers
+{
+    public class UploadPath : TaskHandler
+    {
+        private string m_path;
+        private Guid m_id;
+
+        internal string Path
+        {
+            get => this.m_path;
+            private set => this.m_path = value;
+        }
+
+        internal Guid ID
+        {
+            get => this.m_id;
+            private set => this.m_id = value;
+        }
+
+        internal UploadPath(ZoneContext context, string path) : base(context, null)
+        {
+            this.Path = path;
+        }
+
+        internal override void Execute()
+        {
+            string path = null;
+            try
+            {
+                string path2 = this.Zone.Path.Parse(this.Path);
+                path = this.Zone.Service.ArchiveDirectory(path2);
+                using (FileStream fileStream = File.OpenRead(path))
+                {
+                    this.ID = this.Zone.Agent.Upload(this.Zone, StringTable.Get(63198), fileStream, null);
+                }
+            }
+            finally
+            {
+                if (path != null && File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+            }
+        }
+    }
+}
