@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Text.RegularExpressions;
+using SharedStrings = Galdezo.Deploy.SharedStrings;
 
 namespace Galdezo.Agent
 {
@@ -113,7 +114,7 @@ namespace Galdezo.Agent
 
             bool checkRedirect = AllowApi && (!Config.Configuration.ServerValidation || Location.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase));
 
-            string url = context.Zone.Agent.Variables.Parse(Location.ToString().Replace(SharedStrings.DELIVERY_ID, content.ToString()), true);
+            string url = context.AgentVariables.variables.Parse(Location.ToString().Replace(SharedStrings.DELIVERY_ID, content.ToString()), true);
 
             if (!ApiServer)
                 checkRedirect = false;
@@ -205,7 +206,7 @@ namespace Galdezo.Agent
                     };
                 }
 
-                LogManager.Write(LogLevel.Debug, LogMessages.HttpRequestFailed, context.Zone.Agent.Variables.Parse(Location.ToString().Replace(SharedStrings.DELIVERY_ID, content.ToString()), false), wex.ToString());
+                LogManager.Write(LogLevel.Debug, LogMessages.HttpRequestFailed, context.AgentVariables.variables.Parse(Location.ToString().Replace(SharedStrings.DELIVERY_ID, content.ToString()), false), wex.ToString());
 
                 Available = false;
 
@@ -220,7 +221,7 @@ namespace Galdezo.Agent
             }
             catch (Exception ex)
             {
-                LogManager.Write(LogLevel.Debug, LogMessages.HttpRequestFailed, context.Zone.Agent.Variables.Parse(Location.ToString().Replace(SharedStrings.DELIVERY_ID, content.ToString()), false), ex.ToString());
+                LogManager.Write(LogLevel.Debug, LogMessages.HttpRequestFailed, context.AgentVariables.variables.Parse(Location.ToString().Replace(SharedStrings.DELIVERY_ID, content.ToString()), false), ex.ToString());
 
                 Available = false;
 
@@ -332,6 +333,40 @@ namespace Galdezo.Agent
         }
     }
 
+    internal static class ContentServerVariables
+    {
+        private static readonly Regex Reference = new Regex(@"\$\{([^}]*)\}", RegexOptions.Compiled);
+
+        /// <summary>
+        /// Expands the variables of a content server location (<paramref name="expand"/> false leaves the references,
+        /// as logs show it); <paramref name="escape"/> is applied to each value put in.
+        /// </summary>
+        internal static string Parse(this Galdezo.Deploy.VariableSet variables, string text, bool expand, Func<string, string> escape = null)
+        {
+            if (!expand || variables == null)
+                return text;
+            if (escape == null)
+                return variables.Parse(text);
+            IDictionary<string, string> values = variables.List();
+            return Reference.Replace(text, m => values.TryGetValue(m.Groups[1].Value, out string value) && value != null ? escape(variables.Parse(value)) : m.Value);
+        }
+    }
+
+    /// <summary>
+    /// Log texts of the content servers.
+    /// </summary>
+    internal static class LogMessages
+    {
+        internal const string CertificateChainErrors = "Content server certificate chain has errors.";
+        internal const string CertificateNameMismatch = "Content server certificate name does not match the server.";
+        internal const string CertificateNotAvailable = "Content server presented no certificate.";
+        internal const string CertificatePolicyErrors = "Content server certificate policy errors: {0}";
+        internal const string HttpRequestFailed = "Content request to {0} failed: {1}";
+        internal const string RequestingContentServer = "Requesting content from content server {0}...";
+        internal const string ContentServerResult = "Content server {0} answered: {1}";
+        internal const string SmbRequestFailed = "Content file request to {0} failed: {1}";
+    }
+
     /// <summary>
     /// Represents an SMB content server.
     /// </summary>
@@ -353,7 +388,7 @@ namespace Galdezo.Agent
 
             LastTry = DateTime.UtcNow;
 
-            Uri uri = new Uri(context.Zone.Agent.Variables.Parse(Location.ToString().Replace(SharedStrings.TASK_ID, content.ToString()), true, u => Uri.EscapeDataString(u)));
+            Uri uri = new Uri(context.AgentVariables.variables.Parse(Location.ToString().Replace(SharedStrings.TASK_ID, content.ToString()), true, u => Uri.EscapeDataString(u)));
 
             System.Net.NetworkCredential cred;
             if (uri.UserInfo?.Length > 0)
@@ -413,7 +448,7 @@ namespace Galdezo.Agent
                     }
                     catch (Exception ex)
                     {
-                        LogManager.Write(LogLevel.Debug, LogMessages.SmbRequestFailed, context.Zone.Agent.Variables.Parse(Location.ToString().Replace(SharedStrings.TASK_ID, content.ToString()), false, u => Uri.EscapeDataString(u)), ex.ToString());
+                        LogManager.Write(LogLevel.Debug, LogMessages.SmbRequestFailed, context.AgentVariables.variables.Parse(Location.ToString().Replace(SharedStrings.TASK_ID, content.ToString()), false, u => Uri.EscapeDataString(u)), ex.ToString());
 
                         Available = false;
                         return new DownloadResponse(RequestResult.Fail);
@@ -422,7 +457,7 @@ namespace Galdezo.Agent
             }
             catch (Exception ex)
             {
-                LogManager.Write(LogLevel.Debug, LogMessages.SmbRequestFailed, context.Zone.Agent.Variables.Parse(Location.ToString().Replace(SharedStrings.TASK_ID, content.ToString()), false, u => Uri.EscapeDataString(u)), ex.ToString());
+                LogManager.Write(LogLevel.Debug, LogMessages.SmbRequestFailed, context.AgentVariables.variables.Parse(Location.ToString().Replace(SharedStrings.TASK_ID, content.ToString()), false, u => Uri.EscapeDataString(u)), ex.ToString());
 
                 Available = false;
                 return new DownloadResponse(RequestResult.AuthorizeFailure);

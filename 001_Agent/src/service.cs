@@ -9,6 +9,10 @@ using Galdezo.Json;
 using Galdezo.Agent.Config;
 using Galdezo.Logger;
 using Galdezo.Agent.Shared;
+using Galdezo.Agent;
+using EnvironmentContextToken = Galdezo.Agent.ZoneContext;
+using TriggerEvent = Galdezo.Deploy.EventType;
+using ZoneRefreshType = Galdezo.Deploy.ZoneRefreshType;
 
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class AgentService : ServiceBase
@@ -31,7 +35,7 @@ internal sealed class AgentService : ServiceBase
 
 		try
 		{
-			Zone zone = Zones.Primary;
+			ZoneInfo zone = Zones.Primary;
 			if ((object)zone == null)
 			{
 				return;
@@ -54,7 +58,7 @@ internal sealed class AgentService : ServiceBase
 				userHost.Refresh(
 					ZoneRefreshType.ZONE_REFRESH_ALL,
 					TriggerEvent.TRIGGEREVENT_SESSION_OPEN,
-					refreshProcesses: false);
+					full: false);
 				Triggers.Trigger(
 					context,
 					TriggerEvent.TRIGGEREVENT_SESSION_OPEN_COMPLETE,
@@ -83,7 +87,7 @@ internal sealed class AgentService : ServiceBase
 				userHost.Refresh(
 					ZoneRefreshType.ZONE_REFRESH_ALL,
 					TriggerEvent.TRIGGEREVENT_SESSION_OPEN,
-					refreshProcesses: false);
+					full: false);
 				Triggers.Trigger(
 					context,
 					TriggerEvent.TRIGGEREVENT_SESSION_UNLOCK,

@@ -457,7 +457,7 @@ namespace Galdezo.ShellAPI
 			this.Controls.Add(this.cancelButton);
 			this.Controls.Add(this.installButton);
 			this.Controls.Add(this.deploymentsListBox);
-			this.Icon = Resources.Resources.gv;
+			this.Icon = Resources.Resources.Icon;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.MinimumSize = new Size(540, 378);

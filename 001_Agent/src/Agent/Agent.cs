@@ -13,6 +13,9 @@ using Galdezo.Logger;
 using Galdezo.WebServer;
 using Galdezo.WebServer.RequestSecurity;
 using Context = Galdezo.WebServer.RequestSecurity.Context;
+using Galdezo.Agent;
+using PluginSystem = Galdezo.Deploy.PluginSystem;
+using Task = System.Threading.Tasks.Task;
 
 internal static class BuildInfo
 {
@@ -179,7 +182,7 @@ internal sealed class UiHostService : Galdezo.WebServer.Service
     {
         base.BeginRequest(context);
 		
-		if (context.Session is EnvironmentContextToken token)
+		if (context.Session is ZoneContext token)
         {
             token.Scope = new EnvironmentScope(token);
         }
@@ -190,7 +193,7 @@ internal sealed class UiHostService : Galdezo.WebServer.Service
 
     protected override Task EndRequestAsync(Galdezo.WebServer.HttpContext context)
     {
-        if (context.Session is EnvironmentContextToken token)
+        if (context.Session is ZoneContext token)
         {
             if (token.Scope != null)
             {
@@ -204,7 +207,7 @@ internal sealed class UiHostService : Galdezo.WebServer.Service
 
     public override Task<object> GetSessionAsync(Galdezo.WebServer.HttpContext context, RequestHandlerAsync handler)
     {
-        EnvironmentContextToken result = null;
+        ZoneContext result = null;
 
         if (context.Request.Method.Equals(StringLookup.GetString("", 59877), StringComparison.OrdinalIgnoreCase))
         {
@@ -213,7 +216,7 @@ internal sealed class UiHostService : Galdezo.WebServer.Service
 
         try
         {
-            result = EnvironmentContextToken.Get(context.Request);
+            result = ZoneContext.Get(context.Request);
         }
         catch (GaldezoException e)
         {

@@ -2,6 +2,7 @@ using Galdezo.Deploy;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class Agent : FilterHandler<Agent.Data>
     {
         public override FilterContext Context

@@ -2,6 +2,7 @@ using Galdezo.Deploy;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class AgentType : FilterHandler<AgentType.Data>
     {
         public override FilterContext Context

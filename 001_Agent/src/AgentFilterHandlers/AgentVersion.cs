@@ -4,6 +4,7 @@ using System.Reflection;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class AgentVersion : FilterHandler<AgentVersion.Data>
     {
         public override FilterContext Context

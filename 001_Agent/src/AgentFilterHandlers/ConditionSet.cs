@@ -4,6 +4,7 @@ using System;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class ConditionSet : FilterHandler<ConditionSet.Data>
     {
         public override FilterContext Context

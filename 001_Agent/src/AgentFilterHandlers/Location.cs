@@ -5,6 +5,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class Location : FilterHandler<Location.Data>
     {
         public override FilterContext Context

@@ -5,6 +5,7 @@ using System;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class PackageAvailable : FilterHandler<PackageAvailable.Data>
     {
         public override FilterContext Context

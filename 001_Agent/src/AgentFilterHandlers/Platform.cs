@@ -3,6 +3,7 @@ using Galdezo.Deploy;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class Platform : FilterHandler<Platform.Data>
     {
         public override FilterContext Context

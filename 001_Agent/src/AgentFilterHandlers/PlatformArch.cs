@@ -3,6 +3,7 @@ using Galdezo.Deploy;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class PlatformArch : FilterHandler<PlatformArch.Data>
     {
         public override FilterContext Context

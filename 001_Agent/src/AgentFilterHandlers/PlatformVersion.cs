@@ -4,6 +4,7 @@ using System;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class PlatformVersion : FilterHandler<PlatformVersion.Data>
     {
         public override FilterContext Context

@@ -26,13 +26,13 @@ namespace Galdezo.Agent.TaskHandlers
             this.Path = path;
         }
 
-        internal override void Execute()
+        internal override void TaskExecute()
         {
             string path = null;
             try
             {
                 string path2 = this.Zone.Path.Parse(this.Path);
-                path = this.Zone.Service.ArchiveDirectory(path2);
+                path = this.Zone.UserHost.ArchiveDirectory(path2);
                 using (FileStream fileStream = File.OpenRead(path))
                 {
                     this.ID = this.Zone.Agent.Upload(this.Zone, StringTable.Get(63198), fileStream, null);

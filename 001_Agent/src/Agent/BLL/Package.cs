@@ -15,6 +15,7 @@ using ActionSetFrequency = Galdezo.API.Server.V2.ActionSetFrequency;
 using Duration = Galdezo.API.Server.V2.Duration;
 using FaultException = Galdezo.API.Server.V2.FaultException;
 using FaultCode = Galdezo.API.Server.V2.FaultCode;
+using VariableSet = Galdezo.Deploy.VariableSet;
 
 namespace Galdezo.Agent.BLL {
 	public class Package : Entity<Guid> {
@@ -93,7 +94,7 @@ namespace Galdezo.Agent.BLL {
 
 
 		internal bool Match(ZoneContext context, ExecuteContext executeContext) {
-			return !filters.Match(context, context.runtimeVariables, executeContext);
+			return !filters.Match(context, context.AgentVariables.variables, executeContext);
 		}
 
 		private object GetExecutionLock(string collection) {
@@ -130,7 +131,7 @@ namespace Galdezo.Agent.BLL {
 
 		private ExecutionFlags GetPackageHistory(ZoneContext context, ActionSetType type, string username, bool force, out Guid? continueAtGuid) {
 			Agent.AgentPackageStateEntry state = Agent.packageStates.FirstOrDefault(JsonQuery.And(
-				JsonQuery.Contains("zoneId", context.Zone.id, null),
+				JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 				JsonQuery.Equal("identity", username),
 				JsonQuery.Equal("packageId", package3.id),
 				JsonQuery.Equal("version", package3.version.id)
@@ -187,7 +188,7 @@ namespace Galdezo.Agent.BLL {
 			}
 
 			Agent.AgentPackageStateEntry state = Agent.packageStates.FirstOrDefault(JsonQuery.And(
-				JsonQuery.Contains("zoneId", context.Zone.id, null),
+				JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 				JsonQuery.Equal("identity", context.User?.UserName),
 				JsonQuery.Equal("packageId", package3.id),
 				JsonQuery.Equal("version", package3.version.id)
@@ -200,14 +201,14 @@ namespace Galdezo.Agent.BLL {
 		}
 
 		internal bool MatchOnDemandFile(ZoneContext context) {
-			ICollection<Content> contentSet = GetContent();
+			ICollection<Deploy.Content> contentSet = GetContent();
 
 			if (!Distributable && contentSet.Count == 0) {
 				return true;
 			}
 
 			Agent.AgentPackageStateEntry state = Agent.packageStates.FirstOrDefault(JsonQuery.And(
-				JsonQuery.Contains("zoneId", context.Zone.id, null),
+				JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 				JsonQuery.Equal("identity", null),
 				JsonQuery.Equal("packageId", package3.id),
 				JsonQuery.Equal("version", package3.version.id)
@@ -221,7 +222,7 @@ namespace Galdezo.Agent.BLL {
 
 		internal bool MatchUninstall(ZoneContext context) {
 			Agent.AgentPackageStateEntry state = Agent.packageStates.FirstOrDefault(JsonQuery.And(
-				JsonQuery.Contains("zoneId", context.Zone.id, null),
+				JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 				JsonQuery.Equal("identity", null),
 				JsonQuery.Equal("packageId", package3.id),
 				JsonQuery.Equal("version", package3.version.id)
@@ -239,7 +240,7 @@ namespace Galdezo.Agent.BLL {
 			}
 
 			Agent.AgentPackageStateEntry state = Agent.packageStates.FirstOrDefault(JsonQuery.And(
-				JsonQuery.Contains("zoneId", context.Zone.id, null),
+				JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 				JsonQuery.Equal("identity", context.User?.UserName),
 				JsonQuery.Equal("packageId", package3.id),
 				JsonQuery.Equal("version", package3.version.id)
@@ -330,12 +331,12 @@ namespace Galdezo.Agent.BLL {
 					Agent.packageStates.Update(new Agent.AgentPackageStateEntry {
 						packageId = package3.id,
 						version = package3.version.id,
-						zoneId = context.Zone.id,
+						zoneId = context.ZoneInfo.ID,
 						identity = identity,
 						continueAt = null,
 						type = ActionSetType.EXECUTE
 					}, JsonQuery.And(
-						JsonQuery.Contains("zoneId", context.Zone.id, null),
+						JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 						JsonQuery.Equal("identity", identity),
 						JsonQuery.Equal("packageId", package3.id)
 					));
@@ -344,7 +345,7 @@ namespace Galdezo.Agent.BLL {
 
 				if (identity != null || type == ActionSetType.EXECUTE) {
 					Agent.packageStates.Remove(JsonQuery.And(
-						JsonQuery.Contains("zoneId", context.Zone.id, null),
+						JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 						JsonQuery.Equal("packageId", package3.id),
 						JsonQuery.Equal("identity", identity)
 					));
@@ -370,7 +371,7 @@ namespace Galdezo.Agent.BLL {
 
 			if (type == ActionSetType.UNINSTALL && !id.HasValue) {
 				Agent.packageStates.Remove(JsonQuery.And(
-					JsonQuery.Contains("zoneId", context.Zone.id, null),
+					JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 					JsonQuery.Equal("packageId", package3.id),
 					JsonQuery.Contains("identity", identity, null)
 				));
@@ -384,20 +385,20 @@ namespace Galdezo.Agent.BLL {
 			Agent.packageStates.Upsert(new Agent.AgentPackageStateEntry {
 				packageId = package3.id,
 				version = package3.version.id,
-				zoneId = context.Zone.id,
+				zoneId = context.ZoneInfo.ID,
 				identity = identity,
 				continueAt = id,
 				type = type
 			},
 				JsonQuery.And(
-				JsonQuery.Contains("zoneId", context.Zone.id, null),
+				JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 				JsonQuery.Equal("identity", identity),
 				JsonQuery.Equal("packageId", package3.id)
 			));
 		}
 
-		private ICollection<Content> GetContent() {
-			Dictionary<Guid, Content> contentSet = new Dictionary<Guid, Content>(32);
+		private ICollection<Deploy.Content> GetContent() {
+			Dictionary<Guid, Deploy.Content> contentSet = new Dictionary<Guid, Deploy.Content>(32);
 
 			foreach (ActionSet action in actionSets) {
 				action.Content(contentSet);
@@ -409,7 +410,7 @@ namespace Galdezo.Agent.BLL {
 
 		internal void PerformDistribute(ZoneContext context, Progress steps, VariableSet systemVariables, bool force, bool onDemandDownload, ExecuteContext executionContext) {
 			int actionCounted = 0;
-			ICollection<Content> content;
+			ICollection<Deploy.Content> content;
 			lock (GetExecutionLock("cleanup")) {
 				// Clean up any package that should be uninstalled first
 				if (MatchUninstall(context)) {
@@ -444,8 +445,9 @@ namespace Galdezo.Agent.BLL {
 					steps.Hide = false;
 				}
 
-				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.runtimeVariables, variablesSet, systemVariables) : new VariableSet(context.runtimeVariables, variablesSet);
+				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.AgentVariables.variables, variablesSet, systemVariables) : new VariableSet(context.AgentVariables.variables, variablesSet);
 
+				context.instanceStatistic.Increment(this);
 				try {
 					if (content.Count > 0) {
 						if (Distributable) {
@@ -454,11 +456,11 @@ namespace Galdezo.Agent.BLL {
 
 						Progress downloadProgress = new Progress(content.Count, steps) { Name = "Caching: " + Name };
 
-						foreach (Content cache in content) {
+						foreach (Deploy.Content cache in content) {
 							if (cache.onDemand && !onDemandDownload) {
 								LogManager.Write(LogLevel.DEBUG, "Skipped downloading of on-demand file {0}", cache.contentId);
 							} else {
-								context.Zone.zoneManager.CacheContent(context, cache, ContentType.FILE, downloadProgress);
+								context.ZoneInfo.Contents.Resolve(context, cache, ContentType.FILE, downloadProgress);
 							}
 							downloadProgress.Increment();
 						}
@@ -528,9 +530,10 @@ namespace Galdezo.Agent.BLL {
 				Monitor.Enter(innerLock);
 			}
 			int count = 0;
+			context.instanceStatistic.Increment(this);
 			try {
 
-				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.runtimeVariables, variablesSet, systemVariables) : new VariableSet(context.runtimeVariables, variablesSet);
+				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.AgentVariables.variables, variablesSet, systemVariables) : new VariableSet(context.AgentVariables.variables, variablesSet);
 
 				try {
 					count = ExecuteActionSet(context, ActionSetType.INSTALL, steps, transactionVariables, force, null, executionContext);
@@ -592,9 +595,10 @@ namespace Galdezo.Agent.BLL {
 				Monitor.Enter(innerLock);
 			}
 			int count = 0;
+			context.instanceStatistic.Increment(this);
 			try {
 
-				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.runtimeVariables, variablesSet, systemVariables) : new VariableSet(context.runtimeVariables, variablesSet);
+				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.AgentVariables.variables, variablesSet, systemVariables) : new VariableSet(context.AgentVariables.variables, variablesSet);
 
 				try {
 					count = ExecuteActionSet(context, ActionSetType.ON_DEMAND_FILE, steps, transactionVariables, true, null, executionContext);
@@ -656,9 +660,10 @@ namespace Galdezo.Agent.BLL {
 			}
 
 			int count = 0;
+			context.instanceStatistic.Increment(this);
 			try {
 
-				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.runtimeVariables, variablesSet, systemVariables) : new VariableSet(context.runtimeVariables, variablesSet);
+				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.AgentVariables.variables, variablesSet, systemVariables) : new VariableSet(context.AgentVariables.variables, variablesSet);
 
 				try {
 					count = ExecuteActionSet(context, ActionSetType.LAUNCH, steps, transactionVariables, force, token, executionContext);
@@ -717,9 +722,10 @@ namespace Galdezo.Agent.BLL {
 			}
 
 			int count = 0;
+			context.instanceStatistic.Increment(this);
 			try {
 
-				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.runtimeVariables, variablesSet, systemVariables) : new VariableSet(context.runtimeVariables, variablesSet);
+				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.AgentVariables.variables, variablesSet, systemVariables) : new VariableSet(context.AgentVariables.variables, variablesSet);
 
 				try {
 					count = ExecuteActionSet(context, ActionSetType.UNINSTALL, steps, transactionVariables, false, null, executionContext);

@@ -60,11 +60,18 @@ namespace Galdezo.Agent.BLL
         public override IEnumerable<Session> List(ZoneContext context)
         {
             Session session;
-            foreach (var id in ao.nq())
+            foreach (var id in UserSessions.List())
             {
-                session = new Session(id.aiu.User.SessionID, id.aiu.User.UserName, context.User.SessionID == id.aiu.User.SessionID);
+                session = new Session(id.GetContext().User.SessionID, id.GetContext().User.UserName, context.User?.SessionID == id.GetContext().User.SessionID);
                 yield return session;
             }
+        }
+
+        /// <summary>Forgets the zone context of a user session that logged off.</summary>
+        internal void Logout(int id)
+        {
+            var context = UserSessions.Get(id)?.GetContext();
+            context?.ZoneInfo?.RemoveContext(context.User);
         }
     }
 }

@@ -6,6 +6,7 @@ using Galdezo.API.Server.V2.Agent;
 using Galdezo.Json.Db;
 using Galdezo.Rest;
 using Galdezo.Rest.Annotations;
+using i = Galdezo.Agent.BLL.JsonSchema.AgentDb;
 
 namespace Galdezo.Agent.BLL
 {
@@ -74,7 +75,7 @@ namespace Galdezo.Agent.BLL
         {
             if (Loaded == false)
             {
-                Update(i.ahu.Query(JsonQuery.And(JsonQuery.Equal("UserName", zoneContext.User?.UserName), JsonQuery.Equal("Zone", zoneContext.ajk.aix))), false);
+                Update(i.WorkspaceSettingTable.Query(JsonQuery.And(JsonQuery.Equal("UserName", zoneContext.User?.UserName), JsonQuery.Equal("Zone", zoneContext.ZoneInfo.ID))), false);
             }
         }
 
@@ -86,17 +87,17 @@ namespace Galdezo.Agent.BLL
 
             if (store)
             {
-                using (var transaction = i.fr(true))
+                using (var transaction = i.BeginTransaction(true))
                 {
                     try
                     {
                         var username = zoneContext.User?.UserName;
-                        var zone = zoneContext.ajk.aix;
+                        var zone = zoneContext.ZoneInfo.ID;
 
                         foreach (var setting in items)
-                            i.ahu.Upsert(new i.WorkspaceSettingEntry(zone, username, setting), JsonQuery.And(JsonQuery.Equal("UserName", username), JsonQuery.Equal("Identifier", setting.id), JsonQuery.Equal("Zone", zone)));
+                            i.WorkspaceSettingTable.Upsert(new i.WorkspaceSettingEntry(zone, username, setting), JsonQuery.And(JsonQuery.Equal("UserName", username), JsonQuery.Equal("Identifier", setting.id), JsonQuery.Equal("Zone", zone)));
 
-                        i.ahu.Remove(JsonQuery.And(JsonQuery.Equal("UserName", username), JsonQuery.Equal("Zone", zone), JsonQuery.NotContains("Identifier", dictionary.Keys.ToList())));
+                        i.WorkspaceSettingTable.Remove(JsonQuery.And(JsonQuery.Equal("UserName", username), JsonQuery.Equal("Zone", zone), JsonQuery.NotContains("Identifier", dictionary.Keys.ToList())));
                     }
                     catch (Exception)
                     {

@@ -11,6 +11,8 @@ namespace Galdezo.Agent
     using Logger;
     using Rest;
     using Credential = Galdezo.Deploy.Credential;
+    using VariableSet = Galdezo.Deploy.VariableSet;
+    using Content = Galdezo.Deploy.Content;
     using EntityAttribute = Galdezo.API.Server.V2.Common.EntityAttribute;
 
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
@@ -141,9 +143,9 @@ namespace Galdezo.Agent
         {
             BLL.Credential serverCredential = context.Cache.GetCredential(id);
 
-            if (serverCredential == null && context.Cache != context.Zone.SystemContext.Cache)
+            if (serverCredential == null && context.Cache != context.ZoneInfo.SystemContext.Cache)
             {
-                serverCredential = context.Zone.SystemContext.Cache.GetCredential(id);
+                serverCredential = context.ZoneInfo.SystemContext.Cache.GetCredential(id);
             }
 
             try
@@ -152,11 +154,11 @@ namespace Galdezo.Agent
                 {
                     Credential credential = null;
 
-                    ChatThread chatThread = context.Thread;
+                    Deploy.IUserHost chatThread = context.UserHost;
 
                     if (chatThread != null)
                     {
-                        credential = chatThread.PromptCredential(serverCredential.ToCredential(context));
+                        credential = chatThread.PromptCredential(serverCredential.ToDeployCredential(context));
 
                         if (credential == null)
                         {
@@ -170,11 +172,11 @@ namespace Galdezo.Agent
                         return null;
                     }
 
-                    serverCredential = new BLL.Credential(credential, Encryption.Encrypt(context.Zone.DeviceKeyId, context.Zone.DeviceKey, credential.Password));
+                    serverCredential = new BLL.Credential(credential, Encryption.Encrypt(context.ZoneInfo.DeviceKeyId, context.ZoneInfo.DeviceKey, credential.Password));
 
                     context.Cache.SetCredential(serverCredential);
 
-                    context.Refresh(ZoneRefreshType.Packages, unchecked((EventType)(-1)), true, false);
+                    context.RefreshZone(ZoneRefreshType.Packages, unchecked((EventType)(-1)), true, false);
                 }
             }
             catch (Exception e)
@@ -186,7 +188,7 @@ namespace Galdezo.Agent
 
             if (serverCredential != null && (serverCredential.Type == CredentialType.Generic || serverCredential.Type == CredentialType.EntraId))
             {
-                return serverCredential.ToCredential(context);
+                return serverCredential.ToDeployCredential(context);
             }
 
             return null;
@@ -215,7 +217,7 @@ namespace Galdezo.Agent
             else
             {
                 ActionHandler handler = ActionHandlers.Get(this);
-                object data = BLL.Package.DeserializeData(handler.DataType, this.data);
+                object data = BLL.Package.ToObject(handler.DataType, this.data);
                 Credential credential = this.GetCredential(context);
                 object actionContext = (handler.ContextType.IsAbstract ? null : Activator.CreateInstance(handler.ContextType));
                 object exclusive = this.Concurrency(context, handler);
@@ -249,7 +251,7 @@ namespace Galdezo.Agent
 
                         if ((contextType == ActionContext.Session || contextType == ActionContext.User) && context.User != null)
                         {
-                            context.Thread.ExecuteAction(context, this, data, actionContext, credential, progress, force, variables, executeContext);
+                            context.UserHost.ExecuteAction(context, this, data, actionContext, credential, progress, force, variables, executeContext);
                         }
                         else
                         {

@@ -7,6 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using EntityAttribute = Galdezo.API.Server.V2.Common.EntityAttribute;
+using VariableSet = Galdezo.Deploy.VariableSet;
+using Content = Galdezo.Deploy.Content;
 
 namespace Galdezo.Agent
 {
@@ -145,7 +147,7 @@ namespace Galdezo.Agent
 
                 if (this.frequency != ActionSetFrequency.Once || shutdownRequested)
                 {
-                    package.UpdatePersistSetProgress(context, this.frequency == ActionSetFrequency.PersistDeferred && context.User != null, this.type, action.actionId);
+                    package.AddPackageHistory(context, this.frequency == ActionSetFrequency.PersistDeferred && context.User != null, this.type, action.actionId);
 
                     if (shutdownRequested)
                     {
@@ -185,7 +187,7 @@ namespace Galdezo.Agent
                             {
                                 LogManager.Write(LogLevel.Depth, MSG.ENFORCE_NOT);
 
-                                package.UpdatePersistSetProgress(context, this.frequency == ActionSetFrequency.PersistDeferred && context.User != null, this.type, action.actionId);
+                                package.AddPackageHistory(context, this.frequency == ActionSetFrequency.PersistDeferred && context.User != null, this.type, action.actionId);
 
                                 throw;
                             }
@@ -208,7 +210,7 @@ namespace Galdezo.Agent
                         {
                             if (!this.ignoreError && !action.ignoreError)
                             {
-                                package.UpdatePersistSetProgress(context, this.frequency == ActionSetFrequency.PersistDeferred && context.User != null, this.type);
+                                package.SetPackageStateUser(context, this.frequency == ActionSetFrequency.PersistDeferred && context.User != null, this.type);
 
                                 LogManager.Write(LogLevel.Error, MSG.EXEC_ERROR, action.name, action.type, action.context, e.ToString());
 

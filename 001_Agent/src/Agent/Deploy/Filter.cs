@@ -31,12 +31,12 @@ namespace Galdezo.Agent {
             data = filter.data;
             value = filter.value;
 
-            content = new List<Content>();
+            content = new List<Deploy.Content>();
 
             if (filter.attributes != null) {
                 foreach (EntityAttribute attribute in filter.attributes) {
                     if (attribute.type == EntityAttributeType.Link && attribute.link.HasValue && attribute.entity != null) {
-                        var item = new Content {
+                        var item = new Deploy.Content {
                             contentId = attribute.link.Value,
                             name = attribute.name
                         };
@@ -76,11 +76,11 @@ namespace Galdezo.Agent {
                 bool result = false;
 
                 // convert the filter json data to a usable .net type
-                object dataValue = Package.Json(filterHandler.DataType, data);
+                object dataValue = Package.ToObject(filterHandler.DataType, data);
 
                 if (filterHandler.Context == FilterContext.User && context.User != null) {
                     // execute user filter
-                    result = context.Deploy.ExecuteFilter(context, this, dataValue, variables, executeContext);
+                    result = context.UserHost.ExecuteFilter(context, this, dataValue, variables, executeContext);
                 }
                 else {
                     // execute internal filter

@@ -35,7 +35,7 @@ namespace Galdezo.Agent.TaskHandlers
             this.Stage = stage;
         }
 
-        internal override void Execute()
+        internal override void TaskExecute()
         {
             LogLevel logLevel = LogLevel.Info;
             string message = StringTable.Get(60356);

@@ -21,6 +21,9 @@ using System.Security.AccessControl;
 using System.Runtime.Versioning;
 using System.Linq;
 using System.Diagnostics.CodeAnalysis;
+using PluginSystem = Galdezo.Deploy.PluginSystem;
+using ZoneRefreshType = Galdezo.Deploy.ZoneRefreshType;
+using TriggerEvent = Galdezo.Deploy.EventType;
 
 namespace Galdezo.Agent
 {
@@ -287,7 +290,7 @@ namespace Galdezo.Agent
 
 				foreach (X509Certificate2 c in cs1)
 				{
-					if (c.FriendlyName == "Agent Local" || c.Subject.Contains("ClientRequester"))
+					if (c.FriendlyName == "Agent Local" || c.GetNameInfo(X509NameType.SimpleName, false) == "Agent Local" || c.Subject.Contains("ClientRequester"))
 					{
 						_webServer.AddPrefix(new ServiceSecurePrefix(IPAddress.Loopback, 5812, c));
 
@@ -296,7 +299,7 @@ namespace Galdezo.Agent
 						break;
 					}
 
-					if (string.Equals(c.Issuer, c.Subject))
+					if (string.Equals(c.Issuer, c.Subject) && RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 					{
 						CertificateStore.AddTrustedRoot(CertificateStore.StoreType.LocalMachine, c);
 					}
@@ -343,7 +346,7 @@ namespace Galdezo.Agent
 			{
 				LogManager.Write(LogLevel.Information, $"Staging {Configuration.Agent.Deployment.Context}...");
 
-				T.Agent.DeploymentMode = Configuration.Agent.Deployment.Context == Configuration.DeploymentContext.User ? DeploymentMode.User : DeploymentMode.Service;
+				T.Agent.DeploymentMode = Configuration.Agent.Deployment.Context == DeploymentContext.User ? DeploymentMode.User : DeploymentMode.Service;
 			}
 
 			LogManager.Write(LogLevel.Information, "Configuring HTTP server...");
@@ -386,6 +389,7 @@ namespace Galdezo.Agent
 			T.Agent.ReloadWebServer = new T.Agent.ReloadWebServerDecl(_webServer.ReloadOfflineUi);
 
 			LogManager.Write(LogLevel.Information, "HTTP server initialized.");
+			UserSessions.Start();
 			LogManager.Write(LogLevel.Information, "Automation agent...");
 
 			ContentLocationHandler.RegisterHandler();
@@ -396,7 +400,7 @@ namespace Galdezo.Agent
 
 			_readyEvent.Set();
 
-			Zone zone = Zones.Primary;
+			ZoneInfo zone = Zones.Primary;
 			bool as0 = false;
 			bool as1 = false;
 			int exc = 0;
@@ -409,7 +413,7 @@ namespace Galdezo.Agent
 				{
 					try
 					{
-						EnvironmentContextToken token = EnvironmentContextToken.Get(zone);
+						ZoneContext token = ZoneContext.Get(zone);
 
 						using (EnvironmentScope environment = new(token))
 						{
@@ -463,7 +467,7 @@ namespace Galdezo.Agent
 							break;
 						}
 
-						foreach (Zone z in Database.Zones.List(token, CacheBehavior.IgnoreCache, CacheAccess.ReadWrite))
+						foreach (ZoneInfo z in Database.Zones.List(token, CacheBehavior.IgnoreCache, CacheAccess.ReadWrite))
 						{
 							z.Tasks.Clean();
 						}
@@ -474,23 +478,23 @@ namespace Galdezo.Agent
 							{
 								LogManager.Write(LogLevel.Debug, "Removing zone cache...");
 
-								Database.Zones.Clean(EnvironmentContextToken.System, TimeSpan.FromDays(Configuration.Agent.Database.ExpireZones));
+								Database.Zones.Clean(ZoneContext.System, TimeSpan.FromDays(Configuration.Agent.Database.ExpireZones));
 							}
 
-							foreach (Zone z in Database.Zones.List(CacheBehavior.IgnoreCache, CacheAccess.ReadWrite))
+							foreach (ZoneInfo z in Database.Zones.List(CacheBehavior.IgnoreCache, CacheAccess.ReadWrite))
 							{
 								if (Configuration.Agent.Database.ExpireWorkspaces > 0)
 								{
 									LogManager.Write(LogLevel.Debug, "Removing workspace cache...");
 
-									z.Workspaces.Clean(EnvironmentContextToken.System, TimeSpan.FromDays(Configuration.Agent.Database.ExpireWorkspaces));
+									z.Workspaces.Clean(ZoneContext.System, TimeSpan.FromDays(Configuration.Agent.Database.ExpireWorkspaces));
 								}
 
 								if (Configuration.Zone.Cache.ExpireContent > 0)
 								{
 									LogManager.Write(LogLevel.Debug, "Removing expired content for zone \"" + z.Uri + "\" cache...");
 
-									int ret = z.Contents.CleanDatabase(EnvironmentContextToken.System, TimeSpan.FromDays(Configuration.Zone.Cache.ExpireContent), TimeSpan.FromDays(Configuration.Zone.Cache.ExpireUnusedContent));
+									int ret = z.Contents.CleanDatabase(ZoneContext.System, TimeSpan.FromDays(Configuration.Zone.Cache.ExpireContent), TimeSpan.FromDays(Configuration.Zone.Cache.ExpireUnusedContent));
 
 									LogManager.Write(LogLevel.Debug, "Removed " + ret + " expired entries...");
 								}
@@ -500,7 +504,7 @@ namespace Galdezo.Agent
 							{
 								LogManager.Write(LogLevel.Debug, "Removing expired cache objects...");
 
-								int ret = T.Contents.CleanCache(EnvironmentContextToken.System);
+								int ret = T.Contents.CleanCache(ZoneContext.System);
 
 								if (ret > 0)
 								{
@@ -552,6 +556,8 @@ namespace Galdezo.Agent
 				LogManager.Write(LogLevel.Fatal, "Error encountered while shutting down web server.", e);
 			}
 
+			UserSessions.Stop();
+
 			LogManager.Write(LogLevel.Information, "Logging out...");
 
 			Zones.Logout();
@@ -559,7 +565,7 @@ namespace Galdezo.Agent
 			LogManager.Write(LogLevel.Information, "Shutdown complete.");
 		}
 
-		private static bool StartDeployment(T.Zone zone, EnvironmentContextToken token)
+		private static bool StartDeployment(ZoneInfo zone, ZoneContext token)
 		{
 			if (!Configuration.Zone.Deployment.AutoStart.Enabled && Configuration.Agent.Deployment.Resume == null)
 			{
@@ -599,7 +605,7 @@ namespace Galdezo.Agent
 			{
 				if (Configuration.Agent.Deployment.Resume != null)
 				{
-					deployment = zone.Deployments.Get(Configuration.Agent.Deployment.Resume.Value);
+					deployment = zone.Deployments.Get(Guid.Parse(Configuration.Agent.Deployment.Resume));
 				}
 				else if (!string.IsNullOrEmpty(Configuration.Zone.Deployment.AutoStart.Deployment))
 				{
@@ -662,9 +668,9 @@ namespace Galdezo.Agent
 				{
 					try
 					{
-						EnvironmentContextToken context = EnvironmentContextToken.Get(zone);
+						ZoneContext context = ZoneContext.Get(zone);
 
-						deployment.Execute(context, null, Configuration.Agent.Deployment.Resume != null, false);
+						zone.Deployments.Install(context, deployment.ID, deployment.Stage, Configuration.Agent.Deployment.Resume != null);
 					}
 					catch (Exception e)
 					{

@@ -114,7 +114,7 @@ namespace Galdezo.Agent.TaskHandlers
 
 
 
-        internal override void Run()
+        internal override void TaskExecute()
         {
             LogManager.Write(LogLevel.Info, "PackageDistribute id={0}, stage={1}", PackageID, Stage);
 

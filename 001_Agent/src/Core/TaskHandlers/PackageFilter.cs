@@ -7,7 +7,6 @@ using Galdezo.Json.Db;
 using System.Security;
 using Galdezo.Ini;
 using Galdezo.Cache;
-using Galdezo.Jwt;
 using System.Net.Mime;
 using Galdezo.Agent.BLL;
 
@@ -45,7 +44,7 @@ namespace Galdezo.Agent.TaskHandlers
             this.package = package;
         }
 
-        internal override void Run()
+        internal override void TaskExecute()
         {
             this.allow = !this.package.Install(ZoneContext, new Deploy.ExecuteContext());
         }

@@ -7,6 +7,7 @@ using Galdezo.Deploy;
 using Galdezo.Json.Db;
 using Galdezo.Rest;
 using static Galdezo.Json.Db.JsonQuery;
+using UserSessionDatabase = Galdezo.Agent.BLL.JsonSchema.AgentDb;
 
 namespace Galdezo.Agent.BLL
 {
@@ -37,6 +38,21 @@ namespace Galdezo.Agent.BLL
         internal Variables(ZoneContext context)
         {
             this.context = context;
+            this.v = new VariableSet(Global, context.UserVariables);
+        }
+
+        /// <summary>
+        /// The device wide variables every context starts from: the agent's environment.
+        /// </summary>
+        internal static VariableSet Global { get; } = new VariableSet();
+
+        /// <summary>
+        /// Fills the device wide variables from the environment of the agent.
+        /// </summary>
+        internal static void Initialize()
+        {
+            foreach (System.Collections.DictionaryEntry variable in Environment.GetEnvironmentVariables())
+                Global.Set((string)variable.Key, (string)variable.Value);
         }
 
         /// <summary>
@@ -47,9 +63,9 @@ namespace Galdezo.Agent.BLL
         /// <returns></returns>
         public override Variable Get(ZoneContext context, string id)
         {
-            for (VariableSet set = context.agentVariables; set != null; set = context.agentVariables)
+            for (VariableSet set = context.AgentVariables.variables; set != null; set = context.AgentVariables.variables)
             {
-                if (context.agentVariables.List().TryGetValue(id, out string value))
+                if (context.AgentVariables.variables.List().TryGetValue(id, out string value))
                     return new Variable(id, value);
                 break;
             }
@@ -64,7 +80,7 @@ namespace Galdezo.Agent.BLL
         /// <returns></returns>
         public override IEnumerable<Variable> List(ZoneContext context)
         {
-            for (VariableSet set = context.agentVariables; set != null; set = context.agentVariables)
+            for (VariableSet set = context.AgentVariables.variables; set != null; set = context.AgentVariables.variables)
             {
                 foreach (var kvp in set.List())
                     yield return new Variable(kvp.Key, kvp.Value);
@@ -81,7 +97,7 @@ namespace Galdezo.Agent.BLL
         [RestOperation(Type = RestOperationKind.Action)]
         public string Resolve(RestRequestContext request, string path)
         {
-            return (request.Session as ZoneContext).agentVariables?.Resolve(path);
+            return (request.Session as ZoneContext).AgentVariables.variables?.Resolve(path);
         }
 
         internal void LoadLocal()
@@ -90,9 +106,9 @@ namespace Galdezo.Agent.BLL
             {
                 // load the entries from disk.
                 Galdezo.API.Server.V2.Common.VariableSet set = new API.Server.V2.Common.VariableSet();
-                foreach (UserSessionDatabase.VariableEntry entry in UserSessionDatabase.db.Query(And(
+                foreach (UserSessionDatabase.VariableEntry entry in UserSessionDatabase.VariableTable.Query(And(
                     Equal(nameof(UserSessionDatabase.VariableEntry.user), this.context.User?.UserName),
-                    Equal(nameof(UserSessionDatabase.VariableEntry.workspace), this.context.workspace.ID)
+                    Equal(nameof(UserSessionDatabase.VariableEntry.workspace), this.context.ZoneInfo.ID)
                 )))
                     set.variables.Add(new API.Server.V2.Common.Variable()
                     {
@@ -115,12 +131,12 @@ namespace Galdezo.Agent.BLL
                     try
                     {
                         string user = this.context.User?.UserName;
-                        Guid workspace = context.workspace.ID;
+                        Guid workspace = context.ZoneInfo.ID;
                         HashSet<string> out_keys = new HashSet<string>();
                         if (set != null && set.variables != null)
                             foreach (API.Server.V2.Common.Variable variable in set.variables)
                             {
-                                UserSessionDatabase.db.Upsert(new UserSessionDatabase.VariableEntry(
+                                UserSessionDatabase.VariableTable.Upsert(new UserSessionDatabase.VariableEntry(
                                         workspace,
                                         user,
                                         variable.Key,
@@ -138,7 +154,7 @@ namespace Galdezo.Agent.BLL
                                 out_keys.Add(variable.Key);
                             }
                         // purge the variables that are not contained in the set.
-                        UserSessionDatabase.db.Remove(And(
+                        UserSessionDatabase.VariableTable.Remove(And(
                             Equal(nameof(UserSessionDatabase.VariableEntry.user), user),
                             Equal(nameof(UserSessionDatabase.VariableEntry.workspace), workspace),
                             NotContains(nameof(UserSessionDatabase.VariableEntry.id), out_keys)
@@ -152,7 +168,7 @@ namespace Galdezo.Agent.BLL
                     }
             }
 
-            this.v = new VariableSet(set);
+            this.v = new VariableSet(Global, context.UserVariables, new VariableSet(set));
             this.loaded = true;
         }
     }

@@ -32,7 +32,7 @@ namespace Galdezo.Agent.BLL
 		/// Provides access to the workspace items.
 		/// </summary>
 		[RestProperty]
-		public WorkspaceItems Items { get { return session.Items; } }
+		public WorkspaceItems Items { get { return session.WorkspaceItems; } }
 
 		/// <summary>
 		/// Provides access to the workspace settings.

@@ -67,7 +67,7 @@ namespace Galdezo.Agent.BLL
             get
             {
                 ZoneContext context = RestRequestContext.Current?.Session as ZoneContext;
-                return context.workspace.contentManager.Lookup(context, category.icon);
+                return context.ZoneInfo.Contents.Get(context, category.icon);
             }
         }
 
@@ -132,7 +132,7 @@ namespace Galdezo.Agent.BLL
             get
             {
                 ZoneContext context = RestRequestContext.Current?.Session as ZoneContext;
-                return context.workspace.contentManager.Lookup(context, tag.icon);
+                return context.ZoneInfo.Contents.Get(context, tag.icon);
             }
         }
 

@@ -104,24 +104,24 @@ namespace Galdezo.Agent.BLL
 
 				taskHandlers.Add(pair.Value.ID, new TaskHandlers.PackageFilter(context, pair.Value));
 			}
-			AgentClient.RunTasks(taskHandlers.Values, false, true);
+			TaskManager.Enqueue(taskHandlers.Values, false, true);
 
 			foreach (var pair in byId)
 			{
 				Package package;
 				if (packageLookup.TryGetValue(pair.Value.Package.ID, out package))
 				{
-					pair.Value.Installed = package.IsInstalled(context);
+					pair.Value.Installed = package.MatchInstall(context);
 					pair.Value.Repairable = package.IsRepairable(context);
 				}
 			}
 
-			AgentClient.DisposeTasks(taskHandlers.Values);
+			TaskManager.Dispose(taskHandlers.Values);
 
 			foreach (var pair in byId)
 			{
 				TaskHandler taskHandler;
-				pair.Value.Enabled = taskHandlers.TryGetValue(pair.Value.Package.ID, out taskHandler) ? ((TaskHandlers.PackageFilter)taskHandler).FilterResult : true;
+				pair.Value.Enabled = taskHandlers.TryGetValue(pair.Value.Package.ID, out taskHandler) ? ((TaskHandlers.PackageFilter)taskHandler).Allow : true;
 			}
 		}
 
@@ -131,7 +131,7 @@ namespace Galdezo.Agent.BLL
 			{
 				if (!pair.Value.Package.ID.Equals(package.ID)) continue;
 
-				pair.Value.Installed = package.IsInstalled(context);
+				pair.Value.Installed = package.MatchInstall(context);
 				pair.Value.Repairable = package.IsRepairable(context);
 			}
 		}
@@ -148,9 +148,9 @@ namespace Galdezo.Agent.BLL
 
 				if (!loadIcons || item.icon == null) continue;
 
-				var icon = context.ZoneInfo.Contents.Get(context, item.icon);
+				var icon = context.ZoneInfo.Contents.Get(context, item.icon.Value);
 				if (icon == null) continue;
-				icon.Retrieve(context);
+				icon.FetchAsync(context);
 			}
 
 			if (save)
@@ -207,7 +207,7 @@ namespace Galdezo.Agent.BLL
 
 			if (Config.Configuration.NativeIcons.Enabled && context.User != null)
 			{
-				AgentClient.RunTask(new TaskHandlers.PackageIcons(context, null), false, true);
+				TaskManager.Enqueue(new TaskHandlers.PackageIcons(context, null), false, true);
 			}
 
 			HasRetrieved = true;
@@ -223,7 +223,7 @@ namespace Galdezo.Agent.BLL
 				ForceExecution = force,
 			};
 
-			AgentClient.RunTask(task, wait, false);
+			TaskManager.Enqueue(task, wait, false);
 
 			if (wait)
 			{
@@ -243,7 +243,7 @@ namespace Galdezo.Agent.BLL
 				ForceExecution = force,
 			};
 
-			AgentClient.RunTask(task, wait, false);
+			TaskManager.Enqueue(task, wait, false);
 
 			if (wait)
 			{
@@ -264,7 +264,7 @@ namespace Galdezo.Agent.BLL
 				ForceExecution = force,
 			};
 
-			AgentClient.RunTask(task, wait, false);
+			TaskManager.Enqueue(task, wait, false);
 
 			if (wait)
 			{
@@ -276,7 +276,7 @@ namespace Galdezo.Agent.BLL
 
 		internal void PostLaunchPackage(Guid id, Guid? zoneid = null, string shortcutId = null)
 		{
-			var packageId = string.IsNullOrEmpty(shortcutId) ? $"{id}" : $"{id}.{shortcutId}";
+			var packageId = string.IsNullOrEmpty(shortcutId) ? $"{id}" : $"{id}/{shortcutId}";
 
 			if (context.User == null) return;
 
@@ -316,7 +316,7 @@ namespace Galdezo.Agent.BLL
 				ForceExecution = force,
 			};
 
-			AgentClient.RunTask(task, wait, false);
+			TaskManager.Enqueue(task, wait, false);
 
 			if (wait)
 			{
@@ -335,7 +335,7 @@ namespace Galdezo.Agent.BLL
 				ForceExecution = force,
 			};
 
-			AgentClient.RunTask(task, wait, false);
+			TaskManager.Enqueue(task, wait, false);
 
 			if (wait)
 			{

@@ -54,7 +54,7 @@ namespace Galdezo.Agent.BLL
 						{
 							if (zoneContext.Session == null || zoneContext.Session.ID.Equals(System.Guid.Empty))
 							{
-								if (zoneContext.User != null && SessionRequests.Get(zoneContext.User.SessionID) != null)
+								if (zoneContext.User != null && UserSessions.Get(zoneContext.User.SessionID) != null)
 								{
 									for (var attempt = 0; attempt < 10; ++attempt)
 									{
@@ -108,9 +108,9 @@ namespace Galdezo.Agent.BLL
 		public Task Refresh(RestRequestContext request, ZoneRefreshType type = ZoneRefreshType.Request, EventType @event = EventType.Zero, bool wait = true, bool ui = false, bool immediate = false)
 		{
 			var zoneContext = (ZoneContext)request.Session;
-			if (ui && zoneContext.UiSession)
+			if (ui && zoneContext.UserHost != null)
 			{
-				var uiServer = zoneContext.UISession;
+				var uiServer = zoneContext.UserHost;
 				if (uiServer != null)
 				{
 					uiServer.Refresh(type, @event, false);

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Threading;
+using Galdezo.Agent.BLL.JsonSchema;
 using Galdezo.Agent.Config;
 using Galdezo.Agent.TaskHandlers;
 using Galdezo.API.Server.V2.Common;
@@ -17,9 +18,9 @@ namespace Galdezo.Agent.BLL
         private readonly Dictionary<Guid, Content> m_Cache = new Dictionary<Guid, Content>();
         private readonly ReaderWriterLockSlim m_CacheLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
 
-        private readonly Zone m_Zone;
+        private readonly ZoneInfo m_Zone;
 
-        internal Contents(Zone zone)
+        internal Contents(ZoneInfo zone)
         {
             m_Zone = zone;
         }
@@ -34,7 +35,14 @@ namespace Galdezo.Agent.BLL
             }
             finally { m_CacheLock.ExitReadLock(); }
 
-            return null;
+            m_CacheLock.EnterWriteLock();
+            try
+            {
+                if (!m_Cache.TryGetValue(id, out var result))
+                    m_Cache.Add(id, result = new Content(id));
+                return result;
+            }
+            finally { m_CacheLock.ExitWriteLock(); }
         }
 
         internal Content Find(ZoneContext context, API.Server.V2.Common.Content model)
@@ -81,7 +89,7 @@ namespace Galdezo.Agent.BLL
                 finally { m_CacheLock.ExitWriteLock(); }
             }
 
-            content.RemoteUpdate(context, progress);
+            content.FetchContent(context, progress);
 
             string path = Resolve(content, owner);
             if (!File.Exists(path))
@@ -92,6 +100,7 @@ namespace Galdezo.Agent.BLL
             if (!content.Cached)
                 return null;
 
+            Touch(content, owner);
             return path;
         }
 
@@ -113,6 +122,73 @@ namespace Galdezo.Agent.BLL
             }
         }
 
+        /// <summary>Notes in the database that a content file of this zone is cached and used.</summary>
+        internal void Touch(Content content, ContentType type)
+        {
+            var query = Json.Db.JsonQuery.And(Json.Db.JsonQuery.Equal(nameof(AgentDb.ContentEntry.zoneId), m_Zone.ID), Json.Db.JsonQuery.Equal(nameof(AgentDb.ContentEntry.contentId), content.ID), Json.Db.JsonQuery.Equal(nameof(AgentDb.ContentEntry.type), (int)type));
+            var entry = AgentDb.ContentTable.FirstOrDefault(query) ?? new AgentDb.ContentEntry { zoneId = m_Zone.ID, contentId = content.ID, type = (int)type, cachedAt = DateTime.UtcNow };
+            entry.accessedAt = DateTime.UtcNow;
+            AgentDb.ContentTable.Upsert(entry, query);
+        }
+
+        /// <summary>Removes the cached content of this zone cached longer than <paramref name="expire"/> or unused for <paramref name="unused"/>.</summary>
+        /// <returns>The number of entries removed.</returns>
+        internal int CleanDatabase(ZoneContext context, TimeSpan expire, TimeSpan unused)
+        {
+            var now = DateTime.UtcNow;
+            int count = 0;
+            foreach (var entry in AgentDb.ContentTable.Query(Json.Db.JsonQuery.Equal(nameof(AgentDb.ContentEntry.zoneId), m_Zone.ID)))
+            {
+                if (entry.cachedAt >= now - expire && entry.accessedAt >= now - unused)
+                    continue;
+                var content = Get(context, entry.contentId);
+                var path = Resolve(content, (ContentType)entry.type);
+                if (path != null && File.Exists(path))
+                    File.Delete(path);
+                content.Cached = false;
+                AgentDb.ContentTable.Remove(Json.Db.JsonQuery.And(Json.Db.JsonQuery.Equal(nameof(AgentDb.ContentEntry.zoneId), m_Zone.ID), Json.Db.JsonQuery.Equal(nameof(AgentDb.ContentEntry.contentId), entry.contentId), Json.Db.JsonQuery.Equal(nameof(AgentDb.ContentEntry.type), entry.type)));
+                count++;
+            }
+            return count;
+        }
+
+        /// <summary>Removes the files of the cache folder that no zone's content entry refers to.</summary>
+        /// <returns>The number of files removed.</returns>
+        internal static int CleanCache(ZoneContext context)
+        {
+            var known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var entry in AgentDb.ContentTable.Query())
+                known.Add(Path.Combine(entry.zoneId.ToString(), ((ContentType)entry.type == ContentType.Package ? "Package" : (ContentType)entry.type == ContentType.Icon ? "Icon" : "Content"), entry.contentId + ((ContentType)entry.type == ContentType.Package ? ".content" : ".cache")));
+            int count = 0;
+            var root = Path.GetFullPath(Configuration.CachePath);
+            foreach (var folder in new[] { "Content", "Icon", "Package" })
+            {
+                if (!Directory.Exists(root))
+                    break;
+                foreach (var zone in Directory.GetDirectories(root))
+                {
+                    var dir = Path.Combine(zone, folder);
+                    if (!Directory.Exists(dir))
+                        continue;
+                    foreach (var file in Directory.GetFiles(dir))
+                    {
+                        if (known.Contains(Path.GetRelativePath(root, file)))
+                            continue;
+                        try
+                        {
+                            File.Delete(file);
+                            count++;
+                        }
+                        catch (IOException)
+                        {
+                            // in use: removed by a later run
+                        }
+                    }
+                }
+            }
+            return count;
+        }
+
         private string GetIconName(string path)
         {
             int index = path.LastIndexOf(',');
@@ -126,12 +202,12 @@ namespace Galdezo.Agent.BLL
         {
             if (request.Session is ZoneContext context)
             {
-                var extractor = context.IconExtractor;
+                var extractor = context.UserHost;
                 if (extractor != null)
                 {
-                    string icon = context.IconLocator.Parse(path);
+                    string icon = context.Path.Parse(path);
                     using (var stream = new MemoryStream(extractor.ExtractIcon(icon, size)))
-                        return new Content(context.Zone.UploadContent(context, size.HasValue ? Path.ChangeExtension(icon, ".png") : GetIconName(icon), stream, size));
+                        return new Content(context.ZoneInfo.UploadContent(context, size.HasValue ? Path.ChangeExtension(icon, ".png") : GetIconName(icon), stream, size));
                 }
             }
 

@@ -89,7 +89,7 @@ namespace Galdezo.Agent.BLL
 
         internal Galdezo.Deploy.Credential ToDeployCredential(ZoneContext context)
         {
-            return new Galdezo.Deploy.Credential(ID, GetUserName(context), Encryption.Decrypt(context.Zone.ID, context.Zone.Token, m_Credential.password), Name)
+            return new Galdezo.Deploy.Credential(ID, GetUserName(context), Encryption.Decrypt(context.ZoneInfo.DeviceKeyId, context.ZoneInfo.DeviceKey, m_Credential.password), Name)
             {
                 CustomUserName = m_Credential.customUsername,
                 RequireUserName = m_Credential.requireUsername

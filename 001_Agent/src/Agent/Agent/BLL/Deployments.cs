@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Galdezo.Agent.BLL.JsonSchema;
 using Galdezo.API.Server.V2.Agent;
 using Galdezo.API.Server.V2.Common;
 using Galdezo.Deploy;
@@ -32,6 +33,7 @@ namespace Galdezo.Agent.BLL
         internal Deployment(RefreshDeploymentResponse model)
         {
             m_Deployment = model;
+            m_Enabled = model.enabled;
         }
 
         protected override IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
@@ -46,7 +48,9 @@ namespace Galdezo.Agent.BLL
         }
         internal bool Uninstall(ZoneContext context)
         {
-            return context.Zone.Packages.Get(ID, Stage)?.Uninstall(context, new ExecuteContext()) == true;
+            var package = context.ZoneInfo.Packages.Get(ID, Stage);
+            package?.PerformUninstall(context, null, null, new ExecuteContext());
+            return package != null;
         }
 
         [RestOperation(Type = RestOperationKind.Default)]
@@ -54,9 +58,74 @@ namespace Galdezo.Agent.BLL
         {
             var context = request.Session as ZoneContext;
             if (Config.Configuration.Deployment.Context == Config.DeploymentContext.User)
-                context = context.Zone.Context;
+                context = context.ZoneInfo.SystemContext;
 
-            return new Task(context.Zone.Deployments.Install(context, ID, Stage, resume));
+            return new Task(context.ZoneInfo.Deployments.Install(context, ID, Stage, resume));
+        }
+    }
+
+    public class Deployments : EntityCollection<Guid, Deployment>
+    {
+        private readonly ZoneInfo m_Zone;
+        private volatile Dictionary<Guid, Deployment> m_Deployments = new Dictionary<Guid, Deployment>();
+        private volatile bool m_Loaded;
+
+        internal Deployments(ZoneInfo zone)
+        {
+            m_Zone = zone;
+        }
+
+        public override Deployment Get(ZoneContext context, Guid id)
+        {
+            Load();
+            return m_Deployments.TryGetValue(id, out var deployment) ? deployment : null;
+        }
+
+        public override IEnumerable<Deployment> List(ZoneContext context)
+        {
+            Load();
+            return m_Deployments.Values;
+        }
+
+        /// <summary>Takes the deployments the zone last sent from the database (before the first refresh).</summary>
+        private void Load()
+        {
+            if (!m_Loaded)
+                Update(AgentDb.DeploymentTable.Query(Json.Db.JsonQuery.Equal(nameof(AgentDb.DeploymentEntry.zoneId), m_Zone.ID)), false);
+        }
+
+        internal void Update(IEnumerable<RefreshDeploymentResponse> items, bool store = true)
+        {
+            var deployments = new Dictionary<Guid, Deployment>();
+            foreach (var item in items)
+                deployments[item.packageId] = new Deployment(item);
+
+            if (store)
+            {
+                using (var transaction = AgentDb.BeginTransaction(true))
+                {
+                    try
+                    {
+                        AgentDb.DeploymentTable.Remove(Json.Db.JsonQuery.Equal(nameof(AgentDb.DeploymentEntry.zoneId), m_Zone.ID));
+                        foreach (var item in items)
+                            AgentDb.DeploymentTable.Insert(new AgentDb.DeploymentEntry(m_Zone.ID, item));
+                    }
+                    catch (Exception)
+                    {
+                        transaction.Rollback();
+                    }
+                }
+            }
+
+            m_Deployments = deployments;
+            m_Loaded = true;
+        }
+
+        internal TaskHandler Install(ZoneContext context, Guid id, PackageStage stage, bool resume)
+        {
+            var handler = new TaskHandlers.DeploymentStart(context, id, stage, null, !resume);
+            TaskManager.Enqueue(handler, false, false);
+            return handler;
         }
     }
 }

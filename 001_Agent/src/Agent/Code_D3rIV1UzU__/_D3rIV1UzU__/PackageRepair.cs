@@ -5,12 +5,8 @@ namespace Galdezo.Agent.TaskHandlers
 	using System.Resources;
 	using Galdezo;
 	using Galdezo.API.Server.V2.Agent;
-	using Galdezo.API.Server.V2.Internal;
-	using Galdezo.API.Server.V2.Internal.Agent;
-	using Galdezo.API.Server.V2.Package;
 	using Galdezo.Cache;
 	using Galdezo.Common;
-	using Galdezo.Common.Conditions;
 	using Galdezo.Deploy;
 	using Galdezo.Json.Db;
 	using Galdezo.Logger;
@@ -144,7 +140,7 @@ namespace Galdezo.Agent.TaskHandlers
 			}
 		}
 
-		override internal void __n50a0f223bb57b1cd177bbcc7()
+		override internal void TaskExecute()
 		{
 			LogManager.Write(
 				LogLevel.Debug,

@@ -93,9 +93,9 @@ namespace Galdezo.Agent.TaskHandlers {
 			this.Initial = initial;
 		}
 
-		override internal void __n50a0f223bb57b1cd177bbcc7() {
-			var zc = this.aig;
-			var api = zc.ajk;
+		internal override void TaskExecute() {
+			var zc = this.Context;
+			var api = zc.ZoneInfo;
 
 			try {
 				if (this.RefreshType != ZoneRefreshType.None) {
@@ -106,7 +106,7 @@ ResourceCode.Get("n2006")
 					);
 
 					if (!this.Initial && (this.RefreshType == ZoneRefreshType.Restart || this.RefreshType == ZoneRefreshType.Upgrade)) {
-						api.po(zc, RefreshFlags.RELOAD_STATUS);
+						api.Reload(zc, RefreshFlags.RELOAD_STATUS);
 					}
 					else {
 						var rf = FullRefreshFlags;
@@ -116,7 +116,7 @@ ResourceCode.Get("n2006")
 						}
 
 						try {
-							api.ps(zc, rf, this.Delay, this.Initial);
+							api.Synchronize(zc, rf, this.Delay, this.Initial);
 						}
 						catch (Exception e) when (this.Initial) {
 							LogManager.Write(LogLevel.Trace,
@@ -124,7 +124,7 @@ ResourceCode.Get("n6839")
 								, e
 							);
 
-							api.po(zc, RefreshFlags.RELOAD_STATUS);
+							api.Reload(zc, RefreshFlags.RELOAD_STATUS);
 						}
 					}
 
@@ -154,7 +154,7 @@ ResourceCode.Get("n4134")
 
 				lock (this.Events) {
 					foreach (var eh in this.Events)
-						zc.ajl.hj(eh, this.Forced, true);
+						Shared.Triggers.Trigger(zc, eh, this.Forced, true);
 
 					this.Completed = true;
 				}

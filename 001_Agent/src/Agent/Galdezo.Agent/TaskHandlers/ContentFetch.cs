@@ -20,15 +20,15 @@ namespace Galdezo.Agent.TaskHandlers
             this.content = content;
         }
 
-        internal override void Start()
+        internal override void TaskExecute()
         {
             progress.Name = $"Checking content {content.ID}";
 
-            if (!content.IsCached(ZoneContext))
+            if (!content.Exists(Context))
             {
                 progress.Name = $"Downloading content {content.ID}";
 
-                var download = content.Type == ContentType.Machine ? Galdezo.API.Server.V2.Content.Action(ZoneContext, content.ID) : ContentServers.Action(ZoneContext, content.ID);
+                var download = content.type == ContentType.Machine ? Galdezo.API.Server.V2.Content.Get(Context, content.ID) : ContentServers.GetContent(Context, content.ID);
                 var inputStream = download.OutputStream;
                 try
                 {
@@ -36,7 +36,7 @@ namespace Galdezo.Agent.TaskHandlers
                         content.Length, content.Hash);
 
                     progress.Total = content.Length != -1 ? content.Length : download.Length;
-                    using (var outputStream = content.GetCacheStream(ZoneContext, content.Type, true))
+                    using (var outputStream = content.GetStream(Context, content.type, true))
                     {
                         if (content.Hash != null && Configuration.Content.Hash)
                         {
@@ -78,7 +78,7 @@ namespace Galdezo.Agent.TaskHandlers
             }
         }
 
-        private async Task Copy(Stream inputStream, Stream outputStream)
+        private async System.Threading.Tasks.Task Copy(Stream inputStream, Stream outputStream)
         {
             byte[] buffer = new byte[81920];
             int readBytes = 0;

@@ -20,7 +20,7 @@ namespace Galdezo.Agent.TaskHandlers
             Single = single;
         }
 
-        internal override void Start()
+        internal override void TaskExecute()
         {
             LogManager.Write(LogLevel.Info, "Starting package {ID}:{Stage}", ID, Stage);
 

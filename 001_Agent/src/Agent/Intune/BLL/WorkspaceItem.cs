@@ -64,7 +64,7 @@ namespace Galdezo.Agent.BLL
         [RestProperty]
         public Content Icon
         {
-            get { return zoneContext.server.api.RequestEntity(zoneContext, item.icon); }
+            get { return item.icon == null ? null : zoneContext.ZoneInfo.Contents.Get(zoneContext, item.icon.Value); }
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace Galdezo.Agent.BLL
                     return false;
 
                 if (!item.offline)
-                    return zoneContext.server.online;
+                    return zoneContext.ZoneInfo.IsOnline;
 
                 return true;
             }
@@ -311,7 +311,7 @@ namespace Galdezo.Agent.BLL
             {
                 if (enabled && repairable)
                 {
-                    if (item.offline || zoneContext.server.online)
+                    if (item.offline || zoneContext.ZoneInfo.IsOnline)
                         return true;
                 }
 
@@ -363,7 +363,7 @@ namespace Galdezo.Agent.BLL
         {
             get
             {
-                TaskHandler handler = TaskHandlers.GetInstalledTaskForPackage(zoneContext, item.id);
+                TaskHandler handler = TaskManager.GetInstalledTaskForPackage(zoneContext, item.id);
                 if (handler != null)
                 {
                     return new Task(handler);
@@ -378,7 +378,7 @@ namespace Galdezo.Agent.BLL
         /// </summary>
         protected override IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
         {
-            Boolean enabled = zoneContext.server.online;
+            Boolean enabled = zoneContext.ZoneInfo.IsOnline;
             if (request.Metadata == ODataMetadataLevel.Full)
             {
                 return new IRestAnnotation[]
@@ -406,7 +406,7 @@ namespace Galdezo.Agent.BLL
             if (!enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00001", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
-            TaskHandler node = context.workspaceItems.Distribute(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), context:new ExecuteContext(webActions));
+            TaskHandler node = context.WorkspaceItems.DistributePackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
             return new Task(node);
         }
 
@@ -421,7 +421,7 @@ namespace Galdezo.Agent.BLL
             if (!enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00002", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
          
-            TaskHandler node = context.workspaceItems.Install(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), context:new ExecuteContext(webActions));
+            TaskHandler node = context.WorkspaceItems.InstallPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
             return new Task(node);
         }
 
@@ -436,7 +436,7 @@ namespace Galdezo.Agent.BLL
             if (!enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00003", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
-            TaskHandler node = context.workspaceItems.Launch(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), context:new ExecuteContext(webActions));
+            TaskHandler node = context.WorkspaceItems.LaunchPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
             return new Task(node);
         }
 
@@ -451,7 +451,7 @@ namespace Galdezo.Agent.BLL
             if (!enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00004", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
-            TaskHandler node = context.workspaceItems.Repair(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), context:new ExecuteContext(webActions));
+            TaskHandler node = context.WorkspaceItems.RepairPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
             return new Task(node);
         }
 
@@ -466,7 +466,7 @@ namespace Galdezo.Agent.BLL
             if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00005", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
-            TaskHandler node = context.workspaceItems.Uninstall(item.snapshot.id, PackageStage.Production, context:new ExecuteContext(webActions));
+            TaskHandler node = context.WorkspaceItems.UninstallPackage(item.id, item.snapshot.stage, executeContext:new ExecuteContext(webActions));
             return new Task(node);
         }
     }

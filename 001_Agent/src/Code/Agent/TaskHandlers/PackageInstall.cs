@@ -63,7 +63,7 @@ namespace Galdezo.Agent.TaskHandlers
 			this.PackageStage = State;
 		}
 
-		internal override void DoWork()
+		internal override void TaskExecute()
 		{
 			LogManager.Write(LogLevel.Info, "Starting PackageInstall Task with arguments: Package={0}, State={1}", this.PackageID, this.PackageStage);
 

@@ -69,7 +69,7 @@ namespace Galdezo.Agent.TaskHandlers
 			this.PackageStage = State;
 		}
 
-		internal override void DoWork()
+		internal override void TaskExecute()
 		{
 			LogManager.Write(LogLevel.Info, "Starting PackageLaunch Task with arguments: Package={0}, State={1}", this.PackageID, this.PackageStage);
 

@@ -1,8 +1,8 @@
-using System.Management;
 using Galdezo.Agent.BLL; using Galdezo.Deploy;
 
 namespace Galdezo.Agent.AgentFilters
 {
+    using Filter = Galdezo.Deploy.Filter;
     public class SystemModel : FilterHandler<SystemModel.Data>
     {
         public override FilterContext Context

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using Galdezo.Common.Collections;
-using Galdezo.Jwt;
 using Galdezo.Rest;
 using Galdezo.Rest.Annotations;
 using Galdezo.WebServer;
@@ -11,13 +9,10 @@ using Galdezo.Common;
 using System.Security.Cryptography;
 using Galdezo.API.Server.V2;
 using Galdezo.Agent.Config;
-using Galdezo.Jwt.Intern;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
-using Galdezo.Json.Db.Schema;
 using Galdezo.Json;
-using Galdezo.Common.Impl;
 using Galdezo.Agent.TaskHandlers;
 
 namespace Galdezo.Agent.BLL
@@ -75,7 +70,7 @@ namespace Galdezo.Agent.BLL
         public Sessions Sessions { get { return _sessions; } }
 
         [RestProperty]
-        public Zone Zone { get { return new Zone((RestRequestContext.Current.Session as ZoneContext).zone); } }
+        public Zone Zone { get { return new Zone((RestRequestContext.Current.Session as ZoneContext).ZoneInfo); } }
 
         [RestProperty]
         public Tasks Tasks { get { return _Tasks; } }
@@ -84,12 +79,36 @@ namespace Galdezo.Agent.BLL
         {
         }
 
+        internal delegate void ReloadWebServerDecl();
+
+        /// <summary>Reloads the offline UI of the web server (set by the service once the server runs).</summary>
+        internal static ReloadWebServerDecl ReloadWebServer;
+
+        /// <summary>Where deployments started by the agent run.</summary>
+        internal static DeploymentMode DeploymentMode { get; set; } = DeploymentMode.Service;
+
+        /// <summary>Whether the web server has an offline UI to serve.</summary>
+        internal static bool IsOfflineUIAvailable { get; set; }
+
+        /// <summary>The package state history: which action set of which package ran for whom, and where to continue.</summary>
+        internal static readonly Json.Db.JsonTable<AgentPackageStateEntry> packageStates = BLL.JsonSchema.AgentDb.Table<AgentPackageStateEntry>("packageStates");
+
+        internal class AgentPackageStateEntry
+        {
+            public Guid packageId;
+            public Guid version;
+            public Guid zoneId;
+            public string identity;
+            public Guid? continueAt;
+            public API.Server.V2.ActionSetType type;
+        }
+
         [RestOperation(Type = RestOperationKind.Function)]
         public Dictionary<string, object> GetMetadata(RestRequestContext request, String path)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IDeploy d = zc.deploy ?? throw new RestBadRequestException("No active Deploy interface");
-            Dictionary<string, object> metadata = d.GetMetadata(zc.model, zc.model.Parse(path));
+            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
+            Dictionary<string, object> metadata = d.GetMetadata(zc.AgentVariables.variables, zc.AgentVariables.variables.Parse(path));
             if (metadata == null)
                 throw new RestBadRequestException("File not found");
             return metadata;
@@ -99,31 +118,31 @@ namespace Galdezo.Agent.BLL
         public String SelectFile(RestRequestContext request, String title = null, String filter = null, bool followLinks = true)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IDeploy d = zc.deploy ?? throw new RestBadRequestException("No active Deploy interface");
-            return zc.model.Resolve(d.SelectFile(title, filter, followLinks));
+            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
+            return zc.AgentVariables.variables.Resolve(d.SelectFile(title, filter, followLinks));
         }
 
         [RestOperation(Type = RestOperationKind.Function)]
         public String SelectIcon(RestRequestContext request, String title = null, String filter = null)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IDeploy d = zc.deploy ?? throw new RestBadRequestException("No active Deploy interface");
-            return zc.model.Resolve(d.SelectIcon(title, filter, null));
+            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
+            return zc.AgentVariables.variables.Resolve(d.SelectIcon(title, filter, null));
         }
 
         [RestOperation(Type = RestOperationKind.Function)]
         public String SelectPath(RestRequestContext request, String title = null, bool create = false)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IDeploy d = zc.deploy ?? throw new RestBadRequestException("No active Deploy interface");
-            return zc.model.Resolve(d.SelectPath(title, create));
+            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
+            return zc.AgentVariables.variables.Resolve(d.SelectPath(title, create));
         }
 
         [RestOperation(Type = RestOperationKind.Action)]
         public void Launcher(RestRequestContext request, Boolean show = true, Boolean startup = false)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IDeploy d = zc.deploy ?? throw new RestBadRequestException("No active Deploy interface");
+            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
             d.ToggleLauncher(show, startup);
         }
     }
@@ -240,7 +259,7 @@ namespace Galdezo.Agent.BLL
 
         protected override IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
         {
-            var isAdmin = (request.Session as ZoneContext).zone.admin;
+            var isAdmin = (request.Session as ZoneContext).User == null;
             var result = new List<IRestAnnotation>(4) { new RestStringAnnotation("fetch", (isAdmin ? "/admin" : "/api/zone" ) + "/content/" + ID.ToString()) };
 
             if (request.Metadata == ODataMetadataLevel.Verbose)
@@ -264,7 +283,7 @@ namespace Galdezo.Agent.BLL
 
         internal bool Exists(ZoneContext context)
         {
-            var path = context.zone.source.ResolveContent(this, type);
+            var path = context.ZoneInfo.Contents.Resolve(this, type);
             FileInfo fi = new FileInfo(path);
             if (!fi.Exists)
                 return false;
@@ -281,7 +300,8 @@ namespace Galdezo.Agent.BLL
 
         internal Stream GetStream(ZoneContext context, ContentType type = Deploy.ContentType.Header, bool write = false)
         {
-            var path = context.zone.source.ResolveContent(this, type);
+            var path = context.ZoneInfo.Contents.Resolve(this, type);
+            context.ZoneInfo.Contents.Touch(this, type);
             if (write)
             {
                 var dir = Path.GetDirectoryName(path);
@@ -300,10 +320,10 @@ namespace Galdezo.Agent.BLL
         internal void FetchAsync(ZoneContext context)
         {
             lock (this)
-                if (_fetcher == null || _fetcher.status != null)
+                if (_fetcher == null || _fetcher.Exception != null)
                 {
                     _fetcher = new ContentFetch(context, this);
-                    TaskWorker.Foreground(_fetcher, false, true);
+                    TaskManager.Enqueue(_fetcher, false, true);
                 }
         }
 
@@ -312,16 +332,16 @@ namespace Galdezo.Agent.BLL
             ContentFetch fetcher;
             lock (this)
             {
-                if (_fetcher == null || _fetcher.status != null)
+                if (_fetcher == null || _fetcher.Exception != null)
                 {
                     _fetcher = new ContentFetch(context, this);
-                    TaskWorker.Foreground(_fetcher, false, true);
+                    TaskManager.Enqueue(_fetcher, false, true);
                 }
                 fetcher = _fetcher;
             }
             if (progress != null)
-                progress.Child(fetcher.progress);
-            fetcher.Wait();
+                progress.Child(fetcher.Progress);
+            fetcher.TaskWait();
         }
 
         private Bitmap ResizeImage(Bitmap image, Int32? width, Int32? height)
@@ -392,7 +412,7 @@ namespace Galdezo.Agent.BLL
 
         public String ToIcon(ZoneContext context)
         {
-            var path = context.zone.source.ResolveContent(this, Deploy.ContentType.Icon);
+            var path = context.ZoneInfo.Contents.Resolve(this, Deploy.ContentType.Icon);
             var info = new FileInfo(path);
             if (!info.Exists || info.Length == 0)
             {

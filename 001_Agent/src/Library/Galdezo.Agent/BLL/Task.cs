@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Galdezo.API.Server.V2;
-using Galdezo.Json.Internal;
 using Galdezo.Rest;
 using Galdezo.Rest.Internal;
 using Galdezo.Rest.Annotations;
@@ -19,37 +18,37 @@ namespace Galdezo.Agent.BLL
 		[RestProperty]
 		public override Guid ID
 		{
-			get { return taskHandler.Id; }
+			get { return taskHandler.TaskId; }
 		}
 
 		[RestProperty]
 		public string Name
 		{
-			get { return taskHandler._Name; }
+			get { return taskHandler.ProgressName; }
 		}
 
 		[RestProperty]
 		public bool Hidden
 		{
-			get { return taskHandler._Hidden; }
+			get { return taskHandler.ProgressHide; }
 		}
 
 		[RestProperty]
 		public string Title
 		{
-			get { return taskHandler._Title; }
+			get { return taskHandler.ProgressTitle; }
 		}
 
 		[RestProperty]
 		public string Action
 		{
-			get { return taskHandler._Action; }
+			get { return taskHandler.ProgressAction; }
 		}
 
 		[RestProperty]
 		public string Type
 		{
-			get { return taskHandler._Type; }
+			get { return taskHandler.Name; }
 		}
 
 		//the task state is determinated by the task handler.
@@ -58,9 +57,9 @@ namespace Galdezo.Agent.BLL
 		{
 			get
 			{
-				if(taskHandler.HasCompleted)
+				if(taskHandler.Completed)
 				{
-					if(taskHandler.Error != null)
+					if(taskHandler.Exception != null)
 						return TaskState.Failed;
 					return TaskState.Success;
 				}
@@ -83,7 +82,7 @@ namespace Galdezo.Agent.BLL
 		[RestProperty]
 		public DateTime CreatedAt
 		{
-			get { return taskHandler._StartedAt; }
+			get { return taskHandler.TaskStartTimeUtc; }
 		}
 
 		[RestProperty]
@@ -94,7 +93,7 @@ namespace Galdezo.Agent.BLL
 				var device = taskHandler.Context?.Device;
 				if (device == null)
 					return null;
-				return new EntityRef(device.Id, EntityType.Device, Agent.GetInstance(false).Name);
+				return new EntityRef(device.Id, EntityType.Device, Inventory.Get(false).Name);
 			}
 		}
 
@@ -106,7 +105,7 @@ namespace Galdezo.Agent.BLL
 				var device = taskHandler.Context?.Device;
 				if (device == null)
 					return null;
-				return new EntityRef(device.Id, EntityType.Device, Agent.GetInstance(false).Name);
+				return new EntityRef(device.Id, EntityType.Device, Inventory.Get(false).Name);
 			}
 		}
 
@@ -118,14 +117,14 @@ namespace Galdezo.Agent.BLL
 				var device = taskHandler.Context?.Device;
 				if (device == null)
 					return null;
-				return new EntityRef(device.Id, EntityType.Device, Agent.GetInstance(false).Name);
+				return new EntityRef(device.Id, EntityType.Device, Inventory.Get(false).Name);
 			}
 		}
 
 		[RestProperty]
 		public DateTime StartedAt
 		{
-			get { return taskHandler._StartedAt; }
+			get { return taskHandler.TaskStartTimeUtc; }
 		}
 
 		[RestProperty]
@@ -133,16 +132,16 @@ namespace Galdezo.Agent.BLL
 		{
 			get
 			{
-				if (taskHandler.HasCompleted == false)
+				if (taskHandler.Completed == false)
 					return null;
-				return taskHandler._CompletedAt;
+				return taskHandler.TaskEndTimeUtc;
 			}
 		}
 
 		[RestProperty]
 		public byte Progress
 		{
-			get { return (byte)taskHandler._Progress.Percentage; }
+			get { return (byte)taskHandler.ProgressPercentage; }
 		}
 
 		[RestProperty]
@@ -231,16 +230,16 @@ namespace Galdezo.Agent.BLL
 			get
 			{
 				//state of the task. Some state has result and some may have no result.
-				var error = taskHandler.Error;
+				var error = taskHandler.Exception;
 				if (error != null && State == TaskState.Failed)
 				{
-					var fault = taskHandler.Error as FaultException;
+					var fault = taskHandler.Exception as FaultException;
 					if(fault != null)
 						return new Dictionary<string, object>{{"code", fault.Code}, {"message", fault.Message}};
-					var galdezoException = taskHandler.Error as RestException;
+					var galdezoException = taskHandler.Exception as RestException;
 					if (galdezoException != null)
 						return new Dictionary<string, object> { { "code", galdezoException.Code }, { "message", galdezoException.Message } };
-					return new Dictionary<string, object>{{"code", "Error"}, {"message", taskHandler.Error.Message}};
+					return new Dictionary<string, object>{{"code", "Error"}, {"message", taskHandler.Exception.Message}};
 				}
 				if (State == TaskState.Success)
 				{
@@ -326,6 +325,16 @@ namespace Galdezo.Agent.BLL
 		internal Tasks()
 		{ }
 
+		internal void Clean()
+		{
+			TaskManager.Clean();
+		}
+
+		internal static bool WaitAll(int timeout)
+		{
+			return TaskManager.WaitAll(timeout);
+		}
+
 		public override Task Get(ZoneContext context, Guid id)
 		{
 			var taskHandler = TaskManager.GetByID(id);
@@ -347,7 +356,7 @@ namespace Galdezo.Agent.BLL
 		{
 			foreach (var task in TaskManager.GetAll())
 			{
-				if (Array.IndexOf(ids, task.Id) == -1)
+				if (Array.IndexOf(ids, task.TaskId) == -1)
 					continue;
 				yield return new Task(task);
 			}

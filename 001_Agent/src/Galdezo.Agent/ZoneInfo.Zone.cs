@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Galdezo.Agent.BLL;
+using Galdezo.Agent.Config;
+using Galdezo.API.Server.V2;
+using Galdezo.API.Server.V2.Agent;
+using Galdezo.API.Server.V2.Common.Requests;
+using Galdezo.Logger;
+using Newtonsoft.Json;
+
+namespace Galdezo.Agent
+{
+	public partial class ZoneInfo
+	{
+		/// <summary>
+		/// Makes sure the agent holds a token of the zone: authenticates a registered device, or registers it as
+		/// Configuration.Agent.Registration says. Returns false when it is not registered and may not register.
+		/// </summary>
+		internal bool Authenticate(bool renew)
+		{
+			lock (entry)
+			{
+				if (!renew && AgentAuthenticated)
+					return true;
+
+				RegisterResponse response = null;
+				if (entry.DeviceId != Guid.Empty && entry.DeviceSecret != null)
+				{
+					try
+					{
+						response = Server.Authenticate(new AuthenticateRequest { deviceId = entry.DeviceId, deviceSecret = entry.DeviceSecret });
+					}
+					catch (FaultException e) when (e.Code == FaultCode.AUTHENTICATION_FAULT && Configuration.Agent.Registration.Type == RegistrationType.Token)
+					{
+						LogManager.Write(LogLevel.Warning, "Zone \"" + Uri + "\" no longer knows this device: " + e.Message);
+					}
+				}
+				if (response == null)
+				{
+					if (Configuration.Agent.Registration.Type != RegistrationType.Token)
+						return false;
+					LogManager.Write(LogLevel.Information, "Registering the device at zone \"" + Uri + "\"...");
+					response = Server.Register(new RegisterRequest { type = Configuration.Agent.Registration.Type.ToString(), token = Configuration.RegistrationToken, inventory = Inventory.Get(false) });
+				}
+
+				entry.DeviceId = response.deviceId;
+				entry.DeviceSecret = response.deviceSecret;
+				entry.DeviceKeyId = response.deviceKeyId.ToString();
+				entry.DeviceKey = response.deviceKey;
+				entry.Token = response.token;
+				Save();
+				return true;
+			}
+		}
+
+		/// <summary>
+		/// Refreshes a context from the zone server: asks for the parts in <paramref name="flags"/> and stores
+		/// them (zone-wide parts in the zone, session parts in the context). Throws when the server cannot be reached.
+		/// </summary>
+		internal void Synchronize(ZoneContext context, RefreshFlags flags, int delay, bool initial)
+		{
+			if (delay > 0)
+				Thread.Sleep(delay);
+
+			RefreshResponse response;
+			try
+			{
+				if (!Authenticate(false))
+					throw new AgentException("The agent is not registered at zone \"" + Uri + "\" and has no registration set.");
+
+				RefreshRequest request = new RefreshRequest
+				{
+					flags = flags,
+					user = context.User?.UserName,
+					sessionId = context.Session?.ID,
+					inventory = (flags & RefreshFlags.DEVICE) != 0 ? Inventory.Get(!initial) : null
+				};
+				try
+				{
+					response = Server.Refresh(request);
+				}
+				catch (FaultException e) when (e.Code == FaultCode.AUTHENTICATION_FAULT)
+				{
+					if (!Authenticate(true))
+						throw;
+					response = Server.Refresh(request);
+				}
+			}
+			catch (FaultException e) when (e.Code == FaultCode.SERVER_UNAVAILABLE)
+			{
+				IsOnline = false;
+				throw new AgentException("The zone server \"" + Uri + "\" did not answer: " + e.Message, e);
+			}
+
+			IsOnline = true;
+			ContactedAt = entry.ContactedAt = DateTime.UtcNow;
+			Save();
+			if (context.User == null)
+				SaveZoneParts(response);
+
+			if (response.packages != null)
+				Packages.Update(context, response.packages);
+			if (response.deployments != null)
+				Deployments.Update(response.deployments);
+			if (response.contexts != null)
+				Contexts.RefreshCache(response.contexts, response.contexts.Find(c => c.id == response.context));
+			if (response.settings != null)
+				context.Settings.Update(response.settings, true);
+			if (response.variables != null)
+				context.AgentVariables.SaveLocal(response.variables, true);
+			if (response.credentials != null)
+				foreach (RefreshCredentialResponse credential in response.credentials)
+					context.Cache.SetCredential(new BLL.Credential(credential));
+			if (response.teams != null)
+				context.Teams.Refresh(response.teams, true);
+			if (response.workspaceItems != null)
+				context.WorkspaceItems.Refresh(response.workspaceItems, true, (flags & RefreshFlags.ICONS) != 0);
+
+			OnRefreshed(response);
+
+			if ((flags & RefreshFlags.EVENTS) != 0)
+				context.eventHandler.Flush();
+		}
+
+		/// <summary>
+		/// Loads what the database holds for a context (the zone server is not asked): its workspace items, teams,
+		/// settings and variables. Used after a restart and when the zone server does not answer.
+		/// </summary>
+		internal void Reload(ZoneContext context, RefreshFlags flags)
+		{
+			if ((flags & RefreshFlags.RELOAD_STATUS) == 0)
+				return;
+
+			if (!Packages.Loaded && File.Exists(ZonePartsPath))
+			{
+				RefreshResponse cached = JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(ZonePartsPath), Galdezo.API.Server.V2.Session.Settings);
+				Packages.Update(context, cached.packages ?? new List<Galdezo.API.Server.V2.Common.Package3>());
+				Deployments.Update(cached.deployments ?? new List<RefreshDeploymentResponse>());
+				Contexts.RefreshCache(cached.contexts ?? new List<RefreshContextResponse>(), cached.contexts?.Find(c => c.id == cached.context));
+				OnRefreshed(cached);
+			}
+			context.Settings.Load();
+			context.AgentVariables.LoadLocal();
+			context.Teams.Load();
+			context.WorkspaceItems.Load();
+		}
+
+		/// <summary>The file keeping the zone-wide parts of the last answer (packages, deployments, contexts, content servers) for offline starts.</summary>
+		private string ZonePartsPath
+		{
+			get { return System.IO.Path.Combine(Configuration.Agent.Database.Path, "zone-" + ID.ToString("N") + ".json"); }
+		}
+
+		private void SaveZoneParts(RefreshResponse response)
+		{
+			if (response.packages == null)
+				return;
+			RefreshResponse parts = new RefreshResponse
+			{
+				zoneId = response.zoneId,
+				contactedAt = response.contactedAt,
+				packages = response.packages,
+				deployments = response.deployments,
+				contexts = response.contexts,
+				context = response.context,
+				contentServers = response.contentServers,
+				contentAuthString = response.contentAuthString
+			};
+			Directory.CreateDirectory(Configuration.Agent.Database.Path);
+			File.WriteAllText(ZonePartsPath, JsonConvert.SerializeObject(parts, Galdezo.API.Server.V2.Session.Settings));
+		}
+	}
+}
