@@ -76,7 +76,7 @@ namespace Galdezo.Deploy
 							continue;
 					}
 
-					Assembly assembly = Assembly.LoadFrom(file);
+					Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => string.Equals(a.FullName, name.FullName, StringComparison.OrdinalIgnoreCase)) ?? Assembly.LoadFrom(file);
 
 					if (!assembly.GetReferencedAssemblies().Any(r => string.Equals(r.Name, library, StringComparison.OrdinalIgnoreCase)))
 						continue;
@@ -107,10 +107,21 @@ namespace Galdezo.Deploy
 				{
 					types = e.Types.Where(t => t != null).ToArray();
 				}
+				catch (Exception)
+				{
+					continue;
+				}
 
 				foreach (Type candidate in types)
-					if (candidate.IsClass && !candidate.IsAbstract && !candidate.ContainsGenericParameters && type.IsAssignableFrom(candidate))
-						result.Add(candidate);
+					try
+					{
+						if (candidate.IsClass && !candidate.IsAbstract && !candidate.ContainsGenericParameters && type.IsAssignableFrom(candidate))
+							result.Add(candidate);
+					}
+					catch (Exception)
+					{
+						// a type whose base types do not load on this runtime
+					}
 			}
 
 			return result;

@@ -63,7 +63,7 @@ namespace Galdezo.Json
 				return false;
 			}
 
-			if (attribute != null)
+			if (attribute != null || member.IsDefined(typeof(N.JsonPropertyAttribute), true))
 			{
 				return true;
 			}
@@ -112,8 +112,6 @@ namespace Galdezo.Json
 				property.Readable = info.GetMethod != null;
 				property.Writable = info.SetMethod != null;
 			}
-
-			property.Ignored = false;
 
 			if (attribute == null)
 			{

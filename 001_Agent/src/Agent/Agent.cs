@@ -218,7 +218,7 @@ internal sealed class UiHostService : Galdezo.WebServer.Service
         {
             result = ZoneContext.Get(context.Request);
         }
-        catch (GaldezoException e)
+        catch (Exception e) when (e is GaldezoException || e is Galdezo.Rest.RestException)
         {
             return Task.FromResult<object>(e);
         }

@@ -20,7 +20,7 @@ namespace Galdezo.Agent.AgentFilters
 
         public override object Execute(DeployContext context, Filter filter, AgentOffline.Data data, VariableSet variables, ExecuteContext executeContext)
         {
-            return (!(context as ZoneContext).Agent.Online).ToString();
+            return (!(context as ZoneContext).ZoneInfo.IsOnline).ToString();
         }
 
         public class Data

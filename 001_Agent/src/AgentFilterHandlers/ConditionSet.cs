@@ -21,7 +21,7 @@ namespace Galdezo.Agent.AgentFilters
 
         public override object Execute(DeployContext context, Filter filter, ConditionSet.Data data, VariableSet variables, ExecuteContext executeContext)
         {
-            Galdezo.Agent.BLL.Package package = (context as ZoneContext).Agent.Package.Get(data.value, Galdezo.Agent.BLL.PackageStage.Production);
+            Galdezo.Agent.BLL.Package package = (context as ZoneContext).ZoneInfo.Packages.Get(data.value, Galdezo.Agent.BLL.PackageStage.Production);
             if (package == null)
             {
                 return string.Empty;
@@ -45,7 +45,7 @@ namespace Galdezo.Agent.AgentFilters
             object result;
             try
             {
-                result = ((!package.Available(context as ZoneContext, executeContext)) ? filter.value : string.Empty);
+                result = ((package.Match(context as ZoneContext, executeContext)) ? filter.value : string.Empty);
             }
             finally
             {

@@ -25,14 +25,14 @@ namespace Galdezo.Agent.AgentFilters
             bool primary = data.primary;
             if (primary)
             {
-                if ((context as ZoneContext).Lease.Subnet != null)
+                if ((context as ZoneContext).ZoneInfo.Contexts.Value != null)
                 {
-                    Galdezo.Agent.BLL.Context context2 = (context as ZoneContext).Lease.Subnet;
+                    Galdezo.Agent.BLL.Context context2 = (context as ZoneContext).ZoneInfo.Contexts.Value;
                     return (context2 != null) ? context2.ID.ToString() : null;
                 }
-                if ((context as ZoneContext).Agent.Network.Router.Subnet != null)
+                if ((context as ZoneContext).ZoneInfo.Contexts.Value != null)
                 {
-                    Galdezo.Agent.BLL.Context context3 = (context as ZoneContext).Agent.Network.Router.Subnet;
+                    Galdezo.Agent.BLL.Context context3 = (context as ZoneContext).ZoneInfo.Contexts.Value;
                     return (context3 != null) ? context3.ID.ToString() : null;
                 }
                 return string.Empty;
@@ -40,14 +40,14 @@ namespace Galdezo.Agent.AgentFilters
             else
             {
                 List<string> list = new List<string>(4);
-                using (List<Galdezo.Agent.BLL.Context>.Enumerator enumerator = (context as ZoneContext).Lease.List(context as ZoneContext).GetEnumerator())
+                using (IEnumerator<Galdezo.Agent.BLL.Context> enumerator = (context as ZoneContext).ZoneInfo.Contexts.List(context as ZoneContext).GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
                         list.Add(enumerator.Current.ID.ToString());
                     }
                 }
-                using (List<Galdezo.Agent.BLL.Context>.Enumerator enumerator = (context as ZoneContext).Agent.Network.Router.List(context as ZoneContext).GetEnumerator())
+                using (IEnumerator<Galdezo.Agent.BLL.Context> enumerator = (context as ZoneContext).ZoneInfo.Contexts.List(context as ZoneContext).GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {

@@ -22,7 +22,7 @@ namespace Galdezo.Agent.AgentFilters
 
         public override object Execute(DeployContext context, Filter filter, PackageAvailable.Data data, VariableSet variables, ExecuteContext executeContext)
         {
-            Package package = (context as ZoneContext).Agent.Package.Get(data.value, PackageStage.Production);
+            Package package = (context as ZoneContext).ZoneInfo.Packages.Get(data.value, PackageStage.Production);
             if (package == null)
             {
                 return string.Empty;
@@ -46,7 +46,7 @@ namespace Galdezo.Agent.AgentFilters
             object result;
             try
             {
-                result = ((!package.Available(context as ZoneContext, executeContext)) ? filter.value : string.Empty);
+                result = ((package.Match(context as ZoneContext, executeContext)) ? filter.value : string.Empty);
             }
             finally
             {

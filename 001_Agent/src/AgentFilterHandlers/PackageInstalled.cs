@@ -21,14 +21,14 @@ namespace Galdezo.Agent.AgentFilters
 
         public override object Execute(DeployContext context, Filter filter, PackageInstalled.Data data, VariableSet variables, ExecuteContext executeContext)
         {
-            Package package = (context as ZoneContext).Agent.Package.Get(data.value, PackageStage.Production);
+            Package package = (context as ZoneContext).ZoneInfo.Packages.Get(data.value, PackageStage.Production);
             if (filter.value != null && filter.value.Equals(StringTable.Get(62257), StringComparison.OrdinalIgnoreCase))
             {
-                return ((package != null) ? new bool?(package.Installed(context as ZoneContext)) : null) == true
+                return ((package != null) ? new bool?(package.MatchInstall(context as ZoneContext)) : null) == true
                     ? filter.value
                     : "";
             }
-            return ((package != null) ? new bool?(package.Installed(context as ZoneContext)) : null) == true
+            return ((package != null) ? new bool?(package.MatchInstall(context as ZoneContext)) : null) == true
                 ? package.VersionIndex.ToString()
                 : "";
         }

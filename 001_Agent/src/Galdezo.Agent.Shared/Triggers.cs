@@ -18,7 +18,7 @@ namespace Galdezo.Agent.Shared
 				return;
 			}
 
-			IEnumerable<ZoneContext> contexts = isGlobal && context.ZoneInfo != null ? context.ZoneInfo.Contexts : new[] { context };
+			IEnumerable<ZoneContext> contexts = isGlobal && context.ZoneInfo != null ? context.ZoneInfo.UserContexts : new[] { context };
 
 			foreach (ZoneContext ctx in contexts)
 			{

@@ -69,7 +69,7 @@ namespace Galdezo.Agent
 				return (int)PingResult.Offline;
 			try
 			{
-				zone.Api.Call<object>("GET", "", null);
+				zone.Server.Call<object>("GET", "", null);
 			}
 			catch (FaultException e) when (e.Code == FaultCode.SERVER_UNAVAILABLE)
 			{

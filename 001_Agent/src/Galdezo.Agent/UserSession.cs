@@ -11,7 +11,6 @@ namespace Galdezo.Agent
 	/// </summary>
 	public sealed class UserSession
 	{
-		private readonly RpcClient client;
 		private ZoneContext context;
 
 		/// <summary>The user's session id (-1 until the user host has sent its <c>Update</c>).</summary>
@@ -28,7 +27,6 @@ namespace Galdezo.Agent
 
 		internal UserSession(RpcClient client)
 		{
-			this.client = client;
 			UserHost = new UserHost(client);
 			((UserHostConnection)client.Service).Session = this;
 		}
@@ -41,6 +39,8 @@ namespace Galdezo.Agent
 			Context = deployContext;
 			Variables = variables ?? new VariableSet();
 			ZoneContext zc = GetContext();
+			if (zc != null)
+				zc.UserVariables.Variables = Variables.Variables;
 			LogManager.Write(LogLevel.Information, "User host of {0} updated its session{1}.", deployContext.User, zc == null ? " (no zone yet)" : "");
 			return true;
 		}
@@ -53,10 +53,9 @@ namespace Galdezo.Agent
 				return null;
 			ZoneContext zc = zone.GetContext(Context.User);
 			zc.UserHost = UserHost;
-			zc.model = Variables;
 			if (Context.Session != null && Context.Session.ID != System.Guid.Empty && (zc.Session == null || zc.Session.ID != Context.Session.ID))
 			{
-				zc.Session = new ZoneSession { ID = Context.Session.ID, Identity = Context.Session.Identity == null ? null : new Identity { ID = Context.Session.Identity, Name = Context.Session.Identity }, HasRefreshed = Context.Session.HasRefreshed };
+				zc.Session = new SessionContext(Context.Session.ID, Context.Session.Identity);
 			}
 			context = zc;
 			return zc;
@@ -70,12 +69,6 @@ namespace Galdezo.Agent
 			{
 				zc.UserHost = null;
 			}
-		}
-
-		/// <summary>Closes the connection to the user host.</summary>
-		internal void Close()
-		{
-			client.Disconnect();
 		}
 	}
 }

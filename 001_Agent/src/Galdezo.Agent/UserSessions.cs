@@ -90,21 +90,5 @@ namespace Galdezo.Agent
 		{
 			return name?.Substring(name.LastIndexOf('\\') + 1);
 		}
-
-		/// <summary>Ends a user's session (session logoff, BLL.Sessions.Logout): its zone session is dropped and its user host let go.</summary>
-		internal static void Logout(int sessionId)
-		{
-			UserSession session = Get(sessionId);
-			if (session == null)
-				return;
-			ZoneContext context = session.GetContext();
-			if (context != null)
-			{
-				context.Session = null;
-				context.ZoneInfo?.RemoveContext(context.User);
-			}
-			LogManager.Write(LogLevel.Information, "Session {0} logged off.", sessionId);
-			session.Close();
-		}
 	}
 }

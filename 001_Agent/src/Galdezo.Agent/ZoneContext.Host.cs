@@ -18,7 +18,13 @@ namespace Galdezo.Agent
 			ZoneInfo zone = Zones.Primary ?? throw new GaldezoException(HttpStatusCode.ServiceUnavailable, "No zone is available.");
 			UserContext user = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? WindowsConnectionOwner(request.RemoteEndPoint) : UnixConnectionOwner(request.RemoteEndPoint, request.Url.Port);
 
-			return zone.GetContext(user ?? throw new GaldezoException(HttpStatusCode.Unauthorized, "Unable to identify the user of the request."));
+			string named = request.Headers["X-Galdezo-Session"]; // a request may name a user session (an id of "sessions")
+			if (named != null)
+			{
+				return (int.TryParse(named, out int id) ? UserSessions.Get(id)?.GetContext() : null) ?? throw new Galdezo.Rest.RestException(HttpStatusCode.Unauthorized, "SessionNotFoundOrExpired", "The session " + named + " was not found or has expired.");
+			}
+
+			return UserSessions.Find(user)?.GetContext() ?? zone.GetContext(user ?? throw new Galdezo.Rest.RestException(HttpStatusCode.Unauthorized, "SessionNotFoundOrExpired", "Unable to identify the user of the request."));
 		}
 
 		// Linux: the owner (uid) of the client socket in /proc/net/tcp[6], named through /etc/passwd.

@@ -41,6 +41,9 @@ namespace Galdezo.Agent
 		/// <summary>The environment scope of the running request.</summary>
 		public EnvironmentScope Scope { get; set; }
 
+		/// <summary>When the workspace of this context was last noted as in use.</summary>
+		internal DateTime TouchedAt { get; set; }
+
 		/// <summary>The device this agent is registered as in the zone.</summary>
 		public ZoneDevice Device { get { return ZoneInfo?.Device; } }
 

@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 using Galdezo.Agent.BLL;
 using Galdezo.Agent.Config;
@@ -8,7 +6,6 @@ using Galdezo.API.Server.V2;
 using Galdezo.API.Server.V2.Agent;
 using Galdezo.API.Server.V2.Common.Requests;
 using Galdezo.Logger;
-using Newtonsoft.Json;
 
 namespace Galdezo.Agent
 {
@@ -97,8 +94,6 @@ namespace Galdezo.Agent
 			IsOnline = true;
 			ContactedAt = entry.ContactedAt = DateTime.UtcNow;
 			Save();
-			if (context.User == null)
-				SaveZoneParts(response);
 
 			if (response.packages != null)
 				Packages.Update(context, response.packages);
@@ -133,43 +128,10 @@ namespace Galdezo.Agent
 			if ((flags & RefreshFlags.RELOAD_STATUS) == 0)
 				return;
 
-			if (!Packages.Loaded && File.Exists(ZonePartsPath))
-			{
-				RefreshResponse cached = JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(ZonePartsPath), Galdezo.API.Server.V2.Session.Settings);
-				Packages.Update(context, cached.packages ?? new List<Galdezo.API.Server.V2.Common.Package3>());
-				Deployments.Update(cached.deployments ?? new List<RefreshDeploymentResponse>());
-				Contexts.RefreshCache(cached.contexts ?? new List<RefreshContextResponse>(), cached.contexts?.Find(c => c.id == cached.context));
-				OnRefreshed(cached);
-			}
 			context.Settings.Load();
 			context.AgentVariables.LoadLocal();
 			context.Teams.Load();
 			context.WorkspaceItems.Load();
-		}
-
-		/// <summary>The file keeping the zone-wide parts of the last answer (packages, deployments, contexts, content servers) for offline starts.</summary>
-		private string ZonePartsPath
-		{
-			get { return System.IO.Path.Combine(Configuration.Agent.Database.Path, "zone-" + ID.ToString("N") + ".json"); }
-		}
-
-		private void SaveZoneParts(RefreshResponse response)
-		{
-			if (response.packages == null)
-				return;
-			RefreshResponse parts = new RefreshResponse
-			{
-				zoneId = response.zoneId,
-				contactedAt = response.contactedAt,
-				packages = response.packages,
-				deployments = response.deployments,
-				contexts = response.contexts,
-				context = response.context,
-				contentServers = response.contentServers,
-				contentAuthString = response.contentAuthString
-			};
-			Directory.CreateDirectory(Configuration.Agent.Database.Path);
-			File.WriteAllText(ZonePartsPath, JsonConvert.SerializeObject(parts, Galdezo.API.Server.V2.Session.Settings));
 		}
 	}
 }

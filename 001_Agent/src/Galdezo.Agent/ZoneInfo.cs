@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Galdezo.Agent.BLL;
+using Galdezo.Agent.BLL.JsonSchema;
 using Galdezo.Agent.TaskHandlers;
 using Galdezo.API.Server.V2;
 using Galdezo.Deploy;
+using Galdezo.Json.Db;
 
 namespace Galdezo.Agent
 {
@@ -42,7 +44,22 @@ namespace Galdezo.Agent
 		/// <summary>The authentication token of the agent at the zone server.</summary>
 		internal string Token { get { return entry.Token; } }
 
-		public Packages Packages { get; }
+		/// <summary>The zone's packages (those the zone last sent, from the database until the first refresh).</summary>
+		public Packages Packages
+		{
+			get
+			{
+				if (!packagesLoaded)
+				{
+					packagesLoaded = true;
+					packages.Update(SystemContext, AgentDb.PackageTable.Query(JsonQuery.Equal(nameof(AgentDb.PackageEntry.zoneId), ID)));
+				}
+				return packages;
+			}
+		}
+
+		private readonly Packages packages = new Packages();
+		private volatile bool packagesLoaded;
 		public Contents Contents { get; }
 		public Deployments Deployments { get; }
 		public Tasks Tasks { get; } = new Tasks();
@@ -76,10 +93,35 @@ namespace Galdezo.Agent
 		/// <summary>Looks up the context a user host has registered for a user.</summary>
 		public HostPoll PollForHost { get; }
 
+		static ZoneInfo()
+		{
+			Refreshed += (zone, response) =>
+			{
+				if (response.packages != null)
+					zone.StorePackages(response.packages);
+			};
+		}
+
+		/// <summary>Keeps the packages the zone sent in the database, for a start while the zone is offline.</summary>
+		private void StorePackages(IEnumerable<API.Server.V2.Common.Package3> items)
+		{
+			using (JsonTransaction transaction = AgentDb.BeginTransaction(true))
+			{
+				try
+				{
+					foreach (API.Server.V2.Common.Package3 item in items)
+						AgentDb.PackageTable.Upsert(new AgentDb.PackageEntry(ID, item), JsonQuery.And(JsonQuery.Equal(nameof(AgentDb.PackageEntry.zoneId), ID), JsonQuery.Equal(nameof(AgentDb.PackageEntry.id), item.id), JsonQuery.Equal(nameof(AgentDb.PackageEntry.stage), item.stage)));
+				}
+				catch (Exception)
+				{
+					transaction.Rollback();
+				}
+			}
+		}
+
 		internal ZoneInfo(ZoneEntry entry)
 		{
 			this.entry = entry;
-			Packages = new Packages();
 			Contents = new Contents(this);
 			Deployments = new Deployments(this);
 			Workspaces = new Workspaces(this);
@@ -100,7 +142,11 @@ namespace Galdezo.Agent
 				{
 					contexts[user.UserName ?? ""] = context = new ZoneContext(this, user);
 				}
-				Workspaces.Touch(user.UserName);
+				if (context.TouchedAt < DateTime.UtcNow.AddHours(-1))
+				{
+					context.TouchedAt = DateTime.UtcNow;
+					Workspaces.Touch(user.UserName);
+				}
 				return context;
 			}
 		}

@@ -31,11 +31,11 @@ namespace Galdezo.Agent.TaskHandlers
             string path = null;
             try
             {
-                string path2 = this.Zone.Path.Parse(this.Path);
-                path = this.Zone.UserHost.ArchiveDirectory(path2);
+                string path2 = this.Context.Path.Parse(this.Path);
+                path = this.Context.UserHost.ArchiveDirectory(path2);
                 using (FileStream fileStream = File.OpenRead(path))
                 {
-                    this.ID = this.Zone.Agent.Upload(this.Zone, StringTable.Get(63198), fileStream, null);
+                    this.ID = this.Context.ZoneInfo.UploadContent(this.Context, StringTable.Get(63198), fileStream, null);
                 }
             }
             finally

@@ -2,8 +2,8 @@ namespace Galdezo.ShellAPI.Enums
 {
     public sealed class Messages
     {
-        public const string RepairFailed = "Repairing has failed for unknown reasons.";
-        public const string LaunchFailed = "Launching has failed for unknown reasons.";
+        public const string RepairFailed = "Repairing has failed for unknown reasons. \nReason: {0}";
+        public const string LaunchFailed = "Launching has failed for unknown reasons. \nReason: {0}";
         public const string InstallFailed = "Installation has failed for unknown reasons. \nReason: {0}";
         public const string OperationFailed = "Operation has failed for unknown reasons. \nReason: {0}";
         public const string UninstallFailed = "Uninstallation has failed for unknown reasons.\nReason: {0}";

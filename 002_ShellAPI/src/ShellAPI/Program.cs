@@ -13,8 +13,11 @@ using System.Collections.Generic;
 
 static class Program
 {
+    private static bool errorShown;
+
     internal static void ShowError(Exception ex)
     {
+        errorShown = true;
         RestException rx = ex as RestException;
         string message;
         if (rx != null)
@@ -334,6 +337,6 @@ static class Program
             }
         }
 
-        Environment.Exit(error ? 1 : 0);
+        Environment.Exit(error || errorShown ? 1 : 0);
     }
 }

@@ -28,6 +28,7 @@ namespace Galdezo.ShellAPI
 
         internal static void RunOnStaThread(Task task, bool startHidden = false, bool canClose = true)
         {
+            if (task == null) return; // no such item: nothing runs
             Thread thread = new Thread(new ParameterizedThreadStart(ShowSplash));
             thread.SetApartmentState(System.Threading.ApartmentState.STA);
             thread.Start(new object[] { task, startHidden, canClose });

@@ -16,7 +16,7 @@ internal class AgentService : RpcService, IAgent {
     #region Fields
     //	Entry point for API calls
     private static readonly ServiceRoot mNetSrv
-        = new ServiceRoot(new Uri("https://agent.example/"));
+        = new ServiceRoot(new Uri("http://127.0.0.1:5811/api/"));
 
     private static bool mSelfUpdateOnReconnect = false;
     private static bool mInitialized = false;
@@ -109,7 +109,7 @@ internal class AgentService : RpcService, IAgent {
                     if ( Configuration.Login.SSO ) {
                         try {
                             Auth.SSO(UserHostService.Context, AuthType.Seamless);
-                            var sessionId = Session.Get(UserHostService.Context);
+                            var sessionId = Galdezo.Deploy.Session.Get(UserHostService.Context);
                             if ( sessionId != null ) {
                                 ApplySession(new SessionContext(sessionId.Value)); // Will do update at the same time
                             } else {
@@ -220,7 +220,7 @@ internal class AgentService : RpcService, IAgent {
         return Remote.Request<bool>("OpenUrl", pCtx, pUrl, pTarget, pHidden, pCloseAfter);
     }
 
-    public string GetContent(DeployContext pCtx, Content pContent, string pUrl, ContentType pType) {
+    public string GetContent(DeployContext pCtx, Galdezo.Deploy.Content pContent, string pUrl, ContentType pType) {
         return Remote.Request<string>("DownloadContent", pCtx, pContent, pUrl, pType);
     }
 
@@ -228,8 +228,8 @@ internal class AgentService : RpcService, IAgent {
         return Remote.Request<int>("Ping", pCtx, withAuth);
     }
 
-    public Credential GetCredential(DeployContext pCtx, Guid pCred) {
-        return Remote.Request<Credential>("GetCredential", pCtx, pCred);
+    public Galdezo.Deploy.Credential GetCredential(DeployContext pCtx, Guid pCred) {
+        return Remote.Request<Galdezo.Deploy.Credential>("GetCredential", pCtx, pCred);
     }
     #endregion RemoteServerCalls
 

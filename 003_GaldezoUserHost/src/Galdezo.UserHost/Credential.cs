@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Threading;
 using System.Windows.Forms;
 using Galdezo.Deploy;
+using Galdezo.UserHost.Properties;
 
 namespace Galdezo.UserHost
 {

@@ -27,15 +27,15 @@ namespace Galdezo.UserHost
 
         private static string _label = "";
 
-        private static readonly Uri _onlineUri = new Uri(Configuration.Server.Scheme + "" + Configuration.Server.Host + "" + Configuration.Server.Port.ToString() + "" + AgentService.VersionText
-            + (Configuration.Login.SSO ? "" : "")
-            + (!string.IsNullOrWhiteSpace(Configuration.Login.IdentitySource) ? "" + Uri.EscapeDataString(Configuration.Login.IdentitySource) : "")
-            + (Configuration.Launcher.Minimal ? "" : "")
-            + (Configuration.Launcher.SideMenu != null ? "" + Uri.EscapeDataString(Configuration.Launcher.SideMenu) : "")
-            + (!Configuration.Launcher.ContextMenu ? "" : "")
-            + (Configuration.Launcher.Tiles ? "" : ""));
+        private static readonly Uri _onlineUri = new Uri(Configuration.Server.Scheme + "://" + Configuration.Server.Host + ":" + Configuration.Server.Port.ToString() + "/workspace/?v=" + AgentService.VersionText
+            + (Configuration.Login.SSO ? "&sso=1" : "")
+            + (!string.IsNullOrWhiteSpace(Configuration.Login.IdentitySource) ? "&identitySource=" + Uri.EscapeDataString(Configuration.Login.IdentitySource) : "")
+            + (Configuration.Launcher.Minimal ? "&minimal=1" : "")
+            + (Configuration.Launcher.SideMenu != null ? "&sideMenu=" + Uri.EscapeDataString(Configuration.Launcher.SideMenu) : "")
+            + (!Configuration.Launcher.ContextMenu ? "&contextMenu=0" : "")
+            + (Configuration.Launcher.Tiles ? "&tiles=1" : ""));
 
-        private static readonly Uri _offlineUri = new Uri(Configuration.Server.Scheme + "" + (Configuration.Server.Scheme.Equals("") ? "" : "") + "" + AgentService.VersionText);
+        private static readonly Uri _offlineUri = new Uri(Configuration.Server.Scheme + "://" + (Configuration.Server.Scheme.Equals("https") ? "127.0.0.1:5812" : "127.0.0.1:5811") + "/?v=" + AgentService.VersionText);
 
         private static readonly object _toggleSync = new object();
         private static Uri _uri = _onlineUri;
@@ -232,7 +232,7 @@ namespace Galdezo.UserHost
         {
             try
             {
-                _webControl.Document.InvokeScript("");
+                _webControl.Document.InvokeScript("onRelog");
             }
             catch (Exception)
             {
@@ -260,8 +260,8 @@ namespace Galdezo.UserHost
 
             try
             {
-                object result = _webControl.Document.InvokeScript("", new object[] { (int)type, (int)reason, notify });
-                if (result == null || string.Equals(result.ToString(), "", StringComparison.OrdinalIgnoreCase))
+                object result = _webControl.Document.InvokeScript("onRefresh", new object[] { (int)type, (int)reason, notify });
+                if (result == null || string.Equals(result.ToString(), "reload", StringComparison.OrdinalIgnoreCase))
                 {
                     ReloadPage();
                 }
@@ -313,11 +313,11 @@ namespace Galdezo.UserHost
         {
             Deploy.Action action = new Deploy.Action
             {
-                type = "",
+                type = "InvokeShellCommand",
                 context = ActionContext.User,
-                name = "",
+                name = "Launcher",
                 ignoreError = false,
-                data = JsonSerializer.ToString(new Dictionary<string, object> { { "", argument } }, _jsonContract)
+                data = JsonSerializer.ToString(new Dictionary<string, object> { { "command", argument } }, _jsonContract)
             };
 
             try
@@ -356,7 +356,7 @@ namespace Galdezo.UserHost
                     }
                     catch
                     {
-                        LogManager.Write(LogLevel.Error, "", _uri);
+                        LogManager.Write(LogLevel.Error, "Failed to navigate to \"{0}\"", _uri);
                     }
                 }
             }
@@ -364,7 +364,7 @@ namespace Galdezo.UserHost
 
         private void WebControlNavigateError(object sender, ref object url, ref object frame, ref object statusCode, ref bool cancel)
         {
-            if (url != null && !url.ToString().StartsWith("") && !url.ToString().StartsWith(""))
+            if (url != null && !url.ToString().StartsWith("http://") && !url.ToString().StartsWith("https://"))
             {
                 return;
             }
@@ -386,7 +386,7 @@ namespace Galdezo.UserHost
                 if (_maximizeControl.Visible) _maximizeControl.Hide();
             }
 
-            LogManager.Write(LogLevel.Error, "", statusCode, url.ToString());
+            LogManager.Write(LogLevel.Error, "Navigation error {0} for \"{1}\"", statusCode, url.ToString());
             _updateTimer.Start();
         }
 

@@ -75,7 +75,7 @@ namespace Galdezo.Agent.BLL
 
         internal void Update(ZoneContext context, IEnumerable<Galdezo.API.Server.V2.Common.Package3> items)
         {
-            bool offline = context != null && Configuration.Cache.Offline && context.ajj;
+            bool offline = context != null && Configuration.Cache.Offline && context.ZoneInfo.IsOnline;
             lock (sync)
             {
                 foreach (var p in items)
@@ -86,8 +86,8 @@ namespace Galdezo.Agent.BLL
 
                     var package = new Package(p);
                     dictionary[p.id] = package;
-                    if (offline && (p.offline && !package.acu(context)))
-                        new Galdezo.Agent.TaskHandlers.PackageDistribute(context, package, null).mb();
+                    if (offline && (p.offline && !package.MatchOnDemandFile(context)))
+                        new Galdezo.Agent.TaskHandlers.PackageDistribute(context, package, null).TaskRun();
                     Loaded = true;
                 }
             }

@@ -13,7 +13,7 @@ namespace Galdezo.Agent.TaskHandlers
         private Package m_package;
         private Guid m_id;
 
-        internal Package Package => this.m_package ?? (this.m_package = this.Zone.Agent.Package.Get(this.ID, this.Stage));
+        internal Package Package => this.m_package ?? (this.m_package = this.Context.ZoneInfo.Packages.Get(this.ID, this.Stage));
 
         internal Guid ID
         {
@@ -66,7 +66,7 @@ namespace Galdezo.Agent.TaskHandlers
             });
             variableSet.Set(StringTable.Get(58311), package.ID.ToString());
             variableSet.Set(StringTable.Get(61722), package.Version.ToString());
-            variableSet.Set(StringTable.Get(59761), Path.Combine(this.Zone.Path.Get(StringTable.Get(60894)), Guid.NewGuid().ToString()));
+            variableSet.Set(StringTable.Get(59761), Path.Combine(this.Context.Path.Get(StringTable.Get(60894)), Guid.NewGuid().ToString()));
             LogManager.Write(LogLevel.Info, StringTable.Get(63066), new object[]
             {
                 package.Name,
@@ -86,7 +86,7 @@ namespace Galdezo.Agent.TaskHandlers
             }
             try
             {
-                package.Uninstall(this.Zone, base.progress, variableSet, this.ExecuteContext);
+                package.PerformUninstall(this.Context, base.progress, variableSet, this.ExecuteContext);
             }
             catch (DeployException ex)
             {

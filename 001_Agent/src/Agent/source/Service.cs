@@ -71,6 +71,7 @@ namespace Galdezo.Agent
 					Service service = new();
 
 					service.StartWorker(ar);
+					_sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, (PosixSignalContext c) => service.StopWorker());
 
 					try
 					{
@@ -102,6 +103,7 @@ namespace Galdezo.Agent
 
 				// Keep the process alive until the worker is asked to stop.
 				_stopEvent.WaitOne();
+				_worker?.Join();
 			}
 
 			Environment.Exit(0);
@@ -605,17 +607,17 @@ namespace Galdezo.Agent
 			{
 				if (Configuration.Agent.Deployment.Resume != null)
 				{
-					deployment = zone.Deployments.Get(Guid.Parse(Configuration.Agent.Deployment.Resume));
+					deployment = zone.Deployments.Get(token, Guid.Parse(Configuration.Agent.Deployment.Resume));
 				}
 				else if (!string.IsNullOrEmpty(Configuration.Zone.Deployment.AutoStart.Deployment))
 				{
 					if (Guid.TryParse(Configuration.Zone.Deployment.AutoStart.Deployment, out Guid id))
 					{
-						deployment = zone.Deployments.Get(id);
+						deployment = zone.Deployments.Get(token, id);
 					}
 					else
 					{
-						foreach (T.Deployment d in zone.Deployments.List())
+						foreach (T.Deployment d in zone.Deployments.List(token))
 						{
 							if (string.Equals(d.Name, Configuration.Zone.Deployment.AutoStart.Deployment, StringComparison.OrdinalIgnoreCase))
 							{
@@ -628,7 +630,7 @@ namespace Galdezo.Agent
 				}
 				else
 				{
-					foreach (T.Deployment d in zone.Deployments.List())
+					foreach (T.Deployment d in zone.Deployments.List(token))
 					{
 						if (d.Enabled)
 						{
@@ -740,6 +742,7 @@ namespace Galdezo.Agent
 		}
 
 		private static Thread _worker = null;
+		private static PosixSignalRegistration _sigterm = null;
 		private static UiHostService _webServer = null;
 		private static readonly EventWaitHandle _stopEvent = new(false, EventResetMode.ManualReset);
 		private static readonly EventWaitHandle _readyEvent = new(false, EventResetMode.ManualReset);

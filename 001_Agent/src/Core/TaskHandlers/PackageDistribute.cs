@@ -15,7 +15,7 @@ namespace Galdezo.Agent.TaskHandlers
             {
                 if (package == null)
                 {
-                    package = ZoneContext.DBC.Packages.Get(PackageID, Stage);
+                    package = Context.ZoneInfo.Packages.Get(PackageID, Stage);
                 }
                 return package;
             }
@@ -48,7 +48,7 @@ namespace Galdezo.Agent.TaskHandlers
         }
 
         private bool priority;
-        internal bool Priority
+        internal bool Force
         {
             get
             {
@@ -60,7 +60,7 @@ namespace Galdezo.Agent.TaskHandlers
             }
         }
         private VariableSet @default;
-        internal VariableSet Default
+        internal VariableSet Variables
         {
             get
             {
@@ -72,7 +72,7 @@ namespace Galdezo.Agent.TaskHandlers
             }
         }
         private ExecuteContext context = null;
-        internal Deploy.ExecuteContext Context
+        internal Deploy.ExecuteContext ExecuteContext
         {
             get
             {
@@ -128,16 +128,16 @@ namespace Galdezo.Agent.TaskHandlers
 
             if (progress != null) progress.Name = "Package - " + Package.Name;
 
-            if (Package.Install(ZoneContext, Context))
+            if (Package.Match(Context, ExecuteContext))
             {
                 LogManager.Write(LogLevel.Info, "package {0} version {1}, {2} is installed", Package.Name, Package.ID, Package.Version);
                 return;
             }
 
-            VariableSet set = new VariableSet(this.Default);
-            set.Set("id", Package.ID.ToString());
-            set.Set("version", Package.Version.ToString());
-            set.Set("path", System.IO.Path.Combine(ZoneContext.Configuration.Get("work.directory"), System.Guid.NewGuid().ToString()));
+            VariableSet set = new VariableSet(this.Variables);
+            set.Set("GALDEZO.PACKAGE.ID", Package.ID.ToString());
+            set.Set("GALDEZO.PACKAGE.VERSION", Package.Version.ToString());
+            set.Set("GALDEZO.PACKAGE.PATH", System.IO.Path.Combine(Context.Path.Get("Paths:PackageCache"), System.Guid.NewGuid().ToString()));
 
             LogManager.Write(LogLevel.Info, "do step {0}, id = {1}, version = {2}", Package.Name, Package.ID, Package.Version);
 
@@ -151,7 +151,7 @@ namespace Galdezo.Agent.TaskHandlers
 
             try
             {
-                Package.Do(ZoneContext, progress, set, Priority, true, Context);
+                Package.PerformDistribute(Context, progress, set, Force, true, ExecuteContext);
             }
             catch (DeployException ex)
             {

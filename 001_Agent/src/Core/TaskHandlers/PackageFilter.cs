@@ -46,7 +46,7 @@ namespace Galdezo.Agent.TaskHandlers
 
         internal override void TaskExecute()
         {
-            this.allow = !this.package.Install(ZoneContext, new Deploy.ExecuteContext());
+            this.allow = !this.package.Match(Context, new Deploy.ExecuteContext());
         }
 
     }

@@ -112,7 +112,7 @@ namespace Galdezo.Agent.BLL
 				if (packageLookup.TryGetValue(pair.Value.Package.ID, out package))
 				{
 					pair.Value.Installed = package.MatchInstall(context);
-					pair.Value.Repairable = package.IsRepairable(context);
+					pair.Value.Repairable = package.MatchLaunch(context);
 				}
 			}
 
@@ -132,7 +132,7 @@ namespace Galdezo.Agent.BLL
 				if (!pair.Value.Package.ID.Equals(package.ID)) continue;
 
 				pair.Value.Installed = package.MatchInstall(context);
-				pair.Value.Repairable = package.IsRepairable(context);
+				pair.Value.Repairable = package.MatchLaunch(context);
 			}
 		}
 
@@ -180,7 +180,7 @@ namespace Galdezo.Agent.BLL
                         i.WorkspaceItemTable.Remove(JsonQuery.And(
                             JsonQuery.Equal(i.WorkspaceItemEntry.Column.Username, username),
                             JsonQuery.Equal(i.WorkspaceItemEntry.Column.ZoneId, zoneid),
-                            JsonQuery.NotContains(i.WorkspaceItemEntry.Column.WorkspaceItemID, byId.Keys.ToList())
+                            JsonQuery.NotContains(i.WorkspaceItemEntry.Column.WorkspaceItemID, byPackage.Keys.ToList())
                         ));
 
                         foreach (var pair in addedPackages)
@@ -220,7 +220,7 @@ namespace Galdezo.Agent.BLL
 			{
 				Variables = variables,
 				ExecuteContext = executeContext ?? new ExecuteContext(),
-				ForceExecution = force,
+				Force = force,
 			};
 
 			TaskManager.Enqueue(task, wait, false);
@@ -238,9 +238,8 @@ namespace Galdezo.Agent.BLL
 			var task = new TaskHandlers.PackageInstall(context, id, stage, progress)
 			{
 				Variables = variables,
-				ReverseConfirms = reverseConfirms,
 				ExecuteContext = executeContext ?? new ExecuteContext(),
-				ForceExecution = force,
+				Force = force,
 			};
 
 			TaskManager.Enqueue(task, wait, false);
@@ -258,10 +257,9 @@ namespace Galdezo.Agent.BLL
 			var task = new TaskHandlers.PackageLaunch(context, id, stage, progress)
 			{
 				Variables = variables,
-				PrerequisiteGroupId = prerequisiteGroupId,
-				Automatic = automatic,
+				Command = prerequisiteGroupId,
 				ExecuteContext = executeContext ?? new ExecuteContext(),
-				ForceExecution = force,
+				Force = force,
 			};
 
 			TaskManager.Enqueue(task, wait, false);
@@ -309,11 +307,10 @@ namespace Galdezo.Agent.BLL
 		{
 			var task = new TaskHandlers.PackageRepair(context, id, stage, progress)
 			{
-				Confirm = true,
-				Message = message,
+				Reason = message,
 				Variables = variables,
 				ExecuteContext = executeContext ?? new ExecuteContext(),
-				ForceExecution = force,
+				Force = force,
 			};
 
 			TaskManager.Enqueue(task, wait, false);
@@ -332,7 +329,6 @@ namespace Galdezo.Agent.BLL
 			{
 				Variables = variables,
 				ExecuteContext = executeContext ?? new ExecuteContext(),
-				ForceExecution = force,
 			};
 
 			TaskManager.Enqueue(task, wait, false);

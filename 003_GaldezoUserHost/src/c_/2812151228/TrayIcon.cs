@@ -75,6 +75,11 @@ namespace Galdezo.UserHost
 			Launcher.ApplyOfflineState(state);
 		}
 
+		internal void ShowLogin()
+		{
+			Login.ShowUi();
+		}
+
 		private void OnNotifyIconDoubleClick(object sender, EventArgs e)
 		{
 			OnOpenClick(sender, e);

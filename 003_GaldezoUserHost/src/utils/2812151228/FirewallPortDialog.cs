@@ -44,6 +44,8 @@ internal class TrustPrompt
 
 	internal void Start2()
 	{
-		thread?.Start();
+		Thread prompt = thread;
+		prompt?.Start();
+		prompt?.Join();
 	}
 }

@@ -27,7 +27,7 @@ namespace Galdezo.API.Agent.V3
         {
             Dictionary<string, object> query = new Dictionary<string, object>();
             if (type != null)
-                query["type"] = type;
+                query["type"] = Enum.TryParse(type, true, out Galdezo.Deploy.ZoneRefreshType _) ? type : "All"; // no refresh type name (e.g. a title): a forced full refresh
             if (reason != null)
                 query[Enum.TryParse(reason, true, out Galdezo.Deploy.EventType _) ? "event" : "reason"] = reason;
             query["wait"] = wait;
@@ -183,6 +183,38 @@ namespace Galdezo.API.Agent.V3
         public Task Get(Guid id)
         {
             return service.ToTask(service.Find("tasks/" + id.ToString()));
+        }
+    }
+
+    /// <summary>The user sessions the agent knows (path "sessions"): ID, user name, Primary = the caller's own.</summary>
+    public class Sessions
+    {
+        private readonly ServiceRoot service;
+
+        internal Sessions(ServiceRoot service)
+        {
+            this.service = service;
+        }
+
+        public IEnumerable<Session> List()
+        {
+            return service.List("sessions").Select(json => new Session(json)).ToList();
+        }
+    }
+
+    public class Session
+    {
+        public int ID { get; }
+
+        public string Name { get; }
+
+        public bool Primary { get; }
+
+        internal Session(JObject json)
+        {
+            ID = json.Value<int>("ID");
+            Name = json.Value<string>("Name");
+            Primary = json.Value<bool?>("Primary") ?? false;
         }
     }
 

@@ -25,11 +25,14 @@ namespace Galdezo.API.Agent.V3
 
         public Tasks Tasks { get; }
 
+        public Sessions Sessions { get; }
+
         public ServiceRoot(Uri uri)
         {
             root = uri.AbsoluteUri.EndsWith("/") ? uri : new Uri(uri.AbsoluteUri + "/");
             Zone = new Zone(this);
             Tasks = new Tasks(this);
+            Sessions = new Sessions(this);
         }
 
         /// <summary>Shows or hides the launcher of the user host (POST launcher).</summary>

@@ -6,6 +6,7 @@ using Galdezo.API.Server.V2.Common;
 using Galdezo.Deploy;
 using Galdezo.Rest;
 using Galdezo.Rest.Annotations;
+using VariableSet = Galdezo.Deploy.VariableSet;
 
 namespace Galdezo.Agent.BLL
 {
@@ -70,7 +71,7 @@ namespace Galdezo.Agent.BLL
             password = password ?? credential.Password,
             customUsername = credential.CustomUserName,
             requireUsername = credential.RequireUserName,
-            username = credential.Identity,
+            username = credential.UserName,
             type = CredentialType.EncryptedTrueType
         })
         {

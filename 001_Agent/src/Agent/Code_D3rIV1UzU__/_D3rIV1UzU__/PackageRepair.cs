@@ -24,7 +24,7 @@ namespace Galdezo.Agent.TaskHandlers
 		{
 			get
 			{
-				return this.package ?? (this.package = this.aig.ajk.ajg.Get(this.PackageId, this.Stage));
+				return this.package ?? (this.package = this.Context.ZoneInfo.Packages.Get(this.PackageId, this.Stage));
 			}
 		}
 
@@ -174,7 +174,7 @@ ResourceCode.Get("n7013")
 
 			if (this.progress != null) this.progress.Name = "Repairing package: " + pkg.Name;
 
-			if (pkg.aco(this.aig, this.ExecuteContext))
+			if (pkg.Match(this.Context, this.ExecuteContext))
 			{
 				LogManager.Write(
 					LogLevel.Debug,
@@ -194,7 +194,7 @@ ResourceCode.Get("n1231")
 vs.Set(ResourceCode.Get("n3803"), pkg.ID.ToString());
 vs.Set(ResourceCode.Get("n355"), pkg.Version.ToString());
 vs.Set(ResourceCode.Get("n6803"), Path.Combine(
-				aig.aju.Get(ResourceCode.Get("n723d4")), Guid.NewGuid().ToString()));
+				Context.Path.Get(ResourceCode.Get("n723d4")), Guid.NewGuid().ToString()));
 
 			LogManager.Write(
 				LogLevel.Debug,
@@ -220,11 +220,11 @@ ResourceCode.Get("n5513")
 
 			try
 			{
-				 pkg.adf(this.aig, new Progress(2L, this.progress), vs, this.Reason, this.ExecuteContext); 
+				 pkg.PerformOnDemandFile(this.Context, new Progress(2L, this.progress), vs, this.Reason, this.ExecuteContext); 
 			}
 			catch (DeployException de)
 			{
-				if (de.ResumeAction == ResumeAction.Continue)
+				if (de.ResumeAction == ResumeAction.Cancel)
 				{
 					return;
 				}
@@ -279,7 +279,7 @@ ResourceCode.Get("n5441")
 
 			LogManager.Write(
 				LogLevel.Debug,
-ResourceCode.Get("n5333")
+ResourceCode.Get("n5334")
 ,
 					pkg.Name,
 					pkg.ID,

@@ -22,36 +22,36 @@ namespace Galdezo.Agent.TaskHandlers
 
         internal override void TaskExecute()
         {
-            LogManager.Write(LogLevel.Info, "Starting package {ID}:{Stage}", ID, Stage);
+            LogManager.Write(LogLevel.Info, "Starting package {0}:{1}", ID, Stage);
 
-            var package = ZoneContext.Zone.Database.Get(ID, Stage);
+            var package = Context.ZoneInfo.Packages.Get(ID, Stage);
             if (package == null)
             {
-                LogManager.Write(LogLevel.Error, "Unable to start package {ID}. Package was not found", ID);
+                LogManager.Write(LogLevel.Error, "Unable to start package {0}. Package was not found", ID);
                 return;
             }
 
-            LogManager.Write(LogLevel.Info, "Downloading package {ID}:{Stage}", ID, package.Stage);
+            LogManager.Write(LogLevel.Info, "Downloading package {0}:{1}", ID, package.Stage);
 
             var context = new ExecuteContext();
             if (progress != null)
                 progress.Name = $"Preparing {package.Name}";
 
-            if (package.TryDownload(ZoneContext, context))
+            if (package.Match(Context, context))
             {
-                LogManager.Write(LogLevel.Info, "Package {Name} : {ID} was removed", package.Name, package.ID);
+                LogManager.Write(LogLevel.Info, "Package {0} : {1} was removed", package.Name, package.ID);
                 return;
             }
 
             if (Single)
             {
-                LogManager.Write(LogLevel.Info, "Starting package {Name} : {ID} by {Source}", package.Name, package.ID,
-                    ZoneContext.User == null ? "Service" : "User");
+                LogManager.Write(LogLevel.Info, "Starting package {0} : {1} by {2}", package.Name, package.ID,
+                    Context.User == null ? "Service" : "User");
             }
             else
             {
-                LogManager.Write(LogLevel.Info, "Resuming package {Name}:{ID} by {Source}", package.Name, package.ID,
-                    ZoneContext.User == null ? "Service" : "User");
+                LogManager.Write(LogLevel.Info, "Resuming package {0}:{1} by {2}", package.Name, package.ID,
+                    Context.User == null ? "Service" : "User");
             }
 
             try
@@ -62,7 +62,7 @@ namespace Galdezo.Agent.TaskHandlers
                     Configuration.Save(ConfigurationType.Local);
                 }
 
-                package.Execute(ZoneContext, new Progress(2, progress), null, !Single, context);
+                package.PerformInstall(Context, new Progress(2, progress), null, !Single, context);
 
                 if (Configuration.Deployment.Enabled)
                 {
@@ -75,8 +75,8 @@ namespace Galdezo.Agent.TaskHandlers
             {
                 if (ex.ResumeAction == ResumeAction.Reset)
                 {
-                    LogManager.Write(LogLevel.Info, "Deployment of package {Name}:{ID} by {Source} was reset.",
-                        package.Name, package.ID, ZoneContext.User == null ? "Service" : "User");
+                    LogManager.Write(LogLevel.Info, "Deployment of package {0}:{1} by {2} was reset.",
+                        package.Name, package.ID, Context.User == null ? "Service" : "User");
                     return;
                 }
 
@@ -95,18 +95,18 @@ namespace Galdezo.Agent.TaskHandlers
 
                 if (ex.ResumeAction == ResumeAction.Done)
                 {
-                    LogManager.Write(LogLevel.Info, "Deployment of package {Name}:{ID} by {Source} has ended", package.Name,
-                        package.ID, ZoneContext.User == null ? "Service" : "User");
+                    LogManager.Write(LogLevel.Info, "Deployment of package {0}:{1} by {2} has ended", package.Name,
+                        package.ID, Context.User == null ? "Service" : "User");
                     return;
                 }
 
-                LogManager.Write(LogLevel.Info, "Deployment of package {Name}:{ID} by {Source} failed", package.Name,
-                    package.ID, ZoneContext.User == null ? "Service" : "User");
+                LogManager.Write(LogLevel.Info, "Deployment of package {0}:{1} by {2} failed", package.Name,
+                    package.ID, Context.User == null ? "Service" : "User");
                 throw;
             }
             
-            LogManager.Write(LogLevel.Info, "Deployment of package {Name}:{ID} by {Source} succeeded", package.Name,
-                package.ID, ZoneContext.User == null ? "Service" : "User");
+            LogManager.Write(LogLevel.Info, "Deployment of package {0}:{1} by {2} succeeded", package.Name,
+                package.ID, Context.User == null ? "Service" : "User");
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Galdezo.Agent.TaskHandlers
 			get
 			{
 				if (package == null)
-					package = ZoneContext.API3.PackageRetriever.Get(PackageID, PackageStage);
+					package = Context.ZoneInfo.Packages.Get(PackageID, PackageStage);
 				return package;
 			}
 		}
@@ -33,7 +33,7 @@ namespace Galdezo.Agent.TaskHandlers
 			private set;
 		}
 
-		internal bool File
+		internal bool Force
 		{
 			get;
 			set;
@@ -45,7 +45,7 @@ namespace Galdezo.Agent.TaskHandlers
 			set;
 		}
 
-		internal Galdezo.Deploy.ExecuteContext Context
+		internal Galdezo.Deploy.ExecuteContext ExecuteContext
 		{
 			get;
 			set;
@@ -78,7 +78,7 @@ namespace Galdezo.Agent.TaskHandlers
 			if (progress != null)
 				progress.Name = "Install package " + package.Name;
 
-			if (package.IsInstalled(ZoneContext, Context))
+			if (package.Match(Context, ExecuteContext))
 			{
 				LogManager.Write(LogLevel.Info, "Package {0} {1} is already installed", package.Name, package.ID, package.Version);
 				return;
@@ -86,7 +86,7 @@ namespace Galdezo.Agent.TaskHandlers
 			VariableSet variables = new VariableSet(this.Variables);
 			variables.Set("GALDEZO.PACKAGE.ID", package.ID.ToString());
 			variables.Set("GALDEZO.PACKAGE.VERSION", package.Version.ToString());
-			variables.Set("GALDEZO.PACKAGE.PATH", System.IO.Path.Combine(ZoneContext.Settings.Get("Paths:PackageCache"), Guid.NewGuid().ToString()));
+			variables.Set("GALDEZO.PACKAGE.PATH", System.IO.Path.Combine(Context.Path.Get("Paths:PackageCache"), Guid.NewGuid().ToString()));
 
 			LogManager.Write(LogLevel.Info, "Starting Installation of package: {0} {1} {2}", package.Name, package.ID, package.Version);
 			if (LogManager.HasLogLevel(LogLevel.Verbose))
@@ -96,11 +96,11 @@ namespace Galdezo.Agent.TaskHandlers
 			}
 			try
 			{
-				package.Install(ZoneContext, new Progress(2, progress), variables, File, Context);
+				package.PerformInstall(Context, new Progress(2, progress), variables, Force, ExecuteContext);
 			}
 			catch (DeployException ex)
 			{
-				if (ex.ResumeAction == ResumeAction.Abort)
+				if (ex.ResumeAction == ResumeAction.Cancel)
 					return;
 
 				if (ex.ResumeAction == ResumeAction.Done)

@@ -16,7 +16,7 @@ namespace Galdezo.Agent.TaskHandlers
 			get
 			{
 				if (package == null)
-					package = ZoneContext.API3.PackageRetriever.Get(PackageID, PackageStage);
+					package = Context.ZoneInfo.Packages.Get(PackageID, PackageStage);
 				return package;
 			}
 		}
@@ -39,7 +39,7 @@ namespace Galdezo.Agent.TaskHandlers
 			set;
 		}
 
-		internal bool File
+		internal bool Force
 		{
 			get;
 			set;
@@ -51,7 +51,7 @@ namespace Galdezo.Agent.TaskHandlers
 			set;
 		}
 
-		internal Galdezo.Deploy.ExecuteContext Context
+		internal Galdezo.Deploy.ExecuteContext ExecuteContext
 		{
 			get;
 			set;
@@ -84,7 +84,7 @@ namespace Galdezo.Agent.TaskHandlers
 			if (progress != null)
 				progress.Name = "Launch package " + package.Name;
 
-			if (package.IsInstalled(ZoneContext, Context))
+			if (package.Match(Context, ExecuteContext))
 			{
 				LogManager.Write(LogLevel.Info, "Package {0} {1} {2} is already installed exec plan skipped", package.Name, package.ID, package.Version, this.Command);
 				return;
@@ -92,7 +92,7 @@ namespace Galdezo.Agent.TaskHandlers
 			VariableSet variables = new VariableSet(this.Variables);
 			variables.Set("GALDEZO.PACKAGE.ID", package.ID.ToString());
 			variables.Set("GALDEZO.PACKAGE.VERSION", package.Version.ToString());
-			variables.Set("GALDEZO.PACKAGE.PATH", System.IO.Path.Combine(ZoneContext.Settings.Get("Paths:PackageCache"), Guid.NewGuid().ToString()));
+			variables.Set("GALDEZO.PACKAGE.PATH", System.IO.Path.Combine(Context.Path.Get("Paths:PackageCache"), Guid.NewGuid().ToString()));
 
 			LogManager.Write(LogLevel.Info, "Starting execution of package: {0} {1} {2} for command {3}", package.Name, package.ID, package.Version, this.Command);
 			if (LogManager.HasLogLevel(LogLevel.Verbose))
@@ -102,16 +102,16 @@ namespace Galdezo.Agent.TaskHandlers
 			}
 			try
 			{
-				package.Launch(ZoneContext, new Progress(3, progress), variables, File, Command, Context);
+				package.PerformLaunch(Context, new Progress(3, progress), variables, Force, Command, ExecuteContext);
 				try
 				{
-					ZoneContext.API3.Log.PackageStatus(package.ID, package.Version, Command);
+					Context.WorkspaceItems.PostLaunchPackage(package.ID, Context.ZoneInfo.ID, Command);
 				}
 				catch { }
 			}
 			catch (DeployException ex)
 			{
-				if (ex.ResumeAction == ResumeAction.Abort)
+				if (ex.ResumeAction == ResumeAction.Cancel)
 					return;
 
 				if (ex.ResumeAction == ResumeAction.Done)

@@ -16,7 +16,7 @@ namespace Galdezo.Agent.AgentFilters
 
         public override object Execute(DeployContext context, Filter filter, Data data, VariableSet variables, ExecuteContext executeContext)
         {
-            return SystemInfo.Get(false).Hardware.Model;
+            return global::Galdezo.Agent.Inventory.Get(false).Hardware.Model;
         }
 
         public class Data

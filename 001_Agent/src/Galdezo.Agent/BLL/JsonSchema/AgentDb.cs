@@ -20,6 +20,7 @@ namespace Galdezo.Agent.BLL.JsonSchema
 		internal static readonly JsonTable<VariableEntry> VariableTable = Database.Table<VariableEntry>("variables");
 		internal static readonly JsonTable<ContentEntry> ContentTable = Database.Table<ContentEntry>("contents");
 		internal static readonly JsonTable<DeploymentEntry> DeploymentTable = Database.Table<DeploymentEntry>("deployments");
+		internal static readonly JsonTable<PackageEntry> PackageTable = Database.Table<PackageEntry>("packages");
 
 		internal static JsonTable<T> Table<T>(string name) where T : class
 		{
@@ -130,14 +131,14 @@ namespace Galdezo.Agent.BLL.JsonSchema
 			public string id;
 			public string value;
 			public bool sensitive;
-			public string path;
+			public bool path;
 			public Guid? link;
 
 			public VariableEntry()
 			{
 			}
 
-			internal VariableEntry(Guid workspace, string user, string id, string value, bool sensitive, string path, Guid? link)
+			internal VariableEntry(Guid workspace, string user, string id, string value, bool sensitive, bool path, Guid? link)
 			{
 				this.workspace = workspace;
 				this.user = user;
@@ -146,6 +147,22 @@ namespace Galdezo.Agent.BLL.JsonSchema
 				this.sensitive = sensitive;
 				this.path = path;
 				this.link = link;
+			}
+		}
+
+		/// <summary>A package of a zone, as the zone last sent it.</summary>
+		internal class PackageEntry : API.Server.V2.Common.Package3
+		{
+			public Guid zoneId;
+
+			public PackageEntry()
+			{
+			}
+
+			internal PackageEntry(Guid zoneId, API.Server.V2.Common.Package3 package)
+			{
+				Copy(package, this);
+				this.zoneId = zoneId;
 			}
 		}
 

@@ -157,9 +157,9 @@ namespace Galdezo.Agent.BLL
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp._packagePath},
+								{"packageName", tmp.Package?.Name},
 								{"_packageSignature", null},
-								{"_webActions", tmp._deploymentAction?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
@@ -171,9 +171,9 @@ namespace Galdezo.Agent.BLL
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp._packageName},
+								{"packageName", tmp.Package?.Name},
 								{"_packageSignature", null },
-								{"_webActions", tmp._deploymentAction?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
@@ -185,9 +185,9 @@ namespace Galdezo.Agent.BLL
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp._packageName},
-								{"_packageSignature", tmp._arguments},
-								{"_webActions", tmp._launchRequirement?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"packageName", tmp.Package?.Name},
+								{"_packageSignature", tmp.Command},
+								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
@@ -199,9 +199,9 @@ namespace Galdezo.Agent.BLL
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp._packageName },
+								{"packageName", tmp.Package?.Name },
 								{"_packageSignature", null},
-								{"_webActions", tmp._unInstallation?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
@@ -213,9 +213,9 @@ namespace Galdezo.Agent.BLL
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp._packageName},
-								{"_packageSignature", tmp._roll_back },
-								{"_webActions", tmp._deploymentAction?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"packageName", tmp.Package?.Name},
+								{"_packageSignature", tmp.Reason },
+								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
@@ -248,7 +248,7 @@ namespace Galdezo.Agent.BLL
 						var tmp = (UploadPath)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"path", tmp._returnPath}
+							{"path", tmp.ID}
 						};
 					}
 					if (taskHandler is PackageDistribute)
@@ -256,8 +256,8 @@ namespace Galdezo.Agent.BLL
 						var tmp = (PackageDistribute)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp._install.ToResult(taskHandler.Context)},
-							{"uninstallation", tmp._install.WriteUninstallation(taskHandler.Context) }
+							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 					if (taskHandler is PackageInstall)
@@ -265,8 +265,8 @@ namespace Galdezo.Agent.BLL
 						var tmp = (PackageInstall)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp._install.ToResult(taskHandler.Context)},
-							{"uninstallation", tmp._install.WriteUninstallation(taskHandler.Context) }
+							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 					if (taskHandler is PackageLaunch)
@@ -274,8 +274,8 @@ namespace Galdezo.Agent.BLL
 						var tmp = (PackageLaunch)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp._launch.ToResult(taskHandler.Context)},
-							{"uninstallation", tmp._launch.WriteUninstallation(taskHandler.Context) }
+							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 					if (taskHandler is PackageUninstall)
@@ -283,8 +283,8 @@ namespace Galdezo.Agent.BLL
 						var tmp = (PackageUninstall)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp._uninstall.ToResult(taskHandler.Context)},
-							{"uninstallation", tmp._uninstall.WriteUninstallation(taskHandler.Context) }
+							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 					if (taskHandler is PackageRepair)
@@ -292,8 +292,8 @@ namespace Galdezo.Agent.BLL
 						var tmp = (PackageRepair)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp._install.ToResult(taskHandler.Context)},
-							{"uninstallation", tmp._install.WriteUninstallation(taskHandler.Context) }
+							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 				}

@@ -1,0 +1,127 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Galdezo.Agent.Config;
+using Galdezo.ShellAPI.Enums;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Desktop.Tests.ShellAPI
+{
+	// One test per ShellAPI command (S1-S6), through Program.Main against the agent and the zone stand-in.
+	[Collection("Agent")]
+	public class ShellAPICommandTests
+	{
+		private readonly AgentFixture agent;
+
+		public ShellAPICommandTests(AgentFixture agent)
+		{
+			this.agent = agent;
+			Assert.Equal(0, agent.Run("login", "online").ExitCode); // the zone refreshed, so its items and deployments are known
+		}
+
+		private int NewTasks(Action run)
+		{
+			int before = AgentFixture.Tasks().Count;
+			run();
+			return AgentFixture.Tasks().Count - before;
+		}
+
+		[Fact]
+		public void InjectRunsAForcedRefresh()
+		{
+			int count = 0;
+			Assert.True(NewTasks(() => count = agent.Run("inject").ExitCode) >= 1);
+			Assert.Equal(0, count);
+			Assert.Contains(AgentFixture.Tasks(), t => (string)t["Type"] == "agentrefresh" && (string)t["State"] == "Success");
+		}
+
+		[Fact]
+		public void LoginRefreshesAndWaitsForTheTask()
+		{
+			Assert.Equal(0, agent.Run("login", "offline").ExitCode);
+			Assert.DoesNotContain(AgentFixture.Tasks(), t => (string)t["Type"] == "agentrefresh" && (string)t["State"] == "InProgress");
+			Assert.False(AgentFixture.Get("zone").Value<bool>("Offline"));
+		}
+
+		[Fact]
+		public void ExecuteRunsTheItemsActionSets()
+		{
+			File.Delete(AgentFixture.NotesFile);
+			Assert.Equal(0, agent.Run("execute", "doDistribute", AgentFixture.NotesItem).ExitCode);
+			Assert.Equal(0, agent.Run("execute", "doInstall", AgentFixture.NotesItem).ExitCode);
+			Assert.Contains("installed", File.ReadAllText(AgentFixture.NotesFile));
+			Assert.Equal(0, agent.Run("execute", "doLaunch", AgentFixture.NotesItem).ExitCode);
+			Assert.Equal(0, agent.Run("execute", "doLaunch", AgentFixture.NotesItem, "42").ExitCode);
+			Assert.Equal(2, File.ReadAllLines(AgentFixture.NotesFile).Count(l => l.Contains("launched")));
+			Assert.Equal(0, agent.Run("execute", "doRepair", AgentFixture.NotesItem).ExitCode);
+			Assert.Equal(0, agent.Run("execute", "doUninstall", AgentFixture.NotesItem).ExitCode);
+			Assert.False(File.Exists(AgentFixture.NotesFile));
+		}
+
+		[Fact]
+		public void ABadGuidReturnsAtOnceAndAnUnknownItemDoesNothing()
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			Assert.Equal(0, NewTasks(() => Assert.Equal(0, agent.Run("execute", "doInstall", "not-a-guid").ExitCode)));
+			Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
+			Assert.Equal(0, NewTasks(() => Assert.Equal(0, agent.Run("execute", "doInstall", Guid.NewGuid().ToString()).ExitCode)));
+		}
+
+		[Fact]
+		public void AFailedTaskShowsItsCodeMessageAndExitsOne()
+		{
+			(int exit, string output) = agent.Run("execute", "doInstall", AgentFixture.BrokenItem);
+			Assert.Equal(1, exit);
+			Assert.Contains(Messages.InstallFailed.Substring(0, 20), output);
+			Assert.Contains("galdezo-missing-tool", output);
+		}
+
+		[Fact]
+		public void SynchronizeInstallsTheAutoStartDeployment()
+		{
+			string id = AgentFixture.Get("zone/deployments")["value"][0].Value<string>("ID");
+			foreach (JObject autoStart in new[]
+			{
+				new JObject { ["Deployment"] = "Sample deployment", ["Enabled"] = true },
+				new JObject { ["Deployment"] = id, ["Enabled"] = true, ["Timer"] = 1 },
+			})
+			{
+				agent.UserSettings(new JObject { ["Deployment"] = new JObject { ["AutoStart"] = autoStart } });
+				File.Delete(AgentFixture.NotesFile);
+				(int exit, string output) = agent.Run("synchronize", "doDeployments");
+				Assert.Equal(0, exit);
+				Assert.Contains("Deployment completed.", output);
+				Assert.True(File.Exists(AgentFixture.NotesFile));
+			}
+			agent.UserSettings(null);
+			(int none, string message) = agent.Run("synchronize", "doDeployments");
+			Assert.Equal(1, none);
+			Assert.Contains("Could not initiate deployment (undefined)!", message);
+			File.Delete(AgentFixture.NotesFile);
+			Assert.Equal(0, agent.Run("synchronize", "doDeployment", id).ExitCode);
+			Assert.True(File.Exists(AgentFixture.NotesFile));
+		}
+
+		[Fact]
+		public void TheDeploymentsWindowSelectsTheAutoStartDeploymentAndInstallsIt()
+		{
+			agent.UserSettings(new JObject { ["Deployment"] = new JObject { ["AutoStart"] = new JObject { ["Deployment"] = "Sample deployment", ["Enabled"] = true, ["Timer"] = 2 } } });
+			Configuration.BasePath = agent.Base;
+			Configuration.Load(ConfigurationType.User);
+			File.Delete(AgentFixture.NotesFile);
+			System.Threading.Tasks.Task window = System.Threading.Tasks.Task.Run(() => Galdezo.ShellAPI.Deployments.ShowDeploymentsWindow());
+			Assert.True(window.Wait(TimeSpan.FromSeconds(120)));
+			Assert.True(File.Exists(AgentFixture.NotesFile));
+			agent.UserSettings(null);
+		}
+
+		[Fact]
+		public void TheAgentSendsTheCodesShellAPISwitchesOn()
+		{
+			Assert.Equal(Codes.API_V3_SessionNotFoundOrExpiredException, (string)AgentFixture.Get("zone", "424242")["code"]);
+			Assert.Equal(Codes.API_V3_BindingNotFoundException, (string)AgentFixture.Get("zone/workspace/items/" + Guid.NewGuid())["code"]);
+		}
+	}
+}
