@@ -4,10 +4,6 @@ namespace Galdezo.Agent
 	public enum EntityType
 	{
 		Package,
-		Device,
-		Team,
-		Category,
-		Tag,
-		Content
+		Device
 	}
 }

@@ -330,16 +330,24 @@ namespace Galdezo.ZoneServer
 			return answer;
 		}
 
-		/// <summary>A package whose file links carry the content entity (file name, size, sha256) of the content folder.</summary>
+		/// <summary>A package whose file links (of actions and filters) carry the content entity (file name, size, sha256) of the content folder.</summary>
 		static Package3 Linked(ZoneFile z, Package3 package)
 		{
 			Package3 answer = JsonConvert.DeserializeObject<Package3>(JsonConvert.SerializeObject(package, settings), settings);
 			IEnumerable<EntityAttribute> attributes = answer.actionSets.SelectMany(a => a.actions).Where(a => a.attributes != null).SelectMany(a => a.attributes);
-			foreach (EntityAttribute attribute in attributes.Where(a => a.link.HasValue && a.type != EntityAttributeType.Credential))
+			foreach (EntityAttribute attribute in attributes.Where(a => a.link.HasValue && a.type == EntityAttributeType.File))
 			{
 				string file = ContentFile(z, attribute.link.Value);
 				if (file == null) continue;
 				attribute.entity = new Dictionary<string, object> { ["filename"] = Path.GetFileName(file), ["size"] = new FileInfo(file).Length, ["hash"] = Hash(file) };
+			}
+			// Filters name their files by Link attributes, with the entity keys Filter.cs reads.
+			IEnumerable<Filters> filters = new[] { answer.filters }.Concat(answer.actionSets.Select(a => a.filters)).Concat(answer.actionSets.SelectMany(a => a.actions).Select(a => a.filters));
+			foreach (EntityAttribute attribute in filters.Where(f => f != null).SelectMany(f => f.filterSets).SelectMany(f => f.filters).Where(f => f.attributes != null).SelectMany(f => f.attributes).Where(a => a.link.HasValue && a.type == EntityAttributeType.Link))
+			{
+				string file = ContentFile(z, attribute.link.Value);
+				if (file == null) continue;
+				attribute.entity = new Dictionary<string, object> { ["file-name"] = Path.GetFileName(file), ["file-size"] = new FileInfo(file).Length, ["content-hash"] = Hash(file) };
 			}
 			return answer;
 		}

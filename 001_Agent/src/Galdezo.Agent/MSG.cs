@@ -7,6 +7,7 @@ namespace Galdezo.Agent
 		internal const string CREDENTIAL = "credential";
 		internal const string PROMPT_REFUSED = "Credential prompt for action {0} was refused";
 		internal const string NO_CHAT = "Action {0} needs a credential prompt but no user host is connected";
+		internal const string NO_USER_HOST = "Action {0} runs in the user's context but no user host is connected";
 		internal const string ACTION_BEGIN = "Begin action {0} ({1}, {2})";
 		internal const string ACTION_END = "End action {0} ({1}, {2})";
 		internal const string FILTERED_SET = "Action set {0} filtered";

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Galdezo.Deploy;
+using Galdezo.Json;
 using Galdezo.Json.Rpc;
 
 namespace Galdezo.Agent
@@ -11,6 +13,14 @@ namespace Galdezo.Agent
 	/// </summary>
 	public sealed class UserHost : IUserHost
 	{
+		// Handler data and action context state cross as the user host reads them: every field (UserHostService.ObjectContract).
+		private static readonly JsonObjectContract Fields = new JsonObjectContract
+		{
+			CallConstructor = CallConstructor.Always,
+			DictionaryFormat = DictionaryFormat.Name,
+			MemberSerialization = MemberSerialization.Fields
+		};
+
 		private readonly RpcClient remote;
 
 		internal UserHost(RpcClient remote)
@@ -22,6 +32,11 @@ namespace Galdezo.Agent
 		private static DeployContext Plain(DeployContext context)
 		{
 			return context == null ? null : new DeployContext(context.Server, context.User, context.Session);
+		}
+
+		private static object Plain(object value)
+		{
+			return value == null ? null : JsonSerializer.ToObject(value.GetType(), value, Fields);
 		}
 
 		public Dictionary<string, object> GetMetadata(VariableSet variables, string path)
@@ -56,7 +71,7 @@ namespace Galdezo.Agent
 
 		public ExecuteActionResult ExecuteAction(DeployContext context, Deploy.Action action, object data, object contextHandler, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext)
 		{
-			ExecuteActionResult result = remote.Request<ExecuteActionResult>("executeAction", Plain(context), action, data, contextHandler, credential, progress, force, variables, executeContext);
+			ExecuteActionResult result = remote.Request<ExecuteActionResult>("executeAction", Plain(context), action, Plain(data), Plain(contextHandler), credential, progress, force, variables, executeContext);
 			// The web actions the action queued on the user host belong to this run.
 			if (result?.WebActions?.Actions != null && executeContext?.WebActions != null)
 			{
@@ -66,12 +81,21 @@ namespace Galdezo.Agent
 						executeContext.WebActions.Actions[entry.Key] = entry.Value;
 				}
 			}
+			// The action context's state as the action left it on the user host.
+			if (contextHandler != null && result?.Result != null)
+			{
+				object state = JsonSerializer.FromJSON(contextHandler.GetType(), result.Result, Fields);
+				for (Type type = contextHandler.GetType(); type != null && type != typeof(object); type = type.BaseType)
+					foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+						if (!field.IsInitOnly)
+							field.SetValue(contextHandler, field.GetValue(state));
+			}
 			return result;
 		}
 
 		public bool ExecuteFilter(DeployContext context, Deploy.Filter filter, object data, VariableSet variables, ExecuteContext executeContext)
 		{
-			return remote.Request<bool>("executeFilter", Plain(context), filter, data, variables, executeContext);
+			return remote.Request<bool>("executeFilter", Plain(context), filter, Plain(data), variables, executeContext);
 		}
 
 		public void UpdateIcons(List<PackageIcon> icons)

@@ -20,7 +20,7 @@ namespace Galdezo.Agent
 			ZoneContext zc = Session?.GetContext();
 			if (zc == null && context?.User != null)
 				zc = Zones.Primary?.GetContext(context.User);
-			return zc ?? throw new DeployException("No zone is available.");
+			return zc ?? throw new DeployException(Zones.Primary == null ? "No zone is available." : "The user host has not named its user (Update).");
 		}
 
 		[RpcMethod(Name = "Offline")]

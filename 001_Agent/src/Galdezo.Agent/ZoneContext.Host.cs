@@ -16,7 +16,7 @@ namespace Galdezo.Agent
 		public static ZoneContext Get(HttpRequest request)
 		{
 			ZoneInfo zone = Zones.Primary ?? throw new GaldezoException(HttpStatusCode.ServiceUnavailable, "No zone is available.");
-			UserContext user = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? WindowsConnectionOwner(request.RemoteEndPoint) : UnixConnectionOwner(request.RemoteEndPoint, request.Url.Port);
+			UserContext user = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? WindowsConnectionOwner(request.RemoteEndPoint) : UnixConnectionOwner(request.RemoteEndPoint);
 
 			string named = request.Headers["X-Galdezo-Session"]; // a request may name a user session (an id of "sessions")
 			if (named != null)
@@ -27,8 +27,8 @@ namespace Galdezo.Agent
 			return UserSessions.Find(user)?.GetContext() ?? zone.GetContext(user ?? throw new Galdezo.Rest.RestException(HttpStatusCode.Unauthorized, "SessionNotFoundOrExpired", "Unable to identify the user of the request."));
 		}
 
-		// Linux: the owner (uid) of the client socket in /proc/net/tcp[6], named through /etc/passwd.
-		private static UserContext UnixConnectionOwner(IPEndPoint remote, int serverPort)
+		// Linux: the owner (uid) of the client socket (its port, connected to the loopback) in /proc/net/tcp[6], named through /etc/passwd.
+		private static UserContext UnixConnectionOwner(IPEndPoint remote)
 		{
 			foreach (string table in new[] { "/proc/net/tcp", "/proc/net/tcp6" })
 			{
@@ -41,7 +41,7 @@ namespace Galdezo.Agent
 				{
 					string[] f = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-					if (f.Length > 7 && f[1].Contains(':') && Port(f[1]) == remote.Port && Port(f[2]) == serverPort)
+					if (f.Length > 7 && f[1].Contains(':') && Port(f[1]) == remote.Port && (f[2].StartsWith("0100007F:") || f[2].StartsWith("0000000000000000FFFF00000100007F:")))
 					{
 						string uid = f[7];
 						string name = uid;

@@ -88,6 +88,8 @@ namespace Galdezo.Agent
 			catch (FaultException e) when (e.Code == FaultCode.SERVER_UNAVAILABLE)
 			{
 				IsOnline = false;
+				if (initial)
+					LogManager.Write(LogLevel.Warning, "The zone server \"" + Uri + "\" did not answer; the zone is offline: " + e.Message);
 				throw new AgentException("The zone server \"" + Uri + "\" did not answer: " + e.Message, e);
 			}
 
@@ -95,6 +97,7 @@ namespace Galdezo.Agent
 			ContactedAt = entry.ContactedAt = DateTime.UtcNow;
 			Save();
 
+			OnRefreshed(response);
 			if (response.packages != null)
 				Packages.Update(context, response.packages);
 			if (response.deployments != null)
@@ -112,8 +115,6 @@ namespace Galdezo.Agent
 				context.Teams.Refresh(response.teams, true);
 			if (response.workspaceItems != null)
 				context.WorkspaceItems.Refresh(response.workspaceItems, true, (flags & RefreshFlags.ICONS) != 0);
-
-			OnRefreshed(response);
 
 			if ((flags & RefreshFlags.EVENTS) != 0)
 				context.eventHandler.Flush();

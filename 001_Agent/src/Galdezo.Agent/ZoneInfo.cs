@@ -130,25 +130,32 @@ namespace Galdezo.Agent
 		}
 
 		/// <summary>
-		/// Returns the context of a user in this zone (the system context when <paramref name="user"/> is <code>null</code>).
+		/// Returns the context of a user in this zone (the system context when <paramref name="user"/> is <code>null</code>);
+		/// a new context is filled from the database.
 		/// </summary>
 		public ZoneContext GetContext(UserContext user)
 		{
 			if (user == null)
 				return SystemContext;
+			ZoneContext context;
+			bool created = false;
 			lock (contexts)
 			{
-				if (!contexts.TryGetValue(user.UserName ?? "", out ZoneContext context))
+				if (!contexts.TryGetValue(user.UserName ?? "", out context))
 				{
 					contexts[user.UserName ?? ""] = context = new ZoneContext(this, user);
+					created = true;
 				}
 				if (context.TouchedAt < DateTime.UtcNow.AddHours(-1))
 				{
 					context.TouchedAt = DateTime.UtcNow;
 					Workspaces.Touch(user.UserName);
 				}
-				return context;
 			}
+			// a new context starts with what the database holds of its workspace, until its first refresh
+			if (created)
+				Reload(context, API.Server.V2.Agent.RefreshFlags.RELOAD_STATUS);
+			return context;
 		}
 
 		/// <summary>The user contexts of this zone.</summary>

@@ -22,7 +22,7 @@ namespace Galdezo.Common.Restorted
 			{ "n5334", "Done repair of package {0} ({1} {2}): {3}" },
 			{ "n5441", "Package repair failed {0} ({1} {2}): {3}" },
 			{ "n2006", "Refreshing zone ({0})..." },
-			{ "n6839", "Initial zone refresh failed, reloading status only: {0}" },
+			{ "n6839", "Initial zone refresh failed, reloading status only." },
 			{ "n4058", "Zone refresh ({0}) done" },
 			{ "n3555", "Zone refresh ({0}) failed: {1}" },
 			{ "n4134", "Dispatching refresh events..." },

@@ -13,11 +13,9 @@ using System.Collections.Generic;
 
 static class Program
 {
-    private static bool errorShown;
-
     internal static void ShowError(Exception ex)
     {
-        errorShown = true;
+        Environment.ExitCode = 1; // an error shown (also by the Progress window) ends the program with 1
         RestException rx = ex as RestException;
         string message;
         if (rx != null)
@@ -337,6 +335,6 @@ static class Program
             }
         }
 
-        Environment.Exit(error || errorShown ? 1 : 0);
+        Environment.Exit(error ? 1 : 0);
     }
 }

@@ -7,9 +7,8 @@ using Galdezo.Logger;
 namespace Galdezo.Deploy.Handlers
 {
 	/// <summary>
-	/// ActionType.GoToURL: opens a URL in the user's browser. It needs a user's desktop, so it runs in the user's
-	/// context (through the user host) whenever the context has a user, whatever context the action names; when the
-	/// caller (the workspace page) performs GoToURL web actions itself, the URL is handed to it instead.
+	/// ActionType.GoToURL: opens a URL in the browser of the context the action names (the user's through the user
+	/// host); when the caller (the workspace page) performs GoToURL web actions itself, the URL is handed to it instead.
 	/// </summary>
 	public class GoToURL : ActionHandler
 	{
@@ -27,11 +26,6 @@ namespace Galdezo.Deploy.Handlers
 		public override Type DataType
 		{
 			get { return typeof(Data); }
-		}
-
-		public override ActionContext Context(ActionContext context)
-		{
-			return ActionContext.User;
 		}
 
 		public override void Execute(DeployContext context, Action action, object data, object actionContext, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext)

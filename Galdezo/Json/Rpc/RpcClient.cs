@@ -288,7 +288,14 @@ namespace Galdezo.Json.Rpc
 				pending.Error = new RpcError { Code = RpcException.ConnectionClosed, Message = "Connection closed" };
 				pending.Done.Set();
 			}
-			Disconnected?.Invoke(this, EventArgs.Empty);
+			try
+			{
+				Disconnected?.Invoke(this, EventArgs.Empty);
+			}
+			catch (Exception e)
+			{
+				LogManager.Write(LogLevel.Error, "RPC Disconnected handler failed: {0}", e.ToString());
+			}
 		}
 
 		protected virtual void OnClosed()

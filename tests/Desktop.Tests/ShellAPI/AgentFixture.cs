@@ -42,11 +42,13 @@ namespace Desktop.Tests.ShellAPI
 			Directory.CreateDirectory(Base);
 			string zoneDir = Path.Combine(Root, "stubs", "ZoneServer");
 			JObject data = JObject.Parse(File.ReadAllText(Path.Combine(zoneDir, "sample-zone.json")));
+			foreach (JToken set in data.SelectTokens("packages[0].actionSets[*]"))
+				set["frequency"] = "ALWAYS"; // each test's install runs
 			JObject broken = (JObject)data["packages"][0].DeepClone();
 			broken["id"] = BrokenItem;
 			broken["name"] = "Broken Package";
 			broken["version"] = new JObject { ["id"] = "9ac40000-0000-4000-8000-0000000000f2", ["version"] = 1 };
-			foreach (JToken action in broken.SelectTokens("actionSets[*].actions[*]").ToList())
+			foreach (JToken action in broken.SelectTokens("actionSets[?(@.type != 'EXECUTE')].actions[*]").ToList())
 			{
 				action["data"] = new JObject { ["command"] = "/nonexistent/galdezo-missing-tool", ["arguments"] = "" }.ToString();
 				((JObject)action).Remove("attributes");
@@ -155,7 +157,7 @@ namespace Desktop.Tests.ShellAPI
 	{
 		internal static (int ExitCode, string Output) Run(string basePath, params string[] args)
 		{
-			string exe = typeof(Galdezo.ShellAPI.Deployments).Assembly.Location;
+			string exe = new Uri(typeof(Galdezo.ShellAPI.Deployments).Assembly.CodeBase).LocalPath; // not the shadow copy
 			ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			if (basePath != null)
 				info.EnvironmentVariables["GALDEZO_BASE"] = basePath;

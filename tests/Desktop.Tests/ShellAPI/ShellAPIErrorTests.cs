@@ -27,6 +27,7 @@ namespace Desktop.Tests.ShellAPI
 			finally
 			{
 				Console.SetOut(console);
+				Environment.ExitCode = 0;
 			}
 			return text.ToString().TrimEnd();
 		}
@@ -56,7 +57,7 @@ namespace Desktop.Tests.ShellAPI
 			Stopwatch watch = Stopwatch.StartNew();
 			(int exit, string output) = ShellAPIProcess.Run(null, "execute", "doLaunch", "item");
 			Assert.Equal(1, exit);
-			Assert.StartsWith(Messages.GaldezoClientException.Substring(0, 30), output);
+			Assert.True(output.StartsWith(Messages.GaldezoClientException.Substring(0, 30)), output);
 			Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(7), "8 tries one second apart");
 		}
 

@@ -67,11 +67,10 @@ namespace Galdezo.Agent.BLL
             }
         }
 
-        /// <summary>Forgets the zone context of a user session that logged off.</summary>
+        /// <summary>Ends a user session that logged off (its zone context and user host).</summary>
         internal void Logout(int id)
         {
-            var context = UserSessions.Get(id)?.GetContext();
-            context?.ZoneInfo?.RemoveContext(context.User);
+            UserSessions.Logout(id);
         }
     }
 }

@@ -251,7 +251,8 @@ namespace Galdezo.Agent
 
                         if ((contextType == ActionContext.Session || contextType == ActionContext.User) && context.User != null)
                         {
-                            context.UserHost.ExecuteAction(context, this, data, actionContext, credential, progress, force, variables, executeContext);
+                            ExecuteActionResult result = (context.UserHost ?? throw new InvalidOperationException(string.Format(MSG.NO_USER_HOST, this.name))).ExecuteAction(context, this, data, actionContext, credential, progress, force, variables, executeContext);
+                            if (result?.WebActions != null && executeContext != null) executeContext.WebActions = result.WebActions;
                         }
                         else
                         {

@@ -55,7 +55,7 @@ namespace Galdezo.Json.Rpc.Clients
 					logged = true;
 				}
 				if (_stopConnecting)
-					throw new OperationCanceledException("Connect cancelled by Disconnect");
+					return;
 				if (timeout >= 0 && watch.ElapsedMilliseconds >= timeout)
 					throw new TimeoutException(string.Format("Could not connect to {0} within {1} ms", _endPoint, timeout));
 				Thread.Sleep(timeout >= 0 ? (int)Math.Max(1, Math.Min(1000, timeout - watch.ElapsedMilliseconds)) : 1000);

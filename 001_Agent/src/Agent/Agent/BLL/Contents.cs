@@ -152,38 +152,42 @@ namespace Galdezo.Agent.BLL
             return count;
         }
 
-        /// <summary>Removes the files of the cache folder that no zone's content entry refers to.</summary>
-        /// <returns>The number of files removed.</returns>
+        /// <summary>Removes the files of the cache folder that no zone's content entry refers to, and the work folders of
+        /// package runs unused for <c>Cache.ExpireUnusedContent</c> days.</summary>
+        /// <returns>The number of files and folders removed.</returns>
         internal static int CleanCache(ZoneContext context)
         {
             var known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var entry in AgentDb.ContentTable.Query())
                 known.Add(Path.Combine(entry.zoneId.ToString(), ((ContentType)entry.type == ContentType.Package ? "Package" : (ContentType)entry.type == ContentType.Icon ? "Icon" : "Content"), entry.contentId + ((ContentType)entry.type == ContentType.Package ? ".content" : ".cache")));
-            int count = 0;
             var root = Path.GetFullPath(Configuration.CachePath);
-            foreach (var folder in new[] { "Content", "Icon", "Package" })
+            var unused = DateTime.UtcNow.AddDays(-Configuration.Cache.ExpireUnusedContent);
+            int count = 0;
+            if (!Directory.Exists(root))
+                return 0;
+            foreach (var zone in Directory.GetDirectories(root))
             {
-                if (!Directory.Exists(root))
-                    break;
-                foreach (var zone in Directory.GetDirectories(root))
+                try
                 {
-                    var dir = Path.Combine(zone, folder);
-                    if (!Directory.Exists(dir))
-                        continue;
-                    foreach (var file in Directory.GetFiles(dir))
-                    {
-                        if (known.Contains(Path.GetRelativePath(root, file)))
-                            continue;
-                        try
-                        {
-                            File.Delete(file);
-                            count++;
-                        }
-                        catch (IOException)
-                        {
-                            // in use: removed by a later run
-                        }
-                    }
+                    foreach (var folder in new[] { "Content", "Icon", "Package" })
+                        if (Directory.Exists(Path.Combine(zone, folder)))
+                            foreach (var file in Directory.GetFiles(Path.Combine(zone, folder)))
+                                if (!known.Contains(Path.GetRelativePath(root, file)))
+                                {
+                                    File.Delete(file);
+                                    count++;
+                                }
+                    if (Directory.Exists(Path.Combine(zone, "Work")))
+                        foreach (var work in Directory.GetDirectories(Path.Combine(zone, "Work")))
+                            if (Directory.GetLastWriteTimeUtc(work) < unused)
+                            {
+                                Directory.Delete(work, true);
+                                count++;
+                            }
+                }
+                catch (IOException)
+                {
+                    // a file in use: removed by a later run
                 }
             }
             return count;

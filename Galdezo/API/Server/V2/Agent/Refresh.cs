@@ -44,7 +44,6 @@ namespace Galdezo.API.Server.V2.Agent
 		public List<ResponseUserTeam> teams;
 		public VariableSet variables;
 		public List<RefreshCredentialResponse> credentials;
-		public List<RefreshSetting> userSettings;
 	}
 
 	public class RefreshSetting
