@@ -91,8 +91,15 @@ namespace Galdezo.Deploy
 						if (type.GetConstructor(Type.EmptyTypes) == null)
 							continue;
 
-						ActionHandler handler = (ActionHandler)Activator.CreateInstance(type);
-						found[handler.Type] = handler;
+						try
+						{
+							ActionHandler handler = (ActionHandler)Activator.CreateInstance(type);
+							found[handler.Type] = handler;
+						}
+						catch (Exception)
+						{
+							// a handler of a module that does not run on this runtime
+						}
 					}
 
 					handlers = found;

@@ -4,8 +4,11 @@ namespace Galdezo.Deploy
 {
 	/// <summary>
 	/// How a deploy step asks its callers to go on after it stopped (the value a <see cref="DeployException"/> carries).
-	/// The task handlers of several versions name the same three outcomes differently: a cancelled run (silent),
-	/// a run forced to count as done, and a failure forced to be ignored.
+	/// The task handlers of several versions name the same three outcomes differently: a cancelled run, silent and
+	/// without failure event (Cancel = Reset, Break), a run forced to count as done (Done = Recover, Continue_Exit),
+	/// and a failure forced to be ignored (Ignore = Fallback, Continue_Fail). Abort (the action set stops, later sets
+	/// are suppressed), Continue (the action set goes on), Terminate/Shutdown/Retry (ActionSet) and the session requests
+	/// Exit/Reboot/Logoff keep their own meaning.
 	/// </summary>
 	public enum ResumeAction
 	{

@@ -111,9 +111,16 @@ namespace Galdezo.Deploy
 						if (type.GetConstructor(Type.EmptyTypes) == null)
 							continue;
 
-						FilterHandler handler = (FilterHandler)Activator.CreateInstance(type);
-						found[type.Name] = handler;
-						found[type.FullName] = handler;
+						try
+						{
+							FilterHandler handler = (FilterHandler)Activator.CreateInstance(type);
+							found[type.Name] = handler;
+							found[type.FullName] = handler;
+						}
+						catch (Exception)
+						{
+							// a handler of a module that does not run on this runtime
+						}
 					}
 
 					handlers = found;

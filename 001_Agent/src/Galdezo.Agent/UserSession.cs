@@ -53,6 +53,7 @@ namespace Galdezo.Agent
 				return null;
 			ZoneContext zc = zone.GetContext(Context.User);
 			zc.UserHost = UserHost;
+			zc.UserVariables.Variables = Variables?.Variables;
 			if (Context.Session != null && Context.Session.ID != System.Guid.Empty && (zc.Session == null || zc.Session.ID != Context.Session.ID))
 			{
 				zc.Session = new SessionContext(Context.Session.ID, Context.Session.Identity);

@@ -52,7 +52,7 @@ namespace Galdezo.Agent
 				if (!packagesLoaded)
 				{
 					packagesLoaded = true;
-					packages.Update(SystemContext, AgentDb.PackageTable.Query(JsonQuery.Equal(nameof(AgentDb.PackageEntry.zoneId), ID)));
+					packages.Update(null, AgentDb.PackageTable.Query(JsonQuery.Equal(nameof(AgentDb.PackageEntry.zoneId), ID)));
 				}
 				return packages;
 			}
@@ -169,8 +169,13 @@ namespace Galdezo.Agent
 		{
 			if (user == null)
 				return;
+			ZoneContext context;
 			lock (contexts)
-				contexts.Remove(user.UserName ?? "");
+				if (contexts.TryGetValue(user.UserName ?? "", out context))
+					contexts.Remove(user.UserName ?? "");
+			if (context != null)
+				lock (refreshes)
+					refreshes.Remove(context);
 		}
 
 		/// <summary>Writes the zone's entry (registration, token, keys, last contact) to the database.</summary>
@@ -238,7 +243,7 @@ namespace Galdezo.Agent
 		}
 	}
 
-	/// <summary>Finds the context a user host has registered for the user of a context.</summary>
+	/// <summary>Finds the context of a user as the user's host has last set it up (with the host's zone session).</summary>
 	public sealed class HostPoll
 	{
 		private readonly ZoneInfo zone;
@@ -250,7 +255,7 @@ namespace Galdezo.Agent
 
 		public ZoneContext Retrieve(ZoneContext context)
 		{
-			return context.User == null ? context : zone.GetContext(context.User);
+			return context.User == null ? context : UserSessions.Find(context.User)?.GetContext() ?? zone.GetContext(context.User);
 		}
 	}
 }

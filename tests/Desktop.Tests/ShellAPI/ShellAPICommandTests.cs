@@ -52,9 +52,12 @@ namespace Desktop.Tests.ShellAPI
 			Assert.Equal(0, agent.Run("execute", "doDistribute", AgentFixture.NotesItem).ExitCode);
 			Assert.Equal(0, agent.Run("execute", "doInstall", AgentFixture.NotesItem).ExitCode);
 			Assert.Contains("installed", File.ReadAllText(AgentFixture.NotesFile));
-			Assert.Equal(0, agent.Run("execute", "doLaunch", AgentFixture.NotesItem).ExitCode);
-			Assert.Equal(0, agent.Run("execute", "doLaunch", AgentFixture.NotesItem, "42").ExitCode);
-			Assert.Equal(2, File.ReadAllLines(AgentFixture.NotesFile).Count(l => l.Contains("launched")));
+			foreach (string[] launch in new[] { new[] { "execute", "doLaunch", AgentFixture.NotesItem }, new[] { "execute", "doLaunch", AgentFixture.NotesItem, "42" } })
+			{
+				File.Delete(AgentFixture.NotesFile);
+				Assert.Equal(0, agent.Run(launch).ExitCode);
+				Assert.Contains("launched", File.ReadAllText(AgentFixture.NotesFile));
+			}
 			Assert.Equal(0, agent.Run("execute", "doRepair", AgentFixture.NotesItem).ExitCode);
 			Assert.Equal(0, agent.Run("execute", "doUninstall", AgentFixture.NotesItem).ExitCode);
 			Assert.False(File.Exists(AgentFixture.NotesFile));

@@ -252,6 +252,10 @@ namespace Galdezo.Agent.BLL {
 			return false;
 		}
 
+		internal bool IsRepairable(ZoneContext context) {
+			return onDemand != ON_DEMAND.DISABLED && MatchOnDemandFile(context);
+		}
+
 		private int ExecuteActionSet(ZoneContext context, ActionSetType type, Progress progress, VariableSet systemVariables, bool force, string collection, ExecuteContext executionContext) {
 			PackageStage stage = Stage;
 			if (stage == PackageStage.EXECUTION) {

@@ -67,10 +67,11 @@ namespace Galdezo.Agent.BLL
             }
         }
 
-        /// <summary>Ends a user session that logged off (its zone context and user host).</summary>
+        /// <summary>Forgets the zone context of a user session that logged off.</summary>
         internal void Logout(int id)
         {
-            UserSessions.Logout(id);
+            var context = UserSessions.Get(id)?.GetContext();
+            context?.ZoneInfo?.RemoveContext(context.User);
         }
     }
 }

@@ -71,7 +71,7 @@ namespace Galdezo.Agent
 					Service service = new();
 
 					service.StartWorker(ar);
-					_sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, (PosixSignalContext c) => service.StopWorker());
+					_sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, (PosixSignalContext c) => { service.StopWorker(); Environment.Exit(0); });
 
 					try
 					{

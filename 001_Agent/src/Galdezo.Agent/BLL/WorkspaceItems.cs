@@ -112,7 +112,7 @@ namespace Galdezo.Agent.BLL
 				if (packageLookup.TryGetValue(pair.Value.Package.ID, out package))
 				{
 					pair.Value.Installed = package.MatchInstall(context);
-					pair.Value.Repairable = package.MatchLaunch(context);
+					pair.Value.Repairable = package.IsRepairable(context);
 				}
 			}
 
@@ -132,7 +132,7 @@ namespace Galdezo.Agent.BLL
 				if (!pair.Value.Package.ID.Equals(package.ID)) continue;
 
 				pair.Value.Installed = package.MatchInstall(context);
-				pair.Value.Repairable = package.MatchLaunch(context);
+				pair.Value.Repairable = package.IsRepairable(context);
 			}
 		}
 
