@@ -41,9 +41,14 @@ namespace Agent.Tests
 
 		public AgentProcess()
 		{
-			// Another test run on this machine (e.g. tests/Desktop.Tests) may use the same loopback ports: wait for it.
+			// Another test run on this machine (e.g. tests/Desktop.Tests, run in parallel by `dotnet test Galdezo.sln`) uses the
+			// same loopback ports: wait for its lock (held while its agent runs) and for its agent to be gone.
 			portsLock = new FileStream(Path.Combine(Path.GetTempPath(), "galdezo-agent-ports.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
 			flock(portsLock.SafeFileHandle.DangerousGetHandle().ToInt32(), 2);
+			for (int i = 0; i < 300 && Answers(5811); i++)
+			{
+				Thread.Sleep(1000);
+			}
 
 			BasePath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "galdezo-agent-tests-" + Guid.NewGuid().ToString("N"))).FullName;
 			ZoneDataFile = Path.Combine(BasePath, "zone.json");
@@ -143,6 +148,11 @@ namespace Agent.Tests
 
 		private Process Start(string dll, string arguments, int port)
 		{
+			if (Answers(port))
+			{
+				throw new InvalidOperationException("Port " + port + " is in use by another program.");
+			}
+
 			string dotnet = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
 			var info = new ProcessStartInfo(dotnet, "\"" + dll + "\" " + arguments)
 			{
@@ -162,15 +172,9 @@ namespace Agent.Tests
 
 			for (DateTime end = DateTime.UtcNow.AddSeconds(60); !process.HasExited && DateTime.UtcNow < end; Thread.Sleep(200))
 			{
-				try
+				if (Answers(port))
 				{
-					using (new TcpClient("127.0.0.1", port))
-					{
-						return process;
-					}
-				}
-				catch (SocketException)
-				{
+					return process;
 				}
 			}
 
@@ -178,6 +182,21 @@ namespace Agent.Tests
 			lock (output)
 			{
 				throw new InvalidOperationException(Path.GetFileName(dll) + " did not listen on port " + port + ":\n" + output);
+			}
+		}
+
+		private static bool Answers(int port)
+		{
+			try
+			{
+				using (new TcpClient("127.0.0.1", port))
+				{
+					return true;
+				}
+			}
+			catch (SocketException)
+			{
+				return false;
 			}
 		}
 

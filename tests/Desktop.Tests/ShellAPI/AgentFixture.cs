@@ -61,10 +61,17 @@ namespace Desktop.Tests.ShellAPI
 			File.WriteAllText(zoneFile, data.ToString());
 			File.WriteAllText(Path.Combine(Base, "agent.settings.json"), new JObject { ["Server"] = "http://127.0.0.1:" + ZonePort + "/", ["RegistrationToken"] = data["registrationTokens"][0], ["Agent"] = new JObject { ["Registration"] = new JObject { ["Type"] = "Token" } } }.ToString());
 
-			zone = Start(Path.Combine(zoneDir, "bin", "Debug", "net10.0", "ZoneServer.dll"), ZonePort + " \"" + zoneFile + "\" \"" + Path.Combine(zoneDir, "sample-content") + "\"");
-			agent = Start(Path.Combine(Root, "001_Agent", "bin", "Debug", "net10.0", "Galdezo.Agent.dll"), "");
+			WaitForNoAgent();
+			zone = Start(Built(zoneDir, "ZoneServer.dll"), ZonePort + " \"" + zoneFile + "\" \"" + Path.Combine(zoneDir, "sample-content") + "\"");
+			agent = Start(Built(Path.Combine(Root, "001_Agent"), "Galdezo.Agent.dll"), "");
 			for (int i = 0; i < 60 && Get("") == null; i++)
 				Thread.Sleep(500);
+		}
+
+		// The newest build of a program (Debug or Release).
+		private static string Built(string project, string file)
+		{
+			return Directory.GetFiles(Path.Combine(project, "bin"), file, SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();
 		}
 
 		private Process Start(string dll, string arguments)
@@ -77,6 +84,13 @@ namespace Desktop.Tests.ShellAPI
 			process.BeginOutputReadLine();
 			process.BeginErrorReadLine();
 			return process;
+		}
+
+		// Other tests (Agent.Tests) use the agent's port too: wait until none of their agents answers.
+		internal static void WaitForNoAgent()
+		{
+			for (int i = 0; i < 300 && Get("") != null; i++)
+				Thread.Sleep(1000);
 		}
 
 		// GET of an agent REST path; null when the agent does not answer.

@@ -54,6 +54,7 @@ namespace Desktop.Tests.ShellAPI
 		[Fact]
 		public void NoAgentGivesTheClientErrorAfterTheRetries()
 		{
+			AgentFixture.WaitForNoAgent();
 			Stopwatch watch = Stopwatch.StartNew();
 			(int exit, string output) = ShellAPIProcess.Run(null, "execute", "doLaunch", "item");
 			Assert.Equal(1, exit);
@@ -64,6 +65,7 @@ namespace Desktop.Tests.ShellAPI
 		[Fact]
 		public void AnExpiredSessionLogsOnAndRetriesOnce()
 		{
+			AgentFixture.WaitForNoAgent();
 			List<string> requests = new List<string>();
 			using (HttpListener listener = new HttpListener())
 			{
