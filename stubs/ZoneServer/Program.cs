@@ -48,7 +48,7 @@ namespace Galdezo.ZoneServer
 		public Guid? context;
 		public List<RefreshContentServerResponse> contentServers = new List<RefreshContentServerResponse>();
 		public string contentAuthString;
-		/// <summary>Content files: id and file name in the content folder (size and hash are computed).</summary>
+		/// <summary>Content files: id and file name in the content folder (size and hash are computed; a hash given here is sent instead).</summary>
 		public List<Galdezo.API.Server.V2.Common.Content> contents = new List<Galdezo.API.Server.V2.Common.Content>();
 	}
 
@@ -339,7 +339,7 @@ namespace Galdezo.ZoneServer
 			{
 				string file = ContentFile(z, attribute.link.Value);
 				if (file == null) continue;
-				attribute.entity = new Dictionary<string, object> { ["filename"] = Path.GetFileName(file), ["size"] = new FileInfo(file).Length, ["hash"] = Hash(file) };
+				attribute.entity = new Dictionary<string, object> { ["filename"] = Path.GetFileName(file), ["size"] = new FileInfo(file).Length, ["hash"] = z.contents.FirstOrDefault(c => c.id == attribute.link.Value)?.hash ?? Hash(file) };
 			}
 			// Filters name their files by Link attributes, with the entity keys Filter.cs reads.
 			IEnumerable<Filters> filters = new[] { answer.filters }.Concat(answer.actionSets.Select(a => a.filters)).Concat(answer.actionSets.SelectMany(a => a.actions).Select(a => a.filters));

@@ -43,7 +43,19 @@ namespace Agent.Tests
 		{
 			// Another test run on this machine (e.g. tests/Desktop.Tests, run in parallel by `dotnet test Galdezo.sln`) uses the
 			// same loopback ports: wait for its lock (held while its agent runs) and for its agent to be gone.
-			portsLock = new FileStream(Path.Combine(Path.GetTempPath(), "galdezo-agent-ports.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+			// (.NET's own non-blocking shared lock on open fails while the other run holds the file: retry.)
+			for (int i = 0; portsLock == null; i++)
+			{
+				try
+				{
+					portsLock = new FileStream(Path.Combine(Path.GetTempPath(), "galdezo-agent-ports.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+				}
+				catch (IOException) when (i < 1800)
+				{
+					Thread.Sleep(1000);
+				}
+			}
+
 			flock(portsLock.SafeFileHandle.DangerousGetHandle().ToInt32(), 2);
 			for (int i = 0; i < 300 && Answers(5811); i++)
 			{

@@ -137,6 +137,9 @@ namespace Galdezo.Agent
 						AgentDb.WorkspaceSettingTable.Remove(JsonQuery.Equal(nameof(AgentDb.WorkspaceSettingEntry.Zone), entry.ID));
 						AgentDb.VariableTable.Remove(JsonQuery.Equal(nameof(AgentDb.VariableEntry.workspace), entry.ID));
 						AgentDb.ContentTable.Remove(JsonQuery.Equal(nameof(AgentDb.ContentEntry.zoneId), entry.ID));
+						AgentDb.RefreshCacheTable.Remove(JsonQuery.Equal(nameof(AgentDb.RefreshCacheEntry.zoneId), entry.ID));
+						AgentDb.PackageTable.Remove(JsonQuery.Equal(nameof(AgentDb.PackageEntry.zoneId), entry.ID));
+						AgentDb.DeploymentTable.Remove(JsonQuery.Equal(nameof(AgentDb.DeploymentEntry.zoneId), entry.ID));
 					}
 					catch
 					{

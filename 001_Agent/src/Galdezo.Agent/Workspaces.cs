@@ -45,6 +45,7 @@ namespace Galdezo.Agent
 						AgentDb.WorkspaceTeamTable.Remove(JsonQuery.And(JsonQuery.Equal(AgentDb.WorkspaceTeamEntry.Column.ZoneId, zone.ID), JsonQuery.Equal(AgentDb.WorkspaceTeamEntry.Column.Username, entry.username)));
 						AgentDb.WorkspaceSettingTable.Remove(JsonQuery.And(JsonQuery.Equal(nameof(AgentDb.WorkspaceSettingEntry.Zone), zone.ID), JsonQuery.Equal(nameof(AgentDb.WorkspaceSettingEntry.UserName), entry.username)));
 						AgentDb.VariableTable.Remove(JsonQuery.And(JsonQuery.Equal(nameof(AgentDb.VariableEntry.workspace), zone.ID), JsonQuery.Equal(nameof(AgentDb.VariableEntry.user), entry.username)));
+						AgentDb.RefreshCacheTable.Remove(JsonQuery.And(JsonQuery.Equal(nameof(AgentDb.RefreshCacheEntry.zoneId), zone.ID), JsonQuery.Equal(nameof(AgentDb.RefreshCacheEntry.username), entry.username)));
 						AgentDb.WorkspaceTable.Remove(Query(entry.username));
 					}
 					catch

@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using Galdezo.Agent.BLL;
+using Galdezo.Agent.BLL.JsonSchema;
 using Galdezo.Agent.Config;
 using Galdezo.API.Server.V2;
 using Galdezo.API.Server.V2.Agent;
 using Galdezo.API.Server.V2.Common.Requests;
+using Galdezo.Json.Db;
 using Galdezo.Logger;
 
 namespace Galdezo.Agent
@@ -111,6 +114,8 @@ namespace Galdezo.Agent
 			if (response.credentials != null)
 				foreach (RefreshCredentialResponse credential in response.credentials)
 					context.Cache.SetCredential(new BLL.Credential(credential));
+			if (response.contexts != null || response.credentials != null)
+				AgentDb.RefreshCacheTable.Upsert(new AgentDb.RefreshCacheEntry { zoneId = ID, username = context.User?.UserName, contexts = response.contexts, context = response.context, credentials = response.credentials }, CacheQuery(context));
 			if (response.teams != null)
 				context.Teams.Refresh(response.teams, true);
 			if (response.workspaceItems != null)
@@ -133,6 +138,16 @@ namespace Galdezo.Agent
 			context.AgentVariables.LoadLocal();
 			context.Teams.Load();
 			context.WorkspaceItems.Load();
+			AgentDb.RefreshCacheEntry cache = AgentDb.RefreshCacheTable.FirstOrDefault(CacheQuery(context));
+			if (cache?.contexts != null && !Contexts.HasValue)
+				Contexts.RefreshCache(cache.contexts, cache.contexts.Find(c => c.id == cache.context));
+			foreach (RefreshCredentialResponse credential in cache?.credentials ?? new List<RefreshCredentialResponse>())
+				context.Cache.SetCredential(new BLL.Credential(credential));
+		}
+
+		private JsonQuery CacheQuery(ZoneContext context)
+		{
+			return JsonQuery.And(JsonQuery.Equal(nameof(AgentDb.RefreshCacheEntry.zoneId), ID), JsonQuery.Equal(nameof(AgentDb.RefreshCacheEntry.username), context.User?.UserName));
 		}
 	}
 }

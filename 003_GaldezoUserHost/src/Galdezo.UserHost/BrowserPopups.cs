@@ -35,7 +35,7 @@ namespace Galdezo.UserHost {
                 launchUri += $" --hide";
             if ( closeAfter != 0 )
                 launchUri += $" --timeout={closeAfter}";
-            var proc = Process.Start(new ProcessStartInfo(Configuration.Browser) { Arguments = launchUri });
+            var proc = Process.Start(Configuration.Browser == null ? new ProcessStartInfo(uri.ToString()) { UseShellExecute = true } : new ProcessStartInfo(Configuration.Browser) { Arguments = launchUri }); // null: the system's browser
             lock ( mPopupsLock ) mPopups.Add(proc);
             return true;
         }

@@ -186,7 +186,7 @@ namespace Galdezo.Agent
                 return null;
             }
 
-            if (serverCredential != null && (serverCredential.Type == CredentialType.Generic || serverCredential.Type == CredentialType.EntraId))
+            if (serverCredential != null && (serverCredential.Type == CredentialType.Generic || serverCredential.Type == CredentialType.EntraId || serverCredential.Type == CredentialType.EncryptedTrueType))
             {
                 return serverCredential.ToDeployCredential(context);
             }

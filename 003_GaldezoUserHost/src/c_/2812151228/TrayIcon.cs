@@ -138,6 +138,7 @@ namespace Galdezo.UserHost
 			base.AutoScaleDimensions = new SizeF(6f, 13f);
 			base.AutoScaleMode = AutoScaleMode.Font;
 			ClientSize = new Size(800, 450);
+			base.ShowInTaskbar = false; // before the handle exists: changing it later recreates the window, and Mono's X11 backend maps the new one
 			base.Name = Strings.ml("", 58025);
 			base.Text = Strings.ml("", 58025);
 			FormClosing += TrayIcon_FormClosing;

@@ -220,6 +220,7 @@ namespace Galdezo.Agent.BLL
         [RestOperation(Type = RestOperationKind.Default)]
         public Task UploadPath(RestRequestContext request, string path)
         {
+            if ((request.Session as ZoneContext)?.UserHost == null) throw new RestBadRequestException("Context is required.");
             var handler = new UploadPath(request.Session as ZoneContext, path);
             TaskManager.Enqueue(handler, false, false);
 

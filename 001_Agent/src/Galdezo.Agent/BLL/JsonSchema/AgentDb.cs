@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Galdezo.API.Server.V2.Agent;
 using Galdezo.Json.Db;
@@ -21,6 +22,7 @@ namespace Galdezo.Agent.BLL.JsonSchema
 		internal static readonly JsonTable<ContentEntry> ContentTable = Database.Table<ContentEntry>("contents");
 		internal static readonly JsonTable<DeploymentEntry> DeploymentTable = Database.Table<DeploymentEntry>("deployments");
 		internal static readonly JsonTable<PackageEntry> PackageTable = Database.Table<PackageEntry>("packages");
+		internal static readonly JsonTable<RefreshCacheEntry> RefreshCacheTable = Database.Table<RefreshCacheEntry>("refreshCache");
 
 		internal static JsonTable<T> Table<T>(string name) where T : class
 		{
@@ -180,6 +182,16 @@ namespace Galdezo.Agent.BLL.JsonSchema
 				Copy(deployment, this);
 				this.zoneId = zoneId;
 			}
+		}
+
+		/// <summary>The contexts and credentials the zone last sent for a user's workspace, for a start while the zone is offline.</summary>
+		internal class RefreshCacheEntry
+		{
+			public Guid zoneId;
+			public string username;
+			public List<RefreshContextResponse> contexts;
+			public Guid? context;
+			public List<RefreshCredentialResponse> credentials;
 		}
 
 		/// <summary>A content file of a zone in the cache: when it was cached and last used.</summary>

@@ -278,7 +278,7 @@ namespace Galdezo.Agent.BLL
 
         public System.IO.Stream GetStream(RestRequestContext request)
         {
-            return GetStream(request.Session as ZoneContext, Deploy.ContentType.Header);
+            return GetStream(request.Session as ZoneContext, type);
         }
 
         internal bool Exists(ZoneContext context)
@@ -342,6 +342,8 @@ namespace Galdezo.Agent.BLL
             if (progress != null)
                 progress.Child(fetcher.Progress);
             fetcher.TaskWait();
+            if (fetcher.Exception != null)
+                throw fetcher.Exception;
         }
 
         private Bitmap ResizeImage(Bitmap image, Int32? width, Int32? height)
