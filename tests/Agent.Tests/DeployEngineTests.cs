@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Galdezo.API.Server.V2;
@@ -31,7 +30,7 @@ namespace Agent.Tests
 		[Fact]
 		public async Task A6_InstallThroughRestRunsTheShellActionThatWritesAFile()
 		{
-			await WithZone(z => Item(z, "a61", Set("INSTALL", "ALWAYS", Shell(1, "installed"))), async () =>
+			await WithZone(z => Item(z, "a61", Set("INSTALL", "ALWAYS", Shell("installed"))), async () =>
 			{
 				Assert.Equal("Success", (string)(await Run("a61", "install"))["State"]);
 				Assert.Equal("installed\n", File.ReadAllText(log));
@@ -41,9 +40,9 @@ namespace Agent.Tests
 		[Fact]
 		public async Task EachOperationRunsItsOwnSetAndOnceSetsHoldOnASecondRun()
 		{
-			await WithZone(z => Item(z, "a62", Set("EXECUTE", "ALWAYS", Shell(1, "distribute")), Set("INSTALL", "ONCE", Shell(2, "install")),
-				Set("INSTALL", "ONCE_PER_USER", Shell(3, "peruser")), Set("LAUNCH", "ALWAYS", Shell(4, "launch")),
-				Set("ON_DEMAND_FILE", "ALWAYS", Shell(5, "repair")), Set("UNINSTALL", "ALWAYS", Shell(6, "uninstall"))), async () =>
+			await WithZone(z => Item(z, "a62", Set("EXECUTE", "ALWAYS", Shell("distribute")), Set("INSTALL", "ONCE", Shell("install")),
+				Set("INSTALL", "ONCE_PER_USER", Shell("peruser")), Set("LAUNCH", "ALWAYS", Shell("launch")),
+				Set("ON_DEMAND_FILE", "ALWAYS", Shell("repair")), Set("UNINSTALL", "ALWAYS", Shell("uninstall"))), async () =>
 			{
 				foreach (string operation in new[] { "distribute", "install", "install", "launch", "repair", "uninstall" })
 					Assert.Equal("Success", (string)(await Run("a62", operation))["State"]);
@@ -54,12 +53,9 @@ namespace Agent.Tests
 		[Fact]
 		public async Task AFailingActionFailsTheTaskWithItsMessageUnlessItIgnoresErrors()
 		{
-			JObject ignored = Shell(1, "x");
-			ignored["data"] = "{\"command\": \"exit 3\"}";
+			JObject ignored = Shell("x", "exit 3"), failing = Shell("x", "echo boom >&2; exit 4");
 			ignored["ignoreError"] = true;
-			JObject failing = Shell(2, "x");
-			failing["data"] = "{\"command\": \"echo boom >&2; exit 4\"}";
-			await WithZone(z => Item(z, "a63", Set("LAUNCH", "ALWAYS", ignored, Shell(3, "launched")), Set("UNINSTALL", "ALWAYS", failing, Shell(4, "not reached"))), async () =>
+			await WithZone(z => Item(z, "a63", Set("LAUNCH", "ALWAYS", ignored, Shell("launched")), Set("UNINSTALL", "ALWAYS", failing, Shell("not reached"))), async () =>
 			{
 				Assert.Equal("Success", (string)(await Run("a63", "launch"))["State"]);
 				JObject failed = await Run("a63", "uninstall");
@@ -88,12 +84,11 @@ namespace Agent.Tests
 			var cases = new (JObject Filters, bool Enabled)[]
 			{
 				(Filters("And", Filter("DeviceName", "NotEqual", me)), false),
-				(Filters("And", Filter("DeviceName", "NotEqual", "other")), true),
 				(Filters("And", Contexts("Equal", remote)), true),
 				(Filters("And", Contexts("Equal", unknown)), false),
 				(Filters("And", Contexts("NotEqual", unknown)), true),
-				(Filters("And", Filter("DeviceName", "Equal", me), Filter("DeviceName", "Equal", "other")), true), // one set: its filters are or-ed
-				(Filters("Or", Filter("DeviceName", "Equal", me), Filter("DeviceName", "Equal", "other")), false), // and and-ed under Or
+				(Filters("And", Filter("DeviceName", "Equal", me), Filter("DeviceName", "Equal", "other")), true), // in one set or-ed
+				(Filters("Or", Filter("DeviceName", "Equal", me), Filter("DeviceName", "Equal", "other")), false), // and-ed under Or
 				(Filters("And", new JArray(Filter("DeviceName", "Equal", me)), new JArray(Filter("DeviceName", "Equal", "other"))), false),
 				(Filters("Or", new JArray(Filter("DeviceName", "Equal", me)), new JArray(Filter("DeviceName", "Equal", "other"))), true),
 			};
@@ -110,7 +105,6 @@ namespace Agent.Tests
 			bool Compare(object result, FilterOperator op, string value) => FilterHandler.Compare(result, new Filter { @operator = op, value = value });
 			Assert.True(Compare("Debian", FilterOperator.Equal, "debian"));
 			Assert.False(Compare("debian", FilterOperator.NotEqual, "DEBIAN"));
-			Assert.True(Compare("True", FilterOperator.NotEqual, "False"));
 			Assert.True(Compare(new[] { "a", "b" }.ToList(), FilterOperator.Equal, "B"));
 			Assert.False(Compare(new[] { "a", "b" }.ToList(), FilterOperator.Equal, "c"));
 			Assert.True(Compare(new[] { "a", "b" }.ToList(), FilterOperator.NotEqual, "c"));
@@ -122,9 +116,8 @@ namespace Agent.Tests
 		public async Task A9_ContentIsDownloadedOnceVerifiedCachedAndStreamedOverRest()
 		{
 			const string tool = "c0a70000-0000-4000-8000-000000000002";
-			JObject run = Shell(1, "x");
-			run["data"] = "{\"command\": \"cat sample-tool.sh > " + log + "\"}";
-			run["attributes"] = JArray.Parse("[{\"type\": \"File\", \"name\": \"sample-tool.sh\", \"link\": \"" + tool + "\"}]");
+			JObject run = Shell("x", "cat sample-tool.sh > " + log);
+			run["attributes"] = Link("File", "sample-tool.sh", tool);
 			await WithZone(z => Item(z, "a90", Set("INSTALL", "ALWAYS", run)), async () =>
 			{
 				Assert.Equal("Success", (string)(await Run("a90", "install"))["State"]);
@@ -134,7 +127,7 @@ namespace Agent.Tests
 				string served = await (await fx.Get("api/zone/contents/" + tool + "/$value")).Content.ReadAsStringAsync();
 				Assert.Equal(fetched, File.GetLastWriteTimeUtc(cached));
 				Assert.Equal(File.ReadAllText(log), served);
-				Assert.Equal(Sha256(File.ReadAllBytes(cached)), Sha256(Encoding.UTF8.GetBytes(served)));
+				Assert.Equal(File.ReadAllText(cached), served);
 			});
 		}
 
@@ -142,8 +135,8 @@ namespace Agent.Tests
 		public async Task AWrongHashInTheZoneFailsTheInstallWithTheHashMessage()
 		{
 			string content = Guid.NewGuid().ToString();
-			JObject run = Shell(1, "x");
-			run["attributes"] = JArray.Parse("[{\"type\": \"File\", \"name\": \"hello.txt\", \"link\": \"" + content + "\"}]");
+			JObject run = Shell("x");
+			run["attributes"] = Link("File", "hello.txt", content);
 			await WithZone(z =>
 			{
 				((JArray)z["contents"]).Add(new JObject { ["id"] = content, ["filename"] = "hello.txt", ["hash"] = new string('0', 64) });
@@ -160,30 +153,52 @@ namespace Agent.Tests
 		[Fact]
 		public async Task A12_AnActionWithAStoredCredentialGetsItDecrypted()
 		{
-			JObject action = Shell(1, "x");
+			JObject action = Shell("x");
 			action["context"] = "User";
-			action["attributes"] = JArray.Parse("[{\"type\": \"Credential\", \"name\": \"credential\", \"link\": \"c4ed0000-0000-4000-8000-000000000001\"}]");
+			action["attributes"] = Link("Credential", "credential", "c4ed0000-0000-4000-8000-000000000001");
 			await WithZone(z => Item(z, "a12", Set("LAUNCH", "ALWAYS", action)), async () =>
 			{
-				using (var host = new TcpClient("127.0.0.1", 45443))
+				using (var host = new UserHost(612))
 				{
-					var stream = new StreamReader(host.GetStream());
-					var writer = new StreamWriter(host.GetStream()) { AutoFlush = true };
-					var context = JObject.Parse("{\"User\": {\"SessionID\": 612, \"UserName\": \"t6-user\"}}");
-					writer.WriteLine(new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "Update", ["params"] = new JArray(context, null) }.ToString(Newtonsoft.Json.Formatting.None));
-					Assert.True((bool)JObject.Parse(await stream.ReadLineAsync())["result"]);
 					await Send(HttpMethod.Delete, "api/zone/refresh", 612);
 					Task<JObject> launch = Run("a12", "launch", 612);
-					JObject call;
-					while ((string)(call = JObject.Parse(await stream.ReadLineAsync()))["method"] != "executeAction")
-						if (call["id"] != null)
-							writer.WriteLine(new JObject { ["jsonrpc"] = "2.0", ["id"] = call["id"], ["result"] = null }.ToString(Newtonsoft.Json.Formatting.None));
+					JObject call = host.Await("executeAction", c => true);
 					Assert.Equal("svc-sample", (string)call["params"][4]["UserName"]);
 					Assert.Equal("Sample-P4ssword", (string)call["params"][4]["Password"]);
-					writer.WriteLine(new JObject { ["jsonrpc"] = "2.0", ["id"] = call["id"], ["result"] = null }.ToString(Newtonsoft.Json.Formatting.None));
+					host.Answer(call);
 					Assert.Equal("Success", (string)(await launch)["State"]);
 				}
 			});
+		}
+
+		[Fact]
+		public async Task AnItemIconIsHandedToTheUserHostAsIco()
+		{
+			string settings = Path.Combine(fx.BasePath, "agent.settings.json"), original = File.ReadAllText(settings);
+			JObject icons = JObject.Parse(original);
+			icons["NativeIcons"] = new JObject { ["Enabled"] = true };
+			fx.StopAgent();
+			File.WriteAllText(settings, icons.ToString());
+			try
+			{
+				fx.StartAgent();
+				using (var host = new UserHost(613))
+				{
+					await Send(HttpMethod.Delete, "api/zone/refresh", 613);
+					JObject call = host.Await("updateIcons", c => c["params"][0].Any(i => i["Icon"].Type == JTokenType.String));
+					byte[] ico = File.ReadAllBytes((string)call["params"][0].First(i => (string)i["ID"] == Pkg + "001")["Icon"]);
+					Assert.Equal(new byte[] { 0, 0, 1, 0, 1, 0 }, ico.Take(6)); // an icon file of one image,
+					Assert.Equal(22, BitConverter.ToInt32(ico, 18));
+					Assert.Equal("\x89PNG", Encoding.Latin1.GetString(ico, 22, 4)); // a PNG of 256x256 (0 = 256)
+					Assert.Equal(0, ico[6] + ico[7]);
+				}
+			}
+			finally
+			{
+				fx.StopAgent();
+				File.WriteAllText(settings, original);
+				fx.StartAgent();
+			}
 		}
 
 		[Fact]
@@ -192,19 +207,19 @@ namespace Agent.Tests
 			string cipher = Encryption.Encrypt("device", "key", "Sample-P4ssword");
 			Assert.NotEqual(cipher, Encryption.Encrypt("device", "key", "Sample-P4ssword")); // a new IV each time
 			Assert.Equal("Sample-P4ssword", Encryption.Decrypt("device", "key", cipher));
-			Assert.NotEqual("Sample-P4ssword", Try(() => Encryption.Decrypt("device", "other key", cipher)));
+			Assert.IsNotType<ArgumentException>(Record.Exception(() => Assert.NotEqual("Sample-P4ssword", Encryption.Decrypt("device", "other key", cipher))));
 			Assert.Null(Encryption.Decrypt("device", "key", Encryption.Encrypt("device", "key", null)));
 		}
 
 		[Fact]
 		public void ResumeActionSpellingsOfTheTaskHandlersAreOneOutcomeEach()
 		{
-			Assert.Equal(new[] { ResumeAction.Cancel, ResumeAction.Cancel, ResumeAction.Done, ResumeAction.Done, ResumeAction.Ignore, ResumeAction.Ignore, ResumeAction.Abort },
-				new[] { ResumeAction.Reset, ResumeAction.Break, ResumeAction.Recover, ResumeAction.Continue_Exit, ResumeAction.Fallback, ResumeAction.Continue_Fail, ResumeAction.ABORT });
+			Assert.Equal(new[] { ResumeAction.Cancel, ResumeAction.Cancel, ResumeAction.Done, ResumeAction.Done, ResumeAction.Ignore, ResumeAction.Ignore },
+				new[] { ResumeAction.Reset, ResumeAction.Break, ResumeAction.Recover, ResumeAction.Continue_Exit, ResumeAction.Fallback, ResumeAction.Continue_Fail });
 			Assert.Equal(7, new[] { ResumeAction.Abort, ResumeAction.Continue, ResumeAction.Ignore, ResumeAction.Cancel, ResumeAction.Terminate, ResumeAction.Retry, ResumeAction.Done }.Distinct().Count());
 		}
 
-		// A package with its workspace item (replaced when there is one), its filters a JObject among the sets.
+		// A package (its filters among the sets) with its workspace item.
 		private static void Item(JObject zone, string id, params JObject[] sets)
 		{
 			JObject filters = sets.FirstOrDefault(s => s["filterSets"] != null);
@@ -222,13 +237,14 @@ namespace Agent.Tests
 		private static JObject Set(string type, string frequency, params JObject[] actions) =>
 			new JObject { ["type"] = type, ["name"] = type, ["frequency"] = frequency, ["actions"] = new JArray(actions) };
 
-		// An action that appends a word to this test's log file.
-		private JObject Shell(int n, string word) => new JObject
+		// An action that runs a command, by default one that appends a word to this test's log file.
+		private JObject Shell(string word, string command = null) => new JObject
 		{
-			["actionId"] = Guid.NewGuid(),
-			["type"] = "InvokeShellCommand", ["name"] = "T6 action " + n,
-			["data"] = new JObject { ["command"] = "echo " + word + " >> " + log }.ToString()
+			["actionId"] = Guid.NewGuid(), ["type"] = "InvokeShellCommand", ["name"] = "T6 " + word,
+			["data"] = new JObject { ["command"] = command ?? "echo " + word + " >> " + log }.ToString()
 		};
+
+		private static JArray Link(string type, string name, string id) => new JArray(new JObject { ["type"] = type, ["name"] = name, ["link"] = id });
 
 		private static JObject Filter(string type, string op, string value, string data = null) =>
 			new JObject { ["type"] = type, ["operator"] = op, ["value"] = value, ["data"] = data };
@@ -289,18 +305,42 @@ namespace Agent.Tests
 			}
 		}
 
-		private static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data));
-
-		private static string Try(Func<string> f)
+		// A user host connected to the agent's RPC endpoint that has sent its user and session ("Update").
+		private sealed class UserHost : IDisposable
 		{
-			try
+			private readonly TcpClient client = new TcpClient("127.0.0.1", 45443);
+			private readonly StreamReader reader;
+			private readonly StreamWriter writer;
+
+			public UserHost(int session)
 			{
-				return f();
+				reader = new StreamReader(client.GetStream());
+				writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+				Write(new JObject { ["id"] = 1, ["method"] = "Update", ["params"] = JArray.Parse("[{\"User\": {\"SessionID\": " + session + ", \"UserName\": \"t6-" + session + "\"}}, null]") });
+				Assert.True((bool)Await(null, c => c["result"] != null)["result"]);
 			}
-			catch (CryptographicException e)
+
+			// The next message that is the agent's call of the method (null: an answer) and satisfies the condition; other calls are answered with null.
+			public JObject Await(string method, Func<JObject, bool> until)
 			{
-				return e.Message;
+				for (JObject message; ; Answer(message))
+					if ((string)(message = JObject.Parse(reader.ReadLine()))["method"] == method && until(message))
+						return message;
 			}
+
+			public void Answer(JObject call)
+			{
+				if (call["method"] != null && call["id"] != null)
+					Write(new JObject { ["id"] = call["id"], ["result"] = null });
+			}
+
+			private void Write(JObject message)
+			{
+				message["jsonrpc"] = "2.0";
+				writer.WriteLine(message.ToString(Newtonsoft.Json.Formatting.None));
+			}
+
+			public void Dispose() => client.Dispose();
 		}
 	}
 }

@@ -149,7 +149,7 @@ namespace Agent.Tests
 		}
 
 		[Fact]
-		public async Task PingAnswersByTheZoneServersState()
+		public void PingAnswersByTheZoneServersState()
 		{
 			using var session = new Session(fx);
 			Assert.Equal((int)PingResult.Ok, session.Client.Request<int>("Ping", session.Context, false));
@@ -161,7 +161,6 @@ namespace Agent.Tests
 			finally
 			{
 				fx.StartZone();
-				await Rest(HttpMethod.Delete, "zone/Refresh?wait=true", 0); // the new stand-in knows no token: the agent authenticates again
 			}
 		}
 

@@ -29,6 +29,9 @@ namespace Agent.Tests
 			string sample = File.ReadAllText(fx.ZoneDataFile);
 			try
 			{
+				await Json("api/zone/refresh", HttpMethod.Delete);
+				Assert.Contains("Workspace.ShowRatings", await Text(Settings));
+
 				// A change made while the agent starts arrives with the polling loop's first refresh.
 				fx.StopAgent();
 				ChangeZone(z => z["deployments"][0]["name"] = "Polled deployment");
