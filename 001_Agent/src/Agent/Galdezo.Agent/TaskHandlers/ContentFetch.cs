@@ -32,7 +32,7 @@ namespace Galdezo.Agent.TaskHandlers
                 var inputStream = download.OutputStream;
                 try
                 {
-                    LogManager.Write(LogLevel.Debug, "Downloading {ID}: len:{Length}, hash:{Hash}", content.ID,
+                    LogManager.Write(LogLevel.Debug, "Downloading {0}: len:{1}, hash:{2}", content.ID,
                         content.Length, content.Hash);
 
                     progress.Total = content.Length != -1 ? content.Length : download.Length;
@@ -63,7 +63,7 @@ namespace Galdezo.Agent.TaskHandlers
                     }
 
                     content.Cached = true;
-                    LogManager.Write(LogLevel.Debug, "Done Downloading {ID}, len:{Length}, hash:{Hash}", content.ID,
+                    LogManager.Write(LogLevel.Debug, "Done Downloading {0}, len:{1}, hash:{2}", content.ID,
                         content.Length, content.Hash);
                 }
                 finally
