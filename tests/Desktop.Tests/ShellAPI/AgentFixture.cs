@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -21,7 +22,9 @@ namespace Desktop.Tests.ShellAPI
 		private const int ZonePort = 5831;
 
 		private readonly Process zone;
-		private readonly Process agent;
+		private Process agent;
+		// tests/Agent.Tests (AgentProcess) takes this lock before it runs an agent on the same ports: hold it while this agent runs.
+		private readonly FileStream portsLock = new FileStream(Path.Combine(Path.GetTempPath(), "galdezo-agent-ports.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
 
 		internal string Base { get; }
 
@@ -38,6 +41,7 @@ namespace Desktop.Tests.ShellAPI
 
 		public AgentFixture()
 		{
+			flock(portsLock.SafeFileHandle.DangerousGetHandle().ToInt32(), 2); // LOCK_EX, released when the file is closed
 			Base = Path.Combine(Path.GetTempPath(), "galdezo-desktop-tests-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Base);
 			string zoneDir = Path.Combine(Root, "stubs", "ZoneServer");
@@ -63,9 +67,21 @@ namespace Desktop.Tests.ShellAPI
 
 			WaitForNoAgent();
 			zone = Start(Built(zoneDir, "ZoneServer.dll"), ZonePort + " \"" + zoneFile + "\" \"" + Path.Combine(zoneDir, "sample-content") + "\"");
+			StartAgent();
+		}
+
+		private void StartAgent()
+		{
 			agent = Start(Built(Path.Combine(Root, "001_Agent"), "Galdezo.Agent.dll"), "");
 			for (int i = 0; i < 60 && Get("") == null; i++)
 				Thread.Sleep(500);
+		}
+
+		internal void RestartAgent()
+		{
+			agent.Kill();
+			agent.WaitForExit(10000);
+			StartAgent();
 		}
 
 		// The newest build of a program (Debug or Release).
@@ -158,7 +174,11 @@ namespace Desktop.Tests.ShellAPI
 			catch (Exception)
 			{
 			}
+			portsLock.Dispose();
 		}
+
+		[DllImport("libc")]
+		private static extern int flock(int fd, int operation);
 	}
 
 	[CollectionDefinition("Agent")]

@@ -262,7 +262,7 @@ internal class AgentHost
                             AgentHost.pollTimer.Enabled = true;
                         }
                         TrayIcon trayIcon = new TrayIcon();
-                        trayIcon.Load += (sender, e) => AgentHost.trayLoaded.Set();
+                        trayIcon.Load += (sender, e) => trayIcon.BeginInvoke((MethodInvoker)(() => AgentHost.trayLoaded.Set())); // once the handle is complete: Mono raises Load before Invoke can tell the form's thread
                         AgentHost.ActiveTray = trayIcon;
                         Application.Run(trayIcon);
                     }
