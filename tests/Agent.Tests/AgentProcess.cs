@@ -109,10 +109,10 @@ namespace Agent.Tests
 
 		public bool AgentRunning => agent != null && !agent.HasExited;
 
-		/// <summary>Starts the agent (when stopped) and waits until 127.0.0.1:5811 answers.</summary>
+		/// <summary>Starts the agent (when stopped) and waits until 127.0.0.1:5811 and the RPC listener on 45443 answer.</summary>
 		public void StartAgent()
 		{
-			agent ??= Start(Built("001_Agent", "Galdezo.Agent.dll"), "", 5811);
+			agent ??= Start(Built("001_Agent", "Galdezo.Agent.dll"), "", 45443); // the RPC listener starts after the web server
 		}
 
 		/// <summary>Stops the agent with SIGTERM; its exit code (-1 when it was not running).</summary>

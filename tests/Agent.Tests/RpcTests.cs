@@ -60,6 +60,7 @@ namespace Agent.Tests
 			client = new RpcTcpClient(IPAddress.Loopback, port, local) { Timeout = 10000 };
 			client.RegisterError(-20000, typeof(DeployException));
 			client.Connect(5000);
+			SpinWait.SpinUntil(() => server.Clients.Count > 0, 5000);
 		}
 
 		public void Dispose()
