@@ -32,7 +32,7 @@ namespace Agent.Tests
 		public async Task A5_DeploymentsListGetAndInstallRunsThePackageSavingThenClearingTheResumeId()
 		{
 			string notes = Path.Combine(fx.BasePath, "notes.txt");
-			await WithZoneAndSettings("cat $GALDEZO_BASE/data/local.settings.json > " + notes, new JObject { ["Enabled"] = true }, async () =>
+			await WithZoneAndSettings("cat hello.txt > /dev/null && cat $GALDEZO_BASE/data/local.settings.json > " + notes, new JObject { ["Enabled"] = true }, async () =>
 			{
 				Deployment deployment = client.Zone.Deployments.List().Single();
 				Assert.Equal("Sample deployment", client.Zone.Deployments.Get(deployment.ID).Name);
@@ -174,15 +174,19 @@ namespace Agent.Tests
 			return task;
 		}
 
-		/// <summary>Runs <paramref name="body"/> with Sample Notes' install command (run always) replaced and, when given,
-		/// the agent restarted with these Deployment settings; puts the zone file and the settings back after.</summary>
+		/// <summary>Runs <paramref name="body"/> with Sample Notes in a new version (not distributed yet) whose install command
+		/// (run always, beside the content file hello.txt) is replaced and, when given, the agent restarted with these
+		/// Deployment settings; puts the zone file and the settings back after.</summary>
 		private async Task WithZoneAndSettings(string command, JObject deployment, Func<Task> body)
 		{
 			string zone = File.ReadAllText(fx.ZoneDataFile), settingsFile = Path.Combine(fx.BasePath, "agent.settings.json"), settings = File.ReadAllText(settingsFile);
 			JObject data = JObject.Parse(zone);
-			JObject install = (JObject)data["packages"].First(p => (string)p["id"] == DeploymentId)["actionSets"].First(s => (string)s["type"] == "INSTALL");
+			JObject package = (JObject)data["packages"].First(p => (string)p["id"] == DeploymentId);
+			package["version"]["id"] = Guid.NewGuid();
+			JObject install = (JObject)package["actionSets"].First(s => (string)s["type"] == "INSTALL");
 			install["frequency"] = "ALWAYS";
 			install["actions"][0]["data"] = new JObject { ["command"] = command }.ToString();
+			install["actions"][0]["attributes"] = package["actionSets"][0]["actions"][0]["attributes"]; // hello.txt
 			File.WriteAllText(fx.ZoneDataFile, data.ToString());
 			try
 			{

@@ -54,6 +54,11 @@ namespace Galdezo.Agent.TaskHandlers
                     Context.User == null ? "Service" : "User");
             }
 
+            var variables = new VariableSet();
+            variables.Set("GALDEZO.PACKAGE.ID", package.ID.ToString());
+            variables.Set("GALDEZO.PACKAGE.VERSION", package.Version.ToString());
+            variables.Set("GALDEZO.PACKAGE.PATH", System.IO.Path.Combine(Context.Path.Get("Paths:PackageCache"), Guid.NewGuid().ToString()));
+
             try
             {
                 if (Configuration.Deployment.Enabled)
@@ -62,7 +67,7 @@ namespace Galdezo.Agent.TaskHandlers
                     Configuration.Save(ConfigurationType.Local);
                 }
 
-                package.PerformInstall(Context, new Progress(2, progress), null, !Single, context);
+                package.PerformInstall(Context, new Progress(2, progress), variables, !Single, context);
 
                 if (Configuration.Deployment.Enabled)
                 {
