@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -21,27 +22,28 @@ namespace Desktop.Tests.ShellAPI
 			Assert.Equal(0, agent.Run("login", "online").ExitCode); // the zone refreshed, so its items and deployments are known
 		}
 
-		private int NewTasks(Action run)
+		// The tasks of a type (prefix) that appeared while the command ran; the agent starts tasks of its own meanwhile.
+		private static List<JObject> NewTasks(Action run, string type)
 		{
-			int before = AgentFixture.Tasks().Count;
+			HashSet<string> before = new HashSet<string>(AgentFixture.Tasks().Select(t => (string)t["ID"]));
 			run();
-			return AgentFixture.Tasks().Count - before;
+			return AgentFixture.Tasks().Where(t => !before.Contains((string)t["ID"]) && ((string)t["Type"]).StartsWith(type)).ToList();
 		}
 
 		[Fact]
 		public void InjectRunsAForcedRefresh()
 		{
 			int count = 0;
-			Assert.True(NewTasks(() => count = agent.Run("inject").ExitCode) >= 1);
+			Assert.Contains(NewTasks(() => count = agent.Run("inject").ExitCode, "agentrefresh"), t => (string)t["State"] == "Success");
 			Assert.Equal(0, count);
-			Assert.Contains(AgentFixture.Tasks(), t => (string)t["Type"] == "agentrefresh" && (string)t["State"] == "Success");
 		}
 
 		[Fact]
 		public void LoginRefreshesAndWaitsForTheTask()
 		{
-			Assert.Equal(0, agent.Run("login", "offline").ExitCode);
-			Assert.DoesNotContain(AgentFixture.Tasks(), t => (string)t["Type"] == "agentrefresh" && (string)t["State"] == "InProgress");
+			int exit = -1;
+			Assert.Contains(NewTasks(() => exit = agent.Run("login", "offline").ExitCode, "agentrefresh"), t => (string)t["State"] == "Success");
+			Assert.Equal(0, exit);
 			Assert.False(AgentFixture.Get("zone").Value<bool>("Offline"));
 		}
 
@@ -67,9 +69,9 @@ namespace Desktop.Tests.ShellAPI
 		public void ABadGuidReturnsAtOnceAndAnUnknownItemDoesNothing()
 		{
 			Stopwatch watch = Stopwatch.StartNew();
-			Assert.Equal(0, NewTasks(() => Assert.Equal(0, agent.Run("execute", "doInstall", "not-a-guid").ExitCode)));
+			Assert.Empty(NewTasks(() => Assert.Equal(0, agent.Run("execute", "doInstall", "not-a-guid").ExitCode), "package"));
 			Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
-			Assert.Equal(0, NewTasks(() => Assert.Equal(0, agent.Run("execute", "doInstall", Guid.NewGuid().ToString()).ExitCode)));
+			Assert.Empty(NewTasks(() => Assert.Equal(0, agent.Run("execute", "doInstall", Guid.NewGuid().ToString()).ExitCode), "package"));
 		}
 
 		[Fact]
