@@ -333,25 +333,6 @@ namespace Galdezo.Agent
         }
     }
 
-    internal static class ContentServerVariables
-    {
-        private static readonly Regex Reference = new Regex(@"\$\{([^}]*)\}", RegexOptions.Compiled);
-
-        /// <summary>
-        /// Expands the variables of a content server location (<paramref name="expand"/> false leaves the references,
-        /// as logs show it); <paramref name="escape"/> is applied to each value put in.
-        /// </summary>
-        internal static string Parse(this Galdezo.Deploy.VariableSet variables, string text, bool expand, Func<string, string> escape = null)
-        {
-            if (!expand || variables == null)
-                return text;
-            if (escape == null)
-                return variables.Parse(text);
-            IDictionary<string, string> values = variables.List();
-            return Reference.Replace(text, m => values.TryGetValue(m.Groups[1].Value, out string value) && value != null ? escape(variables.Parse(value)) : m.Value);
-        }
-    }
-
     /// <summary>
     /// Log texts of the content servers.
     /// </summary>

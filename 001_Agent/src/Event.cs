@@ -74,19 +74,9 @@ namespace Galdezo.Agent
             Send(type, null, new List<Guid> { id, version }, null);
         }
 
-        internal void Success(EventMessageType type, Dictionary<string, object> details)
-        {
-            Send(type, null, null, details);
-        }
-
         internal void Failure(EventMessageType type, Exception ex, Guid id, Guid version)
         {
             Send(type, ex, new List<Guid> { id, version }, null);
-        }
-
-        internal void Failure(EventMessageType type, Exception ex, Dictionary<string, object> details)
-        {
-            Send(type, ex, null, details);
         }
 
         internal void Success(EventMessageType type, Dictionary<string, object> details, Guid id, Guid version)

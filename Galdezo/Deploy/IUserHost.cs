@@ -28,16 +28,10 @@ namespace Galdezo.Deploy
 
 		Credential PromptCredential(Credential credential);
 
-		ApprovalState IsApproved(string zone);
-
 		void ToggleLauncher(bool show, bool startup);
 
 		bool OpenUrl(string url, string target = null, bool hidden = false, int closeAfter = 0);
 
-		void ToggleOffline(bool state);
-
 		void Refresh(ZoneRefreshType type, EventType eventType, bool full);
-
-		void Relog();
 	}
 }

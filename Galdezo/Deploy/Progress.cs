@@ -43,12 +43,6 @@ namespace Galdezo.Deploy
 				parent.Child(this);
 		}
 
-		[JsonProperty(Ignore = IgnoreCondition.Always)]
-		public Progress Parent
-		{
-			get { return parent; }
-		}
-
 		public long Total
 		{
 			get { lock (sync) return total; }

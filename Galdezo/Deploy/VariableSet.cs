@@ -80,17 +80,6 @@ namespace Galdezo.Deploy
 				values[name] = value;
 		}
 
-		public void Set(string name, string value, bool isSensitive)
-		{
-			Set(name, value);
-
-			lock (values)
-				if (isSensitive)
-					sensitive.Add(name);
-				else
-					sensitive.Remove(name);
-		}
-
 		/// <summary>Whether the value of <paramref name="name"/> is not to be revealed.</summary>
 		public bool IsSensitive(string name)
 		{
@@ -136,13 +125,6 @@ namespace Galdezo.Deploy
 			return changed;
 		}
 
-		/// <summary>Removes the set's own value of <paramref name="name"/>.</summary>
-		public bool Remove(string name)
-		{
-			lock (values)
-				return name != null && values.Remove(name);
-		}
-
 		/// <summary>The value of <paramref name="name"/>, or null when no layer has it.</summary>
 		public string Get(string name)
 		{
@@ -161,11 +143,6 @@ namespace Galdezo.Deploy
 			}
 
 			return null;
-		}
-
-		public bool Contains(string name)
-		{
-			return Get(name) != null;
 		}
 
 		/// <summary>All variables: the layers in order, then the set's own values.</summary>

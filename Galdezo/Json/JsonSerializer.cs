@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using N = Newtonsoft.Json;
 
@@ -71,16 +70,6 @@ namespace Galdezo.Json
 			return N.JsonConvert.SerializeObject(value, Settings(contract));
 		}
 
-		public static string ToString(object value, bool indented, JsonObjectContract contract = null)
-		{
-			return N.JsonConvert.SerializeObject(value, indented ? N.Formatting.Indented : N.Formatting.None, Settings(contract));
-		}
-
-		public static T FromString<T>(string json, JsonObjectContract contract = null)
-		{
-			return (T)FromString(typeof(T), json, contract);
-		}
-
 		public static object FromString(Type type, string json, JsonObjectContract contract = null)
 		{
 			if (string.IsNullOrEmpty(json))
@@ -128,42 +117,12 @@ namespace Galdezo.Json
 			return ((JsonContractResolver)serializer.ContractResolver).Plain.ToPlain(writer.Token);
 		}
 
-		public static void ToStream(object value, Stream stream, JsonObjectContract contract = null)
-		{
-			using (StreamWriter writer = new StreamWriter(stream, Utf8, 4096, true))
-			{
-				Serializer(contract).Serialize(writer, value);
-			}
-		}
-
 		public static async Task ToStreamAsync(object value, Stream stream, JsonObjectContract contract = null)
 		{
 			byte[] data = Utf8.GetBytes(ToString(value, contract));
 
 			await stream.WriteAsync(data, 0, data.Length).ConfigureAwait(false);
 			await stream.FlushAsync().ConfigureAwait(false);
-		}
-
-		public static object FromStream(Type type, Stream stream, JsonObjectContract contract = null)
-		{
-			using (StreamReader reader = new StreamReader(stream, Utf8, true, 4096, true))
-			using (N.JsonTextReader json = new N.JsonTextReader(reader))
-			{
-				return Serializer(contract).Deserialize(json, type);
-			}
-		}
-
-		public static async Task<object> FromStreamAsync(Type type, Stream stream, JsonObjectContract contract = null)
-		{
-			using (StreamReader reader = new StreamReader(stream, Utf8, true, 4096, true))
-			{
-				return FromString(type, await reader.ReadToEndAsync().ConfigureAwait(false), contract);
-			}
-		}
-
-		public static async Task<T> FromStreamAsync<T>(Stream stream, JsonObjectContract contract = null)
-		{
-			return (T)await FromStreamAsync(typeof(T), stream, contract).ConfigureAwait(false);
 		}
 	}
 }

@@ -8,8 +8,6 @@ namespace Galdezo.Rest
         None,
         Minimal,
         Full,
-        none = None,
-        minimal = Minimal,
         full = Full,
         Verbose = Full,
     }

@@ -34,8 +34,6 @@ namespace Galdezo.WebServer
 			IsSecureConnection = secure;
 			Path = Uri.UnescapeDataString(url.AbsolutePath);
 			QueryString = ParseQuery(url.Query);
-			long.TryParse(headers["Content-Length"], out long length);
-			ContentLength64 = length;
 		}
 
 		public string Method { get; }
@@ -51,10 +49,6 @@ namespace Galdezo.WebServer
 		public NameValueCollection QueryString { get; }
 
 		public NameValueCollection Headers { get; }
-
-		public string ContentType => Headers["Content-Type"];
-
-		public long ContentLength64 { get; }
 
 		/// <summary>The request body (Content-Length bytes).</summary>
 		public Stream InputStream { get; }

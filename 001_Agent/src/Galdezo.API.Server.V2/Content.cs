@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Galdezo.Agent;
 
 namespace Galdezo.API.Server.V2
@@ -11,12 +10,6 @@ namespace Galdezo.API.Server.V2
 		internal static DownloadResponse Get(ZoneContext context, Guid content)
 		{
 			return context.ZoneInfo.Server.Download(content);
-		}
-
-		/// <summary>Uploads a file to the zone server; returns its content id.</summary>
-		internal static Guid Upload(ZoneContext context, string name, Stream stream)
-		{
-			return context.ZoneInfo.Server.Upload(name, stream).id;
 		}
 	}
 }

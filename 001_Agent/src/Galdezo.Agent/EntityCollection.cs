@@ -10,8 +10,6 @@ namespace Galdezo.Agent
     /// <summary>A collection segment of the REST API: takes an id (GET .../{id}) or lists (GET ...).</summary>
     internal interface IEntityCollection
     {
-        Type IdType { get; }
-
         IRestEntity Get(ZoneContext context, string id);
 
         IEnumerable List(ZoneContext context);
@@ -23,11 +21,6 @@ namespace Galdezo.Agent
         public abstract TEntity Get(ZoneContext context, TID id);
 
         public abstract IEnumerable<TEntity> List(ZoneContext context);
-
-        Type IEntityCollection.IdType
-        {
-            get { return typeof(TID); }
-        }
 
         IRestEntity IEntityCollection.Get(ZoneContext context, string id)
         {

@@ -10,9 +10,6 @@ namespace Galdezo.Agent
 		private readonly ZoneContext previous;
 		private bool disposed;
 
-		// The context of the innermost open scope (null outside every scope).
-		public static ZoneContext Current => current.Value;
-
 		public EnvironmentScope(ZoneContext context)
 		{
 			previous = current.Value;

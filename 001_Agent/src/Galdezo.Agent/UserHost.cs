@@ -108,11 +108,6 @@ namespace Galdezo.Agent
 			return remote.Request<Credential>("promptCredential", credential);
 		}
 
-		public ApprovalState IsApproved(string zone)
-		{
-			return remote.Request<ApprovalState>("isApproved", zone);
-		}
-
 		public void ToggleLauncher(bool show, bool startup)
 		{
 			remote.Request<object>("toggleLauncher", show, startup);
@@ -123,20 +118,10 @@ namespace Galdezo.Agent
 			return remote.Request<bool>("openUrl", url, target, hidden, closeAfter);
 		}
 
-		public void ToggleOffline(bool state)
-		{
-			remote.Request<object>("toggleOffline", state);
-		}
-
 		// A notification: the user host refreshes on its own time (it may call the agent back meanwhile).
 		public void Refresh(ZoneRefreshType type, EventType eventType, bool full)
 		{
 			remote.Notify("refresh", type, eventType, full);
-		}
-
-		public void Relog()
-		{
-			remote.Request<object>("relog");
 		}
 	}
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using Galdezo.Agent.Shared;
 using Galdezo.Deploy;
 using Galdezo.Json.Rpc;
 using Galdezo.Json.Rpc.Servers;

@@ -43,12 +43,5 @@ namespace Galdezo.Agent
 				}
 			}
 		}
-
-		/// <summary>How many operations of the package are running.</summary>
-		internal int Count(Guid packageId)
-		{
-			lock (running)
-				return running.TryGetValue(packageId, out int count) ? count : 0;
-		}
 	}
 }

@@ -4,7 +4,6 @@ using System.IO;
 using Galdezo.Agent.BLL;
 using Galdezo.Agent.BLL.JsonSchema;
 using Galdezo.Agent.TaskHandlers;
-using Galdezo.API.Server.V2;
 using Galdezo.Deploy;
 using Galdezo.Json.Db;
 
@@ -41,9 +40,6 @@ namespace Galdezo.Agent
 		internal string DeviceKeyId { get { return entry.DeviceKeyId; } }
 		internal string DeviceKey { get { return entry.DeviceKey; } }
 
-		/// <summary>The authentication token of the agent at the zone server.</summary>
-		internal string Token { get { return entry.Token; } }
-
 		/// <summary>The zone's packages (those the zone last sent, from the database until the first refresh).</summary>
 		public Packages Packages
 		{
@@ -66,9 +62,6 @@ namespace Galdezo.Agent
 		public Sessions Sessions { get; } = new Sessions();
 		public Workspaces Workspaces { get; }
 		public Contexts Contexts { get; } = new Contexts();
-
-		/// <summary>The database entry of this zone (registration, token, keys).</summary>
-		internal ZoneEntry Entry { get { return entry; } }
 
 		private API.Server.V2.Session api;
 

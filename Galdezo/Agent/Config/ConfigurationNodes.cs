@@ -1,4 +1,3 @@
-using System.IO;
 using Galdezo.Logger;
 using N = Newtonsoft.Json;
 

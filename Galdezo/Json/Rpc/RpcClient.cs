@@ -66,12 +66,6 @@ namespace Galdezo.Json.Rpc
 			return result == null || result.Type == JTokenType.Null ? default(T) : result.ToObject<T>(Serializer);
 		}
 
-		public object Request(Type type, string method, params object[] args)
-		{
-			var result = Call(method, args);
-			return result == null || result.Type == JTokenType.Null || type == typeof(void) ? null : result.ToObject(type, Serializer);
-		}
-
 		public void Notify(string method, params object[] args)
 		{
 			Send(new RpcMessage { Method = method, Params = ToParams(args) });

@@ -6,10 +6,8 @@ namespace Galdezo.Json.Rpc
 	public class RpcException : Exception
 	{
 		public const int ParseError = -32700;
-		public const int InvalidRequest = -32600;
 		public const int MethodNotFound = -32601;
 		public const int InvalidParams = -32602;
-		public const int InternalError = -32603;
 		public const int ServerError = -32000;
 		public const int ConnectionClosed = -32099;
 

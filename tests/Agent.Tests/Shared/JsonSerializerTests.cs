@@ -69,7 +69,7 @@ namespace Agent.Tests.Shared
 		{
 			Assert.ThrowsAny<Exception>(() => JsonSerializer.FromString(typeof(OptInMessage), "{\"note\":\"n\"}"));
 
-			OptInMessage message = JsonSerializer.FromString<OptInMessage>("{\"id\":\"" + Guid.Empty + "\",\"secret\":\"s\",\"lvl\":\"Warn\"}");
+			OptInMessage message = (OptInMessage)JsonSerializer.FromString(typeof(OptInMessage), "{\"id\":\"" + Guid.Empty + "\",\"secret\":\"s\",\"lvl\":\"Warn\"}");
 
 			Assert.Null(message.secret);
 			Assert.Equal(LogLevel.Warning, message.level);
@@ -87,7 +87,7 @@ namespace Agent.Tests.Shared
 			Assert.Equal(2, Convert.ToInt32(plain["count"]));
 			Assert.Equal("z", plain["name"]);
 
-			Dictionary<string, object> nested = JsonSerializer.FromString<Dictionary<string, object>>("{\"a\":{\"b\":[1,2]}}", contract);
+			Dictionary<string, object> nested = (Dictionary<string, object>)JsonSerializer.FromString(typeof(Dictionary<string, object>), "{\"a\":{\"b\":[1,2]}}", contract);
 
 			Assert.IsType<List<object>>(((Dictionary<string, object>)nested["a"])["b"]);
 		}

@@ -1,5 +1,3 @@
-using System;
-
 namespace Galdezo.API.Server.V2
 {
 	public enum ActionSetType

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Security;
 using System.Text;
 using Galdezo.API.Server.V2.Agent;
 using Galdezo.API.Server.V2.Common.Requests;

@@ -14,8 +14,6 @@ namespace Galdezo.Json.Rpc.Clients
 		private TcpClient _tcp;
 		private volatile bool _stopConnecting;
 
-		public IPEndPoint EndPoint => _endPoint;
-
 		public RpcTcpClient(IPAddress address, int port, RpcService service) : base(service)
 		{
 			_endPoint = new IPEndPoint(address, port);
