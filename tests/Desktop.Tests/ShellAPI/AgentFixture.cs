@@ -178,7 +178,7 @@ namespace Desktop.Tests.ShellAPI
 		}
 
 		[DllImport("libc")]
-		private static extern int flock(int fd, int operation);
+		internal static extern int flock(int fd, int operation);
 	}
 
 	[CollectionDefinition("Agent")]

@@ -124,7 +124,23 @@ namespace Desktop.Tests.ShellAPI
 	}
 
 	[CollectionDefinition("NoAgent")]
-	public class NoAgentCollection
+	public class NoAgentCollection : ICollectionFixture<NoAgentFixture>
 	{
+	}
+
+	// Holds the ports lock as AgentFixture does, so that no other test run (Agent.Tests) starts an agent on 5811 meanwhile.
+	public sealed class NoAgentFixture : IDisposable
+	{
+		private readonly FileStream portsLock = new FileStream(Path.Combine(Path.GetTempPath(), "galdezo-agent-ports.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+
+		public NoAgentFixture()
+		{
+			AgentFixture.flock(portsLock.SafeFileHandle.DangerousGetHandle().ToInt32(), 2);
+		}
+
+		public void Dispose()
+		{
+			portsLock.Dispose();
+		}
 	}
 }
