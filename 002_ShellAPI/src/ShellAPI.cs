@@ -253,14 +253,14 @@ namespace Galdezo.ShellAPI
 			}
 			catch (WebException ex)
 			{
-				if (ex.Status == WebExceptionStatus.Success && (ex.Response as HttpWebResponse).StatusCode != HttpStatusCode.InternalServerError)
+				if (ex.Status == WebExceptionStatus.ProtocolError && (ex.Response as HttpWebResponse).StatusCode != HttpStatusCode.InternalServerError)
 				{
 					throw;
 				}
 				Thread.Sleep(30000);
 				result = ServiceClient.Service.Zone.Deployments.List().ToList();
 			}
-			catch
+			catch (Exception ex) when (!(ex is Galdezo.Rest.RestException rest) || rest.StatusCode == HttpStatusCode.InternalServerError)
 			{
 				Thread.Sleep(30000);
 				result = ServiceClient.Service.Zone.Deployments.List().ToList();
@@ -292,7 +292,7 @@ namespace Galdezo.ShellAPI
 				form.Activate();
 				return;
 			}
-			form = new Deployments();
+			form = instance = new Deployments();
 			foreach (Deployment item in state as ICollection<Deployment>)
 			{
 				if (item.Enabled)
@@ -302,6 +302,7 @@ namespace Galdezo.ShellAPI
 			}
 			form.FormClosed += (sender, e) => instance = null;
 			form.ShowDialog();
+			form.Dispose();
 		}
 
 		private void InstallButton_Click(object sender, EventArgs e)

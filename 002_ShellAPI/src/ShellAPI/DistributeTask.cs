@@ -16,14 +16,14 @@ static class TaskWaiter
             Thread.Sleep(1000);
         }
 
-        if (task.Result == null)
+        if (task.Result == null && task.State == TaskState.Completed)
         {
             return;
         }
 
         if (task.State != TaskState.Completed)
         {
-            throw new SystemException(task.Result[Messages.Message].ToString());
+            throw new SystemException(task.Result?[Messages.Message].ToString() ?? task.State.ToString());
         }
     }
 }

@@ -54,7 +54,7 @@ namespace Galdezo.ShellAPI
             }
             else
             {
-                progress = new Progress
+                progress = _progressBar = new Progress
                 {
                     task = (obj as object[])[0] as Task,
                     startHidden = (bool)(obj as object[])[1],
@@ -99,6 +99,7 @@ namespace Galdezo.ShellAPI
 
         private void Progress_Load(object sender, EventArgs e) {
             updateTimer.Elapsed += new ElapsedEventHandler(SetProgressBarValue);
+            updateTimer.SynchronizingObject = this;
             updateTimer.Enabled = true;
         }
 
@@ -119,9 +120,9 @@ namespace Galdezo.ShellAPI
                     Text = task.Name;
                 }
 
-                if (task.Result != null && task.State == TaskState.Failed)
+                if (task.State == TaskState.Failed)
                 {
-                    throw new RestException(HttpStatusCode.InternalServerError, task.Result[Messages.Code].ToString(), task.Result[Messages.Message].ToString());
+                    throw new RestException(HttpStatusCode.InternalServerError, task.Result?[Messages.Code].ToString() ?? Codes.API_V3_OperationFailedException, task.Result?[Messages.Message].ToString() ?? task.State.ToString());
                 }
 
                 bool hide = startHidden && task.Hidden;

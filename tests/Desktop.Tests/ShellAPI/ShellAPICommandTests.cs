@@ -66,6 +66,24 @@ namespace Desktop.Tests.ShellAPI
 		}
 
 		[Fact]
+		public void TheProgressWindowIsUpdatedOnItsOwnThread()
+		{
+			System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = true; // as under a debugger on Windows
+			try
+			{
+				Environment.ExitCode = 0;
+				Galdezo.API.Agent.V3.Task task = ServiceClient.Service.Zone.Workspace.Items.Get(AgentFixture.NotesItem).Install();
+				System.Threading.Tasks.Task window = System.Threading.Tasks.Task.Run(() => Galdezo.ShellAPI.Progress.RunOnStaThread(task));
+				Assert.True(window.Wait(TimeSpan.FromSeconds(60)));
+				Assert.Equal(0, Environment.ExitCode); // ShowError sets 1
+			}
+			finally
+			{
+				System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = false;
+			}
+		}
+
+		[Fact]
 		public void ABadGuidReturnsAtOnceAndAnUnknownItemDoesNothing()
 		{
 			Stopwatch watch = Stopwatch.StartNew();

@@ -52,6 +52,40 @@ namespace Desktop.Tests.ShellAPI
 		}
 
 		[Fact]
+		public void ATaskThatFailsWithoutAResultClosesTheWindowWithAnError()
+		{
+			AgentFixture.WaitForNoAgent();
+			string id = Guid.NewGuid().ToString();
+			using (HttpListener listener = new HttpListener())
+			{
+				listener.Prefixes.Add("http://127.0.0.1:5811/api/");
+				listener.Start();
+				new Thread(() =>
+				{
+					try
+					{
+						while (true)
+						{
+							HttpListenerContext context = listener.GetContext(); // the item, its install task, and the task failed with no result
+							byte[] data = Encoding.UTF8.GetBytes("{\"ID\":\"" + id + "\",\"State\":\"Failed\"}");
+							context.Response.OutputStream.Write(data, 0, data.Length);
+							context.Response.Close();
+						}
+					}
+					catch (Exception)
+					{
+					}
+				}) { IsBackground = true }.Start();
+				Environment.ExitCode = 0;
+				Galdezo.API.Agent.V3.Task task = ServiceClient.Service.Zone.Workspace.Items.Get(id).Install();
+				System.Threading.Tasks.Task window = System.Threading.Tasks.Task.Run(() => Galdezo.ShellAPI.Progress.RunOnStaThread(task));
+				Assert.True(window.Wait(TimeSpan.FromSeconds(60)), "the window closes");
+				Assert.Equal(1, Environment.ExitCode); // the error shown
+				Environment.ExitCode = 0;
+			}
+		}
+
+		[Fact]
 		public void NoAgentGivesTheClientErrorAfterTheRetries()
 		{
 			AgentFixture.WaitForNoAgent();
