@@ -38,6 +38,21 @@ namespace Agent.Tests
 		}
 
 		[Fact]
+		public async Task AShellActionRunsAFileWithASpaceInItsNameFromItsWorkingDirectory()
+		{
+			string dir = Directory.CreateDirectory(log + "-dir").FullName, tool = Path.Combine(dir, "t6 tool.sh");
+			File.WriteAllText(tool, "#!/bin/sh\necho tool >> " + log + "\n");
+			File.SetUnixFileMode(tool, (UnixFileMode)0x1C0); // 0700
+			JObject run = Shell("x");
+			run["data"] = new JObject { ["command"] = "./t6 tool.sh", ["workingDirectory"] = dir }.ToString();
+			await WithZone(z => Item(z, "a64", Set("INSTALL", "ALWAYS", run)), async () =>
+			{
+				Assert.Equal("Success", (string)(await Run("a64", "install"))["State"]);
+				Assert.Equal("tool\n", File.ReadAllText(log));
+			});
+		}
+
+		[Fact]
 		public async Task EachOperationRunsItsOwnSetAndOnceSetsHoldOnASecondRun()
 		{
 			await WithZone(z => Item(z, "a62", Set("EXECUTE", "ALWAYS", Shell("distribute")), Set("INSTALL", "ONCE", Shell("install")),

@@ -79,7 +79,7 @@ namespace Galdezo.Deploy.Handlers
 			ProcessStartInfo start = new ProcessStartInfo
 			{
 				FileName = windows ? Path.Combine(Environment.SystemDirectory, "cmd.exe") : "/bin/sh",
-				Arguments = windows ? "/d /c \"" + CommandLine(command, arguments, true) + "\"" : "-c " + QuoteArgument(CommandLine(command, arguments, false)),
+				Arguments = windows ? "/d /c \"" + CommandLine(command, arguments, directory, true) + "\"" : "-c " + QuoteArgument(CommandLine(command, arguments, directory, false)),
 				UseShellExecute = false,
 				CreateNoWindow = settings.hidden,
 				RedirectStandardOutput = settings.wait,
@@ -148,9 +148,9 @@ namespace Galdezo.Deploy.Handlers
 		}
 
 		/// <summary>The shell command line: an existing file is quoted, a command line is kept as written.</summary>
-		private static string CommandLine(string command, string arguments, bool windows)
+		private static string CommandLine(string command, string arguments, string directory, bool windows)
 		{
-			if (File.Exists(command) && command.IndexOf(' ') >= 0)
+			if ((File.Exists(command) || directory != null && File.Exists(directory + Path.DirectorySeparatorChar + command)) && command.IndexOf(' ') >= 0)
 				command = windows ? "\"" + command + "\"" : "'" + command.Replace("'", "'\\''") + "'";
 
 			return string.IsNullOrWhiteSpace(arguments) ? command : command + " " + arguments;
