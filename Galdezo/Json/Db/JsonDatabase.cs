@@ -136,6 +136,13 @@ namespace Galdezo.Json.Db
 				_seq = Math.Max(_seq, (long?)ReadObject(File.ReadAllText(file))?["seq"] ?? 0);
 			}
 
+			// A torn last line (crash while appending) is cut off, so that new entries start on a line of their own.
+			string journal = File.Exists(JournalPath) ? File.ReadAllText(JournalPath) : string.Empty;
+			if (journal.Length > 0 && !journal.EndsWith("\n"))
+			{
+				File.WriteAllText(JournalPath, journal.Substring(0, journal.LastIndexOf('\n') + 1));
+			}
+
 			foreach (JObject entry in Journal())
 			{
 				_seq = Math.Max(_seq, (long?)entry["seq"] ?? 0);

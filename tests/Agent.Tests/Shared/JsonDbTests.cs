@@ -74,6 +74,11 @@ namespace Agent.Tests.Shared
 
 			Assert.Equal(0, new FileInfo(Path.Combine(dir, "journal.jsonl")).Length);
 			Assert.Equal(2, new JsonDatabase(dir).Table<Entry>("entries").FirstOrDefault().count);
+
+			// A torn last line (crash while appending): the changes made after the restart still load.
+			File.AppendAllText(Path.Combine(dir, "journal.jsonl"), "{\"op\":\"ins");
+			new JsonDatabase(dir).Table<Entry>("entries").Insert(new Entry { zoneId = zone, identity = "c", count = 3 });
+			Assert.Equal(3, new JsonDatabase(dir).Table<Entry>("entries").FirstOrDefault(JsonQuery.Equal("identity", "c"))?.count);
 		}
 	}
 }
