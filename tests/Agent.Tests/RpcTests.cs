@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -39,6 +41,9 @@ namespace Agent.Tests
 				throw deploy ? new DeployException("deploy failed") : new InvalidOperationException("other failure");
 			}
 
+			[RpcMethod(Name = "repeat")]
+			public string Repeat(string text, int times = 2) => string.Concat(Enumerable.Repeat(text, times));
+
 			// Calls back the end that called it (both directions on one connection).
 			[RpcMethod(Name = "back")]
 			public string Back(string text) => Remote.Request<string>("echo", text + "!", 0);
@@ -47,12 +52,13 @@ namespace Agent.Tests
 		private readonly RpcTcpServer server;
 		private readonly RpcTcpClient client;
 		private readonly Echo local = new Echo();
+		private readonly int port;
 
 		public RpcTests()
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
 			server = new RpcTcpServer(IPAddress.Loopback, port, () => new Echo());
 			server.RegisterError(-20000, typeof(DeployException));
@@ -88,6 +94,38 @@ namespace Agent.Tests
 			Assert.True(remote.Noted.Wait(5000));
 			Assert.Equal("hello", remote.Note);
 			Assert.Equal("after", client.Request<string>("echo", "after", 0)); // no stray answer took its place
+		}
+
+		[Fact]
+		public void ParametersByNameTakeTheirDefaultsAndAnAnswerJustBeforeTheCloseIsKept()
+		{
+			using (var raw = new TcpClient("127.0.0.1", port))
+			using (var writer = new StreamWriter(raw.GetStream()) { AutoFlush = true })
+			{
+				writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"repeat\",\"params\":{\"text\":\"ab\"}}");
+				Assert.Contains("\"result\":\"abab\"", new StreamReader(raw.GetStream()).ReadLine());
+			}
+
+			// An end that answers and closes the connection at once: the answer still counts.
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Task.Run(() =>
+			{
+				for (int i = 1; i <= 10; i++)
+					using (TcpClient tcp = listener.AcceptTcpClient())
+					{
+						new StreamReader(tcp.GetStream()).ReadLine();
+						byte[] answer = System.Text.Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"id\":1,\"result\":\"done\"}\n");
+						tcp.GetStream().Write(answer, 0, answer.Length);
+					}
+			});
+			for (int i = 0; i < 10; i++)
+			{
+				var once = new RpcTcpClient(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, null) { Timeout = 10000 };
+				once.Connect(5000);
+				Assert.Equal("done", once.Request<string>("echo", "x", 0));
+			}
+			listener.Stop();
 		}
 
 		[Fact]

@@ -190,7 +190,7 @@ namespace Galdezo.Json.Rpc
 			{
 				LogManager.Write(LogLevel.Debug, "RPC connection read ended: {0}", e.Message);
 			}
-			Close();
+			Close(stream);
 		}
 
 		private void Receive(string line)
@@ -256,13 +256,13 @@ namespace Galdezo.Json.Rpc
 			}
 		}
 
-		/// <summary>Closes the connection, fails the waiting requests and raises <see cref="Disconnected"/> once.</summary>
-		protected void Close()
+		/// <summary>Closes the connection (only when it still reads <paramref name="current"/>, if given), fails the waiting requests and raises <see cref="Disconnected"/> once.</summary>
+		protected void Close(Stream current = null)
 		{
 			Stream stream;
 			lock (_writeLock)
 			{
-				if (!_connected)
+				if (!_connected || current != null && current != _stream)
 					return;
 				_connected = false;
 				stream = _stream;
@@ -279,6 +279,8 @@ namespace Galdezo.Json.Rpc
 			OnClosed();
 			foreach (var pending in _pending.Values)
 			{
+				if (pending.Done.IsSet)
+					continue;
 				pending.Error = new RpcError { Code = RpcException.ConnectionClosed, Message = "Connection closed" };
 				pending.Done.Set();
 			}

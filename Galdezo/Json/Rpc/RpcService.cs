@@ -62,7 +62,7 @@ namespace Galdezo.Json.Rpc
 				JToken value = null;
 				if (parameters is JArray array && i < array.Count)
 					value = array[i];
-				else if (parameters is JObject obj)
+				else if (parameters is JObject obj && obj[infos[i].Name] != null)
 					value = obj[infos[i].Name];
 				else if (infos[i].HasDefaultValue)
 				{
