@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
 using System.Text;
@@ -144,6 +145,15 @@ namespace Agent.Tests
 				Assert.Equal(File.ReadAllText(log), served);
 				Assert.Equal(File.ReadAllText(cached), served);
 			});
+		}
+
+		[Fact]
+		public void RefusedContentDownloadsHoldNoConnection()
+		{
+			var zone = new Session(new Uri(fx.ZoneUrl)) { Timeout = 10000 };
+			for (int i = 0; i < 20; i++)
+				Assert.Equal(RequestResult.AuthorizeFailure, zone.Download(Guid.NewGuid()).Result);
+			Assert.InRange(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == AgentProcess.ZonePort && c.State == TcpState.Established), 0, 9);
 		}
 
 		[Fact]

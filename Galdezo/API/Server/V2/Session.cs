@@ -153,7 +153,8 @@ namespace Galdezo.API.Server.V2
 				HttpWebResponse response = e.Response as HttpWebResponse;
 				if (response == null)
 					return new DownloadResponse(RequestResult.Unavailable);
-				return new DownloadResponse(response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden ? RequestResult.AuthorizeFailure : RequestResult.Fail);
+				using (response)
+					return new DownloadResponse(response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden ? RequestResult.AuthorizeFailure : RequestResult.Fail);
 			}
 		}
 
