@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
 using System.Text;
@@ -34,6 +35,21 @@ namespace Agent.Tests
 			{
 				Assert.Equal("Success", (string)(await Run("a61", "install"))["State"]);
 				Assert.Equal("installed\n", File.ReadAllText(log));
+			});
+		}
+
+		[Fact]
+		public async Task AShellActionRunsAFileWithASpaceInItsNameFromItsWorkingDirectory()
+		{
+			string dir = Directory.CreateDirectory(log + "-dir").FullName, tool = Path.Combine(dir, "t6 tool.sh");
+			File.WriteAllText(tool, "#!/bin/sh\necho tool >> " + log + "\n");
+			File.SetUnixFileMode(tool, (UnixFileMode)0x1C0); // 0700
+			JObject run = Shell("x");
+			run["data"] = new JObject { ["command"] = "./t6 tool.sh", ["workingDirectory"] = dir }.ToString();
+			await WithZone(z => Item(z, "a64", Set("INSTALL", "ALWAYS", run)), async () =>
+			{
+				Assert.Equal("Success", (string)(await Run("a64", "install"))["State"]);
+				Assert.Equal("tool\n", File.ReadAllText(log));
 			});
 		}
 
@@ -129,6 +145,15 @@ namespace Agent.Tests
 				Assert.Equal(File.ReadAllText(log), served);
 				Assert.Equal(File.ReadAllText(cached), served);
 			});
+		}
+
+		[Fact]
+		public void RefusedContentDownloadsHoldNoConnection()
+		{
+			var zone = new Session(new Uri(fx.ZoneUrl)) { Timeout = 10000 };
+			for (int i = 0; i < 20; i++)
+				Assert.Equal(RequestResult.AuthorizeFailure, zone.Download(Guid.NewGuid()).Result);
+			Assert.InRange(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == AgentProcess.ZonePort && c.State == TcpState.Established), 0, 9);
 		}
 
 		[Fact]
