@@ -17,8 +17,10 @@ namespace Galdezo.UserHost {
         public static void Close() {
             try {
                 foreach ( Process proc in Process.GetProcessesByName("Galdezo.Browser") ) {
-                    if ( proc.SessionId == SessionId && proc.MainModule != null )
-                        proc.Kill();
+                    using ( proc ) try {
+                        if ( proc.SessionId == SessionId && proc.MainModule != null )
+                            proc.Kill();
+                    } catch { }
                 }
             } catch { }
         }
@@ -36,7 +38,10 @@ namespace Galdezo.UserHost {
             if ( closeAfter != 0 )
                 launchUri += $" --timeout={closeAfter}";
             var proc = Process.Start(Configuration.Browser == null ? new ProcessStartInfo(uri.ToString()) { UseShellExecute = true } : new ProcessStartInfo(Configuration.Browser) { Arguments = launchUri }); // null: the system's browser
-            lock ( mPopupsLock ) mPopups.Add(proc);
+            lock ( mPopupsLock ) {
+                mPopups.RemoveAll(p => { if ( p != null && !p.HasExited ) return false; p?.Dispose(); return true; }); // release the ended popups
+                mPopups.Add(proc);
+            }
             return true;
         }
     }

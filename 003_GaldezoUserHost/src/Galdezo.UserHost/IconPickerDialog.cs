@@ -35,7 +35,7 @@ namespace Galdezo.UserHost
 			var sb = new System.Text.StringBuilder(FileName, 260) { Capacity = 260 };
 			var iIndex = Index;
 
-			var retval = NativeMethods.PickIconDlg(hwndOwner, sb, sb.MaxCapacity, ref iIndex);
+			var retval = NativeMethods.PickIconDlg(hwndOwner, sb, sb.Capacity, ref iIndex);
 			if (retval == 1)
 			{
 				FileName = sb.ToString();

@@ -149,7 +149,8 @@ class IconFile
                 bw.Write(iconarray, voffset, sizecurico);
                 bw.BaseStream.Position = 0;
                 //transform into bitmap
-                lstszret.Add(new IconImage((new Icon(bw.BaseStream)).ToBitmap(), bfsize));
+                using (Icon icon = new Icon(bw.BaseStream))
+                    lstszret.Add(new IconImage(icon.ToBitmap(), bfsize));
             }
         }
         return lstszret;
@@ -176,6 +177,9 @@ class IconFile
         }
         if (matchedico == null)
             return null;
+        foreach (IconImage iconsz in lstbestfit)
+            if (iconsz != matchedico)
+                iconsz.Bitmap.Dispose();
         return matchedico.Bitmap;
     }
 }

@@ -36,10 +36,17 @@ internal static class IconUpdater
 			{
 				if (string.IsNullOrWhiteSpace(icon?.Name) || string.IsNullOrWhiteSpace(icon.Target))
 					continue;
-				if (icon.Desktop)
-					Write(desktop, icon, written);
-				if (icon.StartMenu)
-					Write(programs, icon, written);
+				try
+				{
+					if (icon.Desktop)
+						Write(desktop, icon, written);
+					if (icon.StartMenu)
+						Write(programs, icon, written);
+				}
+				catch (Exception e)
+				{
+					LogManager.Write(LogLevel.Warning, "Could not write icon {0}: {1}", icon.Name, e.Message);
+				}
 				if (icon.Taskbar)
 					LogManager.Write(LogLevel.Debug, "Taskbar icon of {0} is left to the user (no pinning interface)", icon.Name);
 			}

@@ -135,7 +135,7 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 		{
 			var dialog = new OpenFileDialog()
 			{
-				Filter = filter ?? "*",
+				Filter = filter ?? "All files|*",
 				DereferenceLinks = followLinks
 			};
 
@@ -151,8 +151,11 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 
 			LogManager.Write(LogLevel.Verbose, "No file selected by user.");
 		}
-		catch
+		catch (Exception ex)
 		{
+			LogManager.Write(LogLevel.Error, "Failed to get file path: {0}", ex.ToString());
+
+			throw;
 		}
 
 		return null;
@@ -182,8 +185,11 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 
 			LogManager.Write(LogLevel.Verbose, "No folder selected by user.");
 		}
-		catch
+		catch (Exception ex)
 		{
+			LogManager.Write(LogLevel.Error, "Failed to get folder path: {0}", ex.ToString());
+
+			throw;
 		}
 
 		return null;
@@ -198,7 +204,7 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 		{
 			var dialog = new OpenFileDialog()
 			{
-				Filter = filter ?? "*"
+				Filter = filter ?? "All files|*"
 			};
 
 			if (title != null)
@@ -235,8 +241,11 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 					return dialog.FileName;
 			}
 		}
-		catch
+		catch (Exception ex)
 		{
+			LogManager.Write(LogLevel.Error, "Failed to get icon path: {0}", ex.ToString());
+
+			throw;
 		}
 
 		return null;
@@ -454,7 +463,7 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 		{
 			LogManager.Write(LogLevel.Information, "Ignoring call to 'toggleLauncher' from mode '{0}' ('toggleLauncher' only available in '{1}' mode)", Mode, OperatingMode.User);
 
-			Mode = OperatingMode.User;
+			return;
 		}
 
 		// Do not show at startup if the launcher does not start, or starts only when connected
@@ -529,7 +538,7 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 		var appdata = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 		var vars = new Dictionary<string, string>(current ?? new Dictionary<string, string>())
 		{
-			["documents"] = Path.Combine(appdata, "My Documents"),
+			["documents"] = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify),
 			["home"] = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify),
 			["appData"] = appdata,
 			["localAppData"] = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),

@@ -44,6 +44,13 @@ namespace Desktop.Tests.UserHost
 			Directory.Delete(Path.GetDirectoryName(dir), true);
 		}
 
+		[Fact]
+		public void DocumentsIsTheUsersDocumentsFolder()
+		{
+			UserHostService.SetVariables();
+			Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "a.txt"), UserHostService.Variables.Parse("${documents}/a.txt"));
+		}
+
 		[Theory]
 		[InlineData("https://zone.example/", "https://zone.example", true)]
 		[InlineData("https://zone.example:8443/x", "https://zone.example:8443/", true)]

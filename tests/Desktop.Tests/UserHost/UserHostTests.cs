@@ -155,6 +155,7 @@ namespace Desktop.Tests.UserHost
 		public void TrayMenuRefreshesOpensAndExits()
 		{
 			Start(new JObject { ["UserLog"] = new JObject { ["Level"] = "Debug" }, ["Login"] = new JObject { ["Enabled"] = true }, ["Launcher"] = new JObject { ["Start"] = false } });
+			Assert.Equal(OperatingMode.Silent + " False", host.ToggleLauncher(OperatingMode.Silent)); // ignored outside the user mode
 			host.Click("RefreshItem");
 			Assert.True(Wait(() => Log().Contains("time to refresh")), "Refresh asks the agent for a zone refresh");
 			host.Click("Open");
@@ -184,6 +185,8 @@ namespace Desktop.Tests.UserHost
 			Assert.Equal("typed-user/s3cret", host.PromptCredential());
 			Assert.Equal("Allowed", host.IsApproved("https://untrusted.example/", null, "No"));
 			Assert.Contains("DialogForm", host.SelectPath());
+			Assert.Equal("DialogForm Pick a file", host.Select("SelectFile", "Pick a file", null, true)); // no filter: all files
+			Assert.Equal("DialogForm Pick an icon", host.Select("SelectIcon", "Pick an icon", null, null));
 			string args = Path.Combine(agent.Base, "browser-args"), browser = Path.Combine(agent.Base, "browser.sh");
 			File.WriteAllText(browser, "#!/bin/sh\necho \"$@\" > \"" + args + "\"\n");
 			Process.Start("chmod", "+x \"" + browser + "\"").WaitForExit();
@@ -277,6 +280,23 @@ namespace Desktop.Tests.UserHost
 		{
 			string seen = null;
 			Answer(() => service.SelectPath("Pick a folder", false), "Dialog", f => { seen = f.GetType().Name + " " + f.Text; f.DialogResult = DialogResult.Cancel; });
+			return seen;
+		}
+
+		public string Select(string method, params object[] args)
+		{
+			string seen = null;
+			Answer(() => (string)Call(method, args), "Dialog", f => { seen = f.GetType().Name + " " + f.Text; f.DialogResult = DialogResult.Cancel; });
+			return seen;
+		}
+
+		public string ToggleLauncher(OperatingMode mode)
+		{
+			UserHostService.Mode = mode;
+			service.ToggleLauncher(true, false);
+			Thread.Sleep(2000);
+			string seen = UserHostService.Mode + " " + Forms().Contains("Launcher");
+			UserHostService.Mode = OperatingMode.Normal;
 			return seen;
 		}
 

@@ -288,6 +288,10 @@ internal static class IconExtractor
 			info.IconIndex = iconIndex;
 		}
 		GetFileInfo(path, (uint)((!Directory.Exists(path)) ? 128 : 16), ref info, (uint)Marshal.SizeOf(info), 16u | ((iconIndex == -1) ? 16384u : 256u));
+		if (info.IconHandle != IntPtr.Zero)
+		{
+			DestroyIcon(info.IconHandle);
+		}
 		INativeImageList imageList = null;
 		Guid riid = new Guid("bef98b25-7739-4cf5-b7a1-25360931b19b");
 		if (GetImageList(jumbo ? 4 : 0, ref riid, ref imageList) != 0)
@@ -320,7 +324,8 @@ internal static class IconExtractor
 			{
 				return result;
 			}
-			return LoadFileIcon(path, false);
+			result?.Dispose();
+			return LoadFileIcon(path, false, iconIndex);
 		}
 		return result;
 	}

@@ -122,6 +122,7 @@ namespace Galdezo.UserHost
 				notifyIcon?.Dispose();
 				contextMenu?.Dispose();
 			}
+			base.Dispose(disposing);
 		}
 
 		private void TrayIcon_VisibleChanged(object sender, EventArgs e)

@@ -219,6 +219,7 @@ internal class AgentHost
                         {
                             Bitmap bitmap = new Bitmap(path);
                             IntPtr hicon = bitmap.GetHicon();
+                            bitmap.Dispose();
                             if (hicon != IntPtr.Zero)
                             {
                                 AgentHost.TrayIconImage = Icon.FromHandle(hicon);
