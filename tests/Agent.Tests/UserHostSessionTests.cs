@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -146,6 +147,27 @@ namespace Agent.Tests
 				await Task.Delay(100);
 			Assert.DoesNotContain("\"ID\":" + session.ID + ",", (await Rest(HttpMethod.Get, "sessions", 0)).Body);
 			Assert.Equal(HttpStatusCode.Unauthorized, (await Rest(HttpMethod.Get, "zone/workspace/items", session.ID)).Status);
+		}
+
+		[Fact]
+		public async Task ARequestNamesOnlySessionsWhoseUserHostRunsUnderItsOwnAccount()
+		{
+			using var own = new Session(fx);
+			int other = Interlocked.Increment(ref nextId);
+			string update = new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "Update", ["params"] = new JArray(new JObject { ["User"] = new JObject { ["SessionID"] = other, ["UserName"] = "t7-" + other } }, null) }.ToString(Newtonsoft.Json.Formatting.None);
+			using Process host = Process.Start("setpriv", new[] { "--reuid=nobody", "--regid=nogroup", "--clear-groups", "bash", "-c", "exec 3<>/dev/tcp/127.0.0.1/45443; echo \"$0\" >&3; sleep 60", update });
+			try
+			{
+				for (int i = 0; i < 50 && !(await Rest(HttpMethod.Get, "sessions", 0)).Body.Contains("\"ID\":" + other + ","); i++)
+					await Task.Delay(100);
+				Assert.Contains("\"ID\":" + other + ",", (await Rest(HttpMethod.Get, "sessions", 0)).Body);
+				Assert.Equal(HttpStatusCode.OK, (await Rest(HttpMethod.Get, "zone/workspace/items", own.ID)).Status);
+				Assert.Equal(HttpStatusCode.Unauthorized, (await Rest(HttpMethod.Get, "zone/workspace/items", other)).Status);
+			}
+			finally
+			{
+				host.Kill(true);
+			}
 		}
 
 		[Fact]

@@ -25,9 +25,13 @@ namespace Galdezo.Agent
 		/// <summary>The user's variables from its latest <c>Update</c>.</summary>
 		public VariableSet Variables { get; private set; }
 
+		/// <summary>The account whose process opened the user host's connection.</summary>
+		internal UserContext Owner { get; }
+
 		internal UserSession(RpcClient client)
 		{
 			UserHost = new UserHost(client);
+			Owner = ZoneContext.ConnectionOwner(((Json.Rpc.Clients.RpcTcpClient)client).EndPoint);
 			((UserHostConnection)client.Service).Session = this;
 		}
 

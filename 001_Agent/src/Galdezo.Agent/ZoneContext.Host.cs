@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using Galdezo.Agent.Shared;
@@ -16,15 +17,21 @@ namespace Galdezo.Agent
 		public static ZoneContext Get(HttpRequest request)
 		{
 			ZoneInfo zone = Zones.Primary ?? throw new GaldezoException(HttpStatusCode.ServiceUnavailable, "No zone is available.");
-			UserContext user = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? WindowsConnectionOwner(request.RemoteEndPoint) : UnixConnectionOwner(request.RemoteEndPoint);
+			UserContext user = ConnectionOwner(request.RemoteEndPoint);
 
-			string named = request.Headers["X-Galdezo-Session"]; // a request may name a user session (an id of "sessions")
+			string named = request.Headers["X-Galdezo-Session"]; // a request may name a user session (an id of "sessions") whose user host runs under the request's own account
 			if (named != null)
 			{
-				return (int.TryParse(named, out int id) ? UserSessions.Get(id)?.GetContext() : null) ?? throw new Galdezo.Rest.RestException(HttpStatusCode.Unauthorized, "SessionNotFoundOrExpired", "The session " + named + " was not found or has expired.");
+				return (int.TryParse(named, out int id) ? UserSessions.List().LastOrDefault(s => s.ID == id && user != null && user.Equals(s.Owner))?.GetContext() : null) ?? throw new Galdezo.Rest.RestException(HttpStatusCode.Unauthorized, "SessionNotFoundOrExpired", "The session " + named + " was not found or has expired.");
 			}
 
 			return UserSessions.Find(user)?.GetContext() ?? zone.GetContext(user ?? throw new Galdezo.Rest.RestException(HttpStatusCode.Unauthorized, "SessionNotFoundOrExpired", "Unable to identify the user of the request."));
+		}
+
+		// The account whose process opened a loopback connection (named by its client end point).
+		internal static UserContext ConnectionOwner(IPEndPoint remote)
+		{
+			return RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? WindowsConnectionOwner(remote) : UnixConnectionOwner(remote);
 		}
 
 		// Linux: the owner (uid) of the client socket (its port, connected to the loopback) in /proc/net/tcp[6], named through /etc/passwd.

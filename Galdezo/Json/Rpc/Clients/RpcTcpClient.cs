@@ -14,6 +14,9 @@ namespace Galdezo.Json.Rpc.Clients
 		private TcpClient _tcp;
 		private volatile bool _stopConnecting;
 
+		/// <summary>The end point dialled, or the remote end point of an accepted connection.</summary>
+		public IPEndPoint EndPoint => _endPoint;
+
 		public RpcTcpClient(IPAddress address, int port, RpcService service) : base(service)
 		{
 			_endPoint = new IPEndPoint(address, port);
