@@ -105,7 +105,7 @@ namespace Galdezo.Agent
 
         internal override DownloadResponse DoRequest(ZoneContext context, ContentServers servers, Guid content)
         {
-            if (!Available && (DateTime.UtcNow - LastTry).TotalHours == 0.0)
+            if (!Available && (DateTime.UtcNow - LastTry).TotalHours < 1.0)
             {
                 return new DownloadResponse(RequestResult.Unavailable);
             }
@@ -167,12 +167,13 @@ namespace Galdezo.Agent
                 {
                     case HttpStatusCode.NoContent:
                     case HttpStatusCode.NotModified:
-                        return new DownloadResponse(RequestResult.Found)
-                        {
-                            Length = response.ContentLength,
-                            LastModified = response.LastModified,
-                            OutputStream = Stream.Null
-                        };
+                        using (response)
+                            return new DownloadResponse(RequestResult.Found)
+                            {
+                                Length = response.ContentLength,
+                                LastModified = response.LastModified,
+                                OutputStream = Stream.Null
+                            };
 
                     case HttpStatusCode.OK:
                         String disposition = response.Headers.Get("Content-Disposition");
@@ -189,12 +190,13 @@ namespace Galdezo.Agent
                         return found;
 
                     default:
-                        return new DownloadResponse(RequestResult.Fail);
+                        using (response)
+                            return new DownloadResponse(RequestResult.Fail);
                 }
             }
             catch (WebException wex)
             {
-                HttpWebResponse response = wex.Response as HttpWebResponse;
+                using HttpWebResponse response = wex.Response as HttpWebResponse;
 
                 if (response != null && response.StatusCode == HttpStatusCode.NotModified)
                 {
@@ -256,9 +258,13 @@ namespace Galdezo.Agent
         public IEnumerator<ContentServer> GetEnumerator()
         {
             List<ContentServer> sorted = new List<ContentServer>(servers.Count);
+            Dictionary<ContentServer, int> ties = new Dictionary<ContentServer, int>(servers.Count);
 
             foreach (ContentServer server in servers)
+            {
                 sorted.Add(server);
+                ties[server] = GlobalRandom.Next(16);
+            }
 
             // Sort so that request are sent to available servers (always, if we traverse the entire
             // list, then the few unavailable servers in it will be tried again in case they now come
@@ -274,8 +280,8 @@ namespace Galdezo.Agent
 
                     if (answer == 0)
                     {
-                        priorityA = GlobalRandom.Next(16);
-                        priorityB = GlobalRandom.Next(16);
+                        priorityA = ties[a];
+                        priorityB = ties[b];
                     }
 
                     return priorityA.CompareTo(priorityB);
@@ -362,7 +368,7 @@ namespace Galdezo.Agent
 
         internal override DownloadResponse DoRequest(ZoneContext context, ContentServers servers, Guid content)
         {
-            if (!Available && (DateTime.UtcNow - LastTry).TotalHours == 0.0)
+            if (!Available && (DateTime.UtcNow - LastTry).TotalHours < 1.0)
             {
                 return new DownloadResponse(RequestResult.Unavailable);
             }
@@ -409,7 +415,7 @@ namespace Galdezo.Agent
                 {
                     try
                     {
-                        FileInfo file = new FileInfo(@"\\" + uri.DnsSafeHost + uri.AbsolutePath.Replace('/', '\\'));
+                        FileInfo file = new FileInfo(@"\\" + uri.DnsSafeHost + Uri.UnescapeDataString(uri.AbsolutePath).Replace('/', '\\'));
 
                         if (file == null || !file.Exists)
                         {

@@ -95,7 +95,7 @@ namespace Galdezo.Agent
                 pending.Add(new EventMessage
                 {
                     id = Guid.NewGuid(),
-                    zoneId = context.ZoneInfo.ID,
+                    zoneId = context.ZoneInfo?.ID ?? Guid.Empty,
                     type = type.ToString(),
                     data = ex?.Message,
                     identity = context.User?.UserName,

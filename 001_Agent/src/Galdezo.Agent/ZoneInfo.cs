@@ -47,8 +47,12 @@ namespace Galdezo.Agent
 			{
 				if (!packagesLoaded)
 				{
-					packagesLoaded = true;
-					packages.Update(null, AgentDb.PackageTable.Query(JsonQuery.Equal(nameof(AgentDb.PackageEntry.zoneId), ID)));
+					lock (packages)
+					{
+						if (!packagesLoaded)
+							packages.Update(null, AgentDb.PackageTable.Query(JsonQuery.Equal(nameof(AgentDb.PackageEntry.zoneId), ID)));
+						packagesLoaded = true;
+					}
 				}
 				return packages;
 			}

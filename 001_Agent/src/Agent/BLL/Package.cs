@@ -706,7 +706,7 @@ namespace Galdezo.Agent.BLL {
 			LogManager.Write(LogLevel.DEBUG, "Launch of package {0} ({1} Version {2}) - {3} process successfully", Name, ID, Version, token);
 		}
 
-		internal void PerformUninstall(ZoneContext context, Progress steps, VariableSet systemVariables, ExecuteContext executionContext) {
+		internal void PerformUninstall(ZoneContext context, Progress steps, VariableSet systemVariables, ExecuteContext executionContext, bool force = false) {
 			if (!Uninstallable) {
 				LogManager.Write(LogLevel.DEBUG, "Skip uninstall of package {0} ({1} Version {2}) without prior install", Name, ID, Version);
 				return;
@@ -732,7 +732,7 @@ namespace Galdezo.Agent.BLL {
 				VariableSet transactionVariables = systemVariables != null ? new VariableSet(context.AgentVariables.variables, variablesSet, systemVariables) : new VariableSet(context.AgentVariables.variables, variablesSet);
 
 				try {
-					count = ExecuteActionSet(context, ActionSetType.UNINSTALL, steps, transactionVariables, false, null, executionContext);
+					count = ExecuteActionSet(context, ActionSetType.UNINSTALL, steps, transactionVariables, force, null, executionContext);
 				}
 				catch (Exception ex) {
 					if (ex is DeployException dex) {

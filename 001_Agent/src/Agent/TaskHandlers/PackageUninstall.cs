@@ -29,6 +29,8 @@ namespace Galdezo.Agent.TaskHandlers
 
         internal bool Standalone { get; set; }
 
+        internal bool Force { get; set; }
+
         internal PackageUninstall(ZoneContext context, Guid id, PackageStage stage, Progress progress = null) : base(context, progress)
         {
             this.ID = id;
@@ -86,7 +88,7 @@ namespace Galdezo.Agent.TaskHandlers
             }
             try
             {
-                package.PerformUninstall(this.Context, base.progress, variableSet, this.ExecuteContext);
+                package.PerformUninstall(this.Context, base.progress, variableSet, this.ExecuteContext, this.Force);
             }
             catch (DeployException ex)
             {

@@ -374,6 +374,7 @@ namespace Galdezo.Agent
 					else
 					{
 						LogManager.Write(LogLevel.Fatal, "Failed to start HTTP server after 9 retries.", e);
+						_stopEvent.Set();
 
 						return;
 					}

@@ -329,6 +329,7 @@ namespace Galdezo.Agent.BLL
 			{
 				Variables = variables,
 				ExecuteContext = executeContext ?? new ExecuteContext(),
+				Force = force,
 			};
 
 			TaskManager.Enqueue(task, wait, false);

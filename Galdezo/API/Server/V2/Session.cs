@@ -150,7 +150,7 @@ namespace Galdezo.API.Server.V2
 			}
 			catch (WebException e)
 			{
-				HttpWebResponse response = e.Response as HttpWebResponse;
+				using HttpWebResponse response = e.Response as HttpWebResponse;
 				if (response == null)
 					return new DownloadResponse(RequestResult.Unavailable);
 				return new DownloadResponse(response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden ? RequestResult.AuthorizeFailure : RequestResult.Fail);

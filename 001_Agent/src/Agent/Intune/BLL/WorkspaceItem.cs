@@ -403,7 +403,7 @@ namespace Galdezo.Agent.BLL
         {
             ZoneContext context = (ZoneContext)request.Session;
 
-            if (!enabled)
+            if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00001", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
             TaskHandler node = context.WorkspaceItems.DistributePackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
@@ -418,7 +418,7 @@ namespace Galdezo.Agent.BLL
         {
             ZoneContext context = (ZoneContext)request.Session;
 
-            if (!enabled)
+            if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00002", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
          
             TaskHandler node = context.WorkspaceItems.InstallPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
@@ -433,7 +433,7 @@ namespace Galdezo.Agent.BLL
         {
             ZoneContext context = (ZoneContext)request.Session;
 
-            if (!enabled)
+            if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00003", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
             TaskHandler node = context.WorkspaceItems.LaunchPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
@@ -448,7 +448,7 @@ namespace Galdezo.Agent.BLL
         {
             ZoneContext context = (ZoneContext)request.Session;
 
-            if (!enabled)
+            if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00004", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
             TaskHandler node = context.WorkspaceItems.RepairPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
