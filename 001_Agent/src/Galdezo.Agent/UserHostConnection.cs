@@ -43,12 +43,12 @@ namespace Galdezo.Agent
 			ContextOf(context).RefreshZone(type, @event, false, false);
 		}
 
-		// Opens the URL through the interactive user host of the caller's session (another host of the session when one is connected, else the caller).
+		// Opens the URL through the interactive user host of the caller's session (another host of the session, run under the caller's account, when one is connected, else the caller).
 		[RpcMethod(Name = "OpenUrl")]
 		public bool OpenUrl(DeployContext context, string url, string target, bool hidden, int closeAfter)
 		{
 			UserSession session = context?.User != null ? UserSessions.Get(context.User.SessionID) : null;
-			IUserHost host = session != null && session != Session ? session.UserHost : Session?.UserHost;
+			IUserHost host = session != null && session != Session && session.Owner?.Equals(Session?.Owner) == true ? session.UserHost : Session?.UserHost;
 			return host != null && host.OpenUrl(url, target, hidden, closeAfter);
 		}
 
