@@ -150,7 +150,7 @@ namespace Galdezo.API.Server.V2
 			}
 			catch (WebException e)
 			{
-				using HttpWebResponse response = e.Response as HttpWebResponse;
+				HttpWebResponse response = e.Response as HttpWebResponse;
 				if (response == null)
 					return new DownloadResponse(RequestResult.Unavailable);
 				using (response)
