@@ -100,7 +100,8 @@ namespace Galdezo.ShellAPI
         private void Progress_Load(object sender, EventArgs e) {
             updateTimer.Elapsed += new ElapsedEventHandler(SetProgressBarValue);
             updateTimer.SynchronizingObject = this;
-            updateTimer.Enabled = true;
+            // started from the message loop: during Load the window's thread is not yet known, so a first tick would run on the timer's thread
+            BeginInvoke(new MethodInvoker(() => updateTimer.Enabled = true));
         }
 
         [STAThread]

@@ -155,6 +155,7 @@ namespace Galdezo.UserHost
 
             // Show the credential form.
             credform.ShowDialog(AgentHost.ActiveTray);
+            credform.Dispose();
         }
 
         #endregion
