@@ -29,13 +29,13 @@ internal static class BuildInfo
 		MinorVersion = 10;
 		BuildNumber = 3573;
 		Revision = 5871;
-		Channel = StringResolver.gj("", 58687);
+		Channel = StringResolver.GetString("", 58687);
 		if (string.IsNullOrWhiteSpace(Channel)
-			|| Channel.Equals(StringResolver.gj("", 61888), StringComparison.OrdinalIgnoreCase)
-			|| Channel.Equals(StringResolver.gj("", 62363), StringComparison.OrdinalIgnoreCase)
-			|| Channel.StartsWith(StringResolver.gj("", 60370), StringComparison.OrdinalIgnoreCase))
+			|| Channel.Equals(StringResolver.GetString("", 61888), StringComparison.OrdinalIgnoreCase)
+			|| Channel.Equals(StringResolver.GetString("", 62363), StringComparison.OrdinalIgnoreCase)
+			|| Channel.StartsWith(StringResolver.GetString("", 60370), StringComparison.OrdinalIgnoreCase))
 		{
-			ChannelLabel = StringResolver.gj("", 58977);
+			ChannelLabel = StringResolver.GetString("", 58977);
 		}
 		else
 		{
@@ -45,12 +45,12 @@ internal static class BuildInfo
 
 	internal static string FormatVersion()
 	{
-		return MajorVersion.ToString() + StringResolver.gj("", 60006) + MinorVersion.ToString() + StringResolver.gj("", 60006) + BuildNumber.ToString() + StringResolver.gj("", 60006) + Revision.ToString() + (ChannelLabel.Equals(StringResolver.gj("", 62722)) ? "" : (StringResolver.gj("", 63503) + ChannelLabel + StringResolver.gj("", 63319)));
+		return MajorVersion.ToString() + StringResolver.GetString("", 60006) + MinorVersion.ToString() + StringResolver.GetString("", 60006) + BuildNumber.ToString() + StringResolver.GetString("", 60006) + Revision.ToString() + (ChannelLabel.Equals(StringResolver.GetString("", 62722)) ? "" : (StringResolver.GetString("", 63503) + ChannelLabel + StringResolver.GetString("", 63319)));
 	}
 }
 internal static class ServiceClient
 {
-	private static readonly ServiceRoot serviceRoot = new ServiceRoot(new Uri(StringResolver.gj("", 60694)));
+	private static readonly ServiceRoot serviceRoot = new ServiceRoot(new Uri(StringResolver.GetString("", 60694)));
 
 	internal static ServiceRoot Service
 	{
@@ -62,7 +62,7 @@ internal static class ServiceClient
 
 	internal static void RefreshZone(string reason = "Refresh", bool wait = true)
 	{
-		Task task = Service.Zone.Refresh(StringResolver.gj("", 60678), reason, false, false, true);
+		Task task = Service.Zone.Refresh(StringResolver.GetString("", 60678), reason, false, false, true);
 		if (wait)
 		{
 			TaskWaiter.WaitForTask(task.ID);
@@ -125,8 +125,8 @@ namespace Galdezo.ShellAPI
 		{
 			cancelButton.Enabled = Configuration.Deployment.Cancel;
 			deploymentsListBox.DataSource = deployments;
-			deploymentsListBox.DisplayMember = StringResolver.gj("", 60755);
-			deploymentsListBox.ValueMember = StringResolver.gj("", 62910);
+			deploymentsListBox.DisplayMember = StringResolver.GetString("", 60755);
+			deploymentsListBox.ValueMember = StringResolver.GetString("", 62910);
 			deploymentsListBox.SelectedValue = Guid.Empty;
 			if (Configuration.Deployment.AutoStart.Deployment != null)
 			{
@@ -164,7 +164,7 @@ namespace Galdezo.ShellAPI
 				installButton.PerformClick();
 				return;
 			}
-			this.Text = StringResolver.gj("", 58730) + Configuration.Deployment.AutoStart.Timer.ToString() + StringResolver.gj("", 62526);
+			this.Text = StringResolver.GetString("", 58730) + Configuration.Deployment.AutoStart.Timer.ToString() + StringResolver.GetString("", 62526);
 			autoStartTimer.Tick += AutoStartTimer_Tick;
 			autoStartTimer.Start();
 		}
@@ -204,7 +204,7 @@ namespace Galdezo.ShellAPI
 			}
 			if (string.IsNullOrWhiteSpace(Configuration.Deployment.AutoStart.Deployment))
 			{
-				throw new Exception(StringResolver.gj("", 60850));
+				throw new Exception(StringResolver.GetString("", 60850));
 			}
 			Deployment deployment = null;
 			Guid result;
@@ -232,16 +232,16 @@ namespace Galdezo.ShellAPI
 			}
 			if (deployment == null)
 			{
-				throw new Exception(StringResolver.gj("", 62284));
+				throw new Exception(StringResolver.GetString("", 62284));
 			}
 			if (Configuration.Deployment.AutoStart.Timer > 0)
 			{
-				Console.WriteLine(StringResolver.gj("", 58996), Configuration.Deployment.AutoStart.Timer);
+				Console.WriteLine(StringResolver.GetString("", 58996), Configuration.Deployment.AutoStart.Timer);
 				Thread.Sleep(Configuration.Deployment.AutoStart.Timer * 1000);
 			}
-			Console.WriteLine(StringResolver.gj("", 62502), deployment.Name, deployment.ID);
+			Console.WriteLine(StringResolver.GetString("", 62502), deployment.Name, deployment.ID);
 			InstallDeployment(deployment.ID);
-			Console.WriteLine(StringResolver.gj("", 58498));
+			Console.WriteLine(StringResolver.GetString("", 58498));
 		}
 
 		internal static List<Deployment> FetchDeployments()
@@ -354,7 +354,7 @@ namespace Galdezo.ShellAPI
 				installButton.PerformClick();
 				return;
 			}
-			this.Text = StringResolver.gj("", 63623) + (Configuration.Deployment.AutoStart.Timer - elapsedSeconds).ToString() + StringResolver.gj("", 58726);
+			this.Text = StringResolver.GetString("", 63623) + (Configuration.Deployment.AutoStart.Timer - elapsedSeconds).ToString() + StringResolver.GetString("", 58726);
 		}
 
 		private void DeploymentsListBox_SelectedIndexChanged(object sender, EventArgs e)
@@ -365,7 +365,7 @@ namespace Galdezo.ShellAPI
 			}
 			installButton.Enabled = true;
 			autoStartTimer.Stop();
-			this.Text = StringResolver.gj("", 59687);
+			this.Text = StringResolver.GetString("", 59687);
 		}
 
 		private void RefreshButton_Click(object sender, EventArgs e)
@@ -407,11 +407,11 @@ namespace Galdezo.ShellAPI
 			this.SuspendLayout();
 			this.deploymentsListBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			this.deploymentsListBox.BorderStyle = BorderStyle.FixedSingle;
-			this.deploymentsListBox.Font = new Font(StringResolver.gj("", 61326), 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
+			this.deploymentsListBox.Font = new Font(StringResolver.GetString("", 61326), 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
 			this.deploymentsListBox.FormattingEnabled = true;
 			this.deploymentsListBox.ItemHeight = 16;
 			this.deploymentsListBox.Location = new Point(12, 51);
-			this.deploymentsListBox.Name = StringResolver.gj("", 61537);
+			this.deploymentsListBox.Name = StringResolver.GetString("", 61537);
 			this.deploymentsListBox.Size = new Size(500, 242);
 			this.deploymentsListBox.TabIndex = 0;
 			this.deploymentsListBox.SelectedIndexChanged += DeploymentsListBox_SelectedIndexChanged;
@@ -419,34 +419,34 @@ namespace Galdezo.ShellAPI
 			this.deploymentsListBox.MouseDoubleClick += DeploymentsListBox_MouseDoubleClick;
 			this.installButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 			this.installButton.Location = new Point(437, 304);
-			this.installButton.Name = StringResolver.gj("", 58094);
+			this.installButton.Name = StringResolver.GetString("", 58094);
 			this.installButton.Size = new Size(75, 23);
 			this.installButton.TabIndex = 1;
-			this.installButton.Text = StringResolver.gj("", 62420);
+			this.installButton.Text = StringResolver.GetString("", 62420);
 			this.installButton.UseVisualStyleBackColor = true;
 			this.installButton.Click += InstallButton_Click;
 			this.cancelButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 			this.cancelButton.Location = new Point(356, 304);
-			this.cancelButton.Name = StringResolver.gj("", 57806);
+			this.cancelButton.Name = StringResolver.GetString("", 57806);
 			this.cancelButton.Size = new Size(75, 23);
 			this.cancelButton.TabIndex = 2;
-			this.cancelButton.Text = StringResolver.gj("", 57448);
+			this.cancelButton.Text = StringResolver.GetString("", 57448);
 			this.cancelButton.UseVisualStyleBackColor = true;
 			this.cancelButton.Click += CancelButton_Click;
 			this.titleLabel.AutoSize = true;
-			this.titleLabel.Font = new Font(StringResolver.gj("", 61326), 11.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
+			this.titleLabel.Font = new Font(StringResolver.GetString("", 61326), 11.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
 			this.titleLabel.ForeColor = SystemColors.ActiveCaption;
 			this.titleLabel.Location = new Point(12, 16);
-			this.titleLabel.Name = StringResolver.gj("", 61592);
+			this.titleLabel.Name = StringResolver.GetString("", 61592);
 			this.titleLabel.Size = new Size(372, 18);
 			this.titleLabel.TabIndex = 4;
-			this.titleLabel.Text = StringResolver.gj("", 60284);
+			this.titleLabel.Text = StringResolver.GetString("", 60284);
 			this.refreshButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
 			this.refreshButton.Location = new Point(12, 304);
-			this.refreshButton.Name = StringResolver.gj("", 57767);
+			this.refreshButton.Name = StringResolver.GetString("", 57767);
 			this.refreshButton.Size = new Size(75, 23);
 			this.refreshButton.TabIndex = 5;
-			this.refreshButton.Text = StringResolver.gj("", 62734);
+			this.refreshButton.Text = StringResolver.GetString("", 62734);
 			this.refreshButton.UseVisualStyleBackColor = true;
 			this.refreshButton.Click += RefreshButton_Click;
 			this.AutoScaleDimensions = new SizeF(6f, 13f);
@@ -462,9 +462,9 @@ namespace Galdezo.ShellAPI
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.MinimumSize = new Size(540, 378);
-			this.Name = StringResolver.gj("", 62633);
+			this.Name = StringResolver.GetString("", 62633);
 			this.StartPosition = FormStartPosition.CenterScreen;
-			this.Text = StringResolver.gj("", 59557);
+			this.Text = StringResolver.GetString("", 59557);
 			this.TopMost = true;
 			this.FormClosing += Deployments_FormClosing;
 			this.Load += Deployments_Load;

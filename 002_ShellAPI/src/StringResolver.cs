@@ -42,7 +42,7 @@ internal static class StringResolver
 		{ 59557, "Galdezo Deployments" },
 	};
 
-	internal static string gj(string str, int id)
+	internal static string GetString(string str, int id)
 	{
 		return table[id];
 	}
