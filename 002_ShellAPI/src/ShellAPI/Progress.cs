@@ -22,7 +22,7 @@ namespace Galdezo.ShellAPI
         };
         private bool startHidden;
         private bool canClose = true;
-        private static Progress _progressBar;
+        private static Progress instance;
         private Task task;
         private System.ComponentModel.IContainer components;
 
@@ -37,7 +37,7 @@ namespace Galdezo.ShellAPI
 
         private static void ShowSplash(object obj)
         {
-            Progress progress = _progressBar;
+            Progress progress = instance;
 
             // doing...
             if (progress != null)
@@ -54,14 +54,14 @@ namespace Galdezo.ShellAPI
             }
             else
             {
-                progress = _progressBar = new Progress
+                progress = instance = new Progress
                 {
                     task = (obj as object[])[0] as Task,
                     startHidden = (bool)(obj as object[])[1],
                     canClose = (bool)(obj as object[])[2],
                 };
 
-                progress.FormClosed += (sender, e) => { _progressBar = null; };
+                progress.FormClosed += (sender, e) => { instance = null; };
                 progress.Show();
 
                 // hide...
