@@ -116,7 +116,7 @@ namespace Galdezo.ShellAPI
                 if (task.Action != null) {
                     labelAction.Text = task.Action;
                 }
-                progressBar1.Value = (int)task.Progress;
+                progressBar1.Value = task.Progress;
                 if (task.Name != null) {
                     Text = task.Name;
                 }
