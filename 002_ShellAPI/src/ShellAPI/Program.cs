@@ -73,7 +73,7 @@ static class Program
         string username = null;
 
         bool silent = false;
-        bool internetAvailable = true;
+        bool stayConnected = true;
         bool loginRequested = false;
         bool error = false;
 
@@ -103,7 +103,7 @@ static class Program
 
                             string context = args[2];
 
-                            internetAvailable = string.Equals("offline", context, StringComparison.OrdinalIgnoreCase) || string.Equals("expired", context, StringComparison.OrdinalIgnoreCase);
+                            stayConnected = string.Equals("offline", context, StringComparison.OrdinalIgnoreCase) || string.Equals("expired", context, StringComparison.OrdinalIgnoreCase);
                             silent = string.Equals("offline", context, StringComparison.OrdinalIgnoreCase);
                             username = string.Equals("offline", context, StringComparison.OrdinalIgnoreCase) ? null : Environment.UserName;
                             loginRequested = true;
@@ -277,7 +277,7 @@ static class Program
                     // offline stay connected
                     if (ex is WebException || ex is SocketException)
                     {
-                        if (!internetAvailable && maxRetries < 7)
+                        if (!stayConnected && maxRetries < 7)
                         {
                             throw;
                         }
