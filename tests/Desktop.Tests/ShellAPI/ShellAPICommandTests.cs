@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Desktop.Tests.ShellAPI
 {
-	// One test per ShellAPI command (S1-S6), through Program.Main against the agent and the zone stand-in.
+	// One test per ShellAPI command, through Program.Main against the agent and the zone stand-in.
 	[Collection("Agent")]
 	public class ShellAPICommandTests
 	{

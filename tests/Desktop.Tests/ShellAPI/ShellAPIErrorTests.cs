@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Desktop.Tests.ShellAPI
 {
-	// S7: the message of each error code, and the retry rule (no agent; an expired session). No agent may run on 5811 here.
+	// The message of each error code, and the retry rule (no agent; an expired session). No agent may run on 5811 here.
 	[Collection("NoAgent")]
 	public class ShellAPIErrorTests
 	{
