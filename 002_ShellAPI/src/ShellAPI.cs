@@ -69,9 +69,9 @@ internal static class ServiceClient
 		}
 	}
 
-	internal static void ForceRefreshZone(string refreshType = "ForceFullRefresh", string reason = "Refresh", bool force = true)
+	internal static void ForceRefreshZone(string refreshType = "ForceFullRefresh", string reason = "Refresh", bool wait = true)
 	{
-		Service.Zone.Refresh(refreshType, reason, force, false, false);
+		Service.Zone.Refresh(refreshType, reason, wait, false, false);
 	}
 }
 namespace Galdezo.ShellAPI
