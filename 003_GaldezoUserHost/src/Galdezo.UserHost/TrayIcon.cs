@@ -20,28 +20,28 @@ namespace Galdezo.UserHost
 		{
 			InitializeComponent();
 			contextMenu = new ContextMenu();
-			contextMenu.MenuItems.Add(new MenuItem(Strings.ml("", 61150), new EventHandler(OnOpenClick))
+			contextMenu.MenuItems.Add(new MenuItem(Strings.Get("", 61150), new EventHandler(OnOpenClick))
 			{
-				Name = Strings.ml("", 63230),
+				Name = Strings.Get("", 63230),
 				Visible = (Configuration.Server != null && Configuration.Launcher.Enabled && Configuration.Login.Enabled && !Configuration.Deployment.Enabled)
 			});
-			contextMenu.MenuItems.Add(new MenuItem(Strings.ml("", 60296))
+			contextMenu.MenuItems.Add(new MenuItem(Strings.Get("", 60296))
 			{
 				Visible = (Configuration.Server != null && Configuration.Launcher.Enabled && Configuration.Login.Enabled && !Configuration.Deployment.Enabled)
 			});
-			contextMenu.MenuItems.Add(new MenuItem(Strings.ml("", 61071), new EventHandler(OnRefreshClick))
+			contextMenu.MenuItems.Add(new MenuItem(Strings.Get("", 61071), new EventHandler(OnRefreshClick))
 			{
-				Name = Strings.ml("", 62374),
+				Name = Strings.Get("", 62374),
 				Visible = (Configuration.Server != null && Configuration.Refresh.Manual)
 			});
-			contextMenu.MenuItems.Add(new MenuItem(Strings.ml("", 60296))
+			contextMenu.MenuItems.Add(new MenuItem(Strings.Get("", 60296))
 			{
 				Visible = (Configuration.Server != null && Configuration.Refresh.Manual)
 			});
-			contextMenu.MenuItems.Add(new MenuItem(Strings.ml("", 63522), new EventHandler(OnExitClick))
+			contextMenu.MenuItems.Add(new MenuItem(Strings.Get("", 63522), new EventHandler(OnExitClick))
 			{
 				Enabled = ((!Configuration.Login.Enabled || !Configuration.Launcher.Enabled) ? Configuration.Icon.Exit : (Configuration.Launcher.Close && Configuration.Icon.Exit)),
-				Name = Strings.ml("", 62694)
+				Name = Strings.Get("", 62694)
 			});
 			notifyIcon = new NotifyIcon
 			{
@@ -55,9 +55,9 @@ namespace Galdezo.UserHost
 
 		internal void DisableItem()
 		{
-			if (contextMenu.MenuItems.ContainsKey(Strings.ml("", 61589)))
+			if (contextMenu.MenuItems.ContainsKey(Strings.Get("", 61589)))
 			{
-				contextMenu.MenuItems[Strings.ml("", 61589)].Enabled = false;
+				contextMenu.MenuItems[Strings.Get("", 61589)].Enabled = false;
 			}
 		}
 
@@ -71,7 +71,7 @@ namespace Galdezo.UserHost
 			{
 				return;
 			}
-			LogManager.Write(LogLevel.Information, Strings.ml("", 60620));
+			LogManager.Write(LogLevel.Information, Strings.Get("", 60620));
 			Launcher.ApplyOfflineState(state);
 		}
 
@@ -87,7 +87,7 @@ namespace Galdezo.UserHost
 
 		private void OnOpenClick(object sender, EventArgs e)
 		{
-			if (contextMenu.MenuItems.ContainsKey(Strings.ml("", 59485)) && contextMenu.MenuItems[Strings.ml("", 59485)].Enabled)
+			if (contextMenu.MenuItems.ContainsKey(Strings.Get("", 59485)) && contextMenu.MenuItems[Strings.Get("", 59485)].Enabled)
 			{
 				StartLauncher();
 			}
@@ -140,8 +140,8 @@ namespace Galdezo.UserHost
 			base.AutoScaleMode = AutoScaleMode.Font;
 			ClientSize = new Size(800, 450);
 			base.ShowInTaskbar = false; // before the handle exists: changing it later recreates the window, and Mono's X11 backend maps the new one
-			base.Name = Strings.ml("", 58025);
-			base.Text = Strings.ml("", 58025);
+			base.Name = Strings.Get("", 58025);
+			base.Text = Strings.Get("", 58025);
 			FormClosing += TrayIcon_FormClosing;
 			Load += TrayIcon_Load;
 			base.VisibleChanged += TrayIcon_VisibleChanged;

@@ -11,7 +11,7 @@ internal static class Strings
 		{ 63273, "The server {0} is not trusted by {1}. Do you want to trust it permanently?\n\nYes: trust it permanently. No: trust it this time only." }
 	};
 
-	internal static string ml(string encoded, int id)
+	internal static string Get(string encoded, int id)
 	{
 		return texts.TryGetValue(id, out string text) ? text : encoded;
 	}

@@ -32,8 +32,8 @@ internal class TrustPrompt
 
 	private void ShowPrompt()
 	{
-		string text = string.Format(Strings.ml("", 63273), server, Galdezo.Agent.Config.Configuration.Branding.Name ?? Strings.ml("", 57371));
-		Result = MessageBox.Show(owner, text, Galdezo.Agent.Config.Configuration.Branding.Name ?? Strings.ml("", 57371), MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
+		string text = string.Format(Strings.Get("", 63273), server, Galdezo.Agent.Config.Configuration.Branding.Name ?? Strings.Get("", 57371));
+		Result = MessageBox.Show(owner, text, Galdezo.Agent.Config.Configuration.Branding.Name ?? Strings.Get("", 57371), MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
 		thread = null;
 		if (Result == DialogResult.Yes)
 		{
