@@ -198,7 +198,7 @@ namespace Galdezo.UserHost
             }
 
             _launcher = new Launcher();
-            _launcher.FormClosed += delegate(object delegateSender, FormClosedEventArgs delegateE) { _launcher = null; };
+            _launcher.FormClosed += delegate(object sender, FormClosedEventArgs e) { _launcher = null; };
             _launcher.Show();
         }
 

@@ -61,7 +61,7 @@ namespace Galdezo.UserHost
 			}
 		}
 
-		internal static void StartLauncher(bool? state = null)
+		internal static void StartLauncher(bool? offline = null)
 		{
 			if (!Configuration.Launcher.Enabled || !Configuration.Login.Enabled || Configuration.Deployment.Enabled)
 			{
@@ -72,7 +72,7 @@ namespace Galdezo.UserHost
 				return;
 			}
 			LogManager.Write(LogLevel.Information, Strings.Get("", 60620));
-			Launcher.ApplyOfflineState(state);
+			Launcher.ApplyOfflineState(offline);
 		}
 
 		internal void ShowLogin()

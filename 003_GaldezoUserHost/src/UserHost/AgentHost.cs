@@ -67,11 +67,11 @@ internal class AgentHost
     [STAThread]
     private static void Main()
     {
-        Dictionary<string, string> dictionary = CmdLine.ParseArguments(true);
-        string text;
-        if (dictionary.TryGetValue("mode", out text))
+        Dictionary<string, string> arguments = CmdLine.ParseArguments(true);
+        string mode;
+        if (arguments.TryGetValue("mode", out mode))
         {
-            if (string.Equals(text, "system", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(mode, "system", StringComparison.OrdinalIgnoreCase))
             {
                 UserHostService.Mode = OperatingMode.Silent;
             }
@@ -80,7 +80,7 @@ internal class AgentHost
                 UserHostService.Mode = OperatingMode.Normal;
             }
         }
-        bool hasStartupTask = dictionary.ContainsKey("startup");
+        bool hasStartupTask = arguments.ContainsKey("startup");
         try
         {
             try
@@ -196,11 +196,11 @@ internal class AgentHost
                 {
                     PluginSystem.LoadPlugins(Configuration.AgentPath);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     LogManager.Write(LogLevel.Error, "Failed to load plugins. Error: {0}", new object[]
                     {
-                        ex2.ToString()
+                        ex.ToString()
                     });
                 }
                 LogManager.Write(LogLevel.Information, "Creating agent state");
@@ -226,11 +226,11 @@ internal class AgentHost
                             }
                         }
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
                         LogManager.Write(LogLevel.Warning, "Failed to load icon. Error: {0}", new object[]
                         {
-                            ex3.ToString()
+                            ex.ToString()
                         });
                     }
                 }
@@ -238,15 +238,15 @@ internal class AgentHost
                 {
                     AgentService.Connect();
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
                     LogManager.Write(LogLevel.Critical, "Failed to start UserHost. Error: {0}", new object[]
                     {
-                        ex4.ToString()
+                        ex.ToString()
                     });
                     if (UserHostService.Mode != OperatingMode.Silent)
                     {
-                        MessageBox.Show(string.Format("Failed to start UserHost. Error: {0}", ex4.ToString()), Configuration.Branding.Name, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        MessageBox.Show(string.Format("Failed to start UserHost. Error: {0}", ex.ToString()), Configuration.Branding.Name, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
                     return;
                 }
@@ -267,10 +267,10 @@ internal class AgentHost
                         AgentHost.ActiveTray = trayIcon;
                         Application.Run(trayIcon);
                     }
-                    catch (Exception ex5)
+                    catch (Exception ex)
                     {
-                        MessageBox.Show(ex5.ToString());
-                        LogManager.Write(LogLevel.Critical, ex5.ToString());
+                        MessageBox.Show(ex.ToString());
+                        LogManager.Write(LogLevel.Critical, ex.ToString());
                     }
                 }
                 finally
@@ -281,13 +281,13 @@ internal class AgentHost
                 }
             }
         }
-        catch (Exception ex6)
+        catch (Exception ex)
         {
             if (UserHostService.Mode != OperatingMode.Silent)
             {
-                MessageBox.Show(string.Format("Failed to start UserHost. Error: {0}", ex6.ToString()), Configuration.Branding.Name, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(string.Format("Failed to start UserHost. Error: {0}", ex.ToString()), Configuration.Branding.Name, MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
-            LogManager.Write(LogLevel.Critical, ex6.ToString());
+            LogManager.Write(LogLevel.Critical, ex.ToString());
         }
         LogManager.Write(LogLevel.Information, "Fully exited");
     }
@@ -302,7 +302,7 @@ internal class AgentHost
         AgentHost.pollTimer.Enabled = false;
         try
         {
-            AgentService.Disconnect2();
+            AgentService.Disconnect();
         }
         catch (Exception ex)
         {
@@ -315,11 +315,11 @@ internal class AgentHost
         {
             IconUpdater.PersistTrafficData();
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
             LogManager.Write(LogLevel.Error, "Failed to persist non-persistent network data. Error: {0}", new object[]
             {
-                ex2.ToString()
+                ex.ToString()
             });
         }
         LogManager.Write(LogLevel.Information, "Exit() - Closing forms");
@@ -393,6 +393,6 @@ internal class AgentHost
             Interval = 1000.0
         };
         AgentHost.pollCount = 0;
-        AgentHost.trayIconImage = Resources.ng;
+        AgentHost.trayIconImage = Resources.AppIcon;
     }
 }

@@ -41,7 +41,7 @@ internal class AgentService : RpcService, IAgent {
     #endregion Constructor
 
     #region TimerAliveIntervalElapsed
-    private void TimerAliveIntervalElapsed(object value0, ElapsedEventArgs value1) {
+    private void TimerAliveIntervalElapsed(object sender, ElapsedEventArgs e) {
         if ( mInitialized ) {
             // Normal update cycle
             RefreshZone(ZoneRefreshType.Default);
@@ -163,7 +163,7 @@ internal class AgentService : RpcService, IAgent {
     #endregion ConnectToService
 
     #region DisconnectFromService
-    internal static void Disconnect2() { // disable alive timer so no reconnecting attempts from this client
+    internal static void Disconnect() { // disable alive timer so no reconnecting attempts from this client
         mAliveTimer.Enabled = false;
         try {
             (Galdezo.Deploy.Agent.agent as AgentService).Remote?.Disconnect();

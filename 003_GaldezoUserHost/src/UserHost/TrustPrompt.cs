@@ -42,7 +42,7 @@ internal class TrustPrompt
 		}
 	}
 
-	internal void Start2()
+	internal void Run()
 	{
 		Thread prompt = thread;
 		prompt?.Start();

@@ -273,12 +273,12 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 			Bitmap icon = null;
 
 			// Check for custom index syntax (-index/index)
-			var ixidx = path.LastIndexOf(',');
+			var comma = path.LastIndexOf(',');
 			var index = -1;
 
-			if (ixidx != -1 && int.TryParse(path.Substring(ixidx + 1), out index))
+			if (comma != -1 && int.TryParse(path.Substring(comma + 1), out index))
 			{
-				path = path.Substring(0, ixidx);
+				path = path.Substring(0, comma);
 
 				try
 				{
@@ -441,7 +441,7 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 			if (!zones.TryGetValue(zone, out approval))
 			{
 				zones[zone] = approval = new TrustPrompt(zone);
-				approval.Start2();
+				approval.Run();
 			}
 		}
 
