@@ -23,7 +23,7 @@ class IconFile
         }
         internal int Height { get { return _bmp.Height; } }
         internal int Width { get { return _bmp.Width; } }
-        internal ushort Id { get { return _bpp; } }
+        internal ushort BitCount { get { return _bpp; } }
         internal Bitmap Bitmap { get { return _bmp; } }
         public int CompareTo(Object obj)
         {
@@ -34,9 +34,9 @@ class IconFile
                 throw new ArgumentException("object is not an icon-size object");
             else
             {
-                if (this.Id == icosz.Id && this.Height == icosz.Height && this.Width == icosz.Width)
+                if (this.BitCount == icosz.BitCount && this.Height == icosz.Height && this.Width == icosz.Width)
                     return 0;
-                else if (this.Id > icosz.Id || (this.Id == icosz.Id && this.Height > icosz.Height) || (this.Id == icosz.Id && this.Width > icosz.Width))
+                else if (this.BitCount > icosz.BitCount || (this.BitCount == icosz.BitCount && this.Height > icosz.Height) || (this.BitCount == icosz.BitCount && this.Width > icosz.Width))
                     return 1;
                 else
                     return -1;
@@ -132,13 +132,13 @@ class IconFile
         {
             int sizecurico = BitConverter.ToInt32(iconarray, 6 + 16 * i + 8);
             int voffset = BitConverter.ToInt32(iconarray, 6 + 16 * i + 12);
-            ushort bfsize = BitConverter.ToUInt16(iconarray, 6 + 16 * i + 6);
+            ushort bitCount = BitConverter.ToUInt16(iconarray, 6 + 16 * i + 6);
 
             using (BinaryWriter bw = new BinaryWriter(new MemoryStream()))
             {
                 if (iconarray[voffset] == 0x89 && iconarray[voffset + 1] == 0x50 && iconarray[voffset + 2] == 0x4E && iconarray[voffset + 3] == 0x47 && iconarray[voffset + 4] == 0x0D && iconarray[voffset + 5] == 0x0A && iconarray[voffset + 6] == 0x1A && iconarray[voffset + 7] == 0x0A)
                 {
-                    lstszret.Add(new IconImage(new Bitmap(new MemoryStream(iconarray, voffset, sizecurico)), bfsize));
+                    lstszret.Add(new IconImage(new Bitmap(new MemoryStream(iconarray, voffset, sizecurico)), bitCount));
                     continue;
                 }
                 bw.Write(iconarray, 0, 4);
@@ -150,14 +150,14 @@ class IconFile
                 bw.BaseStream.Position = 0;
                 //transform into bitmap
                 using (Icon icon = new Icon(bw.BaseStream))
-                    lstszret.Add(new IconImage(icon.ToBitmap(), bfsize));
+                    lstszret.Add(new IconImage(icon.ToBitmap(), bitCount));
             }
         }
         return lstszret;
     }
-    internal byte[] GetImageBytes(int iconarray)
+    internal byte[] GetImageBytes(int index)
     {
-        return _group[iconarray];
+        return _group[index];
     }
     internal Bitmap GetLargestBitmap(int iconindex, Size preferedsize)
     {

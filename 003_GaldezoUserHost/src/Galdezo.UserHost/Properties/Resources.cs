@@ -14,7 +14,7 @@ namespace Galdezo.UserHost.Properties
 		private static Icon icon;
 
 		/// <summary>The application icon: a blank 16x16 placeholder.</summary>
-		internal static Icon ng
+		internal static Icon AppIcon
 		{
 			get { return icon ?? (icon = BlankIcon(16)); }
 		}
