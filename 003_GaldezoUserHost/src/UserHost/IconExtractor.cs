@@ -26,36 +26,36 @@ internal static class IconExtractor
 
 	private const int DrawScale = 8192;
 
-	private enum HResultCode : uint
+	private enum SIGDN : uint
 	{
-		Ok = 0u,
-		NotImplemented = 2147581953u,
-		InvalidArgument = 2147598337u,
-		Failure = 2147647488u,
-		OutOfMemory = 2147684353u,
-		Unexpected = 2147794944u,
-		AccessDenied = 2147844096u,
-		Aborted = 2147909632u
+		NormalDisplay = 0u,
+		ParentRelativeParsing = 2147581953u,
+		ParentRelativeForAddressBar = 2147598337u,
+		DesktopAbsoluteParsing = 2147647488u,
+		ParentRelativeEditing = 2147684353u,
+		DesktopAbsoluteEditing = 2147794944u,
+		FileSysPath = 2147844096u,
+		Url = 2147909632u
 	}
 
 	[Flags]
 	private enum IconFlags : uint
 	{
-		ShowIconOverlay = 0x100u,
-		ShowDisplayName = 0x200u,
-		ShowTypeName = 0x400u,
-		ShowAttributes = 0x800u,
-		ShowIconLocation = 0x1000u,
-		ShowExeType = 0x2000u,
-		ShowSystemIndex = 0x4000u,
-		ShowLinkOverlay = 0x8000u,
-		ShowSelected = 0x10000u,
-		ShowAttributesSpecified = 0x20000u,
+		Icon = 0x100u,
+		DisplayName = 0x200u,
+		TypeName = 0x400u,
+		Attributes = 0x800u,
+		IconLocation = 0x1000u,
+		ExeType = 0x2000u,
+		SysIconIndex = 0x4000u,
+		LinkOverlay = 0x8000u,
+		Selected = 0x10000u,
+		AttrSpecified = 0x20000u,
 		LargeIcon = 0u,
 		SmallIcon = 1u,
 		OpenIcon = 2u,
 		ShellIconSize = 4u,
-		UsePidl = 8u,
+		Pidl = 8u,
 		UseFileAttributes = 0x10u,
 		AddOverlays = 0x20u,
 		OverlayIndex = 0x40u
@@ -89,48 +89,48 @@ internal static class IconExtractor
 		public int Bottom;
 	}
 
-	private struct NativeSize
+	private struct NativePoint
 	{
-		private int Width;
+		private int X;
 
-		private int Height;
+		private int Y;
 	}
 
-	private struct ImageListInfo
+	private struct ImageListDrawParams
 	{
-		public int Flags;
+		public int Size;
 
-		public IntPtr Bitmap;
+		public IntPtr ImageList;
 
-		public int Mask;
+		public int Index;
 
-		public IntPtr Overlay;
+		public IntPtr DeviceContext;
 
-		public int OffsetX;
+		public int X;
 
-		public int OffsetY;
+		public int Y;
 
 		public int Width;
 
 		public int Height;
 
-		public int Left;
+		public int BitmapX;
 
-		public int Top;
+		public int BitmapY;
 
-		public int Right;
+		public int BackColor;
 
-		public int Bottom;
-
-		public int Count;
-
-		public int Index;
-
-		public int State;
+		public int ForeColor;
 
 		public int Style;
 
-		public int BackColor;
+		public int RasterOperation;
+
+		public int State;
+
+		public int Frame;
+
+		public int Effect;
 	}
 
 	private struct ImageInfo
@@ -149,120 +149,120 @@ internal static class IconExtractor
 	[ComImport]
 	[Guid("46EB5926-582E-4017-9FDF-E8998DAA0950")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-	private interface INativeImageList
+	private interface IImageList
 	{
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int AddIcon(IntPtr p0, IntPtr p1, ref int p2);
+		int Add(IntPtr image, IntPtr mask, ref int index);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int ReplaceIconAt(int p0, IntPtr p1, ref int p2);
+		int ReplaceIcon(int index, IntPtr icon, ref int newIndex);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int SetOverlayImage(int p0, int p1);
+		int SetOverlayImage(int image, int overlay);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int Replace(int p0, IntPtr p1, IntPtr p2);
+		int Replace(int index, IntPtr image, IntPtr mask);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int AddMasked(IntPtr p0, int p1, ref int p2);
+		int AddMasked(IntPtr image, int maskColor, ref int index);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetImageListInfo(ref ImageListInfo p0);
+		int Draw(ref ImageListDrawParams parameters);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int Remove(int p0);
+		int Remove(int index);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetIconHandle(int p0, int p1, ref IntPtr p2);
+		int GetIcon(int index, int flags, ref IntPtr icon);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetImageInfo(int p0, ref ImageInfo p1);
+		int GetImageInfo(int index, ref ImageInfo info);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int CopyImage(int p0, INativeImageList p1, int p2, int p3);
+		int Copy(int destination, IImageList source, int sourceIndex, int flags);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int MergeImages(int p0, INativeImageList p1, int p2, int p3, int p4, ref Guid p5, ref IntPtr p6);
+		int Merge(int index1, IImageList imageList2, int index2, int dx, int dy, ref Guid riid, ref IntPtr result);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int CloneImageList(ref Guid p0, ref IntPtr p1);
+		int Clone(ref Guid riid, ref IntPtr result);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetImageRect(int p0, ref NativeRect p1);
+		int GetImageRect(int index, ref NativeRect rect);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetIconSize(ref int p0, ref int p1);
+		int GetIconSize(ref int width, ref int height);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int SetIconSize(int p0, int p1);
+		int SetIconSize(int width, int height);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetImageCount(ref int p0);
+		int GetImageCount(ref int count);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int SetImageCount(int p0);
+		int SetImageCount(int count);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetBackColor(int p0, ref int p1);
+		int SetBkColor(int color, ref int previous);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int SetBackColor(ref int p0);
+		int GetBkColor(ref int color);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int Draw(int p0, int p1, int p2);
+		int BeginDrag(int track, int hotspotX, int hotspotY);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int BeginDrag();
+		int EndDrag();
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int DragMove(IntPtr p0, int p1, int p2);
+		int DragEnter(IntPtr lockWindow, int x, int y);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int EndDrag(IntPtr p0);
+		int DragLeave(IntPtr lockWindow);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int DragEnter(int p0, int p1);
+		int DragMove(int x, int y);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int SetDragCursorImage(ref INativeImageList p0, int p1, int p2, int p3);
+		int SetDragCursorImage(ref IImageList imageList, int drag, int hotspotX, int hotspotY);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int DragLeave(int p0);
+		int DragShowNolock(int show);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetDragImage(ref NativeSize p0, ref NativeSize p1, ref Guid p2, ref IntPtr p3);
+		int GetDragImage(ref NativePoint point, ref NativePoint hotspot, ref Guid riid, ref IntPtr result);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetItemFlags(int p0, ref int p1);
+		int GetItemFlags(int index, ref int flags);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int SetItemFlags(int p0, ref int p1);
+		int GetOverlayImage(int overlay, ref int index);
 	}
 
 	[ComImport]
 	[Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-	private interface INativeServiceProvider
+	private interface IShellItem
 	{
-		void GetService(IntPtr p0, [MarshalAs(UnmanagedType.LPStruct)] Guid p1, [MarshalAs(UnmanagedType.LPStruct)] Guid p2, out IntPtr p3);
+		void BindToHandler(IntPtr bindContext, [MarshalAs(UnmanagedType.LPStruct)] Guid handler, [MarshalAs(UnmanagedType.LPStruct)] Guid riid, out IntPtr result);
 
-		void GetParent(out INativeServiceProvider p0);
+		void GetParent(out IShellItem parent);
 
-		void GetHandle(HResultCode p0, out IntPtr p1);
+		void GetDisplayName(SIGDN type, out IntPtr name);
 
-		void GetSize(uint p0, out uint p1);
+		void GetAttributes(uint mask, out uint attributes);
 
-		void CompareTo(INativeServiceProvider p0, uint p1, out int p2);
+		void Compare(IShellItem item, uint hint, out int order);
 	}
 
 	[DllImport("shell32.dll", EntryPoint = "#727")]
-	private static extern int GetImageList(int p0, ref Guid p1, ref INativeImageList p2);
+	private static extern int GetImageList(int imageList, ref Guid riid, ref IImageList result);
 
 	[DllImport("user32.dll", EntryPoint = "DestroyIcon", SetLastError = true)]
-	private static extern int DestroyIcon(IntPtr p0);
+	private static extern int DestroyIcon(IntPtr icon);
 
 	[DllImport("Shell32.dll", EntryPoint = "SHGetFileInfo")]
-	private static extern IntPtr GetFileInfo(string p0, uint p1, ref ShellFileInfo p2, uint p3, uint p4);
+	private static extern IntPtr GetFileInfo(string path, uint fileAttributes, ref ShellFileInfo info, uint infoSize, uint flags);
 
 	internal static bool HasContent(Bitmap bitmap)
 	{
@@ -292,7 +292,7 @@ internal static class IconExtractor
 		{
 			DestroyIcon(info.IconHandle);
 		}
-		INativeImageList imageList = null;
+		IImageList imageList = null;
 		Guid riid = new Guid("bef98b25-7739-4cf5-b7a1-25360931b19b");
 		if (GetImageList(jumbo ? 4 : 0, ref riid, ref imageList) != 0)
 		{
@@ -303,19 +303,19 @@ internal static class IconExtractor
 		{
 			info.IconIndex = iconIndex;
 		}
-		IntPtr intPtr = IntPtr.Zero;
-		if (imageList.GetIconHandle(info.IconIndex, 1, ref intPtr) == 0)
+		IntPtr iconHandle = IntPtr.Zero;
+		if (imageList.GetIcon(info.IconIndex, DrawTransparent, ref iconHandle) == 0)
 		{
 			try
 			{
-				using (Icon icon = Icon.FromHandle(intPtr))
+				using (Icon icon = Icon.FromHandle(iconHandle))
 				{
 					result = icon.ToBitmap();
 				}
 			}
 			finally
 			{
-				DestroyIcon(intPtr);
+				DestroyIcon(iconHandle);
 			}
 		}
 		if (jumbo)
