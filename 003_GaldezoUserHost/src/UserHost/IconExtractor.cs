@@ -74,7 +74,7 @@ internal static class IconExtractor
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
 		public string DisplayName;
 
-		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = TypeNameLength)]
 		public string TypeName;
 	}
 
@@ -287,14 +287,14 @@ internal static class IconExtractor
 		{
 			info.IconIndex = iconIndex;
 		}
-		GetFileInfo(path, (uint)((!Directory.Exists(path)) ? 128 : 16), ref info, (uint)Marshal.SizeOf(info), 16u | ((iconIndex == -1) ? 16384u : 256u));
+		GetFileInfo(path, (uint)((!Directory.Exists(path)) ? FileAttributes.Normal : FileAttributes.Directory), ref info, (uint)Marshal.SizeOf(info), (uint)(IconFlags.UseFileAttributes | ((iconIndex == -1) ? IconFlags.SysIconIndex : IconFlags.Icon)));
 		if (info.IconHandle != IntPtr.Zero)
 		{
 			DestroyIcon(info.IconHandle);
 		}
 		IImageList imageList = null;
 		Guid riid = new Guid("bef98b25-7739-4cf5-b7a1-25360931b19b");
-		if (GetImageList(jumbo ? 4 : 0, ref riid, ref imageList) != 0)
+		if (GetImageList(jumbo ? ShilJumbo : ShilLarge, ref riid, ref imageList) != 0)
 		{
 			return null;
 		}
