@@ -44,8 +44,8 @@ internal class TrustPrompt
 
 	internal void Run()
 	{
-		Thread prompt = thread;
-		prompt?.Start();
-		prompt?.Join();
+		Thread promptThread = thread;
+		promptThread?.Start();
+		promptThread?.Join();
 	}
 }

@@ -28,7 +28,7 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 	internal static DeployContext Context = null;
 	internal static readonly VariableSet Variables = new VariableSet();
 	internal static OperatingMode Mode = OperatingMode.User;
-	private static readonly Dictionary<string, TrustPrompt> zones = new Dictionary<string, TrustPrompt>(StringComparer.OrdinalIgnoreCase);
+	private static readonly Dictionary<string, TrustPrompt> trustPrompts = new Dictionary<string, TrustPrompt>(StringComparer.OrdinalIgnoreCase);
 
 	[RpcMethod(Name = "getMetadata")]
 	public Dictionary<string, object> GetMetadata(VariableSet variables, string path)
@@ -436,11 +436,11 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 
 		TrustPrompt approval = null;
 
-		lock (zones)
+		lock (trustPrompts)
 		{
-			if (!zones.TryGetValue(zone, out approval))
+			if (!trustPrompts.TryGetValue(zone, out approval))
 			{
-				zones[zone] = approval = new TrustPrompt(zone);
+				trustPrompts[zone] = approval = new TrustPrompt(zone);
 				approval.Run();
 			}
 		}
