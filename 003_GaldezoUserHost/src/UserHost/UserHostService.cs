@@ -28,7 +28,7 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 	internal static DeployContext Context = null;
 	internal static readonly VariableSet Variables = new VariableSet();
 	internal static OperatingMode Mode = OperatingMode.User;
-	private static readonly Dictionary<string, TrustPrompt> zones = new Dictionary<string, TrustPrompt>(StringComparer.OrdinalIgnoreCase);
+	private static readonly Dictionary<string, TrustPrompt> trustPrompts = new Dictionary<string, TrustPrompt>(StringComparer.OrdinalIgnoreCase);
 
 	[RpcMethod(Name = "getMetadata")]
 	public Dictionary<string, object> GetMetadata(VariableSet variables, string path)
@@ -273,12 +273,12 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 			Bitmap icon = null;
 
 			// Check for custom index syntax (-index/index)
-			var ixidx = path.LastIndexOf(',');
+			var comma = path.LastIndexOf(',');
 			var index = -1;
 
-			if (ixidx != -1 && int.TryParse(path.Substring(ixidx + 1), out index))
+			if (comma != -1 && int.TryParse(path.Substring(comma + 1), out index))
 			{
-				path = path.Substring(0, ixidx);
+				path = path.Substring(0, comma);
 
 				try
 				{
@@ -436,12 +436,12 @@ internal class UserHostService : RpcService, Galdezo.Deploy.IUserHost
 
 		TrustPrompt approval = null;
 
-		lock (zones)
+		lock (trustPrompts)
 		{
-			if (!zones.TryGetValue(zone, out approval))
+			if (!trustPrompts.TryGetValue(zone, out approval))
 			{
-				zones[zone] = approval = new TrustPrompt(zone);
-				approval.Start2();
+				trustPrompts[zone] = approval = new TrustPrompt(zone);
+				approval.Run();
 			}
 		}
 
