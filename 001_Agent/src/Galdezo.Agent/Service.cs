@@ -14,7 +14,6 @@ using Galdezo.Agent.Shared;
 using System.Runtime.InteropServices;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using T = Galdezo.Agent.BLL;
 using DateTime = System.DateTime;
 using System.Collections.Generic;
 using System.Security.AccessControl;
@@ -40,7 +39,7 @@ namespace Galdezo.Agent
 		}
 
 		[STAThread]
-		private static void Main(string[] ar)
+		private static void Main(string[] args)
 		{
 			LogManager.Add(LogLevel.Information, true, true);
 
@@ -70,7 +69,7 @@ namespace Galdezo.Agent
 				{
 					Service service = new();
 
-					service.StartWorker(ar);
+					service.StartWorker(args);
 					_sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, (PosixSignalContext c) => { service.StopWorker(); Environment.Exit(0); });
 
 					try
@@ -200,22 +199,22 @@ namespace Galdezo.Agent
 			LogManager.Write(LogLevel.Debug, "Cache Path: " + Configuration.CachePath);
 			LogManager.Write(LogLevel.Debug, "Database Path: " + Configuration.Agent.Database.Path);
 
-			ThreadPool.GetMaxThreads(out int ma, out int mc);
-			ThreadPool.GetMinThreads(out int ia, out int ic);
+			ThreadPool.GetMaxThreads(out int maxWorkerThreads, out int maxPortThreads);
+			ThreadPool.GetMinThreads(out int minWorkerThreads, out int minPortThreads);
 
-			if (ia < 96) ia = Math.Min(96, ma);
-			if (ic < 96) ic = Math.Min(96, mc);
+			if (minWorkerThreads < 96) minWorkerThreads = Math.Min(96, maxWorkerThreads);
+			if (minPortThreads < 96) minPortThreads = Math.Min(96, maxPortThreads);
 
-			if (!ThreadPool.SetMinThreads(ia, ic))
+			if (!ThreadPool.SetMinThreads(minWorkerThreads, minPortThreads))
 			{
-				ThreadPool.GetMinThreads(out ia, out ic);
+				ThreadPool.GetMinThreads(out minWorkerThreads, out minPortThreads);
 
-				LogManager.Write(LogLevel.Debug, "Thread Pool: [{0}/{1}], [{2}/{3}]", ia, ma, ic, mc);
+				LogManager.Write(LogLevel.Debug, "Thread Pool: [{0}/{1}], [{2}/{3}]", minWorkerThreads, maxWorkerThreads, minPortThreads, maxPortThreads);
 				LogManager.Write(LogLevel.Warning, "Unable to alter thread pool size");
 			}
 			else
 			{
-				LogManager.Write(LogLevel.Debug, "Thread Pool: [{0}/{1}], [{2}/{3}]", ia, ma, ic, mc);
+				LogManager.Write(LogLevel.Debug, "Thread Pool: [{0}/{1}], [{2}/{3}]", minWorkerThreads, maxWorkerThreads, minPortThreads, maxPortThreads);
 			}
 
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -229,23 +228,23 @@ namespace Galdezo.Agent
 						ScriptManager.Uninstall(ScriptType.JScript, new ScriptManager.MatchScript(MatchesOtherScript));
 						ScriptManager.Uninstall(ScriptType.Batch, new ScriptManager.MatchScript(MatchesOtherScript));
 
-						bool mode;
+						bool machineChanged;
 
-						mode = ScriptManager.Install(ScriptType.PowerShellScript, Configuration.ShellAPIPath, "\"" + TriggerEvent.Machine.ToString() + "\"");
+						machineChanged = ScriptManager.Install(ScriptType.PowerShellScript, Configuration.ShellAPIPath, "\"" + TriggerEvent.Machine.ToString() + "\"");
 
 						if (ScriptManager.Install(ScriptType.VBScript, Configuration.ShellAPIPath, "\"" + TriggerEvent.Console.ToString() + "\""))
 						{
-							mode = true;
+							machineChanged = true;
 						}
 
-						bool verb = ScriptManager.Install(ScriptType.JScript, Configuration.ShellAPIPath, "\"" + TriggerEvent.User.ToString() + "\"");
+						bool userChanged = ScriptManager.Install(ScriptType.JScript, Configuration.ShellAPIPath, "\"" + TriggerEvent.User.ToString() + "\"");
 
 						if (ScriptManager.Install(ScriptType.Batch, Configuration.ShellAPIPath, "\"" + TriggerEvent.Remote.ToString() + "\""))
 						{
-							verb = true;
+							userChanged = true;
 						}
 
-						ScriptManager.Apply(mode, verb);
+						ScriptManager.Apply(machineChanged, userChanged);
 					}
 					catch (Exception e)
 					{
@@ -273,24 +272,24 @@ namespace Galdezo.Agent
 			_webServer.AddPrefix(new ServicePrefix(IPAddress.Loopback, 5811));
 
 			bool secured = false;
-			string path1 = string.Empty;
+			string certificatePath = string.Empty;
 
 			try
 			{
-				path1 = Path.Combine(Configuration.ResourcesPath, "agent.pfx");
+				certificatePath = Path.Combine(Configuration.ResourcesPath, "agent.pfx");
 
-				X509Certificate2Collection cs1 = new();
+				X509Certificate2Collection certificates = new();
 
 				if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 				{
-					cs1.Import(path1, "REGISTRATION_TOKEN", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+					certificates.Import(certificatePath, "REGISTRATION_TOKEN", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 				}
 				else
 				{
-					cs1.Import(path1, "REGISTRATION_TOKEN", X509KeyStorageFlags.Exportable);
+					certificates.Import(certificatePath, "REGISTRATION_TOKEN", X509KeyStorageFlags.Exportable);
 				}
 
-				foreach (X509Certificate2 c in cs1)
+				foreach (X509Certificate2 c in certificates)
 				{
 					if (c.FriendlyName == "Agent Local" || c.GetNameInfo(X509NameType.SimpleName, false) == "Agent Local" || c.Subject.Contains("ClientRequester"))
 					{
@@ -309,7 +308,7 @@ namespace Galdezo.Agent
 			}
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Error, "Unable to import Certificate: " + path1, e);
+				LogManager.Write(LogLevel.Error, "Unable to import Certificate: " + certificatePath, e);
 			}
 
 			if (!secured)
@@ -348,7 +347,7 @@ namespace Galdezo.Agent
 			{
 				LogManager.Write(LogLevel.Information, $"Staging {Configuration.Agent.Deployment.Context}...");
 
-				T.Agent.DeploymentMode = Configuration.Agent.Deployment.Context == DeploymentContext.User ? DeploymentMode.User : DeploymentMode.Service;
+				BLL.Agent.DeploymentMode = Configuration.Agent.Deployment.Context == DeploymentContext.User ? DeploymentMode.User : DeploymentMode.Service;
 			}
 
 			LogManager.Write(LogLevel.Information, "Configuring HTTP server...");
@@ -389,7 +388,7 @@ namespace Galdezo.Agent
 				break;
 			}
 
-			T.Agent.ReloadWebServer = new T.Agent.ReloadWebServerDecl(_webServer.ReloadOfflineUi);
+			BLL.Agent.ReloadWebServer = new BLL.Agent.ReloadWebServerDecl(_webServer.ReloadOfflineUi);
 
 			LogManager.Write(LogLevel.Information, "HTTP server initialized.");
 			UserSessions.Start();
@@ -404,9 +403,9 @@ namespace Galdezo.Agent
 			_readyEvent.Set();
 
 			ZoneInfo zone = Zones.Primary;
-			bool as0 = false;
-			bool as1 = false;
-			int exc = 0;
+			bool startupTriggered = false;
+			bool deploymentStarted = false;
+			int refreshErrors = 0;
 
 			if (!_stopEvent.WaitOne(10000))
 			{ 
@@ -435,7 +434,7 @@ namespace Galdezo.Agent
 								catch (AgentException e)
 								{
 									count = -1;
-									exc++;
+									refreshErrors++;
 									LogManager.Write(LogLevel.Error, "An error occurred while refreshing network objects.", e);
 								}
 								catch (Exception e)
@@ -443,24 +442,24 @@ namespace Galdezo.Agent
 									LogManager.Write(LogLevel.Error, "An error occurred while refreshing network objects.", e);
 								}
 
-								if (!as0)
+								if (!startupTriggered)
 								{
-									if (count == 0 || exc >= 2)
+									if (count == 0 || refreshErrors >= 2)
 									{
 										Triggers.Trigger(token, TriggerEvent.ServiceStartup, false, true);
 
-										as0 = true;
+										startupTriggered = true;
 									}
 								}
 
-								if (!as1 && as0 && T.Agent.DeploymentMode == DeploymentMode.Service)
+								if (!deploymentStarted && startupTriggered && BLL.Agent.DeploymentMode == DeploymentMode.Service)
 								{
 									if (_stopEvent.WaitOne(5000))
 									{
 										break;
 									}
 
-									as1 = StartDeployment(zone, token);
+									deploymentStarted = StartDeployment(zone, token);
 								}
 							}
 						}
@@ -507,7 +506,7 @@ namespace Galdezo.Agent
 							{
 								LogManager.Write(LogLevel.Debug, "Removing expired cache objects...");
 
-								int ret = T.Contents.CleanCache(ZoneContext.System);
+								int ret = BLL.Contents.CleanCache(ZoneContext.System);
 
 								if (ret > 0)
 								{
@@ -540,7 +539,7 @@ namespace Galdezo.Agent
 
 			try
 			{
-				if (!T.Tasks.WaitAll(30000))
+				if (!BLL.Tasks.WaitAll(30000))
 				{
 					LogManager.Write(LogLevel.Warning, "There are background tasks that are taking too long and will be terminated.");
 				}
@@ -584,7 +583,7 @@ namespace Galdezo.Agent
 
 			LogManager.Write(LogLevel.Information, "Refreshing zone to start deployment...");
 
-			bool forced;
+			bool contacted;
 
 			try
 			{
@@ -593,7 +592,7 @@ namespace Galdezo.Agent
 					zone.Refresh(token, ZoneRefreshType.ConditionalForciblyExecuteJobs | ZoneRefreshType.All, TriggerEvent.Undefined, true);
 				}
 
-				forced = (zone.ContactedAt != DateTime.MinValue);
+				contacted = (zone.ContactedAt != DateTime.MinValue);
 			}
 			catch (Exception e)
 			{
@@ -602,9 +601,9 @@ namespace Galdezo.Agent
 				return false;
 			}
 
-			T.Deployment deployment = null;
+			BLL.Deployment deployment = null;
 
-			if (forced)
+			if (contacted)
 			{
 				if (Configuration.Agent.Deployment.Resume != null)
 				{
@@ -618,7 +617,7 @@ namespace Galdezo.Agent
 					}
 					else
 					{
-						foreach (T.Deployment d in zone.Deployments.List(token))
+						foreach (BLL.Deployment d in zone.Deployments.List(token))
 						{
 							if (string.Equals(d.Name, Configuration.Zone.Deployment.AutoStart.Deployment, StringComparison.OrdinalIgnoreCase))
 							{
@@ -631,7 +630,7 @@ namespace Galdezo.Agent
 				}
 				else
 				{
-					foreach (T.Deployment d in zone.Deployments.List(token))
+					foreach (BLL.Deployment d in zone.Deployments.List(token))
 					{
 						if (d.Enabled)
 						{
@@ -644,7 +643,7 @@ namespace Galdezo.Agent
 
 				if (deployment == null)
 				{
-					string requested = Configuration.Agent.Deployment.Resume?.ToString() ?? ((Configuration.ConfigDeploymentZone)Configuration.Agent.Deployment).AutoStart.Deployment;
+					string requested = Configuration.Agent.Deployment.Resume?.ToString() ?? Configuration.Agent.Deployment.AutoStart.Deployment;
 
 					if (!string.IsNullOrEmpty(requested))
 					{
@@ -725,7 +724,7 @@ namespace Galdezo.Agent
 			return IsAgentScript(script, arguments);
 		}
 
-		internal void StartWorker(string[] ar)
+		internal void StartWorker(string[] args)
 		{
 			_worker = new Thread(Run);
 			_worker.Start();
