@@ -5,12 +5,12 @@ internal sealed class StringLookup
 {
     private delegate string StringProvider();
 
-    public static string GetString(string str, int has)
+    public static string GetString(string str, int id)
     {
-        return Table.TryGetValue(has, out string text) ? text : ResourceTable.Instance.Decode(str, has);
+        return Table.TryGetValue(id, out string text) ? text : ResourceTable.Instance.Decode(str, id);
     }
 
-    // The lost texts, keyed by the ids of their call sites (Agent.cs, http.cs, service.cs).
+    // The texts, keyed by the ids of their call sites (Agent.cs, StatusHandler.cs, AgentService.cs).
     private static readonly System.Collections.Generic.Dictionary<int, string> Table = new()
     {
         { 58800, "payload" }, { 58669, "payload" }, { 63309, "${assembly-suppl}" }, { 63606, "$(assembly-suppl)" },
@@ -68,13 +68,13 @@ internal sealed class StringLookup
             }
         }
 
-        public string Decode(string str, int q)
+        public string Decode(string str, int id)
         {
-            int num = str.Length;
+            int index = str.Length;
             char[] array = str.ToCharArray();
-            while ((num -= 1) >= 0)
+            while ((index -= 1) >= 0)
             {
-                array[num] = (char)(array[num] ^ (key[q & 15] | q));
+                array[index] = (char)(array[index] ^ (key[id & 15] | id));
             }
             return new string(array);
         }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent
 {
-	// The agent's lost-string table, keyed by the ids the call sites use.
+	// The agent's string table, keyed by the ids the call sites use.
 	internal static class StringTable
 	{
 		private static readonly Dictionary<int, string> Strings = new()

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Common.Restorted
 {
-	// The agent's lost resource strings, keyed by the codes the call sites use.
+	// The agent's resource strings, keyed by the codes the call sites use.
 	internal static class ResourceCode
 	{
 		private static readonly Dictionary<string, string> Strings = new()
