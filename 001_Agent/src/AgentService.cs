@@ -10,7 +10,6 @@ using Galdezo.Agent.Config;
 using Galdezo.Logger;
 using Galdezo.Agent.Shared;
 using Galdezo.Agent;
-using EnvironmentContextToken = Galdezo.Agent.ZoneContext;
 using TriggerEvent = Galdezo.Deploy.EventType;
 using ZoneRefreshType = Galdezo.Deploy.ZoneRefreshType;
 
@@ -36,7 +35,7 @@ internal sealed class AgentService : ServiceBase
 		try
 		{
 			ZoneInfo zone = Zones.Primary;
-			if ((object)zone == null)
+			if (zone == null)
 			{
 				return;
 			}
@@ -44,9 +43,9 @@ internal sealed class AgentService : ServiceBase
 			UserSession userSession
 				= UserSessions.Get(sessionChangeDescription.SessionId);
 			UserHost userHost = userSession?.UserHost;
-			EnvironmentContextToken context = userSession?.GetContext();
+			ZoneContext context = userSession?.GetContext();
 
-			if ((object)context == null)
+			if (context == null)
 			{
 				return;
 			}

@@ -95,42 +95,42 @@ namespace Galdezo.Agent.TaskHandlers {
 
 		internal override void TaskExecute() {
 			var zc = this.Context;
-			var api = zc.ZoneInfo;
+			var zone = zc.ZoneInfo;
 
 			try {
 				if (this.RefreshType != ZoneRefreshType.None) {
 					LogManager.Write(
 						LogLevel.Trace,
-ResourceCode.Get("n2006")
+							ResourceCode.Get("n2006")
 						, this.RefreshType
 					);
 
 					if (!this.Initial && (this.RefreshType == ZoneRefreshType.Restart || this.RefreshType == ZoneRefreshType.Upgrade)) {
-						api.Reload(zc, RefreshFlags.RELOAD_STATUS);
+						zone.Reload(zc, RefreshFlags.RELOAD_STATUS);
 					}
 					else {
-						var rf = FullRefreshFlags;
+						var flags = FullRefreshFlags;
 
 						if (zc.Session != null) {
-							rf |= SessionRefreshFlags;
+							flags |= SessionRefreshFlags;
 						}
 
 						try {
-							api.Synchronize(zc, rf, this.Delay, this.Initial);
+							zone.Synchronize(zc, flags, this.Delay, this.Initial);
 						}
 						catch (Exception e) when (this.Initial) {
 							LogManager.Write(LogLevel.Trace,
-ResourceCode.Get("n6839")
+								ResourceCode.Get("n6839")
 								, e
 							);
 
-							api.Reload(zc, RefreshFlags.RELOAD_STATUS);
+							zone.Reload(zc, RefreshFlags.RELOAD_STATUS);
 						}
 					}
 
 					LogManager.Write(
 						LogLevel.Trace,
-ResourceCode.Get("n4058")
+							ResourceCode.Get("n4058")
 						, this.RefreshType
 					);
 				}
@@ -140,7 +140,7 @@ ResourceCode.Get("n4058")
 			}
 			catch (Exception e) {
 				LogManager.Write(LogLevel.Warn,
-ResourceCode.Get("n3555")
+					ResourceCode.Get("n3555")
 						, this.RefreshType
 						, e
 					);
@@ -149,18 +149,18 @@ ResourceCode.Get("n3555")
 			}
 			finally {
 				LogManager.Write(LogLevel.Trace,
-ResourceCode.Get("n4134")
+					ResourceCode.Get("n4134")
 				);
 
 				lock (this.Events) {
-					foreach (var eh in this.Events)
-						Shared.Triggers.Trigger(zc, eh, this.Forced, true);
+					foreach (var eventType in this.Events)
+						Shared.Triggers.Trigger(zc, eventType, this.Forced, true);
 
 					this.Completed = true;
 				}
 
 				LogManager.Write(LogLevel.Trace,
-ResourceCode.Get("n1887")
+					ResourceCode.Get("n1887")
 				);
 			}
 		}

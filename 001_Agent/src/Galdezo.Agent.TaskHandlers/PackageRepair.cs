@@ -14,13 +14,12 @@ namespace Galdezo.Agent.TaskHandlers
 	using Galdezo.Common.Restorted;
 	using Galdezo.WebServer;
 
-    using Agent = Galdezo.Agent.BLL;
 
 	public class PackageRepair : TaskHandler
 	{
-		Agent.Package package;
+		BLL.Package package;
 
-		internal Agent.Package Package
+		internal BLL.Package Package
 		{
 			get
 			{
@@ -43,9 +42,9 @@ namespace Galdezo.Agent.TaskHandlers
 			}
 		}
 
-		Agent.PackageStage stage;
+		BLL.PackageStage stage;
 
-		internal Agent.PackageStage Stage
+		internal BLL.PackageStage Stage
 		{
 			get
 			{
@@ -58,7 +57,7 @@ namespace Galdezo.Agent.TaskHandlers
 			}
 		}
 
-		internal PackageRepair(ZoneContext zoneContext, Guid packageId, Agent.PackageStage stage, Progress progress = null)
+		internal PackageRepair(ZoneContext zoneContext, Guid packageId, BLL.PackageStage stage, Progress progress = null)
 			: base(zoneContext,  progress)
 		{
 			this.PackageId = packageId;
@@ -144,7 +143,7 @@ namespace Galdezo.Agent.TaskHandlers
 		{
 			LogManager.Write(
 				LogLevel.Debug,
-ResourceCode.Get("n1513")
+					ResourceCode.Get("n1513")
 ,
 				this.PackageId,
 				this.Stage
@@ -156,7 +155,7 @@ ResourceCode.Get("n1513")
 			{
 				LogManager.Write(
 					LogLevel.Warn,
-ResourceCode.Get("n6402")
+						ResourceCode.Get("n6402")
 ,
 					this.PackageId
 				);
@@ -166,7 +165,7 @@ ResourceCode.Get("n6402")
 
 			LogManager.Write(
 				LogLevel.Debug,
-ResourceCode.Get("n7013")
+					ResourceCode.Get("n7013")
 ,
 				this.PackageId,
 				pkg.Stage
@@ -178,7 +177,7 @@ ResourceCode.Get("n7013")
 			{
 				LogManager.Write(
 					LogLevel.Debug,
-ResourceCode.Get("n1231")
+						ResourceCode.Get("n1231")
 ,
 					pkg.Name,
 					pkg.ID,
@@ -189,16 +188,16 @@ ResourceCode.Get("n1231")
 				return;
 			}
 
-			var vs = new VariableSet(this.Variables);
+			var packageVariables = new VariableSet(this.Variables);
 
-vs.Set(ResourceCode.Get("n3803"), pkg.ID.ToString());
-vs.Set(ResourceCode.Get("n355"), pkg.Version.ToString());
-vs.Set(ResourceCode.Get("n6803"), Path.Combine(
+			packageVariables.Set(ResourceCode.Get("n3803"), pkg.ID.ToString());
+			packageVariables.Set(ResourceCode.Get("n355"), pkg.Version.ToString());
+			packageVariables.Set(ResourceCode.Get("n6803"), Path.Combine(
 				Context.Path.Get(ResourceCode.Get("n723d4")), Guid.NewGuid().ToString()));
 
 			LogManager.Write(
 				LogLevel.Debug,
-ResourceCode.Get("n7396")
+					ResourceCode.Get("n7396")
 ,
 				pkg.Name,
 				pkg.ID,
@@ -207,20 +206,20 @@ ResourceCode.Get("n7396")
 			);
 
 			if (LogManager.HasLogLevel(LogLevel.Trace))
-				foreach (var pv in vs.List())
+				foreach (var variable in packageVariables.List())
 				{
 					LogManager.Write(
 						LogLevel.Trace,
-ResourceCode.Get("n5513")
+							ResourceCode.Get("n5513")
 ,
-						pv.Key,
-						pv.Value
+						variable.Key,
+						variable.Value
 					);
 				}
 
 			try
 			{
-				 pkg.PerformOnDemandFile(this.Context, new Progress(2L, this.progress), vs, this.Reason, this.ExecuteContext); 
+				 pkg.PerformOnDemandFile(this.Context, new Progress(2L, this.progress), packageVariables, this.Reason, this.ExecuteContext); 
 			}
 			catch (DeployException de)
 			{
@@ -232,7 +231,7 @@ ResourceCode.Get("n5513")
 				{
 					LogManager.Write(
 						LogLevel.Debug,
-ResourceCode.Get("n1512")
+							ResourceCode.Get("n1512")
 ,
 					pkg.Name,
 					pkg.ID,
@@ -248,7 +247,7 @@ ResourceCode.Get("n1512")
 				{
 					LogManager.Write(
 						LogLevel.Debug,
-ResourceCode.Get("n5333")
+							ResourceCode.Get("n5333")
 ,
 					pkg.Name,
 					pkg.ID,
@@ -265,7 +264,7 @@ ResourceCode.Get("n5333")
 				{
 					LogManager.Write(
 						LogLevel.Debug,
-ResourceCode.Get("n5441")
+							ResourceCode.Get("n5441")
 ,
 					pkg.Name,
 					pkg.ID,
@@ -279,7 +278,7 @@ ResourceCode.Get("n5441")
 
 			LogManager.Write(
 				LogLevel.Debug,
-ResourceCode.Get("n5334")
+					ResourceCode.Get("n5334")
 ,
 					pkg.Name,
 					pkg.ID,

@@ -8,7 +8,6 @@ namespace Galdezo.Agent
 {
 	/// <summary>
 	/// The context a request or task runs in: one zone and, for a user session, one user.
-	/// (Service.cs/Agent.cs/service.cs call it EnvironmentContextToken.)
 	/// </summary>
 	public partial class ZoneContext : DeployContext
 	{

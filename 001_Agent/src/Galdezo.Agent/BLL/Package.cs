@@ -9,7 +9,7 @@ using Galdezo.Json.Db;
 using Galdezo.Deploy;
 using Galdezo.Logger;
 using Galdezo.Agent.Config;
-using ActionSet3 = Galdezo.API.Server.V2.Common.ActionSet;
+using APIActionSet = Galdezo.API.Server.V2.Common.ActionSet;
 using ActionSetType = Galdezo.API.Server.V2.ActionSetType;
 using ActionSetFrequency = Galdezo.API.Server.V2.ActionSetFrequency;
 using Duration = Galdezo.API.Server.V2.Duration;
@@ -51,7 +51,7 @@ namespace Galdezo.Agent.BLL {
 			filterable = !filters.Empty;
 			variablesSet = new VariableSet(package.variables);
 
-			foreach (ActionSet3 actionSet in package.actionSets) {
+			foreach (APIActionSet actionSet in package.actionSets) {
 				if (actionSet.type == ActionSetType.EXECUTE) {
 					distributable = true;
 				} else if (actionSet.type == ActionSetType.INSTALL) {

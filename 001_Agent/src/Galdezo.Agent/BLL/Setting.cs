@@ -6,7 +6,7 @@ using Galdezo.API.Server.V2.Agent;
 using Galdezo.Json.Db;
 using Galdezo.Rest;
 using Galdezo.Rest.Annotations;
-using i = Galdezo.Agent.BLL.JsonSchema.AgentDb;
+using AgentDb = Galdezo.Agent.BLL.JsonSchema.AgentDb;
 
 namespace Galdezo.Agent.BLL
 {
@@ -75,7 +75,7 @@ namespace Galdezo.Agent.BLL
         {
             if (Loaded == false)
             {
-                Update(i.WorkspaceSettingTable.Query(JsonQuery.And(JsonQuery.Equal("UserName", zoneContext.User?.UserName), JsonQuery.Equal("Zone", zoneContext.ZoneInfo.ID))), false);
+                Update(AgentDb.WorkspaceSettingTable.Query(JsonQuery.And(JsonQuery.Equal("UserName", zoneContext.User?.UserName), JsonQuery.Equal("Zone", zoneContext.ZoneInfo.ID))), false);
             }
         }
 
@@ -87,7 +87,7 @@ namespace Galdezo.Agent.BLL
 
             if (store)
             {
-                using (var transaction = i.BeginTransaction(true))
+                using (var transaction = AgentDb.BeginTransaction(true))
                 {
                     try
                     {
@@ -95,9 +95,9 @@ namespace Galdezo.Agent.BLL
                         var zone = zoneContext.ZoneInfo.ID;
 
                         foreach (var setting in items)
-                            i.WorkspaceSettingTable.Upsert(new i.WorkspaceSettingEntry(zone, username, setting), JsonQuery.And(JsonQuery.Equal("UserName", username), JsonQuery.Equal("Identifier", setting.id), JsonQuery.Equal("Zone", zone)));
+                            AgentDb.WorkspaceSettingTable.Upsert(new AgentDb.WorkspaceSettingEntry(zone, username, setting), JsonQuery.And(JsonQuery.Equal("UserName", username), JsonQuery.Equal("Identifier", setting.id), JsonQuery.Equal("Zone", zone)));
 
-                        i.WorkspaceSettingTable.Remove(JsonQuery.And(JsonQuery.Equal("UserName", username), JsonQuery.Equal("Zone", zone), JsonQuery.NotContains("Identifier", dictionary.Keys.ToList())));
+                        AgentDb.WorkspaceSettingTable.Remove(JsonQuery.And(JsonQuery.Equal("UserName", username), JsonQuery.Equal("Zone", zone), JsonQuery.NotContains("Identifier", dictionary.Keys.ToList())));
                     }
                     catch (Exception)
                     {

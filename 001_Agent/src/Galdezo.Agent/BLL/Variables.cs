@@ -7,7 +7,7 @@ using Galdezo.Deploy;
 using Galdezo.Json.Db;
 using Galdezo.Rest;
 using static Galdezo.Json.Db.JsonQuery;
-using UserSessionDatabase = Galdezo.Agent.BLL.JsonSchema.AgentDb;
+using AgentDb = Galdezo.Agent.BLL.JsonSchema.AgentDb;
 
 namespace Galdezo.Agent.BLL
 {
@@ -106,9 +106,9 @@ namespace Galdezo.Agent.BLL
             {
                 // load the entries from disk.
                 Galdezo.API.Server.V2.Common.VariableSet set = new API.Server.V2.Common.VariableSet();
-                foreach (UserSessionDatabase.VariableEntry entry in UserSessionDatabase.VariableTable.Query(And(
-                    Equal(nameof(UserSessionDatabase.VariableEntry.user), this.context.User?.UserName),
-                    Equal(nameof(UserSessionDatabase.VariableEntry.workspace), this.context.ZoneInfo.ID)
+                foreach (AgentDb.VariableEntry entry in AgentDb.VariableTable.Query(And(
+                    Equal(nameof(AgentDb.VariableEntry.user), this.context.User?.UserName),
+                    Equal(nameof(AgentDb.VariableEntry.workspace), this.context.ZoneInfo.ID)
                 )))
                     set.variables.Add(new API.Server.V2.Common.Variable()
                     {
@@ -127,7 +127,7 @@ namespace Galdezo.Agent.BLL
         {
             for (bool retry = usage; retry; retry = false)
             {
-                using (JsonTransaction transaction = UserSessionDatabase.BeginTransaction(true))
+                using (JsonTransaction transaction = AgentDb.BeginTransaction(true))
                     try
                     {
                         string user = this.context.User?.UserName;
@@ -136,7 +136,7 @@ namespace Galdezo.Agent.BLL
                         if (set != null && set.variables != null)
                             foreach (API.Server.V2.Common.Variable variable in set.variables)
                             {
-                                UserSessionDatabase.VariableTable.Upsert(new UserSessionDatabase.VariableEntry(
+                                AgentDb.VariableTable.Upsert(new AgentDb.VariableEntry(
                                         workspace,
                                         user,
                                         variable.Key,
@@ -146,18 +146,18 @@ namespace Galdezo.Agent.BLL
                                         variable.link
                                     ),
                                     And(
-                                        Equal(nameof(UserSessionDatabase.VariableEntry.user), user),
-                                        Equal(nameof(UserSessionDatabase.VariableEntry.id), variable.Key),
-                                        Equal(nameof(UserSessionDatabase.VariableEntry.workspace), workspace)
+                                        Equal(nameof(AgentDb.VariableEntry.user), user),
+                                        Equal(nameof(AgentDb.VariableEntry.id), variable.Key),
+                                        Equal(nameof(AgentDb.VariableEntry.workspace), workspace)
                                     )
                                 );
                                 out_keys.Add(variable.Key);
                             }
                         // purge the variables that are not contained in the set.
-                        UserSessionDatabase.VariableTable.Remove(And(
-                            Equal(nameof(UserSessionDatabase.VariableEntry.user), user),
-                            Equal(nameof(UserSessionDatabase.VariableEntry.workspace), workspace),
-                            NotContains(nameof(UserSessionDatabase.VariableEntry.id), out_keys)
+                        AgentDb.VariableTable.Remove(And(
+                            Equal(nameof(AgentDb.VariableEntry.user), user),
+                            Equal(nameof(AgentDb.VariableEntry.workspace), workspace),
+                            NotContains(nameof(AgentDb.VariableEntry.id), out_keys)
                         ));
 
                         break;

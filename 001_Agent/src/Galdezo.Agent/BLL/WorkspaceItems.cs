@@ -8,7 +8,7 @@ using Galdezo.Json.Db;
 using Galdezo.Logger;
 using Galdezo.Rest;
 
-using i = Galdezo.Agent.BLL.JsonSchema.AgentDb;
+using AgentDb = Galdezo.Agent.BLL.JsonSchema.AgentDb;
 
 namespace Galdezo.Agent.BLL
 {
@@ -82,9 +82,9 @@ namespace Galdezo.Agent.BLL
 			}
 			else
 			{
-				Refresh(i.WorkspaceItemTable.Query(JsonQuery.And(
-					JsonQuery.Equal(i.WorkspaceItemEntry.Column.Username, context.User.UserName),
-					JsonQuery.Equal(i.WorkspaceItemEntry.Column.ZoneId, context.ZoneInfo.ID)
+				Refresh(AgentDb.WorkspaceItemTable.Query(JsonQuery.And(
+					JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.Username, context.User.UserName),
+					JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.ZoneId, context.ZoneInfo.ID)
 				)), false, false);
 			}
 		}
@@ -155,7 +155,7 @@ namespace Galdezo.Agent.BLL
 
 			if (save)
 			{
-                using (var tx = i.BeginTransaction(true))
+                using (var tx = AgentDb.BeginTransaction(true))
                 {
                     try
                     {
@@ -166,30 +166,30 @@ namespace Galdezo.Agent.BLL
                         var addedPackages = new Dictionary<Guid, List<string>>();
                         foreach (var item in items)
                         {
-                            i.WorkspaceItemTable.Upsert(new i.WorkspaceItemEntry(zoneid, username, item), JsonQuery.And(
-                                JsonQuery.Equal(i.WorkspaceItemEntry.Column.Username, username),
-                                JsonQuery.Equal(i.WorkspaceItemEntry.Column.WorkspaceItemID, item.id),
-                                JsonQuery.Equal(i.WorkspaceItemEntry.Column.ShortcutID, item.shortcutId),
-                                JsonQuery.Equal(i.WorkspaceItemEntry.Column.ZoneId, zoneid)
+                            AgentDb.WorkspaceItemTable.Upsert(new AgentDb.WorkspaceItemEntry(zoneid, username, item), JsonQuery.And(
+                                JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.Username, username),
+                                JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.WorkspaceItemID, item.id),
+                                JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.ShortcutID, item.shortcutId),
+                                JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.ZoneId, zoneid)
                             ));
                             if (!addedPackages.ContainsKey(item.id)) addedPackages[item.id] = new List<string>(1);
                             addedPackages[item.id].Add(item.shortcutId);
                         }
 
                         // rmove old items and package shortcuts
-                        i.WorkspaceItemTable.Remove(JsonQuery.And(
-                            JsonQuery.Equal(i.WorkspaceItemEntry.Column.Username, username),
-                            JsonQuery.Equal(i.WorkspaceItemEntry.Column.ZoneId, zoneid),
-                            JsonQuery.NotContains(i.WorkspaceItemEntry.Column.WorkspaceItemID, byPackage.Keys.ToList())
+                        AgentDb.WorkspaceItemTable.Remove(JsonQuery.And(
+                            JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.Username, username),
+                            JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.ZoneId, zoneid),
+                            JsonQuery.NotContains(AgentDb.WorkspaceItemEntry.Column.WorkspaceItemID, byPackage.Keys.ToList())
                         ));
 
                         foreach (var pair in addedPackages)
                         {
-                            i.WorkspaceItemTable.Remove(JsonQuery.And(
-                                JsonQuery.Equal(i.WorkspaceItemEntry.Column.Username, username),
-                                JsonQuery.Equal(i.WorkspaceItemEntry.Column.ZoneId, zoneid),
-                                JsonQuery.Equal(i.WorkspaceItemEntry.Column.WorkspaceItemID, pair.Key),
-                                JsonQuery.NotContains(i.WorkspaceItemEntry.Column.ShortcutID, pair.Value)
+                            AgentDb.WorkspaceItemTable.Remove(JsonQuery.And(
+                                JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.Username, username),
+                                JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.ZoneId, zoneid),
+                                JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.WorkspaceItemID, pair.Key),
+                                JsonQuery.NotContains(AgentDb.WorkspaceItemEntry.Column.ShortcutID, pair.Value)
                             ));
                         }
                     }
@@ -280,17 +280,17 @@ namespace Galdezo.Agent.BLL
 
 			// update database
 			var filter = JsonQuery.And(
-				JsonQuery.Contains(i.WorkspaceItemEntry.Column.ZoneId, context.ZoneInfo.ID, null),
-				JsonQuery.Equal(i.WorkspaceItemEntry.Column.Username, context.User.UserName),
-				JsonQuery.Equal(i.WorkspaceItemEntry.Column.WorkspaceItemID, packageId)
+				JsonQuery.Contains(AgentDb.WorkspaceItemEntry.Column.ZoneId, context.ZoneInfo.ID, null),
+				JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.Username, context.User.UserName),
+				JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.WorkspaceItemID, packageId)
 			);
-			var itemEntry = i.WorkspaceItemTable.FirstOrDefault(filter);
+			var itemEntry = AgentDb.WorkspaceItemTable.FirstOrDefault(filter);
 			if (itemEntry != null)
 			{
 				itemEntry.lastLaunch = DateTime.UtcNow;
 				itemEntry.launchCount++;
 				if (itemEntry.@new) itemEntry.@new = false;
-				i.WorkspaceItemTable.Update(itemEntry, filter);
+				AgentDb.WorkspaceItemTable.Update(itemEntry, filter);
 			}
 
 			// Update cache

@@ -5,7 +5,7 @@ using System.Linq;
 using Galdezo.API.Server.V2.Agent;
 using Galdezo.Json.Db;
 
-using i = Galdezo.Agent.BLL.JsonSchema.AgentDb;
+using AgentDb = Galdezo.Agent.BLL.JsonSchema.AgentDb;
 
 namespace Galdezo.Agent.BLL
 {
@@ -53,9 +53,9 @@ namespace Galdezo.Agent.BLL
 		{
 			if (context.User != null && !HasRetrieved)
 			{
-				Refresh(i.WorkspaceTeamTable.Query(JsonQuery.And(
-					JsonQuery.Equal(i.WorkspaceTeamEntry.Column.Username, context.User.UserName),
-					JsonQuery.Equal(i.WorkspaceTeamEntry.Column.ZoneId, context.ZoneInfo.ID)
+				Refresh(AgentDb.WorkspaceTeamTable.Query(JsonQuery.And(
+					JsonQuery.Equal(AgentDb.WorkspaceTeamEntry.Column.Username, context.User.UserName),
+					JsonQuery.Equal(AgentDb.WorkspaceTeamEntry.Column.ZoneId, context.ZoneInfo.ID)
 				)), false);
 			}
 		}
@@ -70,7 +70,7 @@ namespace Galdezo.Agent.BLL
 
 			if (save)
 			{
-                using (var tx = i.BeginTransaction(true))
+                using (var tx = AgentDb.BeginTransaction(true))
 				{
 					try
 					{
@@ -80,18 +80,18 @@ namespace Galdezo.Agent.BLL
                         // add and update items
                         foreach (var item in items)
 						{
-							i.WorkspaceTeamTable.Upsert(new i.WorkspaceTeamEntry(zoneid, username, item), JsonQuery.And(
-								JsonQuery.Equal(i.WorkspaceTeamEntry.Column.Username, username),
-								JsonQuery.Equal(i.WorkspaceTeamEntry.Column.TeamId, item.id),
-								JsonQuery.Equal(i.WorkspaceTeamEntry.Column.ZoneId, zoneid)
+							AgentDb.WorkspaceTeamTable.Upsert(new AgentDb.WorkspaceTeamEntry(zoneid, username, item), JsonQuery.And(
+								JsonQuery.Equal(AgentDb.WorkspaceTeamEntry.Column.Username, username),
+								JsonQuery.Equal(AgentDb.WorkspaceTeamEntry.Column.TeamId, item.id),
+								JsonQuery.Equal(AgentDb.WorkspaceTeamEntry.Column.ZoneId, zoneid)
 							));
 						}
 
                         // remove old items
-                        i.WorkspaceTeamTable.Remove(JsonQuery.And(
-                            JsonQuery.Equal(i.WorkspaceTeamEntry.Column.Username, username),
-                            JsonQuery.Equal(i.WorkspaceTeamEntry.Column.ZoneId, zoneid),
-                            JsonQuery.NotContains(i.WorkspaceTeamEntry.Column.TeamId, data.Keys.ToList())
+                        AgentDb.WorkspaceTeamTable.Remove(JsonQuery.And(
+                            JsonQuery.Equal(AgentDb.WorkspaceTeamEntry.Column.Username, username),
+                            JsonQuery.Equal(AgentDb.WorkspaceTeamEntry.Column.ZoneId, zoneid),
+                            JsonQuery.NotContains(AgentDb.WorkspaceTeamEntry.Column.TeamId, data.Keys.ToList())
                         ));
 					}
 					catch
