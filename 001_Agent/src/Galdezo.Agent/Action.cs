@@ -25,7 +25,7 @@ namespace Galdezo.Agent
 
         private Guid? credentialId;      
 
-        internal PackageSnapshotStage Stage
+        internal BLL.PackageStage Stage
         {
             get
             {
@@ -34,16 +34,16 @@ namespace Galdezo.Agent
         }
 
         [JsonProperty(Ignore = IgnoreCondition.IfDefault)]
-        private PackageSnapshotStage stage = PackageSnapshotStage.Stage;
+        private BLL.PackageStage stage = BLL.PackageStage.Stage;
 
         internal Action()
         {
             // Empty
         }
 
-        internal Action(API.Server.V2.Common.Action action, PackageSnapshotStage stage)
+        internal Action(API.Server.V2.Common.Action action, BLL.PackageStage stage)
         {
-            this.stage = PackageSnapshotStage.Stage;
+            this.stage = BLL.PackageStage.Stage;
 
             this.actionId = action.actionId;
             this.type = action.type;

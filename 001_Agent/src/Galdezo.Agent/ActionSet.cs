@@ -96,7 +96,7 @@ namespace Galdezo.Agent
             // Empty
         }
 
-        internal ActionSet(Galdezo.API.Server.V2.Common.ActionSet actionSet, PackageSnapshotStage stage)
+        internal ActionSet(Galdezo.API.Server.V2.Common.ActionSet actionSet, BLL.PackageStage stage)
         {
             this.name = actionSet.name;
             this.type = actionSet.type;

@@ -1,6 +1,6 @@
 namespace Galdezo.Agent.BLL
 {
-	/// <summary>The stage of a package snapshot (also written PackageSnapshotStage). Shared because the zone models carry it.</summary>
+	/// <summary>The stage of a package snapshot. Shared because the zone models carry it.</summary>
 	public enum PackageStage
 	{
 		Production,

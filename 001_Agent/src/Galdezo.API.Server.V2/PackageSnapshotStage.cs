@@ -1,2 +1,0 @@
-// Action.cs/ActionSet.cs call the package stage PackageSnapshotStage: it is the one PackageStage enum.
-global using PackageSnapshotStage = Galdezo.Agent.BLL.PackageStage;
