@@ -118,14 +118,14 @@ namespace Galdezo.Agent
             if (concurrency == ActionConcurrency.None)
                 return null;
 
-            string exclusockey = ((concurrency != ActionConcurrency.Session || context.User == null) ? "*" : context.User.SessionID.ToString()) + (id != null ? ":" + id : "");
+            string exclusiveKey = ((concurrency != ActionConcurrency.Session || context.User == null) ? "*" : context.User.SessionID.ToString()) + (id != null ? ":" + id : "");
             object result = null;
 
             lock (exclusives)
             {
-                if (!exclusives.TryGetValue(exclusockey, out result))
+                if (!exclusives.TryGetValue(exclusiveKey, out result))
                 {
-                    exclusives[exclusockey] = result = new object();
+                    exclusives[exclusiveKey] = result = new object();
                 }
             }
 
@@ -154,11 +154,11 @@ namespace Galdezo.Agent
                 {
                     Credential credential = null;
 
-                    Deploy.IUserHost chatThread = context.UserHost;
+                    Deploy.IUserHost userHost = context.UserHost;
 
-                    if (chatThread != null)
+                    if (userHost != null)
                     {
-                        credential = chatThread.PromptCredential(serverCredential.ToDeployCredential(context));
+                        credential = userHost.PromptCredential(serverCredential.ToDeployCredential(context));
 
                         if (credential == null)
                         {

@@ -271,12 +271,12 @@ namespace Galdezo.Agent
             // back online). Sorting is also, in some cases, based on priority.
             sorted.Sort(new Comparison<ContentServer>((ContentServer a, ContentServer b) =>
                 {
-                    bool availableA = b.Available, availableB = a.Available;
-                    int answer = availableA.CompareTo(availableB);
+                    bool availableB = b.Available, availableA = a.Available;
+                    int answer = availableB.CompareTo(availableA);
                     if (answer != 0) return answer;
 
                     int priorityA = a.Priority, priorityB = b.Priority;
-                    answer = priorityA.CompareTo(b.Priority);
+                    answer = priorityA.CompareTo(priorityB);
 
                     if (answer == 0)
                     {

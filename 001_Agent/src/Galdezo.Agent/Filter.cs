@@ -128,7 +128,7 @@ namespace Galdezo.Agent {
 
         internal bool Match(ZoneContext context, VariableSet variables, ExecuteContext executeContext) {
             // isolate operator
-            FilterSetOperator item1Operator = this.@operator == FilterSetOperator.Or ? FilterSetOperator.And : FilterSetOperator.Or;
+            FilterSetOperator innerOperator = this.@operator == FilterSetOperator.Or ? FilterSetOperator.And : FilterSetOperator.Or;
 
             if (filterSets.Count == 0) {
                 return true;
@@ -136,15 +136,15 @@ namespace Galdezo.Agent {
 
             foreach (FilterSet filterSet in filterSets) {
                 // examine if filters match
-                bool item1Result = filterSet.Match(context, item1Operator, variables, executeContext);
+                bool setMatched = filterSet.Match(context, innerOperator, variables, executeContext);
 
                 // if items should match against one another, and one item matches, return true.
                 // if items should not match against one another, and an item fails, return false.
                 if (this.@operator == FilterSetOperator.Or) {
-                    if (item1Result) {
+                    if (setMatched) {
                         return true;
                     }
-                } else if (!item1Result) {
+                } else if (!setMatched) {
                     return false;
                 }
             }

@@ -122,20 +122,19 @@ namespace Galdezo.Agent
         internal static void TaskWaitAll(ICollection<TaskHandler> tasks)
         {
             Task[] array = new Task[tasks.Count];
-            Task[] array2 = array;
             int index = 0;
             foreach (TaskHandler task in tasks)
             {
-                array2[index++] = task._task;
+                array[index++] = task._task;
             }
 
-            Task.WaitAll(array2, -1);
+            Task.WaitAll(array, System.Threading.Timeout.Infinite);
         }
 
         // wrapper which calls virtual task handler execution command
         private void TaskExecuteWrapper()
         {
-            bool display_exceptions = true;
+            bool displayExceptions = true;
 
             do
             {
@@ -159,7 +158,7 @@ namespace Galdezo.Agent
                     this._exception = ex;
                     if (ex.ResumeAction == ResumeAction.Exit || ex.ResumeAction == ResumeAction.Reboot)
                     {
-                        display_exceptions = false;
+                        displayExceptions = false;
                     }
                 }
                 catch (RestException ex)
@@ -172,7 +171,7 @@ namespace Galdezo.Agent
                 }
 
                 // only display 'unhandled' exceptions... this implies reboot and logout etc requests are not treated as errors to be spammed and displayed on servers
-                if (this._exception != null && display_exceptions)
+                if (this._exception != null && displayExceptions)
                 {
                     LogManager.Write(LogLevel.Error, _exception.ToString());
                 }

@@ -55,7 +55,7 @@ namespace Galdezo.Agent.BLL
         private readonly AgentVersion _version = new AgentVersion();
         private readonly AgentModules _modules = new AgentModules();
         private readonly Sessions _sessions = new Sessions();
-        private readonly Tasks _Tasks = new Tasks();
+        private readonly Tasks _tasks = new Tasks();
 
         [RestProperty]
         public override String ID { get { return ""; } }
@@ -73,7 +73,7 @@ namespace Galdezo.Agent.BLL
         public Zone Zone { get { return new Zone((RestRequestContext.Current.Session as ZoneContext).ZoneInfo); } }
 
         [RestProperty]
-        public Tasks Tasks { get { return _Tasks; } }
+        public Tasks Tasks { get { return _tasks; } }
 
         internal Agent()
         {

@@ -51,8 +51,8 @@ namespace Galdezo.Agent.BLL
                 if (packages.TryGetValue(stage, out var dictionary) && dictionary.TryGetValue(id, out var package))
                     return package;
 
-                if (TryGetFallbackStage(stage, out var fallbackstage))
-                    return Get(id, fallbackstage);
+                if (TryGetFallbackStage(stage, out var fallbackStage))
+                    return Get(id, fallbackStage);
 
                 return null;
             }

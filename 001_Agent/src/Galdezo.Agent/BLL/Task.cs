@@ -236,9 +236,9 @@ namespace Galdezo.Agent.BLL
 					var fault = taskHandler.Exception as FaultException;
 					if(fault != null)
 						return new Dictionary<string, object>{{"code", fault.Code}, {"message", fault.Message}};
-					var galdezoException = taskHandler.Exception as RestException;
-					if (galdezoException != null)
-						return new Dictionary<string, object> { { "code", galdezoException.Code }, { "message", galdezoException.Message } };
+					var restException = taskHandler.Exception as RestException;
+					if (restException != null)
+						return new Dictionary<string, object> { { "code", restException.Code }, { "message", restException.Message } };
 					return new Dictionary<string, object>{{"code", "Error"}, {"message", taskHandler.Exception.Message}};
 				}
 				if (State == TaskState.Success)

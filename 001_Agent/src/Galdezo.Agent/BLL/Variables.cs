@@ -132,7 +132,7 @@ namespace Galdezo.Agent.BLL
                     {
                         string user = this.context.User?.UserName;
                         Guid workspace = context.ZoneInfo.ID;
-                        HashSet<string> out_keys = new HashSet<string>();
+                        HashSet<string> storedKeys = new HashSet<string>();
                         if (set != null && set.variables != null)
                             foreach (API.Server.V2.Common.Variable variable in set.variables)
                             {
@@ -151,13 +151,13 @@ namespace Galdezo.Agent.BLL
                                         Equal(nameof(AgentDb.VariableEntry.workspace), workspace)
                                     )
                                 );
-                                out_keys.Add(variable.Key);
+                                storedKeys.Add(variable.Key);
                             }
                         // purge the variables that are not contained in the set.
                         AgentDb.VariableTable.Remove(And(
                             Equal(nameof(AgentDb.VariableEntry.user), user),
                             Equal(nameof(AgentDb.VariableEntry.workspace), workspace),
-                            NotContains(nameof(AgentDb.VariableEntry.id), out_keys)
+                            NotContains(nameof(AgentDb.VariableEntry.id), storedKeys)
                         ));
 
                         break;

@@ -31,7 +31,7 @@ namespace Galdezo.Agent.BLL
 		}
 
 		/// <summary>
-		/// Retrieves a workspacem item by its ID.
+		/// Retrieves a workspace item by its ID.
 		/// </summary>
 		/// <param name="id">An ID.</param>
 		/// <returns>The associated workspace item if it exists; <code>null</code> otherwise.</returns>
@@ -44,7 +44,7 @@ namespace Galdezo.Agent.BLL
 		}
 
 		/// <summary>
-		/// Retrieves a workspacem item by its ID.
+		/// Retrieves a workspace item by its ID.
 		/// </summary>
 		/// <param name="context">The current context.</param>
 		/// <param name="id">An ID.</param>
@@ -142,9 +142,9 @@ namespace Galdezo.Agent.BLL
 			var byPackage = new Dictionary<string, WorkspaceItem>();
 			foreach (var item in items)
 			{
-				var werkspaceItem = new WorkspaceItem(context, item);
-				byId[werkspaceItem.ID] = werkspaceItem;
-				byPackage[werkspaceItem.Package.ID.ToString()] = werkspaceItem;
+				var workspaceItem = new WorkspaceItem(context, item);
+				byId[workspaceItem.ID] = workspaceItem;
+				byPackage[workspaceItem.Package.ID.ToString()] = workspaceItem;
 
 				if (!loadIcons || item.icon == null) continue;
 
@@ -176,7 +176,7 @@ namespace Galdezo.Agent.BLL
                             addedPackages[item.id].Add(item.shortcutId);
                         }
 
-                        // rmove old items and package shortcuts
+                        // remove old items and package shortcuts
                         AgentDb.WorkspaceItemTable.Remove(JsonQuery.And(
                             JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.Username, username),
                             JsonQuery.Equal(AgentDb.WorkspaceItemEntry.Column.ZoneId, zoneid),

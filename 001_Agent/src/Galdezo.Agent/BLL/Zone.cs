@@ -110,10 +110,10 @@ namespace Galdezo.Agent.BLL
 			var zoneContext = (ZoneContext)request.Session;
 			if (ui && zoneContext.UserHost != null)
 			{
-				var uiServer = zoneContext.UserHost;
-				if (uiServer != null)
+				var userHost = zoneContext.UserHost;
+				if (userHost != null)
 				{
-					uiServer.Refresh(type, @event, false);
+					userHost.Refresh(type, @event, false);
 					return null;
 				}
 			}
