@@ -57,10 +57,10 @@ namespace Galdezo.Agent.TaskHandlers
 			set;
 		}
 
-		internal PackageInstall(ZoneContext ZoneContext, Guid PackageID, Galdezo.Agent.BLL.PackageStage State, Galdezo.Deploy.Progress ParentProgress = null) : base(ZoneContext, ParentProgress)
+		internal PackageInstall(ZoneContext zoneContext, Guid packageId, Galdezo.Agent.BLL.PackageStage stage, Galdezo.Deploy.Progress parentProgress = null) : base(zoneContext, parentProgress)
 		{
-			this.PackageID = PackageID;
-			this.PackageStage = State;
+			this.PackageID = packageId;
+			this.PackageStage = stage;
 		}
 
 		internal override void TaskExecute()

@@ -107,8 +107,8 @@ namespace Galdezo.Agent.BLL
         public Dictionary<string, object> GetMetadata(RestRequestContext request, String path)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
-            Dictionary<string, object> metadata = d.GetMetadata(zc.AgentVariables.variables, zc.AgentVariables.variables.Parse(path));
+            IUserHost userHost = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
+            Dictionary<string, object> metadata = userHost.GetMetadata(zc.AgentVariables.variables, zc.AgentVariables.variables.Parse(path));
             if (metadata == null)
                 throw new RestBadRequestException("File not found");
             return metadata;
@@ -118,32 +118,32 @@ namespace Galdezo.Agent.BLL
         public String SelectFile(RestRequestContext request, String title = null, String filter = null, bool followLinks = true)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
-            return zc.AgentVariables.variables.Resolve(d.SelectFile(title, filter, followLinks));
+            IUserHost userHost = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
+            return zc.AgentVariables.variables.Resolve(userHost.SelectFile(title, filter, followLinks));
         }
 
         [RestOperation(Type = RestOperationKind.Function)]
         public String SelectIcon(RestRequestContext request, String title = null, String filter = null)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
-            return zc.AgentVariables.variables.Resolve(d.SelectIcon(title, filter, null));
+            IUserHost userHost = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
+            return zc.AgentVariables.variables.Resolve(userHost.SelectIcon(title, filter, null));
         }
 
         [RestOperation(Type = RestOperationKind.Function)]
         public String SelectPath(RestRequestContext request, String title = null, bool create = false)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
-            return zc.AgentVariables.variables.Resolve(d.SelectPath(title, create));
+            IUserHost userHost = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
+            return zc.AgentVariables.variables.Resolve(userHost.SelectPath(title, create));
         }
 
         [RestOperation(Type = RestOperationKind.Action)]
         public void Launcher(RestRequestContext request, Boolean show = true, Boolean startup = false)
         {
             ZoneContext zc = request.Session as ZoneContext;
-            IUserHost d = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
-            d.ToggleLauncher(show, startup);
+            IUserHost userHost = zc.UserHost ?? throw new RestBadRequestException("No active Deploy interface");
+            userHost.ToggleLauncher(show, startup);
         }
     }
 
@@ -422,8 +422,8 @@ namespace Galdezo.Agent.BLL
                 {
                     if (stream == null)
                         return null;
-                    using (var ws = GetStream(context, Deploy.ContentType.Icon, true))
-                        stream.CopyTo(ws);
+                    using (var file = GetStream(context, Deploy.ContentType.Icon, true))
+                        stream.CopyTo(file);
                 }
             }
             return path;
@@ -437,23 +437,23 @@ namespace Galdezo.Agent.BLL
             {
                 if (image == null)
                     return null;
-                using (var w = new MemoryStream(65536))
+                using (var png = new MemoryStream(65536))
                 {
                     int width = image.Width;
                     int height = image.Height;
                     if (width != 256 || height != 256)
-                        using (var r = ResizeImage(image, 256, 256))
+                        using (var resized = ResizeImage(image, 256, 256))
                         {
-                            width = r.Width;
-                            height = r.Height;
-                            r.Save(w, ImageFormat.Png);
+                            width = resized.Width;
+                            height = resized.Height;
+                            resized.Save(png, ImageFormat.Png);
                         }
                     else
-                        image.Save(w, ImageFormat.Png);
-                    if (w.Length == 0)
+                        image.Save(png, ImageFormat.Png);
+                    if (png.Length == 0)
                         return null;
-                    w.Position = 0;
-                    result = new MemoryStream((Int32)w.Length + 64);
+                    png.Position = 0;
+                    result = new MemoryStream((Int32)png.Length + 64);
                     using (var writer = new BinaryWriter(result, System.Text.Encoding.ASCII, true))
                     {
                         writer.Write((Int16)0);
@@ -465,10 +465,10 @@ namespace Galdezo.Agent.BLL
                         writer.Write((Byte)0);
                         writer.Write((Int16)0);
                         writer.Write((Int16)32);
-                        writer.Write((Int32)w.Length);
+                        writer.Write((Int32)png.Length);
                         writer.Write((Int32)22);
                         writer.Flush();
-                        w.CopyTo(writer.BaseStream);
+                        png.CopyTo(writer.BaseStream);
                         writer.Flush();
                     }
                     result.Position = 0;

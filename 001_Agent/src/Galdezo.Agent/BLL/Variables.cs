@@ -27,9 +27,9 @@ namespace Galdezo.Agent.BLL
             private set { this._loaded = value; }
         }
 
-        internal VariableSet variables { get { return this.v; } }
+        internal VariableSet variables { get { return this.variableSet; } }
 
-        private volatile VariableSet v = new VariableSet();
+        private volatile VariableSet variableSet = new VariableSet();
 
         /// <summary>
         /// Create a new <see cref="Variables"/> for the provided <paramref name="context"/>.
@@ -38,7 +38,7 @@ namespace Galdezo.Agent.BLL
         internal Variables(ZoneContext context)
         {
             this.context = context;
-            this.v = new VariableSet(Global, context.UserVariables);
+            this.variableSet = new VariableSet(Global, context.UserVariables);
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace Galdezo.Agent.BLL
                     }
             }
 
-            this.v = new VariableSet(Global, context.UserVariables, new VariableSet(set));
+            this.variableSet = new VariableSet(Global, context.UserVariables, new VariableSet(set));
             this.loaded = true;
         }
     }
