@@ -27,13 +27,13 @@ namespace Galdezo.Agent.AgentFilters
             {
                 if ((context as ZoneContext).ZoneInfo.Contexts.Value != null)
                 {
-                    Galdezo.Agent.BLL.Context context2 = (context as ZoneContext).ZoneInfo.Contexts.Value;
-                    return (context2 != null) ? context2.ID.ToString() : null;
+                    Galdezo.Agent.BLL.Context primaryContext = (context as ZoneContext).ZoneInfo.Contexts.Value;
+                    return (primaryContext != null) ? primaryContext.ID.ToString() : null;
                 }
                 if ((context as ZoneContext).ZoneInfo.Contexts.Value != null)
                 {
-                    Galdezo.Agent.BLL.Context context3 = (context as ZoneContext).ZoneInfo.Contexts.Value;
-                    return (context3 != null) ? context3.ID.ToString() : null;
+                    Galdezo.Agent.BLL.Context primaryContext = (context as ZoneContext).ZoneInfo.Contexts.Value;
+                    return (primaryContext != null) ? primaryContext.ID.ToString() : null;
                 }
                 return string.Empty;
             }

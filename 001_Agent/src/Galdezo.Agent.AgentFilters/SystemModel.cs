@@ -1,4 +1,5 @@
-using Galdezo.Agent.BLL; using Galdezo.Deploy;
+using Galdezo.Agent.BLL;
+using Galdezo.Deploy;
 
 namespace Galdezo.Agent.AgentFilters
 {
