@@ -33,11 +33,11 @@ namespace Galdezo.Agent.TaskHandlers
 
             LogManager.Write(LogLevel.Info, "Downloading package {0}:{1}", ID, package.Stage);
 
-            var context = new ExecuteContext();
+            var executeContext = new ExecuteContext();
             if (progress != null)
                 progress.Name = $"Preparing {package.Name}";
 
-            if (package.Match(Context, context))
+            if (package.Match(Context, executeContext))
             {
                 LogManager.Write(LogLevel.Info, "Package {0} : {1} was removed", package.Name, package.ID);
                 return;
@@ -67,7 +67,7 @@ namespace Galdezo.Agent.TaskHandlers
                     Configuration.Save(ConfigurationType.Local);
                 }
 
-                package.PerformInstall(Context, new Progress(2, progress), variables, !Single, context);
+                package.PerformInstall(Context, new Progress(2, progress), variables, !Single, executeContext);
 
                 if (Configuration.Deployment.Enabled)
                 {

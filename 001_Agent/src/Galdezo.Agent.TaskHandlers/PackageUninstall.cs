@@ -39,14 +39,11 @@ namespace Galdezo.Agent.TaskHandlers
 
         internal override void TaskExecute()
         {
-            LogLevel logLevel = LogLevel.Info;
-            string message = StringTable.Get(60356);
-            object[] args = new object[]
+            LogManager.Write(LogLevel.Info, StringTable.Get(60356), new object[]
             {
                 this.ID,
                 this.Stage
-            };
-            LogManager.Write(logLevel, message, args);
+            });
             Package package = this.Package;
             if (package == null)
             {

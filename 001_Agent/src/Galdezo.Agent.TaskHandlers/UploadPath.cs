@@ -28,21 +28,21 @@ namespace Galdezo.Agent.TaskHandlers
 
         internal override void TaskExecute()
         {
-            string path = null;
+            string archivePath = null;
             try
             {
-                string path2 = this.Context.Path.Parse(this.Path);
-                path = this.Context.UserHost.ArchiveDirectory(path2);
-                using (FileStream fileStream = File.OpenRead(path))
+                string parsedPath = this.Context.Path.Parse(this.Path);
+                archivePath = this.Context.UserHost.ArchiveDirectory(parsedPath);
+                using (FileStream fileStream = File.OpenRead(archivePath))
                 {
                     this.ID = this.Context.ZoneInfo.UploadContent(this.Context, StringTable.Get(63198), fileStream, null);
                 }
             }
             finally
             {
-                if (path != null && File.Exists(path))
+                if (archivePath != null && File.Exists(archivePath))
                 {
-                    File.Delete(path);
+                    File.Delete(archivePath);
                 }
             }
         }
