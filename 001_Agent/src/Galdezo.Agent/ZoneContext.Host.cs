@@ -46,20 +46,20 @@ namespace Galdezo.Agent
 
 				foreach (string line in File.ReadLines(table))
 				{
-					string[] f = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+					string[] fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-					if (f.Length > 7 && f[1].Contains(':') && Port(f[1]) == remote.Port && (f[2].StartsWith("0100007F:") || f[2].StartsWith("0000000000000000FFFF00000100007F:")))
+					if (fields.Length > 7 && fields[1].Contains(':') && Port(fields[1]) == remote.Port && (fields[2].StartsWith("0100007F:") || fields[2].StartsWith("0000000000000000FFFF00000100007F:")))
 					{
-						string uid = f[7];
+						string uid = fields[7];
 						string name = uid;
 
 						foreach (string entry in File.ReadLines("/etc/passwd"))
 						{
-							string[] p = entry.Split(':');
+							string[] account = entry.Split(':');
 
-							if (p.Length > 2 && p[2] == uid)
+							if (account.Length > 2 && account[2] == uid)
 							{
-								name = p[0];
+								name = account[0];
 								break;
 							}
 						}
