@@ -51,7 +51,7 @@ namespace Galdezo.Agent.BLL
 			get { return taskHandler.Name; }
 		}
 
-		//the task state is determinated by the task handler.
+		//the task state is determined by the task handler.
 		[RestProperty]
 		public TaskState State
 		{
@@ -152,70 +152,70 @@ namespace Galdezo.Agent.BLL
 				//each task has settings (parameters) that were passed in when the task was started.
 				if (taskHandler is PackageDistribute)
 				{
-					var tmp = (PackageDistribute)taskHandler;
+					var handler = (PackageDistribute)taskHandler;
 					return new Dictionary<string, object>
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp.Package?.Name},
+								{"packageName", handler.Package?.Name},
 								{"_packageSignature", null},
-								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"_webActions", handler.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
 				}
 				if (taskHandler is PackageInstall)
 				{
-					var tmp = (PackageInstall)taskHandler;
+					var handler = (PackageInstall)taskHandler;
 					return new Dictionary<string, object>
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp.Package?.Name},
+								{"packageName", handler.Package?.Name},
 								{"_packageSignature", null },
-								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"_webActions", handler.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
 				}
 				if (taskHandler is PackageLaunch)
 				{
-					var tmp = (PackageLaunch)taskHandler;
+					var handler = (PackageLaunch)taskHandler;
 					return new Dictionary<string, object>
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp.Package?.Name},
-								{"_packageSignature", tmp.Command},
-								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"packageName", handler.Package?.Name},
+								{"_packageSignature", handler.Command},
+								{"_webActions", handler.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
 				}
 				if (taskHandler is PackageUninstall)
 				{
-					var tmp = (PackageUninstall)taskHandler;
+					var handler = (PackageUninstall)taskHandler;
 					return new Dictionary<string, object>
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp.Package?.Name },
+								{"packageName", handler.Package?.Name },
 								{"_packageSignature", null},
-								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"_webActions", handler.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
 				}
 				if (taskHandler is PackageRepair)
 				{
-					var tmp = (PackageRepair)taskHandler;
+					var handler = (PackageRepair)taskHandler;
 					return new Dictionary<string, object>
 					{
 						{"_parameter", new Dictionary<string, object>
 							{
-								{"packageName", tmp.Package?.Name},
-								{"_packageSignature", tmp.Reason },
-								{"_webActions", tmp.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
+								{"packageName", handler.Package?.Name},
+								{"_packageSignature", handler.Reason },
+								{"_webActions", handler.ExecuteContext?.WebActions?.List() ?? new Dictionary<Guid, Galdezo.Deploy.WebAction>()}
 							}
 						}
 					};
@@ -245,55 +245,55 @@ namespace Galdezo.Agent.BLL
 				{
 					if (taskHandler is UploadPath)
 					{
-						var tmp = (UploadPath)taskHandler;
+						var handler = (UploadPath)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"path", tmp.ID}
+							{"path", handler.ID}
 						};
 					}
 					if (taskHandler is PackageDistribute)
 					{
-						var tmp = (PackageDistribute)taskHandler;
+						var handler = (PackageDistribute)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
-							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
+							{"installation", handler.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", handler.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 					if (taskHandler is PackageInstall)
 					{
-						var tmp = (PackageInstall)taskHandler;
+						var handler = (PackageInstall)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
-							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
+							{"installation", handler.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", handler.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 					if (taskHandler is PackageLaunch)
 					{
-						var tmp = (PackageLaunch)taskHandler;
+						var handler = (PackageLaunch)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
-							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
+							{"installation", handler.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", handler.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 					if (taskHandler is PackageUninstall)
 					{
-						var tmp = (PackageUninstall)taskHandler;
+						var handler = (PackageUninstall)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
-							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
+							{"installation", handler.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", handler.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 					if (taskHandler is PackageRepair)
 					{
-						var tmp = (PackageRepair)taskHandler;
+						var handler = (PackageRepair)taskHandler;
 						return new Dictionary<string, object>
 						{
-							{"installation", tmp.Package?.MatchInstall(taskHandler.Context)},
-							{"uninstallation", tmp.Package?.MatchUninstall(taskHandler.Context) }
+							{"installation", handler.Package?.MatchInstall(taskHandler.Context)},
+							{"uninstallation", handler.Package?.MatchUninstall(taskHandler.Context) }
 						};
 					}
 				}
