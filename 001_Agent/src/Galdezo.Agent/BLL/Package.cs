@@ -99,12 +99,12 @@ namespace Galdezo.Agent.BLL {
 
 		private object GetExecutionLock(string collection) {
 			lock (executionLocks) {
-				object copy;
-				if (!executionLocks.TryGetValue(collection, out copy)) {
-					executionLocks.Add(collection, copy = new object());
+				object executionLock;
+				if (!executionLocks.TryGetValue(collection, out executionLock)) {
+					executionLocks.Add(collection, executionLock = new object());
 				}
 
-				return copy;
+				return executionLock;
 			}
 		}
 
@@ -324,10 +324,10 @@ namespace Galdezo.Agent.BLL {
 			return count;
 		}
 
-		internal void SetPackageStateUser(ZoneContext context, bool username, ActionSetType type) {
+		internal void SetPackageStateUser(ZoneContext context, bool perUser, ActionSetType type) {
 			do {
 				string identity = null;
-				if (username) {
+				if (perUser) {
 					identity = context.User.UserName;
 				}
 
@@ -366,14 +366,14 @@ namespace Galdezo.Agent.BLL {
 			AddPackageHistory(context, false, type, null);
 		}
 
-		internal void AddPackageHistory(ZoneContext context, bool username, ActionSetType type, Guid? id) {
+		internal void AddPackageHistory(ZoneContext context, bool perUser, ActionSetType type, Guid? continueAt) {
 			string identity = null;
-			if (username) {
+			if (perUser) {
 				identity = context.User.UserName;
 			}
 
 
-			if (type == ActionSetType.UNINSTALL && !id.HasValue) {
+			if (type == ActionSetType.UNINSTALL && !continueAt.HasValue) {
 				Agent.packageStates.Remove(JsonQuery.And(
 					JsonQuery.Contains("zoneId", context.ZoneInfo.ID, null),
 					JsonQuery.Equal("packageId", package3.id),
@@ -391,7 +391,7 @@ namespace Galdezo.Agent.BLL {
 				version = package3.version.id,
 				zoneId = context.ZoneInfo.ID,
 				identity = identity,
-				continueAt = id,
+				continueAt = continueAt,
 				type = type
 			},
 				JsonQuery.And(
@@ -430,14 +430,14 @@ namespace Galdezo.Agent.BLL {
 				}
 
 				content = GetContent();
-				bool uninstallRequired = MatchOnDemandFile(context);
+				bool alreadyDistributed = MatchOnDemandFile(context);
 
 				if (!Distributable && content.Count == 0) {
 					LogManager.Write(LogLevel.DEBUG, "Cancel execute for package {0} ({1} Version {2}) - no content", Name, ID, Version);
 					return;
 				}
 
-				if (uninstallRequired) {
+				if (alreadyDistributed) {
 					LogManager.Write(LogLevel.DEBUG, "Cancel execute for package {0} ({1} Version {2}) - already executed", Name, ID, Version);
 					return;
 				}
@@ -494,7 +494,7 @@ namespace Galdezo.Agent.BLL {
 					context.instanceStatistic.Decrement(this);
 				}
 
-				if (actionCounted == 0 && !uninstallRequired) {
+				if (actionCounted == 0 && !alreadyDistributed) {
 					AddPackageHistory(context, ActionSetType.EXECUTE);
 				}
 			}
