@@ -168,7 +168,7 @@ namespace Galdezo.Agent
                     }
                     else
                     {
-                        LogManager.Write(LogLevel.Warning, MSG.NO_CHAT, name);
+                        LogManager.Write(LogLevel.Warning, MSG.NO_PROMPT_HOST, name);
                         return null;
                     }
 

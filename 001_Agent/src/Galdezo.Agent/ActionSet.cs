@@ -151,7 +151,7 @@ namespace Galdezo.Agent
 
                     if (shutdownRequested)
                     {
-                        throw new DeployException(MSG.ENFORCE_NOT_API_AUTH) { ResumeAction = ResumeAction.Terminate };
+                        throw new DeployException(MSG.SHUTDOWN_STOPPED) { ResumeAction = ResumeAction.Terminate };
                     }
                 }
 
@@ -185,7 +185,7 @@ namespace Galdezo.Agent
                             }
                             else if (deployException.ResumeAction == ResumeAction.Terminate)
                             {
-                                LogManager.Write(LogLevel.Depth, MSG.ENFORCE_NOT);
+                                LogManager.Write(LogLevel.Depth, MSG.STOPPED_BY_ACTION);
 
                                 package.AddPackageHistory(context, this.frequency == ActionSetFrequency.PersistDeferred && context.User != null, this.type, action.actionId);
 
@@ -193,7 +193,7 @@ namespace Galdezo.Agent
                             }
                             else if (deployException.ResumeAction == ResumeAction.Shutdown)
                             {
-                                LogManager.Write(LogLevel.Depth, MSG.ENFORCE_NOT);
+                                LogManager.Write(LogLevel.Depth, MSG.STOPPED_BY_ACTION);
 
                                 doThrow = false;
                                 shutdownRequested = true;
