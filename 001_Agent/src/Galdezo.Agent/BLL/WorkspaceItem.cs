@@ -406,8 +406,8 @@ namespace Galdezo.Agent.BLL
             if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00001", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
-            TaskHandler node = context.WorkspaceItems.DistributePackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
-            return new Task(node);
+            TaskHandler handler = context.WorkspaceItems.DistributePackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
+            return new Task(handler);
         }
 
         /// <summary>
@@ -421,8 +421,8 @@ namespace Galdezo.Agent.BLL
             if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00002", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
          
-            TaskHandler node = context.WorkspaceItems.InstallPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
-            return new Task(node);
+            TaskHandler handler = context.WorkspaceItems.InstallPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
+            return new Task(handler);
         }
 
         /// <summary>
@@ -436,8 +436,8 @@ namespace Galdezo.Agent.BLL
             if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00003", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
-            TaskHandler node = context.WorkspaceItems.LaunchPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
-            return new Task(node);
+            TaskHandler handler = context.WorkspaceItems.LaunchPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
+            return new Task(handler);
         }
 
         /// <summary>
@@ -451,8 +451,8 @@ namespace Galdezo.Agent.BLL
             if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00004", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
-            TaskHandler node = context.WorkspaceItems.RepairPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
-            return new Task(node);
+            TaskHandler handler = context.WorkspaceItems.RepairPackage(item.id, item.snapshot.stage, variables == null ? null : new VariableSet(variables), executeContext:new ExecuteContext(webActions));
+            return new Task(handler);
         }
 
         /// <summary>
@@ -466,8 +466,8 @@ namespace Galdezo.Agent.BLL
             if (!Enabled)
                 throw new RestException(HttpStatusCode.BadRequest, "ER-INTNE-00005", String.Format("The workspace item {0} is currently not enabled.", DisplayName));
 
-            TaskHandler node = context.WorkspaceItems.UninstallPackage(item.id, item.snapshot.stage, executeContext:new ExecuteContext(webActions));
-            return new Task(node);
+            TaskHandler handler = context.WorkspaceItems.UninstallPackage(item.id, item.snapshot.stage, executeContext:new ExecuteContext(webActions));
+            return new Task(handler);
         }
     }
 }
