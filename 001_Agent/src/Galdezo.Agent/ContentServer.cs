@@ -45,7 +45,7 @@ namespace Galdezo.Agent
         protected internal bool ApiServer { get; protected set; }
 
         /// <summary>
-        /// Initializies a new instance of the <see cref="ContentServer"/> class.
+        /// Initializes a new instance of the <see cref="ContentServer"/> class.
         /// </summary>
         protected ContentServer(Uri location, ContentServerAuthMethod authMethod, int priority)
         {
@@ -97,7 +97,7 @@ namespace Galdezo.Agent
         internal bool AllowApi { get; private set; }
 
         /// <summary>
-        /// Initializies a new instance of the <see cref="ContentServerHttp"/> class.
+        /// Initializes a new instance of the <see cref="ContentServerHttp"/> class.
         /// </summary>
         public ContentServerHttp(Uri location, ContentServerAuthMethod authMethod, int priority) : base(location, authMethod, priority)
         {
