@@ -23,7 +23,7 @@ namespace Galdezo.Agent
 
 			lock (entry)
 			{
-				api = null;
+				server = null;
 			}
 
 			Database.Zones.Save(entry);

@@ -67,7 +67,7 @@ namespace Galdezo.Agent
 		public Workspaces Workspaces { get; }
 		public Contexts Contexts { get; } = new Contexts();
 
-		private API.Server.V2.Session api;
+		private API.Server.V2.Session server;
 
 		/// <summary>The client of this zone's server, authorized with the agent's token.</summary>
 		internal API.Server.V2.Session Server
@@ -76,10 +76,10 @@ namespace Galdezo.Agent
 			{
 				lock (entry)
 				{
-					if (api == null)
-						api = new API.Server.V2.Session(entry.Uri, entry.Token);
-					api.Token = entry.Token;
-					return api;
+					if (server == null)
+						server = new API.Server.V2.Session(entry.Uri, entry.Token);
+					server.Token = entry.Token;
+					return server;
 				}
 			}
 		}
