@@ -14,7 +14,6 @@ using Galdezo.Agent.Shared;
 using System.Runtime.InteropServices;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using DateTime = System.DateTime;
 using System.Collections.Generic;
 using System.Security.AccessControl;
 using System.Runtime.Versioning;

@@ -6,7 +6,6 @@ using Galdezo.Logger;
 
 using Galdezo.Agent.BLL;
 
-using AgentContentService = Galdezo.Deploy.ContentService;
 using Task = System.Threading.Tasks.Task;
 using Galdezo.API.Server.V2;
 using Galdezo.Deploy;
