@@ -7,7 +7,7 @@ using Galdezo.Deploy;
 using Galdezo.Json.Db;
 using Galdezo.Rest;
 using static Galdezo.Json.Db.JsonQuery;
-using UserSessionDatabase = Galdezo.Agent.BLL.JsonSchema.AgentDb;
+using AgentDb = Galdezo.Agent.BLL.JsonSchema.AgentDb;
 
 namespace Galdezo.Agent.BLL
 {
@@ -27,9 +27,9 @@ namespace Galdezo.Agent.BLL
             private set { this._loaded = value; }
         }
 
-        internal VariableSet variables { get { return this.v; } }
+        internal VariableSet variables { get { return this.variableSet; } }
 
-        private volatile VariableSet v = new VariableSet();
+        private volatile VariableSet variableSet = new VariableSet();
 
         /// <summary>
         /// Create a new <see cref="Variables"/> for the provided <paramref name="context"/>.
@@ -38,7 +38,7 @@ namespace Galdezo.Agent.BLL
         internal Variables(ZoneContext context)
         {
             this.context = context;
-            this.v = new VariableSet(Global, context.UserVariables);
+            this.variableSet = new VariableSet(Global, context.UserVariables);
         }
 
         /// <summary>
@@ -106,9 +106,9 @@ namespace Galdezo.Agent.BLL
             {
                 // load the entries from disk.
                 Galdezo.API.Server.V2.Common.VariableSet set = new API.Server.V2.Common.VariableSet();
-                foreach (UserSessionDatabase.VariableEntry entry in UserSessionDatabase.VariableTable.Query(And(
-                    Equal(nameof(UserSessionDatabase.VariableEntry.user), this.context.User?.UserName),
-                    Equal(nameof(UserSessionDatabase.VariableEntry.workspace), this.context.ZoneInfo.ID)
+                foreach (AgentDb.VariableEntry entry in AgentDb.VariableTable.Query(And(
+                    Equal(nameof(AgentDb.VariableEntry.user), this.context.User?.UserName),
+                    Equal(nameof(AgentDb.VariableEntry.workspace), this.context.ZoneInfo.ID)
                 )))
                     set.variables.Add(new API.Server.V2.Common.Variable()
                     {
@@ -127,16 +127,16 @@ namespace Galdezo.Agent.BLL
         {
             for (bool retry = usage; retry; retry = false)
             {
-                using (JsonTransaction transaction = UserSessionDatabase.BeginTransaction(true))
+                using (JsonTransaction transaction = AgentDb.BeginTransaction(true))
                     try
                     {
                         string user = this.context.User?.UserName;
                         Guid workspace = context.ZoneInfo.ID;
-                        HashSet<string> out_keys = new HashSet<string>();
+                        HashSet<string> storedKeys = new HashSet<string>();
                         if (set != null && set.variables != null)
                             foreach (API.Server.V2.Common.Variable variable in set.variables)
                             {
-                                UserSessionDatabase.VariableTable.Upsert(new UserSessionDatabase.VariableEntry(
+                                AgentDb.VariableTable.Upsert(new AgentDb.VariableEntry(
                                         workspace,
                                         user,
                                         variable.Key,
@@ -146,18 +146,18 @@ namespace Galdezo.Agent.BLL
                                         variable.link
                                     ),
                                     And(
-                                        Equal(nameof(UserSessionDatabase.VariableEntry.user), user),
-                                        Equal(nameof(UserSessionDatabase.VariableEntry.id), variable.Key),
-                                        Equal(nameof(UserSessionDatabase.VariableEntry.workspace), workspace)
+                                        Equal(nameof(AgentDb.VariableEntry.user), user),
+                                        Equal(nameof(AgentDb.VariableEntry.id), variable.Key),
+                                        Equal(nameof(AgentDb.VariableEntry.workspace), workspace)
                                     )
                                 );
-                                out_keys.Add(variable.Key);
+                                storedKeys.Add(variable.Key);
                             }
                         // purge the variables that are not contained in the set.
-                        UserSessionDatabase.VariableTable.Remove(And(
-                            Equal(nameof(UserSessionDatabase.VariableEntry.user), user),
-                            Equal(nameof(UserSessionDatabase.VariableEntry.workspace), workspace),
-                            NotContains(nameof(UserSessionDatabase.VariableEntry.id), out_keys)
+                        AgentDb.VariableTable.Remove(And(
+                            Equal(nameof(AgentDb.VariableEntry.user), user),
+                            Equal(nameof(AgentDb.VariableEntry.workspace), workspace),
+                            NotContains(nameof(AgentDb.VariableEntry.id), storedKeys)
                         ));
 
                         break;
@@ -168,7 +168,7 @@ namespace Galdezo.Agent.BLL
                     }
             }
 
-            this.v = new VariableSet(Global, context.UserVariables, new VariableSet(set));
+            this.variableSet = new VariableSet(Global, context.UserVariables, new VariableSet(set));
             this.loaded = true;
         }
     }
